@@ -1,0 +1,11 @@
+namespace Albetro.LocalApi.Contracts;
+
+/// <summary>
+/// Result of taking in one channel booking, carrying the new reservation's id when one is made and
+/// the issue's id when one is raised.
+/// </summary>
+public sealed record ChannelBookingResult(
+    ChannelBookingOutcome Outcome,
+    Guid? ReservationId,
+    Guid? IssueId,
+    string Message);

@@ -1,0 +1,4 @@
+namespace Albetro.LocalApi.Contracts;
+
+/// <summary>Resolve a channel issue.</summary>
+public sealed record ResolveChannelIssueRequest(Guid CommandId);

@@ -1,0 +1,44 @@
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+#nullable disable
+
+namespace Albetro.LocalApi.Data.Migrations;
+
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+
+/// <inheritdoc />
+[DbContext(typeof(AlbetroDbContext))]
+[Migration("20261106072356_AddFrontAccountingPurchases")]
+public partial class AddFrontAccountingPurchases : Migration
+{
+    /// <inheritdoc />
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+        // Dropped first because the foreign key depends on the DocumentId column removed below,
+        // and PostgreSQL rejects dropping a column still referenced by a constraint.
+        migrationBuilder.DropForeignKey(
+            name: "FK_stock_movements_fin_documents_DocumentId",
+            schema: "albetro",
+            table: "stock_movements");
+
+        migrationBuilder.DropTable(
+            name: "fin_document_lines",
+            schema: "albetro");
+
+        // The index covers DocumentId, so it goes before the column itself is dropped.
+        migrationBuilder.DropIndex(
+            name: "IX_stock_movements_DocumentId",
+            schema: "albetro",
+            table: "stock_movements");
+
+        // Any document links held in stock movements are lost here and are not restored by
+        // re-running Up.
+        migrationBuilder.DropColumn(
+            name: "DocumentId",
+            schema: "albetro",
+            table: "stock_movements");
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Albetro.LocalApi.Data.Migrations
+{
+    public partial class AddNightCharges : Migration { }
+}

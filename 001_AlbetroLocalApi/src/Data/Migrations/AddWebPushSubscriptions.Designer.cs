@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using Albetro.LocalApi.Data;
+
+#nullable disable
+
+namespace Albetro.LocalApi.Data.Migrations
+{
+    public partial class AddWebPushSubscriptions : Migration
+    {
+    }
+}

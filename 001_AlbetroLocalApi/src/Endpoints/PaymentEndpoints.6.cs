@@ -1,0 +1,5 @@
+namespace Albetro.LocalApi.Endpoints;
+
+public static partial class PaymentEndpoints
+{
+}

@@ -1,0 +1,24 @@
+namespace Albetro.LocalApi.Services;
+
+/// <summary>
+/// Cash figures for one till shift, in kurus; reversals default to zero when omitted.
+/// </summary>
+public sealed record CashShiftTotals(
+    long CashSalesKurus,
+    long CashRefundsKurus,
+    long CashTipsKurus,
+    long CashInKurus,
+    long CashOutKurus,
+    long ExpectedCashKurus,
+    long CashReversalsKurus = 0
+);
+
+/// <summary>
+/// RegisterId may be null while RegisterName is always required.
+/// </summary>
+public sealed record CashRegisterScope(
+    string? RegisterId,
+    string RegisterName,
+    string DeviceMode,
+    bool IsShared
+);
