@@ -10,6 +10,6 @@ public sealed record CreateRoomRangeRequest(
     Guid BlockId,
     int FirstNumber,
     int LastNumber,
-    string RoomType = null,
+    string? RoomType = null,
     int Capacity = 2,
     Guid? RoomTypeId = null);

@@ -9,8 +9,8 @@ public sealed record CreateRoomRequest(
     Guid CommandId,
     Guid BlockId,
     string Number,
-    string Name = null,
-    string RoomType = null,
+    string? Name = null,
+    string? RoomType = null,
     int Capacity = 2,
     int SortOrder = 0,
     Guid? RoomTypeId = null);

@@ -7,4 +7,4 @@ namespace Albetro.LocalApi.Contracts;
 /// </summary>
 public sealed record TerminalPrintClaimRequest(
     string TerminalName,
-    IReadOnlyList<HeartbeatPrinterInventory> Printers = null);
+    IReadOnlyList<HeartbeatPrinterInventory>? Printers = null);

@@ -11,8 +11,8 @@ public sealed record TerminalActivationRequest(
     string TerminalCode,
     string PairingCode,
     bool ReplaceExistingTerminal = false,
-    string AuthorizerPin = null,
-    string ReplaceTerminalCode = null);
+    string? AuthorizerPin = null,
+    string? ReplaceTerminalCode = null);
 
 /// <summary>
 /// CentralTerminalId stays null unless set, and CanAddWithPin defaults to true.

@@ -16,7 +16,7 @@ public sealed record DeviceHealthSnapshot(
     DateTimeOffset LastSeenAt,
     bool IsOnline,
     bool SignedOut,
-    [property: JsonIgnore] HeartbeatDeviceInventory Inventory,
+    [property: JsonIgnore] HeartbeatDeviceInventory? Inventory,
     string? DeviceKind = null,
     string? WebApp = null,
     string? LastUserName = null,
