@@ -301,6 +301,8 @@ public class Program
         var runLegacyNicheWorkers = !cloudMode && !builder.Environment.IsEnvironment("E2E");
         builder.Services.AddSingleton<BekoX30WiredService>();
         builder.Services.AddSingleton<IBekoX30Service>(services => services.GetRequiredService<BekoX30WiredService>());
+        if (runLegacyNicheWorkers)
+            builder.Services.AddHostedService(services => services.GetRequiredService<BekoX30WiredService>());
         builder.Services.AddSingleton<Gmp3FiscalPosService>();
         builder.Services.AddSingleton<IFiscalPosService>(services => services.GetRequiredService<Gmp3FiscalPosService>());
         // The hosted service resolves the same singleton that endpoints use through

@@ -75,7 +75,7 @@ public sealed record RelayFrame(RelayHeader Header, ReadOnlyMemory<byte> Body)
     }
 
     public static RelayFrame ErrorResponse(
-        string id,
+        string? id,
         int status,
         string error,
         string message

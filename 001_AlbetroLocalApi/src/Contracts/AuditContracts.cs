@@ -32,11 +32,14 @@ public sealed record AuditEventResponse(
     // itself is null or the referenced item resolved to no price at all.
     long? ItemUnitPriceKurus = default);
 
+/// <summary>One page of audit events, newest first.</summary>
+public sealed record AuditEventsResponse(IReadOnlyList<AuditEventResponse> Items);
+
 /// <summary>
 /// The per-kind totals for the selected day, one row per summary group; the client fetches this
 /// first and then drills into that day's events.
 /// </summary>
-public sealed record AuditSummaryResponse(IReadOnlyList<AuditSummaryItem> Items);
+public sealed record AuditSummaryResponse(DateTimeOffset From, DateTimeOffset To, IReadOnlyList<AuditSummaryItem> Items);
 
 /// <summary>
 /// AmountKurus is nullable so a group can report a count without claiming a money total; EventTypes

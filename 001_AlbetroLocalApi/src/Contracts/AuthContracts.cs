@@ -8,7 +8,7 @@ public sealed record RoomQrRoomResponse(
     string? Name,
     Guid BlockId,
     string BlockName,
-    string Code);
+    string? Code);
 
 /// <summary>
 /// CommandId identifies this command; the three flags are sent together as one complete settings

@@ -49,8 +49,8 @@ public sealed record BankTransferResponse(
     int CheckVersion,
     string Status,
     long AmountKurus,
-    string Iban,
-    string AccountHolder,
-    string BankName,
-    string Reference,
+    string? Iban,
+    string? AccountHolder,
+    string? BankName,
+    string? Reference,
     string QrPayload);

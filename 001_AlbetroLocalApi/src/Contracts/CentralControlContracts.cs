@@ -47,3 +47,28 @@ public sealed record CentralBackupUploadResponse(
     string State,
     DateTimeOffset VerifiedAt,
     bool Duplicate);
+
+/// <summary>
+/// P256dh and Auth are the Web Push subscription keys a browser issues with its endpoint.
+/// </summary>
+public sealed record CentralWebPushSubscription(string Endpoint, string P256dh, string Auth);
+
+public sealed record CentralWebPushRequest(
+    IReadOnlyList<CentralWebPushSubscription> Subscriptions,
+    string Title,
+    string Body,
+    string Target,
+    string? Tag,
+    bool Critical);
+
+/// <summary>
+/// DisabledCount reports subscriptions the push service no longer accepts, counted apart from
+/// ordinary failures.
+/// </summary>
+public sealed record CentralWebPushResponse(int SentCount, int FailedCount, int DisabledCount);
+
+/// <summary>
+/// A browser's PushSubscription as the waiter phone sends it: the push service address and the
+/// subscription's P-256 key and auth secret, both Base64Url.
+/// </summary>
+public sealed record WebPushSubscriptionRequest(string Endpoint, string P256dh, string Auth);

@@ -38,7 +38,7 @@ public sealed record LocalRestoreRequest(string FilePath);
 /// </summary>
 public sealed record OnboardingCloudInstallStatus(
     bool Available,
-    string Reason,
+    string? Reason,
     string State,
     long Rows,
     long Total,

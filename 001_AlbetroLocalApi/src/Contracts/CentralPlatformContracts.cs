@@ -87,25 +87,6 @@ public sealed record RedeemLocalPairingRequest([property: Required, MinLength(6)
 
 public sealed record CentralTerminalLogUploadResponse(int AcceptedCount);
 
-/// <summary>
-/// P256dh and Auth are the Web Push subscription keys a browser issues with its endpoint.
-/// </summary>
-public sealed record CentralWebPushSubscription(string Endpoint, string P256dh, string Auth);
-
-public sealed record CentralWebPushRequest(
-    IReadOnlyList<CentralWebPushSubscription> Subscriptions,
-    string Title,
-    string Body,
-    string Target,
-    string? Tag,
-    bool Critical);
-
-/// <summary>
-/// DisabledCount reports subscriptions the push service no longer accepts, counted apart from
-/// ordinary failures.
-/// </summary>
-public sealed record CentralWebPushResponse(int SentCount, int FailedCount, int DisabledCount);
-
 public sealed record CentralOwnerSummaryResponse(DateTime StoredAt, bool Updated);
 
 /// <summary>

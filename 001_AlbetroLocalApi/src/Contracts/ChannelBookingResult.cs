@@ -9,3 +9,13 @@ public sealed record ChannelBookingResult(
     Guid? ReservationId,
     Guid? IssueId,
     string Message);
+
+/// <summary>What taking in one channel booking did; its name is what central is told.</summary>
+public enum ChannelBookingOutcome
+{
+    Created,
+    Modified,
+    Cancelled,
+    AlreadyApplied,
+    Issue
+}

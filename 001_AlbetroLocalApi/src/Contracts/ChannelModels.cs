@@ -7,7 +7,7 @@ namespace Albetro.LocalApi.Contracts;
 public sealed record ChannelRoomTypeMapItem(
     Guid RoomTypeId,
     string RoomTypeName,
-    string ChannelRoomTypeCode);
+    string? ChannelRoomTypeCode);
 
 /// <summary>
 /// Every mapped room type, one item each, as shown on the channel-manager screen.
@@ -22,7 +22,7 @@ public sealed record ChannelRoomTypeMapResponse(
 public sealed record ChannelAvailabilityRow(
     Guid RoomTypeId,
     string RoomTypeName,
-    string ChannelRoomTypeCode,
+    string? ChannelRoomTypeCode,
     DateOnly Date,
     int TotalRooms,
     int Available,

@@ -19,3 +19,16 @@ public sealed record BackupFileResponse(string Name, long SizeBytes, string Sha2
 /// backup alone.
 /// </summary>
 public sealed record RestoreBackupRequest(string BackupName, string Confirmation);
+
+/// <summary>
+/// The error body of a refused request: a Turkish message for the user, an optional machine code,
+/// and optionally the current state of the record when a conflict returns it.
+/// </summary>
+public sealed record ErrorResponse(string Error, string? Code = null, object? Current = null);
+
+/// <summary>Builds the field-error dictionary that validation problems carry.</summary>
+public static class Errors
+{
+    public static Dictionary<string, string[]> Of(string field, string message) =>
+        new() { [field] = [message] };
+}

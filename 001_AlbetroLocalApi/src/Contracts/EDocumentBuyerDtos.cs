@@ -7,12 +7,12 @@ public sealed record EDocumentBuyerResponse(
     Guid Id,
     string TaxId,
     string Name,
-    string FamilyName,
-    string TaxOffice,
-    string AddressLine,
-    string District,
-    string City,
-    string Email,
+    string? FamilyName,
+    string? TaxOffice,
+    string? AddressLine,
+    string? District,
+    string? City,
+    string? Email,
     DateTimeOffset? LastUsedAt);
 
 /// <summary>

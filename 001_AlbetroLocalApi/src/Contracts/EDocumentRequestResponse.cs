@@ -15,7 +15,7 @@ public sealed record EDocumentRequestResponse(
     string? BuyerMaskedTaxId,
     bool BuyerIsCompany,
     bool? BuyerIsEInvoiceUser,
-    string Kind,
+    string? Kind,
     string? Number,
     string? Message,
     int Attempts,
@@ -23,5 +23,5 @@ public sealed record EDocumentRequestResponse(
     string? RequestedBy,
     DateTimeOffset CreatedAt,
     DateTimeOffset? IssuedAt,
-    EDocumentBuyerInput Buyer,
+    EDocumentBuyerInput? Buyer,
     long CheckRefundedKurus = 0);

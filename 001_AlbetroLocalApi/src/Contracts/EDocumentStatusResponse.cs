@@ -5,7 +5,7 @@ namespace Albetro.LocalApi.Contracts;
 /// </summary>
 public sealed record EDocumentStatusResponse(
     bool Available,
-    string Message,
+    string? Message,
     DateTimeOffset? CheckedAt,
     bool CanIssue,
     int WaitingCount,

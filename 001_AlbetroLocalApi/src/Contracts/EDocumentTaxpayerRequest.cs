@@ -20,9 +20,9 @@ public sealed record CentralEDocumentTaxpayerResponse(
 public sealed record CentralEDocumentBuyer(
     string TaxId,
     string Name,
-    string FamilyName,
-    string TaxOffice,
-    string AddressLine,
+    string? FamilyName,
+    string? TaxOffice,
+    string? AddressLine,
     string District,
     string City,
-    string Email);
+    string? Email);

@@ -6,12 +6,12 @@ namespace Albetro.LocalApi.Contracts;
 /// </summary>
 public sealed record FiscalPosStatusResponse(
     bool Enabled,
-    string DeviceId,
-    string DeviceLabel,
+    string? DeviceId,
+    string? DeviceLabel,
     string ConnectionType,
-    string Endpoint,
+    string? Endpoint,
     bool DeviceReachable,
     bool SecureChannelOpen,
     bool IsReady,
-    string LastError,
+    string? LastError,
     DateTimeOffset UpdatedAt);

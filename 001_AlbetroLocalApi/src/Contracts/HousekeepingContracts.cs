@@ -79,7 +79,7 @@ public sealed record RoomMaintenanceResponse(Guid Id, DateOnly StartDate, DateOn
 public sealed record HousekeepingRoomResponse(
     Guid RoomId,
     string Number,
-    string Name,
+    string? Name,
     Guid BlockId,
     string BlockName,
     HousekeepingStatus Status,

@@ -11,6 +11,6 @@ public sealed record KbsGuestStatusResponse(
     Guid NotificationId,
     string Kind,
     string Status,
-    string Message,
+    string? Message,
     DateTimeOffset? SentAt,
     string? RegisteredName = null);

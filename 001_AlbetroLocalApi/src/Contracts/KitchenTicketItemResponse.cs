@@ -8,5 +8,5 @@ public sealed record KitchenTicketItemResponse(
     Guid OrderItemId,
     string Name,
     decimal Quantity,
-    string OptionSummary,
-    string Note);
+    string? OptionSummary,
+    string? Note);

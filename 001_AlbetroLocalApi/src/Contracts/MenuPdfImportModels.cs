@@ -6,10 +6,10 @@ public sealed record MenuPdfImportPreviewRequest(
 
 public sealed record MenuPdfImportCandidate(
 	int Index,
-	string Category,
+	string? Category,
 	string Name,
 	long PriceKurus,
-	string Description,
+	string? Description,
 	bool HasImage);
 
 

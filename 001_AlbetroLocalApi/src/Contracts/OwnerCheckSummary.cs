@@ -9,7 +9,7 @@ namespace Albetro.LocalApi.Contracts;
 public sealed record OwnerCheckSummary(
     Guid Id,
     long Number,
-    string PlaceName,
+    string? PlaceName,
     SalesChannel Channel,
     CheckStatus Status,
     DateTimeOffset? ClosedAt,

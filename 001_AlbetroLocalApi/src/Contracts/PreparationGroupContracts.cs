@@ -30,7 +30,7 @@ public sealed record PreparationGroupPrinterResponse(
     Guid? LastTestPrintJobId,
     PrintJobStatus? LastTestPrintJobStatus,
     DateTimeOffset? LastTestedAt,
-    string LastTestErrorCode,
+    string? LastTestErrorCode,
     bool IsActive);
 
 /// <summary>
@@ -40,4 +40,4 @@ public sealed record AssignPreparationGroupPrinterRequest(
     Guid CommandId,
     string WindowsPrinterName,
     string ActorLabel,
-    string PrintAgentId = null);
+    string? PrintAgentId = null);

@@ -21,7 +21,7 @@ public sealed record OwnerAdjustmentSummary(
 /// </summary>
 public sealed record OwnerCheckItemSummary(
     string Name,
-    string OptionSummary,
+    string? OptionSummary,
     decimal Quantity,
     decimal VoidedQuantity,
     decimal CompedQuantity,

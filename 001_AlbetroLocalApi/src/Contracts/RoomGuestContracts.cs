@@ -19,7 +19,7 @@ public sealed record RoomGuestLoginResponse(
 public sealed record RoomGuestStateResponse(
     string BusinessName,
     string RoomNumber,
-    string RoomName,
+    string? RoomName,
     bool CleaningEnabled,
     bool OrdersEnabled,
     RoomGuestCleaningResponse? Cleaning,

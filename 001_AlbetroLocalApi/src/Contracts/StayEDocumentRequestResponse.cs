@@ -30,4 +30,4 @@ public sealed record StayEDocumentRequestResponse(
     string? RequestedBy,
     DateTimeOffset CreatedAt,
     DateTimeOffset? IssuedAt,
-    EDocumentBuyerInput Buyer);
+    EDocumentBuyerInput? Buyer);

@@ -28,7 +28,7 @@ public sealed record StockAlertItemResponse(
     decimal Quantity,
     decimal? MinQuantity,
     string QuantityText,
-    string MinQuantityText,
+    string? MinQuantityText,
     bool IsOut,
     IReadOnlyList<StockAlertProductResponse> Products);
 
@@ -36,3 +36,47 @@ public sealed record StockAlertProductResponse(
     Guid Id,
     string Name,
     bool BlockWhenOutOfStock);
+
+/// <summary>
+/// A stock item as listed; IsLow is worked out on the server from Quantity and MinQuantity.
+/// </summary>
+public sealed record StockItemResponse(
+    Guid Id,
+    string Name,
+    string Unit,
+    decimal Quantity,
+    decimal? MinQuantity,
+    long CostKurus,
+    bool IsLow,
+    bool IsActive,
+    DateTimeOffset UpdatedAt);
+
+/// <summary>
+/// A new stock item; a non-zero InitialQuantity is recorded as its opening count. An empty
+/// CommandId is replaced by a new one.
+/// </summary>
+public sealed record CreateStockItemRequest(
+    Guid CommandId,
+    string? Name,
+    string? Unit,
+    decimal InitialQuantity,
+    decimal? MinQuantity,
+    long CostKurus);
+
+/// <summary>
+/// Replaces a stock item's fields; a null MinQuantity clears the threshold.
+/// </summary>
+public sealed record UpdateStockItemRequest(
+    string? Name,
+    string? Unit,
+    decimal? MinQuantity,
+    long CostKurus,
+    bool IsActive = true);
+
+/// <summary>
+/// The items to print on the purchase list ("Alınacaklar"); a line without a quantity prints only
+/// the item's stock state.
+/// </summary>
+public sealed record PrintPurchaseListRequest(Guid CommandId, IReadOnlyList<PurchaseListLineRequest>? Lines);
+
+public sealed record PurchaseListLineRequest(Guid StockItemId, decimal? Quantity);

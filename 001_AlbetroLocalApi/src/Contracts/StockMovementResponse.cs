@@ -11,6 +11,6 @@ public sealed record StockMovementResponse(
     decimal QuantityAfter,
     string MovementType,
     string? Reason,
-    string ActorName,
+    string? ActorName,
     DateTimeOffset OccurredAt,
     string? Detail = null);

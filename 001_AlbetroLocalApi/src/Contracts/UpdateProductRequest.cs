@@ -10,7 +10,7 @@ public sealed record UpdateProductRequest(
     string Name,
     long PriceKurus,
     int TaxRateBasisPoints,
-    string KitchenRoutingKey,
+    string? KitchenRoutingKey,
     bool IsActive,
     bool IsAvailable = true,
     IReadOnlyList<Guid>? PreparationGroupIds = null,

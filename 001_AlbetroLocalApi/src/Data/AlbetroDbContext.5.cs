@@ -69,6 +69,7 @@ public sealed partial class AlbetroDbContext
         movement.Property(x => x.QuantityAfter).HasColumnType("numeric(18,3)");
         movement.HasIndex(x => new { x.BusinessId, x.OccurredAt });
         movement.HasIndex(x => new { x.StockItemId, x.OccurredAt });
+        movement.HasIndex(x => x.DocumentId);
         // A command may write only one stock movement, so replaying the same command fails on
         // insert instead of adjusting stock twice.
         movement.HasIndex(x => x.CommandId).IsUnique();

@@ -41,6 +41,11 @@ public sealed class StockMovement : Entity
     public Guid? ActorUserId { get; set; }
     public string? ActorLabel { get; set; }
     public DateTimeOffset OccurredAt { get; set; } = DateTimeOffset.UtcNow;
+    /// <summary>
+    /// The front-accounting purchase document (albetro.fin_documents) the movement was booked
+    /// from; replication leaves it out.
+    /// </summary>
+    public Guid? DocumentId { get; set; }
 }
 
 public sealed class RecipeLine : Entity

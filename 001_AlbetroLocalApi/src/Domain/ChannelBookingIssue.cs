@@ -1,5 +1,3 @@
-using Albetro.Relay.Contract;
-
 namespace Albetro.LocalApi.Domain;
 
 /// <summary>

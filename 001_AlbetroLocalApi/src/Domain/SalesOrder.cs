@@ -11,6 +11,8 @@ public sealed class SalesOrder : Entity
     public int SequenceNumber { get; set; }
     public OrderStatus Status { get; set; }
     public DateTimeOffset? SubmittedAt { get; set; }
+    /// <summary>Set when the order is served; the waiter alerts look back from this time.</summary>
+    public DateTimeOffset? ServedAt { get; set; }
 }
 
 public sealed class OrderItem : Entity

@@ -228,7 +228,7 @@ public static partial class AccommodationEndpoints
         {
             return TypedResults.Conflict(new
             {
-                Detail = $"Oda {room.Number} bakımda: {MaintenanceSummary(view.Maintenance)}. Önce bakımı bitirin.",
+                Detail = $"Oda {room.Number} bakımda: {MaintenanceSummary(view.Maintenance!)}. Önce bakımı bitirin.",
                 Code = "room_maintenance"
             });
         }

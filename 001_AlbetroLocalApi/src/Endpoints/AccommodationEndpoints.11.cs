@@ -256,69 +256,67 @@ public static partial class AccommodationEndpoints
         CancellationToken cancellationToken)
     {
         var roomIds = rooms.Select(x => x.Id).ToArray();
-        // Rooms with an open stay count as occupied. An arrival is reported only for rooms that
-        // are not already occupied, so a room never shows as both arriving and occupied.
-        var occupied = (await db.OpenStayOccupancyRows(
-            businessId, today, cancellationToken))
+        var zone = CashManagementEndpoints.FindTimeZone(await db.Businesses.AsNoTracking()
+            .Where(x => x.Id == businessId).Select(x => x.TimeZone).SingleAsync(cancellationToken));
+        // The checked-in stays of these rooms, and the reservations arriving today.
+        var stays = await db.Reservations.AsNoTracking()
+            .Where(x => roomIds.Contains(x.RoomId)
+                && (x.Status == ReservationStatus.CheckedIn
+                    || x.Status == ReservationStatus.Reserved && x.ArrivalDate == today))
+            .ToListAsync(cancellationToken);
+        var maintenances = await db.RoomMaintenances.AsNoTracking()
             .Where(x => roomIds.Contains(x.RoomId))
-            .ToDictionary(x => x.RoomId);
-        // This selects reservations marked CheckedIn for today that have no actual check-in time
-        // recorded yet. Those are treated as the day's arrivals.
-        var arriving = (await db.ReservationRooms.AsNoTracking()
-                .Include(x => x.Reservation)
-                .Where(x => x.BusinessId == businessId
-                    && roomIds.Contains(x.RoomId!.Value)
-                    && x.Reservation.Status == ReservationStatus.CheckedIn
-                    && x.Reservation.ActualCheckInAt == null
-                    && x.Reservation.CheckInDate == today)
-                .Select(x => new
-                {
-                    x.RoomId,
-                    id = x.Reservation.Id,
-                    number = x.Reservation.ReservationNumber,
-                })
-                .ToListAsync(cancellationToken))
-            .Where(x => !occupied.ContainsKey(x.RoomId!.Value))
-            .ToDictionary(
-                x => x.RoomId!.Value,
-                x => new OperationalLink(x.id, x.number));
-        var departing = (await db.ReservationRooms.AsNoTracking()
-                .Include(x => x.Reservation)
-                .Where(x => x.BusinessId == businessId
-                    && roomIds.Contains(x.RoomId!.Value)
-                    && x.Reservation.Status == ReservationStatus.CheckedIn
-                    && x.Reservation.CheckOutDate == today)
-                .Select(x => x.RoomId!.Value)
-                .ToListAsync(cancellationToken))
-            .ToHashSet();
+            .ToListAsync(cancellationToken);
+        var requests = await db.RoomGuestRequests.AsNoTracking()
+            .Where(x => roomIds.Contains(x.RoomId) && x.Kind == RoomGuestRequestKind.Cleaning
+                && x.Status == RoomGuestRequestStatus.Open)
+            .ToListAsync(cancellationToken);
+        var userIds = rooms.Select(x => x.HousekeepingChangedByUserId)
+            .Concat(maintenances.Select(x => x.CreatedByUserId))
+            .OfType<Guid>().Distinct().ToList();
+        var users = await db.Users.AsNoTracking()
+            .Where(x => userIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.DisplayName, cancellationToken);
+        string NameOf(Guid? userId) => userId is { } id ? users.GetValueOrDefault(id) ?? string.Empty : string.Empty;
+
         var result = new Dictionary<Guid, HousekeepingView>();
         foreach (var room in rooms)
         {
-            var isOccupied = occupied.TryGetValue(room.Id, out var stay);
-            var arrives = arriving.TryGetValue(room.Id, out var arrival);
-            var status = EffectiveStatus(room, today);
-            HousekeepingAuthUser? changedBy = null;
-            // This runs one user lookup per room. SingleAsync throws if the recorded user row is
-            // missing.
-            if (room.HousekeepingChangedByUserId is { } actorId)
-            {
-                var user = await db.Users.AsNoTracking()
-                    .SingleAsync(x => x.Id == actorId, cancellationToken);
-                changedBy = new HousekeepingAuthUser(user.Id, user.Login);
-            }
+            var stay = stays.FirstOrDefault(x => x.RoomId == room.Id && x.Status == ReservationStatus.CheckedIn);
+            // An arrival is reported only for a room that is not occupied, so a room never shows
+            // as both arriving and occupied.
+            var arrives = stay is null && stays.Any(x => x.RoomId == room.Id && x.Status == ReservationStatus.Reserved);
+            var own = maintenances.Where(x => x.RoomId == room.Id).ToList();
+            // The maintenance shown is the earliest one neither ended by hand nor past its end day.
+            var maintenance = own
+                .Where(x => x.EndedAt == null && (x.EndDate == null || x.EndDate > today))
+                .OrderBy(x => x.StartDate)
+                .FirstOrDefault();
+            var lastMaintenanceEnd = own.Where(x => x.EndDate <= today).Max(x => x.EndDate);
+            var request = requests.Where(x => x.RoomId == room.Id).OrderBy(x => x.CreatedAt).FirstOrDefault();
+            DateOnly? stayStartedOn = stay is null ? null
+                : stay.CheckedInAt is { } checkedInAt ? LocalDay(checkedInAt, zone) : stay.ArrivalDate;
+            var status = HousekeepingRules.Effective(
+                room.HousekeepingStatus,
+                LocalDay(room.HousekeepingChangedAt, zone),
+                today,
+                stayStartedOn,
+                room.DoNotDisturbDate,
+                maintenance is not null && maintenance.StartDate <= today,
+                lastMaintenanceEnd);
             result[room.Id] = new HousekeepingView(
                 status,
-                arrives,
-                isOccupied,
-                departing.Contains(room.Id),
-                room.DoNotDisturbDate == today
-                    && status == HousekeepingStatus.Clean,
                 room.HousekeepingChangedAt,
-                changedBy,
+                NameOf(room.HousekeepingChangedByUserId),
+                stay is not null,
+                arrives,
+                stay is not null && stay.DepartureDate == today,
+                room.DoNotDisturbDate == today,
+                maintenance,
+                NameOf(maintenance?.CreatedByUserId),
                 room.HousekeepingVersion,
-                arrives ? arrival : null,
-                isOccupied ? stay!.ReservationId : null,
-                isOccupied ? stay!.ReservationNumber : null);
+                request?.CreatedAt,
+                request?.Note);
         }
 
         return result;
@@ -408,27 +406,88 @@ public static partial class AccommodationEndpoints
             });
     }
 
-    private static async Task<List<(Room Room, RoomBlock Block)>> ActiveRoomsAsync(
-        Guid businessId,
-        Guid? roomId,
+    /// <summary>
+    /// A 409 when another stay holds the room on a night of [arrival, departure), or the room is in
+    /// maintenance then; null when the room is free. A guest still staying after the departure day
+    /// holds the room until tomorrow.
+    /// </summary>
+    private static async Task<IResult?> OverlapAsync(
+        Room room,
+        DateOnly arrival,
+        DateOnly departure,
+        Guid? exceptReservationId,
         AlbetroDbContext db,
         CancellationToken cancellationToken)
     {
-        var query = db.Rooms
-            .Where(x => x.BusinessId == businessId && x.Status == RoomStatus.Active
-                && x.RoomBlock.Status == RoomBlockStatus.Active)
-            .OrderBy(x => x.RoomBlock.Number)
-            .ThenBy(x => x.Number);
-        if (roomId is { } id)
+        var today = await TodayAsync(room.BusinessId, db, cancellationToken);
+        var stays = await db.Reservations.AsNoTracking()
+            .Where(x => x.RoomId == room.Id && x.Id != exceptReservationId && x.ArrivalDate < departure
+                && (x.Status == ReservationStatus.Reserved || x.Status == ReservationStatus.CheckedIn))
+            .OrderBy(x => x.ArrivalDate)
+            .ToListAsync(cancellationToken);
+        var clash = stays.FirstOrDefault(x => HoldsUntil(x.Status, x.DepartureDate, today) > arrival);
+        if (clash is not null)
         {
-            // The cast keeps the ordering type. Filtering by id after sorting does not change the
-            // order.
-            query = (IOrderedQueryable<Room>)query.Where(x => x.Id == id);
+            return TypedResults.Conflict<object>(new
+            {
+                message = $"Oda {room.Number} {Range(clash.ArrivalDate, clash.DepartureDate)} günlerinde dolu: {clash.GuestName}.",
+                error = "room_occupied",
+                reservationId = clash.Id,
+            });
         }
 
-        return (await query.ToListAsync(cancellationToken))
-            .Select(x => (x, x.RoomBlock))
-            .ToList();
+        return await MaintenanceClashAsync(room, arrival, departure, db, cancellationToken);
+    }
+
+    /// <summary>A 409 while another guest is checked in to the room; null when nobody stays in it.</summary>
+    private static async Task<IResult?> RoomBusyAsync(
+        Room room,
+        Guid? exceptReservationId,
+        AlbetroDbContext db,
+        CancellationToken cancellationToken)
+    {
+        var staying = await db.Reservations.AsNoTracking()
+            .Where(x => x.RoomId == room.Id && x.Id != exceptReservationId && x.Status == ReservationStatus.CheckedIn)
+            .Select(x => new { x.Id, x.GuestName })
+            .FirstOrDefaultAsync(cancellationToken);
+        return staying is null
+            ? null
+            : TypedResults.Conflict<object>(new
+            {
+                message = $"Oda {room.Number} dolu: {staying.GuestName} konaklıyor. Önce çıkışını yapın.",
+                error = "room_occupied",
+                reservationId = staying.Id,
+            });
+    }
+
+    /// <summary>
+    /// A 409 when a reservation or stay of the room falls in the window from start (to end, or open
+    /// ended); null when none does.
+    /// </summary>
+    private static async Task<IResult?> ReservationConflictAsync(
+        Guid roomId,
+        Guid? exceptReservationId,
+        DateOnly today,
+        DateOnly start,
+        DateOnly? end,
+        AlbetroDbContext db,
+        CancellationToken cancellationToken)
+    {
+        var stays = await db.Reservations.AsNoTracking()
+            .Where(x => x.RoomId == roomId && x.Id != exceptReservationId
+                && (x.Status == ReservationStatus.Reserved || x.Status == ReservationStatus.CheckedIn)
+                && (end == null || x.ArrivalDate < end))
+            .OrderBy(x => x.ArrivalDate)
+            .ToListAsync(cancellationToken);
+        var clash = stays.FirstOrDefault(x => HoldsUntil(x.Status, x.DepartureDate, today) > start);
+        return clash is null
+            ? null
+            : TypedResults.Conflict<object>(new
+            {
+                message = $"Bu günlerde odada rezervasyon var: {clash.GuestName} ({Range(clash.ArrivalDate, clash.DepartureDate)}). Önce rezervasyonu başka odaya taşıyın.",
+                error = "reservation_conflict",
+                reservationId = clash.Id,
+            });
     }
 
     private static async Task<HousekeepingRoomResponse> HousekeepingRoomAsync(
@@ -599,7 +658,7 @@ public static partial class AccommodationEndpoints
             var test = await KbsNotifications.TestAsync(
                 transport,
                 new KbsCredentials(system, facilityCode, userName, secret),
-                guest: null,
+                logger: null,
                 cancellationToken);
             // Any outcome other than Sent stops the request before anything is written, so a
             // failed test leaves the saved settings unchanged.
@@ -706,7 +765,7 @@ public static partial class AccommodationEndpoints
         var test = await KbsNotifications.TestAsync(
             transport,
             new KbsCredentials(system, facilityCode, userName, secret),
-            guest: null,
+            logger: null,
             cancellationToken);
 
         // A failed test still returns 200, and the outcome is carried in the response body.

@@ -128,54 +128,52 @@ public static partial class AccommodationEndpoints
 
     private static async Task<KbsFailedNotificationsResponse> FailedNotificationsAsync(Guid businessId, AlbetroDbContext db, CancellationToken cancellationToken)
     {
-        var rows = await db.KbsNotifications
-            .AsNoTracking()
-            .Where(x => x.BusinessId == businessId &&
-                        (x.Status == KbsNotificationStatus.Failed || x.Status == KbsNotificationStatus.Pending && x.Attempts > 0))
-            .Join(
-                db.Reservations.AsNoTracking(),
-                notification => notification.ReservationId,
-                reservation => reservation.Id,
-                (notification, reservation) => new {
+        // Rejected notices, and pending ones that have already failed to go out at least once.
+        var rows = await (
+                from notification in db.KbsNotifications.AsNoTracking()
+                join reservation in db.Reservations.AsNoTracking() on notification.ReservationId equals reservation.Id
+                join room in db.Rooms.AsNoTracking() on reservation.RoomId equals room.Id
+                join guest in db.ReservationGuests.AsNoTracking() on notification.ReservationGuestId equals guest.Id
+                where notification.BusinessId == businessId
+                    && (notification.Status == KbsNotificationStatus.Failed
+                        || notification.Status == KbsNotificationStatus.Pending && notification.Attempts > 0)
+                orderby notification.CreatedAt
+                select new
+                {
                     notification.Id,
-                    notification.Kind,
-                    notification.Status,
-                    notification.Attempts,
-                    notification.LastError,
-                    notification.NextAttemptAt,
-                    notification.CreatedAt,
                     notification.ReservationId,
+                    RoomNumber = room.Number,
                     reservation.GuestName,
-                }
-            )
+                    guest.SortOrder,
+                    guest.FirstName,
+                    guest.LastName,
+                    notification.Kind,
+                    notification.LastError,
+                    notification.CreatedAt,
+                    ReservationStatus = reservation.Status,
+                })
+            .Take(KbsFailedListLimit)
             .ToListAsync(cancellationToken);
-        var filters = await db.KbsFilters
-            .AsNoTracking()
-            .Where(x => x.BusinessId == businessId && x.DeletedAt == null)
-            .Select(x => x.Kind)
-            .Union(db.KbsNotifications.AsNoTracking()
-                .Where(x => x.BusinessId == businessId && x.Attempts > 0 && (x.Status == KbsNotificationStatus.Pending || x.Status == KbsNotificationStatus.Failed))
-                .Select(x => x.Kind))
-            .ToArrayAsync(cancellationToken);
         return new KbsFailedNotificationsResponse(
             rows.Select(x => new KbsFailedNotificationResponse(
                 x.Id,
-                x.Kind,
-                x.Status == KbsNotificationStatus.Failed ? x.LastError : null,
-                x.Attempts,
-                x.NextAttemptAt,
-                x.CreatedAt,
                 x.ReservationId,
-                x.GuestName
-            )).ToArray(),
-            filters.Select(x => new KbsFilterResponse(x)).ToArray()
+                x.RoomNumber,
+                x.GuestName,
+                x.SortOrder,
+                $"{x.FirstName} {x.LastName}".Trim(),
+                x.Kind.ToString(),
+                x.LastError ?? string.Empty,
+                x.CreatedAt,
+                x.ReservationStatus.ToString()
+            )).ToArray()
         );
     }
 
     private static (
         KbsSystem system,
         string facilityCode,
-        string userName,
+        string? userName,
         string? password
     )? ValidateKbs(string systemName, string? facilityCodeText, string? userNameText, string? passwordText, Dictionary<string, string[]> errors)
     {
@@ -232,7 +230,7 @@ public static partial class AccommodationEndpoints
 
     private static string TestMessage(KbsSystem system, KbsSendResult test) => test.Outcome switch
     {
-        KbsSendOutcome.Accepted => $"Bağlantı kuruldu: {SystemName(system)} tesis kodunu, kullanıcıyı ve şifreyi kabul etti.",
+        KbsSendOutcome.Sent => $"Bağlantı kuruldu: {SystemName(system)} tesis kodunu, kullanıcıyı ve şifreyi kabul etti.",
         _ => test.Message ?? "Kolluk bağlantıyı kabul etmedi.",
     };
 
@@ -242,18 +240,24 @@ public static partial class AccommodationEndpoints
     /// <summary>Ayarın kendisi — her istekte sağlayıcı durumuyla birlikte üretilir.</summary>
     private static async Task<KbsSettingsResponse> KbsSettingsResponseAsync(Guid businessId, AlbetroDbContext db, IKbsTransport transport, CancellationToken cancellationToken)
     {
-        var settings = await db.KbsSettings.SingleOrDefaultAsync(x => x.BusinessId == businessId, cancellationToken);
+        var connection = await db.KbsConnections.AsNoTracking().SingleOrDefaultAsync(x => x.BusinessId == businessId, cancellationToken);
+        var counts = await db.KbsNotifications.AsNoTracking()
+            .Where(x => x.BusinessId == businessId
+                && (x.Status == KbsNotificationStatus.Pending || x.Status == KbsNotificationStatus.Failed))
+            .GroupBy(x => x.Status)
+            .Select(x => new { Status = x.Key, Count = x.Count() })
+            .ToListAsync(cancellationToken);
+        // Only the systems this Server can send to are offered.
         return new KbsSettingsResponse(
-            settings?.IsEnabled ?? false,
-            settings?.System ?? KbsSystem.Jandarma,
-            settings?.FacilityCode ?? string.Empty,
-            settings?.UserName,
-            settings is not null && settings.EncryptedPassword is not null,
-            transport.Mode,
-            settings?.System is KbsSystem.Jandarma && transport.Diagnostic is null &&
-                (settings.EncryptedPassword is not null || transport.ServiceCredentialSavesPassword) &&
-                SigortaRegistration.ArePlausible(settings.ReportCompanyAuthority, settings.ReportCompanyCode)
-        );
+            (connection?.System ?? KbsSystem.Jandarma).ToString(),
+            connection?.FacilityCode ?? string.Empty,
+            connection?.UserName ?? string.Empty,
+            connection?.PasswordSetAt is not null,
+            connection?.Enabled ?? false,
+            Enum.GetValues<KbsSystem>().Where(transport.Supports).Select(x => x.ToString()).ToList(),
+            await GuestIdentityRequiredAsync(businessId, db, cancellationToken),
+            counts.Where(x => x.Status == KbsNotificationStatus.Pending).Sum(x => x.Count),
+            counts.Where(x => x.Status == KbsNotificationStatus.Failed).Sum(x => x.Count));
     }
 
     private static string SystemName(KbsSystem system) => system == KbsSystem.Jandarma ? "Jandarma" : "Emniyet";
@@ -289,6 +293,55 @@ public static partial class AccommodationEndpoints
         }
     }
 
+    /// <summary>
+    /// Room accounts of stays checked out within the last LateChargeWindowDays days that still carry
+    /// an unpaid amount, oldest check-out first. An acknowledged account is listed again only once
+    /// its unpaid amount grows past the acknowledged one.
+    /// </summary>
+    private static async Task<List<LateCharge>> LateChargesAsync(
+        AlbetroDbContext db,
+        Guid businessId,
+        CancellationToken cancellationToken
+    )
+    {
+        var since = DateTimeOffset.UtcNow.AddDays(-LateChargeWindowDays);
+        var checks = await (
+                from check in db.Checks.AsNoTracking()
+                join reservation in db.Reservations.AsNoTracking() on check.ReservationId equals (Guid?)reservation.Id
+                join room in db.Rooms.AsNoTracking() on reservation.RoomId equals room.Id
+                where check.BusinessId == businessId && check.Channel == SalesChannel.Room
+                    && CafeEndpoints.ActiveCheckStatuses.Contains(check.Status)
+                    && reservation.Status == ReservationStatus.CheckedOut && reservation.CheckedOutAt >= since
+                orderby reservation.CheckedOutAt
+                select new
+                {
+                    check.Id,
+                    check.Number,
+                    check.GrandTotalKurus,
+                    ReservationId = reservation.Id,
+                    reservation.GuestName,
+                    reservation.CheckedOutAt,
+                    RoomNumber = room.Number,
+                })
+            .ToListAsync(cancellationToken);
+        var checkIds = checks.Select(x => x.Id).ToList();
+        var payments = await db.Payments.AsNoTracking()
+            .Where(x => checkIds.Contains(x.CheckId))
+            .ToListAsync(cancellationToken);
+        var acknowledged = (await db.AuditEvents.AsNoTracking()
+                .Where(x => x.BusinessId == businessId && x.EventType == LateChargeAcknowledgedEvent
+                    && x.EntityId != null && checkIds.Contains(x.EntityId.Value))
+                .Select(x => new { x.EntityId, x.DataJson })
+                .ToListAsync(cancellationToken))
+            .GroupBy(x => x.EntityId!.Value)
+            .ToDictionary(x => x.Key, x => x.Max(y => AcknowledgedUnpaid(y.DataJson)));
+        return checks
+            .Select(x => new LateCharge(x.Id, x.Number, x.ReservationId, x.GuestName, x.CheckedOutAt, x.RoomNumber,
+                x.GrandTotalKurus - CheckPaymentTotals.EffectivePaid(payments.Where(y => y.CheckId == x.Id))))
+            .Where(x => x.UnpaidKurus > acknowledged.GetValueOrDefault(x.CheckId) && x.UnpaidKurus > 0)
+            .ToList();
+    }
+
     private static async Task<IResult> GetLateChargesAsync(
         Guid businessId,
         HttpContext context,
@@ -297,7 +350,7 @@ public static partial class AccommodationEndpoints
         CancellationToken cancellationToken
     )
     {
-        var (guard, _) = await GuardAsync(businessId, context, db, auth, cancellationToken);
+        var (guard, _) = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Reception);
         if (guard is not null)
             return guard;
         return Results.Ok(await LateChargesAsync(db, businessId, cancellationToken));

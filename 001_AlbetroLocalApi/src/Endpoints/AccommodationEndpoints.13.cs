@@ -15,6 +15,124 @@ public static partial class AccommodationEndpoints
         group.MapPost("/reservations/{reservationId:guid}/payments", ReceiveRoomPaymentAsync);
     }
 
+    /// <summary>
+    /// Reception takes a payment on a staying guest's open room account, at most the unpaid
+    /// amount. Like the late-charge payment it is not tied to a cash shift; a repeated command
+    /// returns the first payment's result.
+    /// </summary>
+    private static async Task<IResult> ReceiveRoomPaymentAsync(Guid businessId, Guid reservationId, RoomPaymentRequest request, HttpContext context, AlbetroDbContext db, SessionAuthService auth, CancellationToken cancellationToken)
+    {
+        (IResult? denied, SessionPrincipal? principal) = await GuardAsync(businessId, context, db, auth, cancellationToken, [Permission.Reception]);
+        if (denied is not null)
+        {
+            return denied;
+        }
+
+        Dictionary<string, string[]> errors = [];
+        if (request.CommandId == Guid.Empty)
+        {
+            errors["commandId"] = ["commandId zorunludur."];
+        }
+        if (request.AmountKurus <= 0 || request.AmountKurus > MaxDepositKurus)
+        {
+            errors["amountKurus"] = ["Ödeme tutarı sıfırdan büyük ve en çok 10.000.000 ₺ olmalıdır."];
+        }
+        if (!RoomPaymentMethods.Contains(request.Method))
+        {
+            errors["method"] = ["Ödeme nakit, kart ya da havaleyle alınır."];
+        }
+        if (errors.Count > 0)
+        {
+            return Results.ValidationProblem(errors);
+        }
+        if (principal!.IsWebUser)
+        {
+            return Forbidden("Ödemeyi resepsiyon ekranından alın.");
+        }
+
+        Payment? existing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+        if (existing is not null)
+        {
+            return Results.Ok(await RoomPaymentResponseAsync(existing.Id, existing.CheckId, db, cancellationToken));
+        }
+
+        Reservation? reservation = await db.Reservations.AsNoTracking()
+            .SingleOrDefaultAsync(x => x.Id == reservationId && x.BusinessId == businessId, cancellationToken);
+        if (reservation is null)
+        {
+            return Results.NotFound();
+        }
+        SalesCheck? account = reservation.Status == ReservationStatus.CheckedIn && reservation.RoomAccountCheckId is Guid accountId
+            ? await db.Checks.AsNoTracking().SingleOrDefaultAsync(
+                x => x.Id == accountId && (x.Status == CheckStatus.Open || x.Status == CheckStatus.PartiallyPaid), cancellationToken)
+            : null;
+        if (account is null)
+        {
+            return Results.Conflict(new { error = "Konaklamanın açık oda hesabı yok.", code = "room_account_not_open" });
+        }
+        long unpaid = account.GrandTotalKurus - await CheckPaymentTotals.EffectivePaidAsync(account.Id, db, cancellationToken);
+        if (request.AmountKurus > unpaid)
+        {
+            return Results.Conflict(new
+            {
+                error = $"Hesapta {Money(Math.Max(0, unpaid))} ödenmemiş; ödeme bundan büyük olamaz.",
+                code = "room_payment_too_large",
+                unpaidKurus = Math.Max(0, unpaid),
+            });
+        }
+
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        Payment payment = new()
+        {
+            BusinessId = businessId,
+            CheckId = account.Id,
+            CommandId = request.CommandId,
+            CashShiftId = null,
+            Method = request.Method,
+            Status = PaymentStatus.Succeeded,
+            AmountKurus = request.AmountKurus,
+            TenderedAmountKurus = request.AmountKurus,
+            ChangeAmountKurus = 0,
+            TipKurus = 0,
+            ExternalReference = ReceptionPaymentReference,
+            StartedAt = now,
+            CompletedAt = now,
+        };
+        db.Payments.Add(payment);
+        CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.room_payment_received", nameof(Payment), payment.Id,
+            new { reservation.GuestName, reservationId, checkId = account.Id, method = payment.Method.ToString(), payment.AmountKurus, remainingKurus = unpaid - request.AmountKurus });
+        db.OutboxEvents.Add(new OutboxEvent
+        {
+            BusinessId = businessId,
+            AggregateType = nameof(Payment),
+            AggregateId = payment.Id,
+            EventType = "payment.succeeded",
+            PayloadJson = System.Text.Json.JsonSerializer.Serialize(new
+            {
+                paymentId = payment.Id,
+                checkId = account.Id,
+                method = payment.Method.ToString(),
+                amountKurus = payment.AmountKurus,
+            }),
+        });
+        try
+        {
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        catch (DbUpdateException exception) when (exception.InnerException is PostgresException { SqlState: "23505" })
+        {
+            // A concurrent request with the same command saved first; its payment is the answer.
+            db.ChangeTracker.Clear();
+            Payment? racing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+            return racing is not null
+                ? Results.Ok(await RoomPaymentResponseAsync(racing.Id, racing.CheckId, db, cancellationToken))
+                : Results.Conflict(new { error = "Hesap bu arada değişti; yeniden deneyin.", code = "room_account_changed" });
+        }
+
+        return Results.Created($"/api/v1/businesses/{businessId}/checks/{account.Id}",
+            await RoomPaymentResponseAsync(payment.Id, account.Id, db, cancellationToken));
+    }
+
     private static async Task<RoomPaymentResponse> RoomPaymentResponseAsync(Guid paymentId, Guid checkId, AlbetroDbContext db, CancellationToken cancellationToken)
     {
         // Read without tracking; the response only reports totals and does not change the check.
@@ -35,6 +153,34 @@ public static partial class AccommodationEndpoints
 
         AccommodationRatesResponse rates = await BuildRatesAsync(businessId, db, cancellationToken);
         return Results.Ok(rates);
+    }
+
+    private static async Task<AccommodationRatesResponse> BuildRatesAsync(Guid businessId, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        BusinessSettings settings = await NightChargeSettingsAsync(businessId, db, cancellationToken);
+        List<RoomType> types = await db.RoomTypes.AsNoTracking()
+            .Where(x => x.BusinessId == businessId)
+            .OrderBy(x => x.SortOrder).ThenBy(x => x.Name)
+            .ToListAsync(cancellationToken);
+        // Only active rooms count, as in TypeResponseAsync.
+        Dictionary<Guid, int> roomCounts = await db.Rooms.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.IsActive && x.RoomTypeId != null)
+            .GroupBy(x => x.RoomTypeId!.Value)
+            .Select(x => new { RoomTypeId = x.Key, Count = x.Count() })
+            .ToDictionaryAsync(x => x.RoomTypeId, x => x.Count, cancellationToken);
+        List<RatePeriod> periods = await db.RatePeriods.AsNoTracking()
+            .Where(x => x.BusinessId == businessId)
+            .OrderBy(x => x.StartDate)
+            .ToListAsync(cancellationToken);
+        List<Guid> periodIds = periods.Select(x => x.Id).ToList();
+        ILookup<Guid, RatePeriodPrice> prices = (await db.RatePeriodPrices.AsNoTracking()
+                .Where(x => periodIds.Contains(x.PeriodId))
+                .ToListAsync(cancellationToken))
+            .ToLookup(x => x.PeriodId);
+        return new AccommodationRatesResponse(
+            ToSettingsResponse(settings),
+            types.Select(x => ToTypeResponse(x, roomCounts.GetValueOrDefault(x.Id))).ToList(),
+            periods.Select(x => ToPeriodResponse(x, prices[x.Id])).ToList());
     }
 
     private static async Task<IResult> SetNightChargesAsync(Guid businessId, UpdateNightChargeSettingsRequest request, HttpContext context, AlbetroDbContext db, SessionAuthService auth, CancellationToken cancellationToken)
@@ -119,7 +265,7 @@ public static partial class AccommodationEndpoints
 
         // Names are trimmed and inner whitespace collapsed before the uniqueness check, so "Deluxe
         // Room" and "Deluxe Room" count as the same name.
-        string name = CafeEndpoints.CollapseWhitespace(request.Name.Trim());
+        string name = CafeEndpoints.CollapseWhitespace(request.Name.Trim())!;
         if (await RoomTypeNameTakenAsync(db, businessId, name, null, cancellationToken) is { } taken)
         {
             return taken;
@@ -192,7 +338,7 @@ public static partial class AccommodationEndpoints
             return Changed("Oda tipi", await TypeResponseAsync(type.Id, db, cancellationToken));
         }
 
-        string name = CafeEndpoints.CollapseWhitespace(request.Name.Trim());
+        string name = CafeEndpoints.CollapseWhitespace(request.Name.Trim())!;
         if (await RoomTypeNameTakenAsync(db, businessId, name, type.Id, cancellationToken) is { } taken)
         {
             return taken;
@@ -270,7 +416,7 @@ public static partial class AccommodationEndpoints
         RatePeriod period = new()
         {
             BusinessId = businessId,
-            Name = CafeEndpoints.CollapseWhitespace(request.Name.Trim()),
+            Name = CafeEndpoints.CollapseWhitespace(request.Name.Trim())!,
             StartDate = request.StartDate,
             EndDate = request.EndDate
         };
@@ -331,7 +477,7 @@ public static partial class AccommodationEndpoints
         // Prices are replaced wholesale: all existing rows for the period are removed and the
         // request's list is added below, in one save.
         db.RatePeriodPrices.RemoveRange(await db.RatePeriodPrices.Where(x => x.PeriodId == period.Id).ToListAsync(cancellationToken));
-        period.Name = CafeEndpoints.CollapseWhitespace(request.Name.Trim());
+        period.Name = CafeEndpoints.CollapseWhitespace(request.Name.Trim())!;
         period.StartDate = request.StartDate;
         period.EndDate = request.EndDate;
         period.Version++;

@@ -278,7 +278,7 @@ public static partial class AccommodationEndpoints
             : Results.Json(new { error = "Plan dışı fiyatı Sahip ya da Yönetici yazar (indirim yetkisi).", code = "special_price_forbidden" }, statusCode: StatusCodes.Status403Forbidden);
     }
 
-    private static async Task<(RoomType? Type, IResult? Failure)> ResolveRoomTypeAsync(
+    private static async Task<(RoomType? Item, IResult? Error)> ResolveRoomTypeAsync(
         AlbetroDbContext db, Guid businessId, Guid? roomTypeId, string? roomTypeName, Guid? currentTypeId,
         CancellationToken cancellationToken)
     {

@@ -66,10 +66,10 @@ public static partial class AccommodationEndpoints
         var probe = start;
         var active = true;
         // Checks dates in batches of 1000 so each query's IN list stays bounded. The loop stops at
-        // the first batch that has a day with no occupancy row, leaving active false. If every
+        // the first batch that has a day with no reservation night, leaving active false. If every
         // batch is fully covered, probe moves past end, the next batch is empty, and the loop
         // breaks with active still true. So active ends true only when every day from start to end
-        // has occupancy data.
+        // has a reservation night.
         while (active)
         {
             var dates = Enumerable.Range(0, batch)
@@ -79,9 +79,10 @@ public static partial class AccommodationEndpoints
             // Only happens once probe has passed end. If start were after end, this would break on
             // the first pass with active true.
             if (dates.Length == 0) break;
-            active = (await db.DailyOccupancies.AsNoTracking()
-                .Where(x => x.BusinessId == businessId && dates.Contains(x.Date))
-                .Select(x => x.Date)
+            active = (await db.ReservationNights.AsNoTracking()
+                .Where(x => x.BusinessId == businessId && dates.Contains(x.NightDate))
+                .Select(x => x.NightDate)
+                .Distinct()
                 .ToListAsync(cancellationToken)).Count >= dates.Length;
             probe = dates[^1].AddDays(1);
         }
@@ -103,6 +104,9 @@ public static partial class AccommodationEndpoints
             "Fiyat dönemi satılmış tarihleri içine alamaz.",
             StatusCodes.Status409Conflict, new { start, end });
     }
+
+    private static IResult Problem(string code, string message, int statusCode, object? data = null) =>
+        Results.Json(new { error = message, code, data }, statusCode: statusCode);
 
     /// <summary>
     /// One day prints alone; a range prints as start–end with an en dash.
@@ -183,48 +187,6 @@ public static partial class AccommodationEndpoints
     accommodation.MapPost("/guest-requests/{requestId:guid}/close", CloseGuestRequestAsync);
     }
 
-    private static async Task<(IResult? Error, RoomGuestScope? Scope)> RoomGuestScopeAsync(
-        Guid businessId, HttpContext context, AlbetroDbContext db,
-        bool requireStay, CancellationToken cancellationToken)
-    {
-        // The room comes from request items placed there before this handler runs. It must belong
-        // to the business in the route, or the guest is treated as signed out.
-        var room = context.Items["RoomQrRoom"] as Room;
-        if (room is null || room.BusinessId != businessId)
-            return (RoomGuestSignedOut(), null);
-        var business = await db.Businesses.AsNoTracking()
-            .SingleOrDefaultAsync(
-                x => x.Id == businessId && x.Status == BusinessStatus.Active &&
-                    x.BlockedAt == null,
-                cancellationToken);
-        if (business is null) return (RoomGuestSignedOut(), null);
-        var stayError = await EnsureRoomCheckedInAsync(
-            db, businessId, room.Id, cancellationToken);
-        // Every failing gate returns the same signed-out response, so the caller cannot tell which
-        // check failed.
-        if (business.ClosureLockedAt is not null || stayError is not null ||
-            room.QrSuspendedAt is not null || !room.IsActive || room.QrVersion < 1)
-            return (RoomGuestSignedOut(), null);
-        // Requests carrying a support-access reservation skip the guest-session check and the
-        // LastSeenAt update.
-        if (!context.Items.ContainsKey("SupportAccessReservationId"))
-        {
-            var session = context.Items["RoomQrGuestSession"] as RoomGuestSession;
-            if (session is null)
-                return (RoomGuestSignedOut(), null);
-            // Saved right away so the session's last activity is stored even if later steps return
-            // signed out.
-            session.LastSeenAt = DateTimeOffset.UtcNow;
-            await db.SaveChangesAsync(cancellationToken);
-        }
-        var stay = await ActiveRoomStayAsync(
-            db, businessId, room.Id, cancellationToken);
-        if (requireStay && stay is null)
-            return (RoomGuestSignedOut(), null);
-        // GuestId is Guid.Empty here. Login fills it in with the matched guest.
-        return (null, new RoomGuestScope(room, room.Floor?.Name ?? "Kat yok", stay, Guid.Empty));
-    }
-
     private static IResult RoomQrClosed() =>
         Results.NotFound(new { message = RoomQrClosedMessage, code = "room_qr_closed" });
 
@@ -288,7 +250,7 @@ public static partial class AccommodationEndpoints
         // The scope is copied with the found stay and matched guest so the returned state reflects
         // the new sign-in.
         var state = await GuestStateAsync(
-            businessId, scope with { Stay = stay, GuestId = matchedGuestId }, db, cancellationToken);
+            businessId, scope with { Stay = stay!, GuestId = matchedGuestId }, db, cancellationToken);
         return Results.Ok(new RoomGuestLoginResponse(reservationId, state, matchedGuestId));
     }
 

@@ -5,13 +5,9 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
-using Albetro.LocalApi.Cafe;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
-using Albetro.LocalApi.DataPorting;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Hotspot;
-using Albetro.LocalApi.Reviews;
 using Albetro.LocalApi.Security;
 using UglyToad.PdfPig;
 
@@ -19,17 +15,6 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static partial class AccommodationEndpoints
 {
-    private const int KbsJandarmaFacilityCodeLength = 10;
-    private const string RoomQrChanged = "settings.room_qr_changed";
-    private const string RoomQrCodesAssigned = "room.guest_qr_assigned";
-    private const string RoomQrRenewed = "room.guest_qr_renewed";
-    private const string GuestRequestClosed = "room_guest.request_closed";
-
-    /// <summary>
-    /// The 32 characters leave out l, o, 0 and 1. Each character in a code comes from this string.
-    /// </summary>
-    private const string RoomQrCodeAlphabet = "abcdefghijkmnpqrstuvwxyz23456789";
-
     private static async Task<IResult> SetRoomQrAsync(
         Guid businessId,
         SetRoomQrSettingsRequest request,
@@ -256,7 +241,7 @@ public static partial class AccommodationEndpoints
         {
             return guard;
         }
-        return Results.Ok(await GuestRequestsResponseAsync(businessId, db, cancellationToken));
+        return Results.Ok(await GetRoomGuestRequestsAsync(businessId, db, cancellationToken));
     }
 
     private static async Task<IResult> CloseGuestRequestAsync(
@@ -333,68 +318,8 @@ public static partial class AccommodationEndpoints
                 await db.SaveChangesAsync(cancellationToken);
             }
 
-            return Results.Ok(await GuestRequestsResponseAsync(businessId, db, cancellationToken));
+            return Results.Ok(await GetRoomGuestRequestsAsync(businessId, db, cancellationToken));
         });
-    }
-
-    private static async Task<RoomGuestRequestsResponse> GuestRequestsResponseAsync(
-        Guid businessId,
-        AlbetroDbContext db,
-        CancellationToken cancellationToken)
-    {
-        // Only open requests are listed, oldest first. A closed request drops out of the response
-        // that the close call returns.
-        var rows = await db.RoomGuestRequests.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && x.Status == RoomGuestRequestStatus.Open)
-            .Join(db.Rooms.AsNoTracking(),
-                x => x.RoomId,
-                x => x.Id,
-                (guestRequest, room) => new { guestRequest, room })
-            .OrderBy(x => x.guestRequest.CreatedAt)
-            .ToListAsync(cancellationToken);
-        // This loads the refund sums of the listed requests only, in one grouped query, instead of
-        // one query per request.
-        var refundTotals = await db.RoomGuestRequestPaymentRefunds.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && rows.Select(row => row.guestRequest.Id).Contains(x.RoomGuestRequestId))
-            .GroupBy(x => x.RoomGuestRequestId)
-            .Select(x => new { RequestId = x.Key, Total = x.Sum(refund => refund.Amount) })
-            .ToListAsync(cancellationToken);
-        var items = rows.Select(x =>
-        {
-                    var paid = x.guestRequest.PaymentStatus == GuestPaymentStatus.Paid;
-                    // Refunds count only for paid requests and are capped at the amount. For
-                    // example, with amount 100 and refunds of 30 and 80, refundedAmount is 100,
-                    // refundableAmount is 0 and the state is "refunded". With a single refund of
-                    // 30, refundedAmount is 30, refundableAmount is 70 and the state is
-                    // "partially_refunded".
-                    var refundedAmount = paid
-                        ? Math.Min(x.guestRequest.Amount, refundTotals.Where(refund => refund.RequestId == x.guestRequest.Id).Select(refund => refund.Total).FirstOrDefault())
-                        : 0m;
-                    var refundableAmount = Math.Max(0m, x.guestRequest.Amount - refundedAmount);
-                    return new RoomGuestRequestResponse(
-                        x.guestRequest.Id,
-                        x.room.Id,
-                        x.room.Number,
-                        x.room.Floor,
-                        x.guestRequest.Kind,
-                        x.guestRequest.Status,
-                        x.guestRequest.Text,
-                        x.guestRequest.Amount,
-                        x.guestRequest.GuestName,
-                        x.guestRequest.GuestPhone,
-                        x.guestRequest.PaymentSourceRef,
-                        x.guestRequest.PaymentStatus,
-                        x.guestRequest.Method,
-                        x.guestRequest.PaidAt,
-                        refundedAmount,
-                        refundableAmount,
-                        refundedAmount >= x.guestRequest.Amount ? "refunded" : (refundedAmount > 0 ? "partially_refunded" : null),
-                        x.guestRequest.CreatedAt,
-                        x.guestRequest.UpdatedAt,
-                        x.guestRequest.ClosedAt,
-                        x.guestRequest.ClosedByUserId);
-        }).ToList();
-        return new RoomGuestRequestsResponse(items, items.Count);
     }
 
     private static async Task<RoomQrSettingsResponse> RoomQrResponseAsync(
@@ -402,7 +327,7 @@ public static partial class AccommodationEndpoints
         AlbetroDbContext db,
         CancellationToken cancellationToken)
     {
-        return await BusinessDiagnosticsQuery.RoomQrResponseAsync(db, businessId, cancellationToken);
+        return await GetRoomQrSettingsAsync(businessId, db, cancellationToken);
     }
 
     /// <summary>
@@ -528,7 +453,7 @@ public static partial class AccommodationEndpoints
     private static readonly CultureInfo Turkish = CultureInfo.GetCultureInfo("tr-TR");
     private static readonly ReservationStatus[] HoldingStatuses =
     [
-        ReservationStatus.Confirmed, ReservationStatus.CheckedIn];
+        ReservationStatus.Reserved, ReservationStatus.CheckedIn];
     private static readonly TimeSpan EndedListWindow = TimeSpan.FromDays(7);
     private static readonly string[] EndedEventTypes =
     [

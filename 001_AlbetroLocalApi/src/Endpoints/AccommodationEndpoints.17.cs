@@ -53,7 +53,11 @@ public static partial class AccommodationEndpoints
                 MaintenanceBy);
     }
 
-    private sealed partial record RoomGuestScope(
+    /// <summary>
+    /// Stay is null only before the guest has signed in, when the scope is resolved without
+    /// requiring a stay.
+    /// </summary>
+    private sealed record RoomGuestScope(
         Room Room,
         Reservation Stay,
         bool CleaningEnabled,

@@ -141,7 +141,7 @@ public static partial class AccommodationEndpoints
         // issue for staff.
         if (reservation.Status == ReservationStatus.CheckedIn)
             return await ChannelIssueAsync(context, ChannelIssueReason.StayingGuestChanged, reservation, db, cancellationToken);
-        if (reservation.Status != ReservationStatus.Confirmed)
+        if (reservation.Status != ReservationStatus.Reserved)
             return await ChannelIssueAsync(context, ChannelIssueReason.ClosedBooking, reservation, db, cancellationToken);
         if (context.RoomTypeId is null)
             return await ChannelIssueAsync(context, ChannelIssueReason.UnmappedRoomType, reservation, db, cancellationToken);
@@ -206,7 +206,7 @@ public static partial class AccommodationEndpoints
             return new ChannelBookingResult(ChannelBookingOutcome.AlreadyApplied, reservation.Id, null,
                 "Rezervasyon zaten iptal.");
         }
-        if (reservation.Status != ReservationStatus.Confirmed)
+        if (reservation.Status != ReservationStatus.Reserved)
             return await ChannelIssueAsync(context, ChannelIssueReason.ClosedBooking, reservation, db, cancellationToken);
 
         reservation.Status = ReservationStatus.Cancelled;
@@ -230,7 +230,7 @@ public static partial class AccommodationEndpoints
         // A blank name keeps the stored one, and the other optional fields keep theirs when the
         // message leaves them out; adults, children, revision and prepaid are always overwritten.
         if (!string.IsNullOrWhiteSpace(message.GuestName))
-            reservation.GuestName = TrimTo(CafeEndpoints.CollapseWhitespace(message.GuestName.Trim()), MaxMaintenanceReason);
+            reservation.GuestName = TrimTo(CafeEndpoints.CollapseWhitespace(message.GuestName.Trim())!, MaxMaintenanceReason);
         reservation.GuestPhone = CafeEndpoints.NormalizeOptional(message.GuestPhone, 32) ?? reservation.GuestPhone;
         reservation.GuestEmail = CafeEndpoints.NormalizeOptional(message.GuestEmail, 200) ?? reservation.GuestEmail;
         reservation.Adults = message.Adults;
@@ -287,7 +287,7 @@ public static partial class AccommodationEndpoints
         // The stored guest name is used when the message has none, and "(adsız)" when neither
         // exists, so the issue always shows a name.
         var guestName = !string.IsNullOrWhiteSpace(message.GuestName)
-            ? TrimTo(CafeEndpoints.CollapseWhitespace(message.GuestName.Trim()), MaxMaintenanceReason)
+            ? TrimTo(CafeEndpoints.CollapseWhitespace(message.GuestName.Trim())!, MaxMaintenanceReason)
             : reservation?.GuestName ?? "(adsız)";
         var issue = new ChannelBookingIssue
         {

@@ -86,7 +86,7 @@ public static partial class AccommodationEndpoints
             BusinessId = businessId,
             RoomId = room.Id,
             CommandId = request.CommandId,
-            GuestName = CafeEndpoints.CollapseWhitespace(request.GuestName.Trim()),
+            GuestName = CafeEndpoints.CollapseWhitespace(request.GuestName.Trim())!,
             GuestPhone = CafeEndpoints.NormalizeOptional(request.GuestPhone, 32),
             Adults = request.Adults,
             Children = request.Children,
@@ -165,7 +165,7 @@ public static partial class AccommodationEndpoints
             BusinessId = businessId,
             RoomId = room.Id,
             CommandId = request.CommandId,
-            GuestName = CafeEndpoints.CollapseWhitespace(request.GuestName.Trim()),
+            GuestName = CafeEndpoints.CollapseWhitespace(request.GuestName.Trim())!,
             GuestPhone = CafeEndpoints.NormalizeOptional(request.GuestPhone, 32),
             Adults = request.Adults,
             Children = request.Children,
@@ -305,5 +305,5 @@ public static partial class AccommodationEndpoints
             shift.Id,
             shift.RegisterName,
             shift.OpenedAt,
-            names.GetValueOrDefault(shift.OpenedByUserId));
+            names.GetValueOrDefault(shift.OpenedByUserId) ?? string.Empty);
 }

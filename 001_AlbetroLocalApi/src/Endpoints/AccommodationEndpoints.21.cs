@@ -11,7 +11,7 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static partial class AccommodationEndpoints
 {
-    public static async Task<IResult> AcknowledgeLateCharge(
+    public static async Task<IResult> AcknowledgeLateChargeAsync(
         Guid businessId,
         Guid checkId,
         LateChargeAcknowledgeRequest request,
@@ -69,10 +69,10 @@ public static partial class AccommodationEndpoints
         return Results.Ok(new LateChargeAcknowledgeResponse(checkId, current.UnpaidKurus));
     }
 
-    private static async Task<List<(Room room, RoomBlock block)>> ActiveRoomsAsync(
-        AlbetroDbContext db,
+    private static async Task<List<(Room Room, RoomBlock Block)>> ActiveRoomsAsync(
         Guid businessId,
         Guid? roomId,
+        AlbetroDbContext db,
         CancellationToken cancellationToken) =>
         (await db.Rooms.AsNoTracking()
             .Join(db.RoomBlocks.AsNoTracking(), room => room.BlockId, block => block.Id,
@@ -84,11 +84,11 @@ public static partial class AccommodationEndpoints
             .Select(x => (x.room, x.block))
             .ToList();
 
-    private static async Task<IResult> CheckBlockNameAsync(
-        Guid businessId,
-        Guid? exceptId,
-        string name,
+    private static async Task<IResult?> BlockNameTakenAsync(
         AlbetroDbContext db,
+        Guid businessId,
+        string name,
+        Guid? exceptId,
         CancellationToken cancellationToken)
     {
         var key = NameUniqueness.Key(name);
@@ -100,5 +100,26 @@ public static partial class AccommodationEndpoints
             .Select(x => x.IsActive)
             .ToArray();
         return NameUniqueness.Taken("blok", taken);
+    }
+
+    // Room-type name uniqueness within a business. Inactive (soft-deleted)
+    // rows are included too — they are not shown on the form, but they
+    // still occupy their name.
+    private static async Task<IResult?> RoomTypeNameTakenAsync(
+        AlbetroDbContext db, Guid businessId, string name, Guid? exceptId, CancellationToken cancellationToken)
+    {
+        // Names are compared through their uniqueness key in memory, after loading every other
+        // room type of the business, so whatever normalisation Key applies is the same on both
+        // sides.
+        var key = NameUniqueness.Key(name);
+        // Passing an IsActive flag for each clash lets Taken word the message differently for
+        // active and inactive holders of the name. An empty array means the name is free.
+        return NameUniqueness.Taken("oda tipi", (await db.RoomTypes.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.Id != exceptId)
+            .Select(x => new { x.Name, x.IsActive })
+            .ToListAsync(cancellationToken))
+            .Where(x => NameUniqueness.Key(x.Name) == key)
+            .Select(x => x.IsActive)
+            .ToArray());
     }
 }

@@ -5,17 +5,14 @@ using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Domain.Enums;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
-using Albetro.LocalApi.Services.RoomBlocks;
-using Albetro.LocalApi.Services.RoomDeposits;
 
 namespace Albetro.LocalApi.Endpoints;
 
 public static partial class AccommodationEndpoints
 {
-    private async static Task<Room?> FindAvailableRoom(ChannelContext context, Guid? preferredRoomId, DateOnly arrival, DateOnly departure, Guid? exceptReservationId, AlbetroDbContext db, CancellationToken cancellationToken)
+    private async static Task<Room?> FreeRoomOfTypeAsync(ChannelContext context, DateOnly arrival, DateOnly departure, Guid? exceptReservationId, Guid? preferredRoomId, AlbetroDbContext db, CancellationToken cancellationToken)
     {
         var rooms = await db.Rooms
             .AsNoTracking()

@@ -21,7 +21,7 @@ public static partial class AccommodationEndpoints
                 guestRequest => guestRequest.RoomId,
                 room => room.Id,
                 (guestRequest, room) => new { guestRequest, room })
-            .Where(x => x.guestRequest.BusinessId == businessId && x.guestRequest.Status == RoomGuestRequestStatus.Pending)
+            .Where(x => x.guestRequest.BusinessId == businessId && x.guestRequest.Status == RoomGuestRequestStatus.Open)
             .OrderBy(x => x.guestRequest.CreatedAt)
             .Select(x => new { x.guestRequest, x.room.Number })
             .ToListAsync(cancellationToken);
@@ -59,5 +59,24 @@ public static partial class AccommodationEndpoints
         }
 
         return new RoomGuestRequestsResponse(guestRequests.Select(x => ToRoomGuestRequestResponse(x.guestRequest, x.Number, orders)).ToList());
+    }
+
+    private static RoomGuestRequestResponse ToRoomGuestRequestResponse(
+        RoomGuestRequest request,
+        string roomNumber,
+        IReadOnlyDictionary<Guid, (int SequenceNumber, long Total, int Lines)> orders)
+    {
+        (int SequenceNumber, long Total, int Lines)? order =
+            request.OrderId is { } orderId && orders.TryGetValue(orderId, out var found) ? found : null;
+        return new RoomGuestRequestResponse(
+            request.Id,
+            request.Kind.ToString(),
+            request.RoomId,
+            roomNumber,
+            request.Note,
+            request.CreatedAt,
+            order?.SequenceNumber,
+            order?.Total,
+            order?.Lines);
     }
 }

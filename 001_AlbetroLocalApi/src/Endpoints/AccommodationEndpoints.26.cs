@@ -10,7 +10,7 @@ public static partial class AccommodationEndpoints
     /// Who the stay is greeted as: the given guest of the reservation
     /// (name + nationality), falling back to the booking's own guest name.
     /// </summary>
-    private static async Task<string?> WelcomeGuestAsync(
+    private static async Task<string?> GuestWelcomeNameAsync(
         Reservation stay,
         Guid? guestId,
         AlbetroDbContext db,

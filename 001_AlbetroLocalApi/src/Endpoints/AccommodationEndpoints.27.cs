@@ -24,9 +24,9 @@ public static partial class AccommodationEndpoints
                 from request in db.EDocumentRequests.AsNoTracking()
                 join reservation in db.Reservations.AsNoTracking() on request.ReservationId equals (Guid?)reservation.Id
                 where request.BusinessId == businessId
-                    && ((request.Status != EDocumentRequestStatuses.Issued && request.Status != EDocumentRequestStatuses.Cancelled)
-                        || (request.Status == EDocumentRequestStatuses.Issued && request.IssuedAt >= issuedSince)
-                        || (request.Status == EDocumentRequestStatuses.Cancelled && request.UpdatedAt >= issuedSince))
+                    && ((request.Status != EDocumentRequestStatus.Issued && request.Status != EDocumentRequestStatus.Cancelled)
+                        || (request.Status == EDocumentRequestStatus.Issued && request.IssuedAt >= issuedSince)
+                        || (request.Status == EDocumentRequestStatus.Cancelled && request.UpdatedAt >= issuedSince))
                 orderby request.CreatedAt descending
                 select new { Request = request, Reservation = reservation })
             .Take(200)
@@ -34,6 +34,6 @@ public static partial class AccommodationEndpoints
 
         // Room and total facts are loaded once for the whole page rather than per row.
         var (rooms, totals) = await StayFactsAsync(rows.Select(x => x.Reservation).ToArray(), db, cancellationToken);
-        return Results.Ok(rows.Select(x => ToStayResponse(x.Request, x.Reservation, rooms, totals)).ToArray());
+        return Results.Ok(rows.Select(x => StayRequestResponse(x.Request, x.Reservation, rooms, totals, withBuyer: false)).ToArray());
     }
 }

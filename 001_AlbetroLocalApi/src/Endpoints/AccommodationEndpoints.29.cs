@@ -14,7 +14,7 @@ public static partial class AccommodationEndpoints
     /// <summary>
     /// Oda QR menüsü — konaklama ürünleri dışındaki aktif ürünler ve seçenekleri.
     /// </summary>
-    public static async Task<IResult> RoomGuestMenu(Guid businessId,
+    public static async Task<IResult> RoomGuestMenuAsync(Guid businessId,
         HttpContext context, AlbetroDbContext db, MenuSnapshotService snapshots,
         CancellationToken cancellationToken)
     {
@@ -78,11 +78,10 @@ public static partial class AccommodationEndpoints
         // with no listed product are dropped from the response.
         var productsWithAnyGroup = products.Select(x => x.CategoryId).ToHashSet();
 
-        // Portion count is 0 for products that don't block when out of stock, and for tracked
-        // products that have no recipe entry. Larger counts are capped at 999, so 1500 is sent as
-        // 999. Any selection mode other than Multiple is sent as Single. A lookup with no entry
-        // for a key yields an empty sequence, so a product without groups gets an empty list. A
-        // product without a published image gets null.
+        // A product is sold out when it is marked unavailable, or when it blocks when out of stock
+        // and its recipe leaves no portion; a tracked product without a recipe entry is not
+        // limited. A lookup with no entry for a key yields an empty sequence, so a product without
+        // groups gets an empty list. A product without a published image gets null.
         var response = new RoomGuestMenuResponse(
             categories.Where(x => productsWithAnyGroup.Contains(x.Id))
                 .Select(x => new RoomGuestMenuCategory(x.Id, x.Name))
@@ -93,19 +92,14 @@ public static partial class AccommodationEndpoints
                     x.Name,
                     x.Description,
                     x.PriceKurus,
-                    x.IsAvailable,
-                    Math.Min(
-                        x.BlockWhenOutOfStock && portions.TryGetValue(x.Id, out var p) ? p : 0,
-                        999),
                     images.TryGetValue(x.Id, out var img) ? img : null,
+                    !x.IsAvailable || x.BlockWhenOutOfStock && portions.TryGetValue(x.Id, out var p) && p <= 0,
                     groupsByProduct[x.Id].Select(gr => new RoomGuestMenuOptionGroup(
                         gr.Id,
                         gr.Name,
-                        gr.SelectionMode == OptionSelectionModes.Multiple
-                            ? OptionSelectionModes.Multiple
-                            : OptionSelectionModes.Single,
-                        gr.MinSelect,
-                        gr.MaxSelect,
+                        gr.IsRequired,
+                        gr.MinimumSelection,
+                        gr.MaximumSelection,
                         optionsByGroup[gr.Id]
                             .Select(o => new RoomGuestMenuOption(o.Id, o.Name,
                                 o.PriceDeltaKurus)).ToList()))

@@ -29,7 +29,7 @@ public static partial class AccommodationEndpoints
                 .ToList());
     }
 
-    private static async Task<(IResult? Error, RoomGuestScope? Scope)> ResolveGuestScopeAsync(
+    private static async Task<(IResult? Error, RoomGuestScope? Scope)> RoomGuestScopeAsync(
         Guid businessId,
         HttpContext context,
         AlbetroDbContext db,
@@ -93,7 +93,7 @@ public static partial class AccommodationEndpoints
 
         return (null, new RoomGuestScope(
             room,
-            reservation,
+            reservation!,
             settings.RoomQrCleaningEnabled,
             settings.RoomQrOrdersEnabled,
             $"Oda karekodu · Oda {room.Number}",

@@ -18,27 +18,6 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static partial class AccommodationEndpoints
 {
-    // Room-type name uniqueness within a business. Inactive (soft-deleted)
-    // rows are included too — they are not shown on the form, but they
-    // still occupy their name.
-    private static async Task<IResult> RoomTypeNameTakenAsync(
-        Guid businessId, Guid? exceptId, string? name, AlbetroDbContext db, CancellationToken cancellationToken)
-    {
-        // Names are compared through their uniqueness key in memory, after loading every other
-        // room type of the business, so whatever normalisation Key applies is the same on both
-        // sides.
-        var key = NameUniqueness.Key(name);
-        // Passing an IsActive flag for each clash lets Taken word the message differently for
-        // active and inactive holders of the name. An empty array means the name is free.
-        return NameUniqueness.Taken("oda tipi", (await db.RoomTypes.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && x.Id != exceptId)
-            .Select(x => new { x.Name, x.IsActive })
-            .ToListAsync(cancellationToken))
-            .Where(x => NameUniqueness.Key(x.Name) == key)
-            .Select(x => x.IsActive)
-            .ToArray());
-    }
-
     public static async Task<IResult> UpdateChannelRoomTypeMap(
         Guid businessId, HttpContext context, AlbetroDbContext db, SessionAuthService auth,
         CancellationToken cancellationToken, UpdateChannelRoomTypeMapRequest? request)

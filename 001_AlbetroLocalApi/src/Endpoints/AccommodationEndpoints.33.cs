@@ -6,9 +6,6 @@ using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
-using Albetro.LocalApi.Services.EDocuments;
-using Albetro.LocalApi.Services.EDocuments.Kbs;
-using Albetro.LocalApi.Services.EDocuments.Kbs.Jandarma;
 
 namespace Albetro.LocalApi.Endpoints;
 
@@ -18,7 +15,7 @@ public static partial class AccommodationEndpoints {
     /// Writes deposit entries, an optional till movement, an income check and an audit entry in one
     /// save.
     /// </summary>
-    public static async Task<IResult> SettleDeposit(Guid reservationId, Guid businessId, SettleDepositRequest request, HttpContext context,
+    public static async Task<IResult> SettleDepositAsync(Guid reservationId, Guid businessId, SettleDepositRequest request, HttpContext context,
         AlbetroDbContext db, SessionAuthService auth, CancellationToken cancellationToken) {
         var (failure, principal) = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Reception);
         if (failure is not null) {
@@ -179,9 +176,9 @@ public static partial class AccommodationEndpoints {
         reservation.Version++;
         CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.deposit_settled", "Reservation", reservation.Id,
             new { reservation.GuestName, RoomNumber = room.Number, RefundKurus = request.RefundKurus, Method = request.RefundMethod?.ToString(), KeptKurus = request.KeepKurus, Register = shift?.RegisterName, KeptCheckId = keptCheckId });
-        // A failed document request for this reservation is made due now, so its retry picks up
+        // A waiting document request for this reservation is made due now, so its retry picks up
         // the changed deposit.
-        var demand = await db.EDocumentRequests.SingleOrDefaultAsync(x => x.ReservationId == reservation.Id && x.Status == EDocumentRequestStatus.Failed, cancellationToken);
+        var demand = await db.EDocumentRequests.SingleOrDefaultAsync(x => x.ReservationId == reservation.Id && x.Status == EDocumentRequestStatus.Waiting, cancellationToken);
         if (demand is not null) {
             demand.NextAttemptAt = DateTimeOffset.UtcNow;
         }

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Infrastructure;
 using Albetro.LocalApi.Services;
 using Albetro.LocalApi.Security;
 
@@ -58,6 +57,80 @@ public static partial class AccommodationEndpoints
         return Results.Ok(overview);
     }
 
+    /// <summary>
+    /// The reception board: every block with its rooms (inactive ones too, for editing), each room's
+    /// stay, next reservation, housekeeping and maintenance, and the counts the desk works from.
+    /// </summary>
+    private static async Task<AccommodationResponse> BuildOverviewAsync(
+        Guid businessId, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        var today = await TodayAsync(businessId, db, cancellationToken);
+        var settings = await NightChargeSettingsAsync(businessId, db, cancellationToken);
+        var blocks = await db.RoomBlocks.AsNoTracking()
+            .Where(x => x.BusinessId == businessId)
+            .OrderBy(x => x.SortOrder).ThenBy(x => x.Name)
+            .ToListAsync(cancellationToken);
+        var rooms = await db.Rooms.AsNoTracking()
+            .Where(x => x.BusinessId == businessId)
+            .OrderBy(x => x.SortOrder).ThenBy(x => x.Number)
+            .ToListAsync(cancellationToken);
+        var views = await HousekeepingViewsAsync(businessId, rooms, today, db, cancellationToken);
+        var stays = await db.Reservations.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.Status == ReservationStatus.CheckedIn)
+            .ToListAsync(cancellationToken);
+        // Each room's next reservation is the earliest one that has not ended yet.
+        var upcoming = (await db.Reservations.AsNoTracking()
+                .Where(x => x.BusinessId == businessId && x.Status == ReservationStatus.Reserved && x.DepartureDate > today)
+                .OrderBy(x => x.ArrivalDate)
+                .ToListAsync(cancellationToken))
+            .GroupBy(x => x.RoomId)
+            .Select(x => x.First())
+            .ToList();
+        var next = (await ToResponsesAsync(upcoming, db, cancellationToken)).ToDictionary(x => x.RoomId);
+        var accountIds = stays.Where(x => x.RoomAccountCheckId != null).Select(x => x.RoomAccountCheckId!.Value).ToList();
+        var accounts = (await CafeEndpoints.BuildCheckResponsesAsync(accountIds, db, cancellationToken)).ToDictionary(x => x.Id);
+        var deposits = await OpenDepositsAsync(businessId, db, cancellationToken);
+        var lateCharges = await LateChargesAsync(db, businessId, cancellationToken);
+
+        RoomResponse ToRoom(Room room)
+        {
+            var view = views[room.Id];
+            var stay = stays.FirstOrDefault(x => x.RoomId == room.Id);
+            var account = stay?.RoomAccountCheckId is { } checkId ? accounts.GetValueOrDefault(checkId) : null;
+            return new RoomResponse(
+                room.Id, room.BlockId, room.Number, room.Name, room.RoomType, room.Capacity, room.SortOrder,
+                room.IsActive, room.Version,
+                stay is not null ? "Occupied" : view.Status == HousekeepingStatus.Maintenance ? "Maintenance" : "Free",
+                view.ArrivesToday,
+                view.DepartsToday,
+                stay is null ? null : new RoomStayResponse(stay.Id, stay.GuestName, stay.ArrivalDate, stay.DepartureDate,
+                    account?.Id, account?.Number, account?.Version, account?.BalanceKurus ?? 0),
+                next.GetValueOrDefault(room.Id),
+                room.RoomTypeId,
+                view.ToResponse(),
+                view.MaintenanceResponse(today));
+        }
+
+        return new AccommodationResponse(
+            today,
+            blocks.Select(block => new RoomBlockResponse(block.Id, block.Name, block.SortOrder, block.IsActive, block.Version,
+                rooms.Where(x => x.BlockId == block.Id).Select(ToRoom).ToList())).ToList(),
+            settings.NightChargesEnabled,
+            settings.CheckOutHour,
+            settings.GuestIdentityRequired,
+            await KbsNotifications.EnabledAsync(db, businessId, cancellationToken),
+            await KbsNotifications.FailedCountAsync(db, businessId, cancellationToken),
+            // A deposit left over on a stay that has ended waits to be refunded or kept.
+            deposits.Count(x => x.Status is ReservationStatus.Cancelled or ReservationStatus.NoShow or ReservationStatus.CheckedOut),
+            deposits.Count,
+            await db.ChannelBookingIssues.AsNoTracking()
+                .CountAsync(x => x.BusinessId == businessId && x.Status == ChannelIssueStatus.Open, cancellationToken),
+            views.Values.Count(x => x.Status is HousekeepingStatus.Dirty or HousekeepingStatus.Inspect),
+            views.Values.Count(x => x.Status == HousekeepingStatus.Maintenance),
+            lateCharges.Count,
+            lateCharges.Sum(x => x.UnpaidKurus));
+    }
+
     private static async Task<IResult> CreateBlockAsync(
         Guid businessId, CreateRoomBlockRequest request, HttpContext context,
         AlbetroDbContext db, SessionAuthService auth, CancellationToken cancellationToken)
@@ -74,7 +147,7 @@ public static partial class AccommodationEndpoints
         var replayId = await CafeEndpoints.FindAuditEntityAsync(db, request.CommandId, "room_block.created", cancellationToken);
         if (replayId is { } saved) return Results.Ok(await BlockResponseAsync(saved, db, cancellationToken));
 
-        var name = CafeEndpoints.CollapseWhitespace(request.Name.Trim());
+        var name = CafeEndpoints.CollapseWhitespace(request.Name.Trim())!;
         if (await BlockNameTakenAsync(db, businessId, name, null, cancellationToken) is { } taken) return taken;
 
         var block = new RoomBlock
@@ -128,7 +201,7 @@ public static partial class AccommodationEndpoints
             return Changed("Blok", current);
         }
 
-        var name = CafeEndpoints.CollapseWhitespace(request.Name.Trim());
+        var name = CafeEndpoints.CollapseWhitespace(request.Name.Trim())!;
         if (await BlockNameTakenAsync(db, businessId, name, block.Id, cancellationToken) is { } taken) return taken;
 
         // A block can be deactivated only while it has no active rooms. Reactivating a block, or

@@ -18,37 +18,17 @@ public static partial class AccommodationEndpoints
         SessionAuthService auth,
         CancellationToken cancellationToken)
     {
-        // Editing rooms, which includes prices, requires the Payments permission rather than
-        // Reception.
-        var guarded = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Payments);
+        // Rooms are set up by management, as when they are created.
+        var guarded = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Management);
         if (guarded.Error is not null)
         {
             return guarded.Error;
         }
 
-        var nightPriceKurus = request.NightPriceKurus;
-        var errors = new Dictionary<string, string[]>();
-        if (string.IsNullOrWhiteSpace(request.Floor) || request.Floor.Trim().Length > 40)
+        var errors = ValidateRoom(request.CommandId, request.Number, request.Name, request.RoomType, request.Capacity);
+        if (request.ExpectedVersion < 1)
         {
-            errors["floor"] = ["Kat bilgisi zorunludur."];
-        }
-
-        // Beds and guests are each limited to 1 through 6.
-        if (request.Beds is not (>= 1 and <= 6))
-        {
-            errors["beds"] = ["Yatak sayısı 1-6 aralığında olmalıdır."];
-        }
-
-        if (request.MaxGuests is not (>= 1 and <= 6))
-        {
-            errors["maxGuests"] = ["Kişi sayısı 1-6 aralığında olmalıdır."];
-        }
-
-        // The price is in kuruş, a hundredth of a lira: 150 TL is 15000. The upper bound is shared
-        // with café order prices.
-        if (nightPriceKurus is < 0 or > CafeEndpoints.MaxOrderPriceKurus)
-        {
-            errors["nightPriceKurus"] = ["Gecelik fiyat 0-50.000 TL aralığında olmalıdır."];
+            errors["expectedVersion"] = ["Kayıt sürümü geçersizdir."];
         }
 
         if (errors.Count > 0)
@@ -56,8 +36,12 @@ public static partial class AccommodationEndpoints
             return Results.ValidationProblem(errors);
         }
 
-        var floor = request.Floor.Trim();
-        request = request with { Floor = floor, NightPriceKurus = nightPriceKurus };
+        // A repeated command answers with the room's current state instead of applying it again.
+        if (await CafeEndpoints.FindAuditEntityAsync(db, request.CommandId, "room.updated", cancellationToken) is { } saved)
+        {
+            return Results.Ok(await RoomResponseAsync(businessId, saved, db, cancellationToken));
+        }
+
         var existing = await db.Rooms.SingleOrDefaultAsync(
             x => x.Id == roomId && x.BusinessId == businessId,
             cancellationToken);
@@ -68,36 +52,64 @@ public static partial class AccommodationEndpoints
 
         if (existing.Version != request.ExpectedVersion)
         {
-            var current = await ToRoomResponseAsync(existing.Id, db, cancellationToken);
+            var current = await RoomResponseAsync(businessId, existing.Id, db, cancellationToken);
             return Changed("Oda bilgisi", current);
         }
 
-        existing.Floor = floor;
-        existing.Beds = request.Beds;
-        existing.Balcony = request.Balcony;
-        existing.AirConditioned = request.AirConditioned;
-        existing.MaxGuests = request.MaxGuests;
-        existing.NightPriceKurus = nightPriceKurus;
-        // A blank or whitespace-only note is stored as null.
-        existing.Note = request.Note?.Trim() is { Length: > 0 } note ? note : null;
+        // A room can move only to an active block of the same business; staying in its own block is
+        // always allowed.
+        if (request.BlockId != existing.BlockId
+            && !await db.RoomBlocks.AnyAsync(x => x.Id == request.BlockId && x.BusinessId == businessId && x.IsActive, cancellationToken))
+        {
+            return Results.Conflict(new { error = "Blok bulunamadı ya da pasif." });
+        }
+
+        var number = request.Number.Trim();
+        if (await RoomNumberTakenAsync(db, businessId, number, existing.Id, cancellationToken) is { } taken)
+        {
+            return taken;
+        }
+
+        var type = await ResolveRoomTypeAsync(db, businessId, request.RoomTypeId, request.RoomType, existing.RoomTypeId, cancellationToken);
+        if (type.Error is not null)
+        {
+            return type.Error;
+        }
+
+        existing.BlockId = request.BlockId;
+        existing.Number = number;
+        existing.Name = CafeEndpoints.NormalizeOptional(request.Name, MaxRoomRange);
+        existing.RoomType = type.Item?.Name;
+        existing.RoomTypeId = type.Item?.Id;
+        existing.Capacity = request.Capacity;
+        existing.SortOrder = request.SortOrder;
+        existing.IsActive = request.IsActive;
         // The version is incremented so other clients holding the old version get a conflict on
         // their next edit.
         existing.Version++;
         CafeEndpoints.AddAudit(db, businessId, request.CommandId, "room.updated", "Room", existing.Id, new
         {
             existing.Number,
-            floor,
-            request.Beds,
-            request.MaxGuests,
-            request.Balcony,
-            request.AirConditioned,
-            nightPriceKurus
+            existing.BlockId,
+            existing.Capacity,
+            existing.RoomType,
+            existing.IsActive
         });
-        return await SaveAsync(
-            db,
-            ct => ToRoomResponseAsync(existing.Id, db, ct),
-            cancellationToken,
-            "Oda bilgisi");
+        try
+        {
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        catch (DbUpdateException exception) when (CafeEndpoints.IsUniqueViolationOn(exception, RoomNumberIndex))
+        {
+            return RoomNumberTaken();
+        }
+        catch (DbUpdateConcurrencyException)
+        {
+            db.ChangeTracker.Clear();
+            return Changed("Oda bilgisi", await RoomResponseAsync(businessId, roomId, db, cancellationToken));
+        }
+
+        return Results.Ok(await RoomResponseAsync(businessId, existing.Id, db, cancellationToken));
     }
 
     private static async Task<IResult> GetReservationsAsync(
@@ -152,23 +164,41 @@ public static partial class AccommodationEndpoints
         {
             return guarded.Error;
         }
+
+        // Cancelled and no-show reservations touched within the window, newest first.
+        var since = DateTimeOffset.UtcNow - EndedListWindow;
         var rows = await db.Reservations.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && (x.Status == ReservationStatus.CheckedOut || x.Status == ReservationStatus.Cancelled || x.Status == ReservationStatus.NoShow))
-            .OrderByDescending(x => x.CheckedOutAt ?? x.CancelledAt ?? x.ArrivalDate.ToDateTime(TimeOnly.MinValue)).Take(100).ToListAsync(cancellationToken);
-        var rowIds = rows.Select(x => x.Id).ToArray();
-        var checkIds = await CafeEndpoints.ConversionCheckIdsAsync(db, rowIds, cancellationToken);
-        var stays = await db.Checks.AsNoTracking().Where(x => checkIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, cancellationToken);
+            .Where(x => x.BusinessId == businessId
+                && (x.Status == ReservationStatus.Cancelled || x.Status == ReservationStatus.NoShow)
+                && x.UpdatedAt >= since)
+            .OrderByDescending(x => x.UpdatedAt)
+            .Take(EndedListLimit)
+            .ToListAsync(cancellationToken);
+        var ids = rows.Select(x => x.Id).ToList();
+        // A stay ended when its cancel or no-show was recorded; UpdatedAt stands in when no such
+        // event is found.
+        var endedAt = (await db.AuditEvents.AsNoTracking()
+                .Where(x => x.BusinessId == businessId && EndedEventTypes.Contains(x.EventType)
+                    && x.EntityId != null && ids.Contains(x.EntityId.Value))
+                .Select(x => new { x.EntityId, x.OccurredAt })
+                .ToListAsync(cancellationToken))
+            .GroupBy(x => x.EntityId!.Value)
+            .ToDictionary(x => x.Key, x => x.Max(y => y.OccurredAt));
+        // The deposit kept by the business is billed through its closed income check, and the
+        // invoice window runs from the latest such close.
+        var keptAt = (await db.Checks.AsNoTracking()
+                .Where(x => x.ReservationId != null && ids.Contains(x.ReservationId.Value)
+                    && x.Status == CheckStatus.Closed && x.GrandTotalKurus > 0)
+                .Select(x => new { x.ReservationId, x.ClosedAt })
+                .ToListAsync(cancellationToken))
+            .GroupBy(x => x.ReservationId!.Value)
+            .ToDictionary(x => x.Key, x => x.Max(y => y.ClosedAt));
+        var deposits = await RoomDeposits.TotalsAsync(ids, db, cancellationToken);
+        var updatedAt = rows.ToDictionary(x => x.Id, x => x.UpdatedAt);
         var responses = await ToResponsesAsync(rows, db, cancellationToken);
-        // The conversion check id is exposed only for checked-out stays whose check already has a
-        // receipt. Otherwise it is null.
+        var now = DateTimeOffset.UtcNow;
         return Results.Ok(responses
-            .Select(x => x with
-            {
-                ConversionCheckId = x.Status == ReservationStatus.CheckedOut && x.ConversionCheckId.HasValue
-                    && stays.TryGetValue(x.ConversionCheckId.Value, out var stay) && stay.ReceiptId.HasValue
-                        ? x.ConversionCheckId
-                        : null
-            })
+            .Select(x => ToEndedResponse(x, deposits, keptAt, now, endedAt, updatedAt))
             .ToList());
     }
 
@@ -186,61 +216,29 @@ public static partial class AccommodationEndpoints
             return guarded.Error;
         }
 
-        var error = ValidateCreate(request, await TodayAsync(businessId, db, cancellationToken));
-        if (error != null)
+        var errors = ValidateReservation(request.CommandId, request.GuestName, request.GuestPhone, request.Adults,
+            request.Children, request.ArrivalDate, request.DepartureDate, request.Note);
+        ValidateSpecialPrice(request.SpecialNightlyPriceKurus, errors);
+        if (request.ArrivalDate < await TodayAsync(businessId, db, cancellationToken))
         {
-            return error;
+            errors["arrivalDate"] = ["Giriş günü geçmişte olamaz."];
         }
 
-        // The command id is used as the reservation id. A retry with the same body returns the
-        // stored reservation, while a different body reusing the id is rejected.
-        var existing = await db.Reservations.AsNoTracking().SingleOrDefaultAsync(
-            x => x.Id == request.CommandId && x.BusinessId == businessId,
-            cancellationToken);
-        if (existing != null)
+        if (errors.Count > 0)
         {
-            if (ReservationMatches(existing, request))
-            {
-                var replay = await ToResponseAsync(existing.Id, db, cancellationToken);
-                return Results.Ok(replay);
-            }
-
-            return Results.Conflict(new { code = "command_reused" });
+            return Results.ValidationProblem(errors);
         }
 
-        var room = await db.Rooms.AsNoTracking().SingleOrDefaultAsync(
-            x => x.Id == request.RoomId && x.BusinessId == businessId,
-            cancellationToken);
-        if (room is null)
+        // A price outside the plan needs the same permission as changing it later.
+        if (request.SpecialNightlyPriceKurus is not null
+            && await SpecialPriceDeniedAsync(businessId, guarded.Principal!, db, cancellationToken) is { } denied)
         {
-            return Results.NotFound(new { code = "room_not_found" });
-        }
-        // The room must have at least the requested beds and hold adults plus children. Each entry
-        // in ChildAges counts as one guest.
-        if (room.Beds < request.Beds)
-        {
-            return Fail("beds", "Seçilen odadaki yatak sayısı daha fazla.");
-        }
-        if (room.MaxGuests < request.AdultCount + request.ChildAges.Length)
-        {
-            return Fail("adults", "Toplam konuk sayısı odanın taşıyacağı kişi sayısından fazla.");
+            return denied;
         }
 
-        // This second idempotency check covers a command id already recorded for this operation
-        // with a different payload hash.
-        var idempotency = await IdempotencyConflictAsync(businessId, request.CommandId, "reservation.create", Hash(request), db, cancellationToken);
-        if (idempotency != null)
-        {
-            return idempotency;
-        }
-
-        var reservation = Reservation(request, businessId, context);
-        db.Reservations.Add(reservation);
-        CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.created", "Reservation", reservation.Id, request);
-        await db.SaveChangesAsync(cancellationToken);
-        var response = await ToResponseAsync(reservation.Id, db, cancellationToken);
-        // The response is re-read after saving, so it carries the committed values.
-        return Results.Created($"/api/businesses/{businessId}/reservations/{reservation.Id}", response);
+        // The room lock keeps two bookings from both finding the same nights free.
+        return await LockedAsync(db, [request.RoomId], cancellationToken,
+            () => CreateReservationCoreAsync(db, request, businessId, cancellationToken));
     }
 
     private static async Task<IResult> UpdateReservationAsync(
@@ -258,103 +256,102 @@ public static partial class AccommodationEndpoints
             return guarded.Error;
         }
 
-        var error = ValidateUpdate(request, await TodayAsync(businessId, db, cancellationToken));
-        if (error is not null)
+        var errors = ValidateReservation(request.CommandId, request.GuestName, request.GuestPhone, request.Adults,
+            request.Children, request.ArrivalDate, request.DepartureDate, request.Note);
+        if (request.ExpectedVersion < 1)
         {
-            return error;
+            errors["expectedVersion"] = ["Kayıt sürümü geçersizdir."];
         }
 
-        var existing = await db.Reservations.SingleOrDefaultAsync(
+        if (errors.Count > 0)
+        {
+            return Results.ValidationProblem(errors);
+        }
+
+        // This untracked read only finds the rooms to lock: the current one and the one asked for.
+        var lookup = await db.Reservations.AsNoTracking().SingleOrDefaultAsync(
             x => x.Id == reservationId && x.BusinessId == businessId,
             cancellationToken);
-        if (existing is null)
+        if (lookup is null)
         {
             return Results.NotFound();
         }
 
-        // Optimistic concurrency: the client sends the Version it last saw, and every successful
-        // write increments it.
-        if (existing.Version != request.ExpectedVersion)
+        var today = await TodayAsync(businessId, db, cancellationToken);
+        return await LockedAsync(db, [lookup.RoomId, request.RoomId], cancellationToken, async () =>
         {
-            return Changed("Rezervasyon", await ToResponseAsync(existing.Id, db, cancellationToken));
-        }
-        // Only Confirmed reservations may be edited. The version check runs first, so a stale
-        // client gets the current copy rather than this conflict.
-        if (existing.Status != ReservationStatus.Confirmed)
-        {
-            return Results.Conflict(new { message = "Görülmüş veya çıkışı yapılmış rezervasyon değiştirilemez." });
-        }
-
-        var room = await db.Rooms.AsNoTracking()
-            .SingleOrDefaultAsync(x => x.Id == request.RoomId && x.BusinessId == businessId, cancellationToken);
-        if (room is null)
-        {
-            return Results.NotFound(new { message = "Oda bulunamadı." });
-        }
-        if (room.Beds < request.Beds)
-        {
-            return Fail("beds", "Seçilen odadaki yatak sayısı daha fazla.");
-        }
-        if (room.MaxGuests < request.AdultCount + request.ChildAges.Length)
-        {
-            return Fail("adults", "Toplam konuk sayısı odanın taşıyacağı kişi sayısından fazla.");
-        }
-
-        existing.GuestName = request.GuestName.Trim();
-        existing.GuestPhone = request.GuestPhone?.Trim();
-        // This must be evaluated before RoomId is reassigned below, since it compares against and
-        // returns the old room. It is set only when the reservation moves to another room and the
-        // old room has a status row tied to this reservation.
-        var statusToClear = room.Id != existing.RoomId
-            && await db.RoomStatuses.AnyAsync(x => x.RoomId == existing.RoomId && x.ReservationId == existing.Id, cancellationToken)
-                ? existing.RoomId
-                : (Guid?)null;
-        existing.RoomId = room.Id;
-        existing.ArrivalDate = request.ArrivalDate;
-        existing.DepartureDate = request.DepartureDate;
-        existing.AdultCount = request.AdultCount;
-        existing.ChildAges = request.ChildAges;
-        existing.Note = request.Note?.Trim();
-        existing.Version++;
-        CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.updated", "Reservation", existing.Id, request);
-        // The old room is marked dirty from the new arrival date, so a status the reservation held
-        // there does not linger.
-        if (statusToClear is Guid cleanupRoom)
-        {
-            await MarkDirtyAsync(businessId, cleanupRoom, request.ArrivalDate,
-                guarded.Principal, "ReservationUpdate", db, cancellationToken);
-        }
-        return await SaveAsync(
-            db,
-            _ => ToResponseAsync(existing.Id, db, cancellationToken),
-            cancellationToken,
-            "Rezervasyon",
-            async token =>
+            if (await CafeEndpoints.FindAuditEntityAsync(db, request.CommandId, "reservation.updated", cancellationToken) is { } done)
             {
-                var committed = await db.Reservations.AsNoTracking()
-                    .SingleOrDefaultAsync(x => x.Id == existing.Id, token);
-                if (committed is null)
+                return Results.Ok(await ToResponseAsync(done, db, cancellationToken));
+            }
+
+            var existing = await db.Reservations.SingleAsync(x => x.Id == reservationId, cancellationToken);
+            // Optimistic concurrency: the client sends the Version it last saw, and every successful
+            // write increments it.
+            if (existing.Version != request.ExpectedVersion)
+            {
+                return Changed("Rezervasyon", await ToResponseAsync(existing.Id, db, cancellationToken));
+            }
+            // Only reserved and staying reservations can be edited. The version check runs first,
+            // so a stale client gets the current copy rather than this conflict.
+            if (existing.Status is not (ReservationStatus.Reserved or ReservationStatus.CheckedIn))
+            {
+                return Results.Conflict(new { message = "Kapanmış rezervasyon değiştirilemez." });
+            }
+            var staying = existing.Status == ReservationStatus.CheckedIn;
+            if (staying && request.ArrivalDate != existing.ArrivalDate)
+            {
+                return Results.Conflict(new { message = "Konaklayan konuğun giriş günü değiştirilemez." });
+            }
+
+            var room = await db.Rooms.AsNoTracking()
+                .SingleOrDefaultAsync(x => x.Id == request.RoomId && x.BusinessId == businessId, cancellationToken);
+            if (room is null || !room.IsActive)
+            {
+                return Results.Conflict(new { message = "Oda bulunamadı ya da pasif." });
+            }
+
+            var overlap = await OverlapAsync(room, request.ArrivalDate, request.DepartureDate, existing.Id, db, cancellationToken);
+            if (overlap is not null)
+            {
+                return overlap;
+            }
+
+            var previousRoomId = existing.RoomId;
+            existing.GuestName = CafeEndpoints.CollapseWhitespace(request.GuestName.Trim())!;
+            existing.GuestPhone = CafeEndpoints.NormalizeOptional(request.GuestPhone, 32);
+            existing.RoomId = room.Id;
+            existing.Adults = request.Adults;
+            existing.Children = request.Children;
+            existing.ArrivalDate = request.ArrivalDate;
+            existing.DepartureDate = request.DepartureDate;
+            existing.Note = CafeEndpoints.NormalizeOptional(request.Note, 500);
+            existing.Version++;
+            var nights = await NightCharges.SyncAsync(db, existing, room, cancellationToken);
+            var settings = await NightChargeSettingsAsync(businessId, db, cancellationToken);
+            if (existing.NightChargesActive && settings.NightChargesEnabled && MissingPrice(nights, room) is { } missing)
+            {
+                return missing;
+            }
+
+            if (staying && previousRoomId != room.Id)
+            {
+                // The staying guest's room account moves with the guest, the room left behind needs
+                // cleaning, and the police are told of the new room.
+                if (existing.RoomAccountCheckId is { } accountId
+                    && await db.Checks.SingleOrDefaultAsync(x => x.Id == accountId, cancellationToken) is { } account)
                 {
-                    return false;
+                    account.RoomId = room.Id;
+                    account.Version++;
                 }
-                if (committed.GuestName == existing.GuestName && committed.GuestPhone == existing.GuestPhone
-                    && committed.RoomId == existing.RoomId && committed.ArrivalDate == existing.ArrivalDate
-                    && committed.DepartureDate == existing.DepartureDate && committed.AdultCount == existing.AdultCount
-                    && committed.ChildAges.SequenceEqual(existing.ChildAges) && committed.Note == existing.Note
-                    && committed.Version == existing.Version)
-                {
-                    return true;
-                }
-                // A same-guest override with the returned committed version is the normal
-                // save-outcome-unknown path. A mismatch is left to the stable exception catch.
-                return committed.Version == request.ExpectedVersion
-                    && committed.GuestName == request.GuestName
-                    && committed.GuestPhone == request.GuestPhone?.Trim()
-                    && committed.RoomId == request.RoomId && committed.ArrivalDate == request.ArrivalDate
-                    && committed.DepartureDate == request.DepartureDate
-                    && committed.AdultCount == request.AdultCount && committed.ChildAges.SequenceEqual(request.ChildAges)
-                    && committed.Note == request.Note?.Trim();
-            });
+                await MarkDirtyAsync(businessId, previousRoomId, today, guarded.Principal, "ReservationUpdate", db, cancellationToken);
+                await KbsNotifications.EnqueueRoomChangeAsync(db, existing, DateTimeOffset.UtcNow, cancellationToken);
+            }
+
+            CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.updated", "Reservation", existing.Id,
+                AuditData(existing, room));
+            return await SaveStayAsync(db, existing.Id, cancellationToken);
+        });
     }
 
     private static async Task<IResult> CheckInAsync(
@@ -389,7 +386,7 @@ public static partial class AccommodationEndpoints
         var today = await TodayAsync(businessId, db, cancellationToken);
         // All check-in work for a room runs under a lock keyed by that room. Two check-ins, or a
         // check-in racing a cancel, cannot both pass the busy-room test.
-        return await LockedAsync(db, new { current.RoomId }, cancellationToken, async () =>
+        return await LockedAsync(db, [current.RoomId], cancellationToken, async () =>
         {
             // Inside the room lock so a concurrent cancel/replacement cannot win the race.
             var replayId = await CafeEndpoints.FindAuditEntityAsync(db, request.CommandId, "reservation.checked_in", cancellationToken);
@@ -404,7 +401,7 @@ public static partial class AccommodationEndpoints
             {
                 return Changed("Rezervasyon", await ToResponseAsync(reservation.Id, db, cancellationToken));
             }
-            if (reservation.Status != ReservationStatus.Confirmed)
+            if (reservation.Status != ReservationStatus.Reserved)
             {
                 return Results.Conflict(new { message = "Yalnız onaylı rezervasyona giriş yapılır." });
             }
@@ -488,101 +485,29 @@ public static partial class AccommodationEndpoints
         {
             return guarded.Error;
         }
-        // A walk-in is built as a full reservation and validated through the same create rules as
-        // a booking, using its derived create request.
-        var reservation = Reservation(request with { RoomId = roomId }, businessId, context);
-        var error = ValidateCreate(reservation.CreateRequest(), await TodayAsync(businessId, db, cancellationToken));
-        if (error != null)
+        // A walk-in arrives today and, unless told otherwise, stays one night; it is validated
+        // through the same rules as a booking.
+        var today = await TodayAsync(businessId, db, cancellationToken);
+        var departure = request.DepartureDate ?? today.AddDays(1);
+        var errors = ValidateReservation(request.CommandId, request.GuestName, request.GuestPhone, request.Adults,
+            request.Children, today, departure, request.Note);
+        ValidateSpecialPrice(request.SpecialNightlyPriceKurus, errors);
+        // The guests given with the walk-in are checked like a reservation's guest list.
+        var guests = request.Guests is null ? [] : GuestIdentity.Normalize(request.Guests, today, errors);
+        if (errors.Count > 0 || guests is null)
         {
-            return error;
+            return Results.ValidationProblem(errors);
         }
 
-        return await LockedAsync(db, new { RoomId = roomId }, cancellationToken, async () =>
+        if (request.SpecialNightlyPriceKurus is not null
+            && await SpecialPriceDeniedAsync(businessId, guarded.Principal!, db, cancellationToken) is { } denied)
         {
-            var replayId = await CafeEndpoints.FindAuditEntityAsync(db, request.CommandId, "reservation.checked_in", cancellationToken);
-            if (replayId is Guid id)
-            {
-                return Results.Ok(await ToResponseAsync(id, db, cancellationToken));
-            }
-            // The command id doubles as the reservation id. A row already carrying it is accepted
-            // only if the stored request hash matches this walk-in.
-            var existing = await db.Reservations.AsNoTracking().SingleOrDefaultAsync(x => x.Id == request.CommandId, cancellationToken);
-            if (existing != null)
-            {
-                var conflict = await IdempotencyConflictAsync(businessId, request.CommandId, "reservation.checked_in", Hash(new { Mode = "walk-in", request }), db, cancellationToken);
-                if (conflict != null)
-                {
-                    return conflict;
-                }
-            }
-            var room = await db.Rooms.AsNoTracking().SingleOrDefaultAsync(x => x.Id == roomId && x.BusinessId == businessId, cancellationToken);
-            if (room is null)
-            {
-                return Results.NotFound();
-            }
-            if (room.MaxGuests < reservation.AdultCount + reservation.ChildAges.Length)
-            {
-                return Fail("adults", "Toplam konuk sayısı odanın taşıyacağı kişi sayısından fazla.");
-            }
-            if (room.Beds < reservation.Beds)
-            {
-                return Fail("beds", "Seçilen odadaki yatak sayısı daha fazla.");
-            }
-            var occupied = await RoomBusyAsync(room, null, db, cancellationToken);
-            if (occupied is not null)
-            {
-                return occupied;
-            }
-            if (!await licenses.CanStartNewSaleAsync(businessId, cancellationToken))
-            {
-                return CafeEndpoints.LicenseBlocked();
-            }
-            // Walk-ins always require identities, unlike booked check-ins, which require them only
-            // by setting.
-            var identityError = MissingIdentity(reservation, request.Guests);
-            if (identityError is not null)
-            {
-                return identityError;
-            }
-            // Identity numbers are trimmed before comparison, so padded input still matches a
-            // guest already staying.
-            var guestOccupied = await CurrentGuestStaysAsync(db, businessId,
-                request.Guests.Select(x => x.IdentityNumber.Trim()).ToArray(), cancellationToken);
-            if (guestOccupied.Count > 0)
-            {
-                // Pairs decides which message fits the conflict. Either the identity is already
-                // used with another name, or the person is already staying.
-                return Results.Conflict(new
-                {
-                    code = Albetro.LocalApi.Domain.KpsTckn.Pairs(guestOccupied)
-                        ? "guest_tckn_name_mismatch" : "guest_already_staying",
-                    message = (Albetro.LocalApi.Domain.KpsTckn.Pairs(guestOccupied)
-                        ? "Daha önce aynı TCKN'yle kayıtlı olan kişinin " : "Aşağıdaki TCKN'lerle kişiler şu anda ")
-                        + "kimliğiyle farklı bir ad kullanılamaz. Ayrı bir misafir için nüfus (TCKN) numarasını girin."
-                });
-            }
-            reservation.CheckedInAt = DateTimeOffset.UtcNow;
-            reservation.Guests = request.Guests;
-            reservation.KpsVerifyKey = request.KpsVerifyKey;
-            var settings = await NightChargeSettingsAsync(businessId, db, cancellationToken);
-            reservation.NightChargesActive = settings.NightChargesEnabled;
-            var account = OpenAccount(db, businessId, room, reservation, request.CommandId, guarded.Principal);
-            reservation.RoomAccountCheckId = account.Id;
-            // Nights are computed after RoomAccountCheckId is set, so charges posted below land on
-            // the new account.
-            var nights = NightCharges.Due(await NightCharges.SyncAsync(db, reservation, room, cancellationToken),
-                await TodayAsync(businessId, db, cancellationToken), true);
-            db.Reservations.Add(reservation);
-            CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.checked_in", "Reservation", reservation.Id,
-                new { reservation.GuestName, room.Number, RoomAccountCheckId = account.Id });
-            await KbsNotifications.EnqueueCheckInAsync(db, reservation, null, DateTimeOffset.UtcNow, cancellationToken);
-            if (reservation.NightChargesActive)
-            {
-                await NightCharges.PostAsync(db, reservation, room,
-                    settings, nights, DateTimeOffset.UtcNow, cancellationToken);
-            }
-            return await SaveStayAsync(db, reservation.Id, cancellationToken);
-        });
+            return denied;
+        }
+
+        return await LockedAsync(db, [roomId], cancellationToken,
+            () => WalkInCoreAsync(db, request, roomId, businessId, today, departure, licenses, guests,
+                guarded.Principal!, cancellationToken));
     }
 
     /// <summary>Idempotent: opens the customer account for a stay that predates the link (legacy rows, overdue services).</summary>
@@ -601,6 +526,10 @@ public static partial class AccommodationEndpoints
         {
             return guarded;
         }
+        if (request.CommandId == Guid.Empty)
+        {
+            return Results.ValidationProblem(new Dictionary<string, string[]> { ["commandId"] = ["commandId zorunludur."] });
+        }
         var reservation = await db.Reservations.AsNoTracking()
             .SingleOrDefaultAsync(x => x.Id == reservationId && x.BusinessId == businessId, cancellationToken);
         if (reservation is null)
@@ -618,7 +547,7 @@ public static partial class AccommodationEndpoints
         {
             return Results.Ok(await ToResponseAsync(reservation.Id, db, cancellationToken));
         }
-        return await LockedAsync(db, new { reservation.RoomId }, cancellationToken, async () =>
+        return await LockedAsync(db, [reservation.RoomId], cancellationToken, async () =>
         {
             var current = await db.Reservations.SingleAsync(x => x.Id == reservationId, cancellationToken);
             // The account is checked again inside the lock, because a concurrent call may have
@@ -628,18 +557,14 @@ public static partial class AccommodationEndpoints
             {
                 return Results.Ok(await ToResponseAsync(current.Id, db, cancellationToken));
             }
-            // New = this stay has never sold anything.
-            var priorOpen = await db.Checks.AsNoTracking().Where(x =>
-                    x.BusinessId == businessId && x.SourceReservationId == current.Id
-                    && CheckPaymentTotals.CoveredStatuses.Contains(x.Status))
-                .Select(x => x.Id).ToArrayAsync(cancellationToken);
+            // New = this stay has never sold anything on any of its checks.
             var isNewStay = !await db.Orders.AsNoTracking()
-                .AnyAsync(x => priorOpen.Contains(x.CheckId), cancellationToken);
+                .AnyAsync(x => db.Checks.Any(check => check.Id == x.CheckId && check.ReservationId == current.Id), cancellationToken);
             // A never-used stay whose check-in local date is before today is refused rather than
             // opened with back-dated charges.
             if (current.CheckedInAt is { } arrived && current.CheckedOutAt is null && isNewStay
-                && DateOnly.FromDateTime((await NightCharges.LocalNowAsync(db, businessId, arrived,
-                    cancellationToken)).Date) < await TodayAsync(businessId, db, cancellationToken))
+                && (await NightCharges.LocalNowAsync(db, businessId, arrived, cancellationToken)).Today
+                    < await TodayAsync(businessId, db, cancellationToken))
             {
                 // A stay that was never opened and is being opened retroactively is visibly back-dated.
                 return Results.Conflict(new { message =
@@ -652,25 +577,20 @@ public static partial class AccommodationEndpoints
             }
             var stayRoom = await db.Rooms.AsNoTracking()
                 .SingleAsync(x => x.Id == current.RoomId, cancellationToken);
-            // The command key is derived from the reservation id, so a repeated open maps to the
-            // same account command.
-            var account = OpenAccount(db, businessId, stayRoom, current, $"open-account:{current.Id}", principal);
-            // Time passes between the stay and this call; today's charge is due, not back-filled.
-            await NightCharges.SyncAsync(db, current, stayRoom, cancellationToken);
+            // The account carries this command's id, so a retried open cannot make a second one.
+            var account = OpenAccount(db, businessId, stayRoom, current, request.CommandId, principal);
+            var nights = await NightCharges.SyncAsync(db, current, stayRoom, cancellationToken);
             var openedSettings = await NightChargeSettingsAsync(businessId, db, cancellationToken);
-            // Enable only a new stay.
+            // Night charges start only on a new stay.
             var openActive = isNewStay && openedSettings.NightChargesEnabled;
             if (openActive)
             {
-                var priceError = MissingPrice(await db.ReservationNights
-                    .Where(x => x.ReservationId == current.Id).OrderBy(x => x.Date)
-                    .ToListAsync(cancellationToken), stayRoom);
+                var priceError = MissingPrice(nights, stayRoom);
                 if (priceError is not null)
                 {
                     return priceError;
                 }
             }
-            // Save the stay link first.
             current.RoomAccountCheckId = account.Id;
             current.NightChargesActive = openActive;
             CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.stay_account_opened",
@@ -678,70 +598,20 @@ public static partial class AccommodationEndpoints
                 {
                     current.GuestName,
                     stayRoom.Number,
-                    StayClearing = stayRoom.ClearingAccountId,
                     RoomAccountCheckId = account.Id,
                     NightCharges = openedSettings.NightChargesEnabled,
                     openActive
                 });
-            await SaveAsync(db,
-                _ => ToResponseAsync(current.Id, db, cancellationToken),
-                cancellationToken, "Rezervasyon");
-
-            // Best effort: the link above is committed.
-            var nights = await db.ReservationNights.Where(x => x.ReservationId == current.Id).ToListAsync(cancellationToken);
-            if (isNewStay)
+            if (openActive)
             {
-                // Only nights whose 24-hour window has ended — today's is due tonight.
-                var openZone = await NightCharges.LocalNowAsync(db, businessId, DateTimeOffset.UtcNow, cancellationToken);
-                // Last night counts as due only once the local hour reaches CheckOutHour.
-                var openDue = NightCharges.Due(
-                    nights, await TodayAsync(businessId, db, cancellationToken), openZone.Hour >= openedSettings.CheckOutHour);
-                var preview = CafeEndpoints.NightPrice(stayRoom);
-                // If any due night would price at zero, the link is kept. Posting is skipped and
-                // an audit entry records why.
-                var unchargeable = openDue.Any(x =>
-                    NightCharges.NextPostDate(openedSettings, openZone, x.Date, DateTimeOffset.UtcNow)
-                        is { } posted && CafeEndpoints.ChargeFor(x.Date, posted, preview) == 0L);
-                if (unchargeable)
-                {
-                    await db.SaveChangesAsync(cancellationToken);
-                    CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.night_charges_skipped_no_price",
-                        "Reservation", current.Id, new { stayRoom.Id, overnight = true });
-                    return Results.Ok(await ToResponseAsync(current.Id, db, cancellationToken));
-                }
-                // No nights are due yet but the room has a price, so yesterday's overnight is
-                // charged now if the stay began on or before it. For example, a check-in on the
-                // 10th opened on the 11th charges the 10th.
-                if (openDue.Count == 0 && CafeEndpoints.NightPrice(stayRoom) > 0L)
-                {
-                    // Opened on the check-in day: the overnight that just ended is charged now, not at
-                    // midnight.
-                    var zone = openZone;
-                    var date = DateOnly.FromDateTime(zone.Date).AddDays(-1);
-                    // Charging is skipped if the room already has a LastChargedOn or a night row
-                    // for that date exists, which avoids a duplicate charge.
-                    if (stayRoom.LastChargedOn is null
-                        && date >= DateOnly.FromDateTime(current.CheckedInAt!.Value.UtcDateTime.Date)
-                        && NightCharges.NextPostDate(openedSettings, zone, date, DateTimeOffset.UtcNow) is { } posted
-                        && !await db.ReservationNights.AnyAsync(x => x.ReservationId == current.Id && x.Date == date, cancellationToken))
-                    {
-                        var charged = await CharegView(stayRoom, current, date, posted, openedSettings, cancellationToken);
-                        var order = CafeEndpoints.NightOrder(businessId, account.Id, principal, charged);
-                        db.ReservationNights.Add(new ReservationNight
-                        {
-                            ReservationId = current.Id,
-                            Date = date,
-                            OrderId = order.Id,
-                            Kurus = CafeEndpoints.ChargeFor(date, posted, NightCharges.EffectivePriceKurus(charged))
-                        });
-                        NightCharges.FoldIntoSnapshotIfPlaced(db, current, charged, date);
-                        await db.SaveChangesAsync(cancellationToken);
-                    }
-                }
-                await NightCharges.PostAsync(db, current, stayRoom, openedSettings, openDue, DateTimeOffset.UtcNow, cancellationToken);
+                // Nights already due are charged now; today's night only once the check-out hour
+                // has passed.
+                var (today, localHour) = await NightCharges.LocalNowAsync(db, businessId, DateTimeOffset.UtcNow, cancellationToken);
+                await NightCharges.PostAsync(db, current, stayRoom, openedSettings,
+                    NightCharges.Due(nights, today, localHour >= openedSettings.CheckOutHour), DateTimeOffset.UtcNow, cancellationToken);
             }
 
-            return Results.Ok(await ToResponseAsync(current.Id, db, cancellationToken));
+            return await SaveStayAsync(db, current.Id, cancellationToken);
         });
     }
 
@@ -774,7 +644,7 @@ public static partial class AccommodationEndpoints
         }
 
         var today = await TodayAsync(businessId, db, cancellationToken);
-        return await LockedAsync(db, new { current.RoomId }, cancellationToken, async () =>
+        return await LockedAsync(db, [current.RoomId], cancellationToken, async () =>
         {
             // Inside the room lock so a concurrent close cannot mint a second sales check.
             var replayId = await CafeEndpoints.FindAuditEntityAsync(db, request.CommandId, "reservation.checked_out", cancellationToken);
@@ -822,7 +692,7 @@ public static partial class AccommodationEndpoints
                 // net of it. It is saved at once so the paid total read below includes the applied
                 // deposit.
                 depositApplied = await RoomDeposits.ApplyAsync(
-                    account, db, DateTimeOffset.UtcNow, postBalance: false, Guid.CreateVersion7(), cancellationToken);
+                    account, db, DateTimeOffset.UtcNow, queueClosingReceipt: false, Guid.CreateVersion7(), cancellationToken);
                 if (depositApplied > 0L)
                 {
                     await db.SaveChangesAsync(cancellationToken);

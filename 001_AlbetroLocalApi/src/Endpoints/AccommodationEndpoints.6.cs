@@ -76,21 +76,25 @@ public static partial class AccommodationEndpoints
         return TypedResults.Ok(await ToResponseAsync(reservation.Id, db, cancellationToken));
     }
 
-    private static async Task<(IResult? Error, SessionPrincipal? Principal)> GuardAsync(
+    /// <summary>
+    /// The principal is null only together with an error result, so callers read it after checking
+    /// the error.
+    /// </summary>
+    private static async Task<(IResult? Error, SessionPrincipal Principal)> GuardAsync(
         Guid businessId, HttpContext context, AlbetroDbContext db, SessionAuthService auth,
         CancellationToken cancellationToken, params Permission[] anyOf)
     {
         if (!await CafeEndpoints.BusinessExistsAsync(businessId, db, cancellationToken))
-            return (TypedResults.NotFound(), null);
+            return (TypedResults.NotFound(), null!);
         // A closed module answers 404 with the accommodation_disabled code, the same status as a
         // missing business, so reception endpoints look absent while it is off.
         if (!await ModuleEnabledAsync(businessId, db, cancellationToken))
-            return (TypedResults.NotFound(new DeviceErrorResponse(
+            return (TypedResults.NotFound(new ErrorResponse(
                 ModuleClosedMessage,
-                "accommodation_disabled")), null);
+                "accommodation_disabled")), null!);
         var principal = await auth.GetPrincipalAsync(
             context, businessId, db, cancellationToken);
-        if (principal is null) return (TypedResults.Unauthorized(), null);
+        if (principal is null) return (TypedResults.Unauthorized(), null!);
         var policy = await PermissionGate.GetPolicyAsync(
             db, businessId, cancellationToken);
         // Any one of the listed permissions is enough. The principal is still returned with a 403
@@ -363,5 +367,41 @@ public static partial class AccommodationEndpoints
         // Reuses the batch mapper with a single item so one reservation and a list are shaped the
         // same way.
         return (await ToResponsesAsync([reservation], db, cancellationToken))[0];
+    }
+
+    /// <summary>
+    /// Builds the responses of several reservations with one query per kind of fact, in the order
+    /// given.
+    /// </summary>
+    private static async Task<List<ReservationResponse>> ToResponsesAsync(
+        IReadOnlyList<Reservation> reservations, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        var ids = reservations.Select(x => x.Id).ToList();
+        var roomIds = reservations.Select(x => x.RoomId).Distinct().ToList();
+        var rooms = await db.Rooms.AsNoTracking()
+            .Where(x => roomIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, cancellationToken);
+        var blockIds = rooms.Values.Select(x => x.BlockId).Distinct().ToList();
+        var blocks = await db.RoomBlocks.AsNoTracking()
+            .Where(x => blockIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.Name, cancellationToken);
+        var checkIds = reservations.Where(x => x.RoomAccountCheckId != null)
+            .Select(x => x.RoomAccountCheckId!.Value).Distinct().ToList();
+        var accounts = (await CafeEndpoints.BuildCheckResponsesAsync(checkIds, db, cancellationToken))
+            .ToDictionary(x => x.Id);
+        var nights = (await db.ReservationNights.AsNoTracking()
+                .Where(x => ids.Contains(x.ReservationId))
+                .ToListAsync(cancellationToken))
+            .ToLookup(x => x.ReservationId);
+        var identities = await ResolveExpectedGuestsAsync(db, ids, cancellationToken);
+        var kbs = await KbsNotifications.CountsAsync(db, ids, cancellationToken);
+        var deposits = await RoomDeposits.TotalsAsync(ids, db, cancellationToken);
+        var invoices = (await db.EDocumentRequests.AsNoTracking()
+                .Where(x => x.ReservationId != null && ids.Contains(x.ReservationId.Value))
+                .ToListAsync(cancellationToken))
+            .ToDictionary(x => x.ReservationId!.Value, EDocumentEndpoints.Summary);
+        return reservations
+            .Select(x => MapReservation(x, rooms, blocks, accounts, nights, identities, kbs, deposits, invoices))
+            .ToList();
     }
 }

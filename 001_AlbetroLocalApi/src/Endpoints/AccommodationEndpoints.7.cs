@@ -20,28 +20,18 @@ public static partial class AccommodationEndpoints
         int identityCount,
         (int In, int Out, int Stay) kbs,
         RoomDeposits.Totals deposit,
-        CheckEDocumentResponse invoice)
+        CheckEDocumentResponse? invoice)
     {
         // The indexer throws if the reservation's room is not in the dictionary, so callers must
         // pass every referenced room.
         var room = rooms[reservation.RoomId];
         var nightResponses = nights
-            .OrderBy(night => night.Day)
+            .OrderBy(night => night.NightDate)
             .Select(night => new ReservationNightResponse(
-                night.Id,
-                night.Day,
-                night.ReservationRateId,
-                night.AppliedRateName,
-                night.BasePriceKurus,
-                night.ManualPriceKurus,
-                night.EffectivePriceKurus,
-                night.IsOverride,
-                night.VatRateBps,
-                night.VatKurus,
-                night.TotalKurus,
-                night.Adults,
-                night.Children,
-                night.Note))
+                night.NightDate,
+                night.PriceKurus,
+                night.PriceSource.ToString(),
+                night.PostedAt is not null))
             .ToList();
 
         return new ReservationResponse(
@@ -67,10 +57,11 @@ public static partial class AccommodationEndpoints
             reservation.SpecialNightlyPriceKurus,
             reservation.NightChargesActive,
             nightResponses,
-            nightResponses.Count > 0 && nightResponses.All(night => night.TotalKurus > 0)
-                ? nightResponses.Sum(night => night.TotalKurus)
+            // The stay total is given only when every night has a price, as in the quote.
+            nightResponses.Count > 0 && nightResponses.All(night => night.PriceKurus is not null)
+                ? nightResponses.Sum(night => night.PriceKurus!.Value)
                 : null,
-            nightResponses.Count(night => night.IsOverride),
+            nightResponses.Count(night => night.Posted),
             identityCount,
             kbs.In,
             kbs.Out,
@@ -191,7 +182,7 @@ public static partial class AccommodationEndpoints
         }
 
         // Deposits are accepted only for confirmed or checked-in reservations.
-        if (reservation.Status is not (ReservationStatus.Confirmed or ReservationStatus.CheckedIn))
+        if (reservation.Status is not (ReservationStatus.Reserved or ReservationStatus.CheckedIn))
         {
             return Results.Conflict(new { error = "Kapora yalnız onaylı ya da konaklayan rezervasyona alınır." });
         }
@@ -263,6 +254,53 @@ public static partial class AccommodationEndpoints
 
         var deposits = await OpenDepositsAsync(businessId, db, cancellationToken);
         return Results.Ok(deposits);
+    }
+
+    /// <summary>
+    /// Reservations whose deposit is not used up yet: received less refunded and applied, above zero.
+    /// </summary>
+    internal static async Task<List<OpenDepositResponse>> OpenDepositsAsync(
+        Guid businessId,
+        AlbetroDbContext db,
+        CancellationToken cancellationToken)
+    {
+        var reservationIds = await db.ReservationDeposits.AsNoTracking()
+            .Where(x => x.BusinessId == businessId)
+            .Select(x => x.ReservationId)
+            .Distinct()
+            .ToListAsync(cancellationToken);
+        var totals = await RoomDeposits.TotalsAsync(reservationIds, db, cancellationToken);
+        var open = reservationIds.Where(id => totals[id].RemainingKurus > 0).ToList();
+        var reservations = await db.Reservations.AsNoTracking()
+            .Where(x => open.Contains(x.Id))
+            .OrderBy(x => x.ArrivalDate).ThenBy(x => x.GuestName)
+            .ToListAsync(cancellationToken);
+        var rooms = await db.Rooms.AsNoTracking()
+            .Where(x => x.BusinessId == businessId)
+            .ToDictionaryAsync(x => x.Id, x => x.Number, cancellationToken);
+        return reservations.Select(x => ToOpenDeposit(x, rooms, totals)).ToList();
+    }
+
+    /// <summary>The registers with an open shift, where a cash deposit can be taken in or paid back.</summary>
+    private static async Task<IResult> GetDepositCashRegistersAsync(
+        Guid businessId,
+        HttpContext context,
+        AlbetroDbContext db,
+        SessionAuthService auth,
+        CancellationToken cancellationToken)
+    {
+        var (guard, _) = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Reception);
+        if (guard is not null) return guard;
+
+        var shifts = await db.CashShifts.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.Status == CashShiftStatus.Open)
+            .OrderBy(x => x.RegisterName)
+            .ToListAsync(cancellationToken);
+        var userIds = shifts.Select(x => x.OpenedByUserId).Distinct().ToList();
+        var names = await db.Users.AsNoTracking()
+            .Where(x => userIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.DisplayName, cancellationToken);
+        return Results.Ok(shifts.Select(x => ToDepositCashRegister(x, names)).ToList());
     }
 
     private static async Task<IResult> ApplyDepositAsync(

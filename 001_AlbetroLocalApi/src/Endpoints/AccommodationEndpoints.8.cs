@@ -4,7 +4,6 @@ using Microsoft.Extensions.Options;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Options;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
 
@@ -33,6 +32,49 @@ public static partial class AccommodationEndpoints
         var reservation = await db.Reservations.AsNoTracking()
             .SingleAsync(x => x.Id == reservationId, cancellationToken);
         return Results.Ok(await DepositsResponseAsync(reservation, principal, db, cancellationToken));
+    }
+
+    /// <summary>
+    /// The stay's deposit book: the totals, whether this user may refund, and every entry with who
+    /// wrote it and the register its cash went through.
+    /// </summary>
+    static async Task<ReservationDepositsResponse> DepositsResponseAsync(
+        Reservation reservation, SessionPrincipal principal, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        var totals = await RoomDeposits.TotalsAsync(reservation.Id, db, cancellationToken);
+        var entries = await db.ReservationDeposits.AsNoTracking()
+            .Where(x => x.ReservationId == reservation.Id)
+            .OrderBy(x => x.OccurredAt)
+            .ToListAsync(cancellationToken);
+        var userIds = entries.Select(x => x.CreatedByUserId).Distinct().ToList();
+        var users = await db.Users.AsNoTracking()
+            .Where(x => userIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.DisplayName, cancellationToken);
+        var shiftIds = entries.Where(x => x.CashShiftId != null).Select(x => x.CashShiftId!.Value).Distinct().ToList();
+        var registers = await db.CashShifts.AsNoTracking()
+            .Where(x => shiftIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.RegisterName, cancellationToken);
+        // A refund needs the Refunds permission on top of Reception, as SettleDepositAsync checks.
+        var canRefund = await PermissionGate.AllowsAsync(db, reservation.BusinessId, principal, Permission.Refunds, cancellationToken);
+        return new ReservationDepositsResponse(
+            reservation.Id,
+            reservation.Version,
+            reservation.Status,
+            totals.ReceivedKurus,
+            totals.AppliedToStayKurus,
+            totals.RefundedKurus,
+            totals.KeptKurus,
+            totals.RemainingKurus,
+            canRefund,
+            entries.Select(x => new ReservationDepositEntryResponse(
+                x.Id,
+                x.Type,
+                x.AmountKurus,
+                x.Method,
+                x.Note,
+                users.GetValueOrDefault(x.CreatedByUserId) ?? string.Empty,
+                x.OccurredAt,
+                x.CashShiftId is { } shiftId ? registers.GetValueOrDefault(shiftId) : null)).ToList());
     }
 
     static async Task<IResult> SaveDepositAsync(
@@ -144,7 +186,7 @@ public static partial class AccommodationEndpoints
         var existing = await db.EDocumentRequests.SingleOrDefaultAsync(x => x.ReservationId == reservationId, cancellationToken);
         // A request already being sent or issued is locked, whichever screen asks. Pending, failed
         // or cancelled requests can still be overwritten.
-        if (existing?.Status is EDocumentRequestStatus.Sending or EDocumentRequestStatus.Issued)
+        if (existing?.Status is EDocumentRequestStatus.Queued or EDocumentRequestStatus.Issued)
         {
             return StayRequestLocked(existing, "değiştirilemez");
         }
@@ -212,7 +254,7 @@ public static partial class AccommodationEndpoints
         {
             return Results.NoContent();
         }
-        if (entity.Status is EDocumentRequestStatus.Sending or EDocumentRequestStatus.Issued)
+        if (entity.Status is EDocumentRequestStatus.Queued or EDocumentRequestStatus.Issued)
         {
             return StayRequestLocked(entity, "kaldırılamaz");
         }
@@ -248,7 +290,7 @@ public static partial class AccommodationEndpoints
         wait.CancelAfter(EDocumentSendWait);
         try
         {
-            await service.SendAsync(id.Value, DateTimeOffset.UtcNow, force: true, wait.Token);
+            await service.SendAsync(id.Value, DateTimeOffset.UtcNow, retryQueued: true, wait.Token);
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
@@ -256,9 +298,9 @@ public static partial class AccommodationEndpoints
             // reload read the stored row.
             db.ChangeTracker.Clear();
             var pending = await db.EDocumentRequests.SingleAsync(x => x.Id == id.Value, cancellationToken);
-            // The row is nudged only if the send left it Pending. A status the send managed to
+            // The row is nudged only if the send left it Waiting. A status the send managed to
             // write, such as Issued, is kept.
-            if (pending.Status == EDocumentRequestStatus.Pending)
+            if (pending.Status == EDocumentRequestStatus.Waiting)
             {
                 pending.Message = "Merkez henüz yanıt vermedi; fatura birazdan yeniden gönderilecek.";
                 // Setting the next attempt to now makes the request due for the next background

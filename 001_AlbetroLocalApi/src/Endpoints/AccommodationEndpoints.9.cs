@@ -41,11 +41,13 @@ public static partial class AccommodationEndpoints
         (
             await db.Rooms.AsNoTracking()
                 .Where(x => reservations.Select(r => r.RoomId).Contains(x.Id))
-                .ToDictionaryAsync(x => x.Id, x => x.Name, cancellationToken),
-            await db.AccountingEntries.AsNoTracking()
-                .Where(x => reservations.Select(r => r.Id).Contains(x.ReservationId))
-                .GroupBy(x => x.ReservationId)
-                .Select(group => new { ReservationId = group.Key, Total = group.Sum(x => (long)x.DebitMilli - x.CreditMilli) })
+                .ToDictionaryAsync(x => x.Id, x => x.Number, cancellationToken),
+            // The stay's total is what its closed checks came to, the amount an invoice covers.
+            await db.Checks.AsNoTracking()
+                .Where(x => x.ReservationId != null && reservations.Select(r => r.Id).Contains(x.ReservationId.Value)
+                    && x.Status == CheckStatus.Closed)
+                .GroupBy(x => x.ReservationId!.Value)
+                .Select(group => new { ReservationId = group.Key, Total = group.Sum(x => x.GrandTotalKurus) })
                 .ToDictionaryAsync(x => x.ReservationId, x => x.Total, cancellationToken));
 
     private static StayEDocumentRequestResponse StayRequestResponse(
@@ -72,7 +74,7 @@ public static partial class AccommodationEndpoints
             request.Number,
             request.Message,
             request.Attempts,
-            request.Status is EDocumentRequestStatus.Pending or EDocumentRequestStatus.Failed ? request.NextAttemptAt : null,
+            request.Status is EDocumentRequestStatus.Waiting or EDocumentRequestStatus.Queued ? request.NextAttemptAt : null,
             request.RequestedBy,
             request.CreatedAt,
             request.IssuedAt,
@@ -199,6 +201,43 @@ public static partial class AccommodationEndpoints
             await db.SaveChangesAsync(cancellationToken);
             return Microsoft.AspNetCore.Http.Results.Ok(await GuestsResponseAsync(reservation, db, cancellationToken));
         });
+    }
+
+    /// <summary>
+    /// Tells reception whether a guest with this document is staying in a room now: that room's
+    /// number, or 204 when nobody holds the document. The reservation being edited is left out.
+    /// </summary>
+    private static async Task<IResult> CheckGuestDocumentAsync(
+        Guid businessId,
+        GuestDocumentCheckRequest request,
+        HttpContext context,
+        AlbetroDbContext db,
+        SessionAuthService auth,
+        CancellationToken cancellationToken)
+    {
+        var (failure, _) = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Reception);
+        if (failure is not null)
+            return failure;
+
+        // The document is compared in the form Normalize stores it.
+        if (GuestIdentity.DocumentKey(request.DocumentType, request.DocumentNumber) is not { } key)
+            return Microsoft.AspNetCore.Http.Results.ValidationProblem(new Dictionary<string, string[]>
+            {
+                ["documentNumber"] = ["Belge türünü ve numarasını yazın."],
+            });
+
+        var roomNumber = await (
+                from guest in db.ReservationGuests.AsNoTracking()
+                join reservation in db.Reservations.AsNoTracking() on guest.ReservationId equals reservation.Id
+                join room in db.Rooms.AsNoTracking() on reservation.RoomId equals room.Id
+                where guest.BusinessId == businessId && guest.DocumentType == key.Type && guest.DocumentNumber == key.Number
+                    && guest.DepartedAt == null && reservation.Status == ReservationStatus.CheckedIn
+                    && reservation.Id != request.ReservationId
+                select room.Number)
+            .FirstOrDefaultAsync(cancellationToken);
+        return roomNumber is null
+            ? Microsoft.AspNetCore.Http.Results.NoContent()
+            : Microsoft.AspNetCore.Http.Results.Ok(new GuestDocumentCheckResponse(roomNumber));
     }
 
     private static async Task<IResult> SetGuestIdentityAsync(

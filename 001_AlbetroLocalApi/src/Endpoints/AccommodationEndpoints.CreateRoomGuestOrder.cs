@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using System.ComponentModel.DataAnnotations;
 using Albetro.LocalApi.Contracts;
+using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Services;
 
@@ -12,13 +13,13 @@ namespace Albetro.LocalApi.Endpoints;
 // olarak (Kind=Order) kaydedilir.
 public static partial class AccommodationEndpoints
 {
-    static async Task<IResult> CreateRoomGuestOrderAsync(
+    static async Task<IResult> RoomGuestOrderAsync(
         Guid businessId, RoomGuestOrderRequest request, HttpContext context,
-        LocalDbContext db, LicenseAuthHandler auth, RoutedNoticeChannel? unroutedNotices,
-        CancellationToken cancellationToken)
+        AlbetroDbContext db, UnroutedProductNotices unroutedNotices,
+        IConfiguration configuration, CancellationToken cancellationToken)
     {
         var (scopeProblem, scope) = await RoomGuestScopeAsync(
-            businessId, context, db, requireOpenStay: true, cancellationToken);
+            businessId, context, db, requireStay: true, cancellationToken);
         if (scopeProblem is not null) return scopeProblem;
         if (DeploymentMode.IsCloud(configuration!))
             return Results.Json(
@@ -60,10 +61,17 @@ public static partial class AccommodationEndpoints
         Guid? accountId = null;
         // The account is resolved under a lock keyed on the room, so concurrent orders from one
         // room settle on the same account.
-        var locked = await LockedAsync(db, new { RoomId = room.Id }, cancellationToken, async () =>
+        var locked = await LockedAsync(db, [room.Id], cancellationToken, async () =>
         {
-            accountId = await MinibarOrdering.ResolveAccountAsync(db, room.Id, cancellationToken);
-            return accountId is null ? Results.Conflict(new { message = NoAccountMessage }) : null;
+            // The order goes to the stay's room account while it still takes new lines.
+            var stayAccountId = await db.Reservations.AsNoTracking()
+                .Where(x => x.Id == stay.Id).Select(x => x.RoomAccountCheckId).SingleAsync(cancellationToken);
+            accountId = stayAccountId is { } candidate && await db.Checks.AsNoTracking().AnyAsync(
+                    x => x.Id == candidate && (x.Status == CheckStatus.Open || x.Status == CheckStatus.PartiallyPaid),
+                    cancellationToken)
+                ? candidate
+                : null;
+            return accountId is null ? Results.Conflict(new { message = NoAccountMessage }) : null!;
         });
         // A null account means the callback's conflict result, or the lock's own result, is
         // returned unchanged.
@@ -76,7 +84,7 @@ public static partial class AccommodationEndpoints
         if (contradictingCommand)
             return Results.Conflict(new { message = "Sipariş gönderilemedi. Yeniden deneyin." });
 
-        var submitLines = request.Items.Select(x => new SubmitOrderItemRequest(x.ProductId, x.Quantity)).ToList();
+        var submitLines = request.Items.Select(x => new SubmitOrderItemRequest(x.ProductId, x.Quantity, null, x.SelectedOptionIds)).ToList();
         Guid? orderId = null;
         for (var attempt = 0; attempt < 3 && orderId is null; attempt++)
         {
@@ -90,7 +98,7 @@ public static partial class AccommodationEndpoints
             orderContext.Items["Albetro.KitchenPlaceNote"] = "Karekod siparişi";
             var submitResult = await CafeEndpoints.SubmitOrderAsync(businessId,
                 checkId, new SubmitOrderRequest(request.CommandId, expectedVersion, submitLines),
-                orderContext, db, auth, unroutedNotices, cancellationToken);
+                orderContext, db, unroutedNotices, cancellationToken);
             // If every attempt ends with a version conflict, orderId stays null and the caller
             // gets a conflict asking the guest to retry.
             if (submitResult is IValueHttpResult { Value: SubmitOrderResponse done })
@@ -143,7 +151,7 @@ public static partial class AccommodationEndpoints
 
         // Hesaptaki satış değişti → Oda Hesabı eşlemelerini yeniden eşitle.
         await ActivatorUtilities.CreateInstance<RoomAccountSyncFilter>(context.RequestServices)
-            .SendAsync(context, checkId, blocking: true);
+            .SendAsync(context, checkId);
 
         return await OrderPlacedAsync(businessId, scope, placedOrderId, db, cancellationToken);
     }

@@ -10,22 +10,16 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static partial class AccommodationEndpoints
 {
-    /// <summary>Cleaning-note longer than this is rejected — room attendants do not need an essay.</summary>
-    internal const int RoomGuestNoteMaxLength = 140;
-
-    /// <summary>Turkish casing rules for the guest welcome name.</summary>
-    private static readonly System.Globalization.CultureInfo Turkish = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
-
     private static async Task<IResult> RoomGuestCleaningAsync(System.Guid businessId, RoomGuestCleaningRequest request, HttpContext context, AlbetroDbContext db, CancellationToken cancellationToken)
     {
-        var (failure, scope) = await RoomGuestScopeAsync(businessId, context, db, requireOrderable: true, cancellationToken);
+        var (failure, scope) = await RoomGuestScopeAsync(businessId, context, db, requireStay: true, cancellationToken);
         if (failure is not null)
         {
             return failure;
         }
         // This check runs before validation, so a guest gets the closed message even when the
         // request body is also invalid.
-        if (!scope.CleaningEnabled)
+        if (!scope!.CleaningEnabled)
         {
             return Results.Conflict(new { error = "Temizlik isteği şu an kapalı. Resepsiyona başvurun.", code = "room_guest_cleaning_closed" });
         }
@@ -101,7 +95,7 @@ public static partial class AccommodationEndpoints
 
     private static async Task<IResult> RoomGuestCancelCleaningAsync(System.Guid businessId, RoomGuestCancelCleaningRequest request, HttpContext context, AlbetroDbContext db, CancellationToken cancellationToken)
     {
-        var (failure, scope) = await RoomGuestScopeAsync(businessId, context, db, requireOrderable: true, cancellationToken);
+        var (failure, scope) = await RoomGuestScopeAsync(businessId, context, db, requireStay: true, cancellationToken);
         if (failure is not null)
         {
             return failure;
@@ -111,7 +105,7 @@ public static partial class AccommodationEndpoints
             return Results.ValidationProblem(new Dictionary<string, string[]> { ["commandId"] = ["commandId zorunludur."] });
         }
 
-        var room = scope.Room;
+        var room = scope!.Room;
         var stay = scope.Stay;
         return await LockedAsync(db, [room.Id], cancellationToken, async () =>
         {
@@ -157,6 +151,46 @@ public static partial class AccommodationEndpoints
         // loaded directly by id, and Single throws if that lookup returns nothing.
         var order = state.Orders.FirstOrDefault(x => x.Id == orderId) ?? (await GuestOrdersAsync([orderId], db, cancellationToken)).Single();
         return Results.Ok(new RoomGuestOrderPlacedResponse(order, state));
+    }
+
+    private static RoomGuestCleaningResponse ToCleaningResponse(RoomGuestRequest request) =>
+        new(request.Status.ToString(), request.CreatedAt, request.Note, request.ClosedAt);
+
+    /// <summary>
+    /// The guest's view of the given orders, newest first: the lines as ordered, with voided
+    /// quantities beside them, and a progress read from the order's preparation tickets.
+    /// </summary>
+    private static async Task<List<RoomGuestOrderResponse>> GuestOrdersAsync(
+        IReadOnlyCollection<System.Guid> orderIds, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        var orders = await db.Orders.AsNoTracking().Where(x => orderIds.Contains(x.Id)).ToListAsync(cancellationToken);
+        var items = await db.OrderItems.AsNoTracking()
+            .Where(x => orderIds.Contains(x.OrderId))
+            .OrderBy(x => x.CreatedAt)
+            .ToListAsync(cancellationToken);
+        var tickets = await db.PreparationTickets.AsNoTracking()
+            .Where(x => orderIds.Contains(x.OrderId))
+            .Select(x => new { x.OrderId, x.Status })
+            .ToListAsync(cancellationToken);
+        return orders.OrderByDescending(x => x.SubmittedAt ?? x.CreatedAt).Select(order =>
+        {
+            var lines = items.Where(x => x.OrderId == order.Id).ToList();
+            // An order whose every line is voided reads Cancelled even without tickets.
+            var allVoided = lines.Count > 0 && lines.All(x => x.VoidedQuantity >= x.Quantity);
+            return new RoomGuestOrderResponse(
+                order.Id,
+                order.SequenceNumber,
+                order.SubmittedAt ?? order.CreatedAt,
+                lines.Sum(x => x.LineTotalKurus),
+                GuestOrderProgress(tickets.Where(x => x.OrderId == order.Id).Select(x => x.Status).ToList(), allVoided),
+                lines.Select(x => new RoomGuestOrderLineResponse(
+                    x.ProductNameSnapshot,
+                    x.Quantity,
+                    CafeEndpoints.OptionSummary(x.SelectedOptionsJson),
+                    x.Note,
+                    x.VoidedQuantity,
+                    x.LineTotalKurus)).ToList());
+        }).ToList();
     }
 
     private static async Task<RoomGuestStateResponse> GuestStateAsync(System.Guid businessId, RoomGuestScope scope, AlbetroDbContext db, CancellationToken cancellationToken)
@@ -216,18 +250,18 @@ public static partial class AccommodationEndpoints
             return "Received";
         }
         // Progress follows the slowest live ticket: Served only when all are served, Ready only
-        // when all are Ready or ServeReady.
+        // when all are Ready.
         if (live.All(x => x == Albetro.LocalApi.Domain.PreparationTicketStatus.Served))
         {
             return "Served";
         }
-        if (live.All(x => x is Albetro.LocalApi.Domain.PreparationTicketStatus.Ready or Albetro.LocalApi.Domain.PreparationTicketStatus.ServeReady))
+        if (live.All(x => x is Albetro.LocalApi.Domain.PreparationTicketStatus.Ready))
         {
             return "Ready";
         }
-        // A mix such as one Served and one Received ticket reads Preparing; it reads Received only
-        // while every live ticket is still Received.
-        return live.Any(x => x != Albetro.LocalApi.Domain.PreparationTicketStatus.Received)
+        // A mix such as one Served and one Submitted ticket reads Preparing; it reads Received only
+        // while every live ticket is still Submitted.
+        return live.Any(x => x != Albetro.LocalApi.Domain.PreparationTicketStatus.Submitted)
             ? "Preparing"
             : "Received";
     }

@@ -4,8 +4,6 @@ using Microsoft.Extensions.Options;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Modules;
-using Albetro.LocalApi.Options;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
 
@@ -61,6 +59,8 @@ public static partial class AccommodationEndpoints
     private const string GuestRequestClosed = "room_guest.request_closed";
     private const string GuestRequestIndex = "IX_room_guest_requests_BusinessId_CommandId";
     private const string RoomQrCodeAlphabet = "abcdefghijkmnpqrstuvwxyz23456789";
+    private const string NoAccountMessage = "Odanın açık hesabı yok. Resepsiyona başvurun.";
+    private const string ChannelRoomTypesMapped = "channel.room_types_mapped";
 
     private static void MapChannelEndpoints(RouteGroupBuilder group)
     {
@@ -173,6 +173,181 @@ public static partial class AccommodationEndpoints
             .ToListAsync(cancellationToken);
         return new ChannelRoomTypeMapResponse(roomTypes.Select(x =>
             new ChannelRoomTypeMapItem(x.Id, x.Name, codes.GetValueOrDefault(x.Id))).ToList());
+    }
+
+    /// <summary>
+    /// Sets the channel code of the listed room types; a blank code removes the type's mapping and
+    /// types left out of the list keep theirs. A code may point to one room type only.
+    /// </summary>
+    private static async Task<IResult> SetChannelRoomTypeMapAsync(
+        Guid businessId,
+        UpdateChannelRoomTypeMapRequest request,
+        HttpContext context,
+        AlbetroDbContext db,
+        SessionAuthService auth,
+        CancellationToken cancellationToken)
+    {
+        var (error, _) = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Management);
+        if (error is not null)
+        {
+            return error;
+        }
+
+        var items = (request.Items ?? [])
+            .Select(x => (x.RoomTypeId, Code: x.ChannelRoomTypeCode?.Trim() ?? string.Empty))
+            .ToList();
+        var errors = new Dictionary<string, string[]>();
+        if (request.CommandId == Guid.Empty)
+        {
+            errors["commandId"] = ["commandId zorunludur."];
+        }
+        if (items.Any(x => x.Code.Length > MaxRoomRange))
+        {
+            errors["items"] = [$"Kanal oda tipi kodu en çok {MaxRoomRange} karakter olabilir."];
+        }
+        else if (items.Select(x => x.RoomTypeId).Distinct().Count() != items.Count)
+        {
+            errors["items"] = ["Bir oda tipi listede bir kez yazılır."];
+        }
+        else if (items.Where(x => x.Code.Length > 0).GroupBy(x => x.Code, StringComparer.Ordinal).Any(x => x.Count() > 1))
+        {
+            errors["items"] = ["Bir kanal kodu tek bir oda tipine eşlenir."];
+        }
+        if (errors.Count > 0)
+        {
+            return Results.ValidationProblem(errors);
+        }
+
+        // A repeated command changes nothing and answers with the current map.
+        if (await CafeEndpoints.FindAuditEntityAsync(db, request.CommandId, ChannelRoomTypesMapped, cancellationToken) is not null)
+        {
+            return Results.Ok(await ChannelRoomTypeMapAsync(businessId, db, cancellationToken));
+        }
+
+        var typeIds = items.Select(x => x.RoomTypeId).ToArray();
+        var known = await db.RoomTypes.AsNoTracking()
+            .CountAsync(x => x.BusinessId == businessId && x.IsActive && typeIds.Contains(x.Id), cancellationToken);
+        if (known != typeIds.Length)
+        {
+            return Results.Conflict(new { error = "Oda tipi bulunamadı ya da pasif." });
+        }
+
+        var maps = await db.ChannelRoomTypeMaps
+            .Where(x => x.BusinessId == businessId)
+            .ToListAsync(cancellationToken);
+        var newCodes = items.Where(x => x.Code.Length > 0).Select(x => x.Code).ToHashSet(StringComparer.Ordinal);
+        if (maps.FirstOrDefault(x => IsCodeTakenByOtherType(x, typeIds, newCodes)) is { } clash)
+        {
+            return Results.Conflict(new { error = $"{clash.ChannelRoomTypeCode} kodu başka bir oda tipine eşlenmiş." });
+        }
+
+        foreach (var (roomTypeId, code) in items)
+        {
+            var existing = maps.SingleOrDefault(x => BelongsToRoomType(x, roomTypeId));
+            if (code.Length == 0)
+            {
+                if (existing is not null)
+                {
+                    db.ChannelRoomTypeMaps.Remove(existing);
+                }
+            }
+            else if (existing is null)
+            {
+                db.ChannelRoomTypeMaps.Add(new ChannelRoomTypeMap
+                {
+                    BusinessId = businessId,
+                    RoomTypeId = roomTypeId,
+                    ChannelRoomTypeCode = code
+                });
+            }
+            else
+            {
+                existing.ChannelRoomTypeCode = code;
+            }
+        }
+
+        CafeEndpoints.AddAudit(db, businessId, request.CommandId, ChannelRoomTypesMapped, "Business", businessId,
+            new { items = items.Select(x => new { x.RoomTypeId, x.Code }) });
+        await db.SaveChangesAsync(cancellationToken);
+        return Results.Ok(await ChannelRoomTypeMapAsync(businessId, db, cancellationToken));
+    }
+
+    /// <summary>
+    /// One row per active room type and night in [start, end): the type's active rooms, how many
+    /// of them no stay or maintenance holds that night, and the plan price of the night.
+    /// </summary>
+    internal static async Task<List<ChannelAvailabilityRow>> ChannelAvailabilityAsync(
+        AlbetroDbContext db,
+        Guid businessId,
+        DateOnly start,
+        DateOnly end,
+        CancellationToken cancellationToken)
+    {
+        var today = await TodayAsync(businessId, db, cancellationToken);
+        var codes = await db.ChannelRoomTypeMaps.AsNoTracking()
+            .Where(x => x.BusinessId == businessId)
+            .ToDictionaryAsync(x => x.RoomTypeId, x => x.ChannelRoomTypeCode, cancellationToken);
+        var types = await db.RoomTypes.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.IsActive)
+            .OrderBy(x => x.SortOrder).ThenBy(x => x.Name)
+            .ToListAsync(cancellationToken);
+        var rooms = (await ActiveRoomsAsync(businessId, null, db, cancellationToken))
+            .Select(x => x.Room)
+            .ToList();
+        var roomIds = rooms.Select(x => x.Id).ToList();
+        var stays = await db.Reservations.AsNoTracking()
+            .Where(x => roomIds.Contains(x.RoomId) && x.ArrivalDate < end
+                && (x.Status == ReservationStatus.Reserved || x.Status == ReservationStatus.CheckedIn))
+            .Select(x => new { x.RoomId, x.ArrivalDate, x.DepartureDate, x.Status })
+            .ToListAsync(cancellationToken);
+        var maintenances = await db.RoomMaintenances.AsNoTracking()
+            .Where(x => roomIds.Contains(x.RoomId) && x.EndedAt == null && x.StartDate < end
+                && (x.EndDate == null || x.EndDate > start))
+            .Select(x => new { x.RoomId, x.StartDate, x.EndDate })
+            .ToListAsync(cancellationToken);
+
+        var rows = new List<ChannelAvailabilityRow>();
+        foreach (var type in types)
+        {
+            var typeRooms = rooms.Where(x => x.RoomTypeId == type.Id).Select(x => x.Id).ToHashSet();
+            var prices = await NightCharges.PlanPricesAsync(db, businessId, type.Id, start, end, cancellationToken);
+            foreach (var (date, price) in prices)
+            {
+                // A guest still staying after the departure day holds the room until tomorrow.
+                var busy = stays
+                    .Where(x => typeRooms.Contains(x.RoomId) && x.ArrivalDate <= date
+                        && date < HoldsUntil(x.Status, x.DepartureDate, today))
+                    .Select(x => x.RoomId)
+                    .Concat(maintenances
+                        .Where(x => typeRooms.Contains(x.RoomId) && x.StartDate <= date
+                            && (x.EndDate == null || x.EndDate > date))
+                        .Select(x => x.RoomId))
+                    .Distinct()
+                    .Count();
+                rows.Add(new ChannelAvailabilityRow(type.Id, type.Name, codes.GetValueOrDefault(type.Id),
+                    date, typeRooms.Count, Math.Max(0, typeRooms.Count - busy), price));
+            }
+        }
+
+        return rows;
+    }
+
+    private static async Task<List<ChannelIssueResponse>> ChannelIssueResponsesAsync(
+        IReadOnlyList<ChannelBookingIssue> issues,
+        AlbetroDbContext db,
+        CancellationToken cancellationToken)
+    {
+        var typeIds = issues.Where(x => x.RoomTypeId != null).Select(x => x.RoomTypeId!.Value).Distinct().ToList();
+        var names = await db.RoomTypes.AsNoTracking()
+            .Where(x => typeIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.Name, cancellationToken);
+        return issues.Select(x =>
+        {
+            var typeName = x.RoomTypeId is { } typeId ? names.GetValueOrDefault(typeId) : null;
+            return new ChannelIssueResponse(x.Id, x.ChannelName, x.BookingId, x.Revision, x.Kind, x.Reason, x.Status,
+                ChannelIssueMessage(x, typeName), x.GuestName, x.ArrivalDate, x.DepartureDate, typeName,
+                x.ReservationId, x.CreatedAt, x.ResolvedAt);
+        }).ToList();
     }
 
     private static async Task<IResult> GetChannelIssuesAsync(

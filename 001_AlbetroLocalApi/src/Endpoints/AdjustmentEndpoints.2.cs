@@ -10,6 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
+using Albetro.LocalApi.Printing;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
 
@@ -163,7 +164,7 @@ public static partial class AdjustmentEndpoints
         // zero (avoids division by zero), or when the approver is the owner. Example: 2500 kuruş
         // off 10000 is 25%, which is blocked under a 20% cap.
         if (limit.HasValue && check.SubtotalKurus > 0
-            && approval.Approver.Role != BusinessRole.Owner
+            && approval.Approver!.Role != UserRole.Owner
             && (decimal)request.DiscountKurus * 100 / check.SubtotalKurus > limit.Value)
             return Results.Json(new
             {
@@ -287,6 +288,102 @@ public static partial class AdjustmentEndpoints
         var option = CafeEndpoints.OptionSummary(item.SelectedOptionsJson);
         var combined = CafeEndpoints.CombineOptionAndNote(option, item.Note);
         return combined is null ? $"İPTAL • {reason.Trim()}" : $"{combined} • İPTAL • {reason.Trim()}";
+    }
+
+    /// <summary>
+    /// Queues one kitchen cancellation slip per printer the item was sent to. An item that never
+    /// reached a kitchen printer queues nothing.
+    /// </summary>
+    private static Task<IReadOnlyList<PrintJob>> QueuePreparationCancellationsAsync(
+        Guid businessId, SalesCheck check, OrderItem item, decimal quantity, string reason, Guid commandId,
+        AlbetroDbContext db, CancellationToken cancellationToken) =>
+        QueueKitchenSlipsAsync(businessId, check, item, PrintJobType.KitchenCancellation,
+            new ReceiptItem(item.ProductNameSnapshot, quantity, 0, 0, CancellationNote(item, reason)),
+            db, cancellationToken);
+
+    /// <summary>
+    /// Queues the changed note to every printer the item was sent to; a cleared note is sent as
+    /// an item without a note.
+    /// </summary>
+    private static Task<IReadOnlyList<PrintJob>> QueueNoteUpdateAsync(
+        Guid businessId, SalesCheck check, OrderItem item, string? note,
+        AlbetroDbContext db, CancellationToken cancellationToken) =>
+        QueueKitchenSlipsAsync(businessId, check, item, PrintJobType.KitchenNoteUpdate,
+            new ReceiptItem(item.ProductNameSnapshot, item.Quantity - item.VoidedQuantity, 0, 0, note, 0m, 0m,
+                CafeEndpoints.OptionSummary(item.SelectedOptionsJson)),
+            db, cancellationToken);
+
+    private static async Task<IReadOnlyList<PrintJob>> QueueKitchenSlipsAsync(
+        Guid businessId, SalesCheck check, OrderItem item, PrintJobType type, ReceiptItem line,
+        AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        // The destinations recorded when the order was printed name the printers and groups.
+        var destinations = await db.OrderItemPrintDestinations.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.OrderItemId == item.Id)
+            .ToListAsync(cancellationToken);
+        if (destinations.Count == 0) return [];
+
+        var groupIds = destinations.Select(x => x.PreparationGroupId).Distinct().ToList();
+        var groupNames = await db.PreparationGroups.AsNoTracking()
+            .Where(x => groupIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.Name, cancellationToken);
+        var sequence = await db.Orders.AsNoTracking().Where(x => x.Id == item.OrderId)
+            .Select(x => x.SequenceNumber).SingleAsync(cancellationToken);
+        var businessName = await db.Businesses.AsNoTracking().Where(x => x.Id == businessId)
+            .Select(x => x.Name).SingleAsync(cancellationToken);
+        var pointName = await CheckClosingReceipt.ResolvePointNameAsync(check, db, cancellationToken);
+
+        var jobs = new List<PrintJob>();
+        foreach (var printer in destinations.GroupBy(x => x.PrinterId))
+        {
+            var payload = new ReceiptPayload(type, businessName, pointName, check.Number, sequence,
+                DateTimeOffset.UtcNow, [line], 0,
+                OutputGroupName: string.Join(" + ", printer.Select(x => groupNames.GetValueOrDefault(x.PreparationGroupId, "")).Distinct()));
+            var job = new PrintJob
+            {
+                BusinessId = businessId,
+                PrinterId = printer.Key,
+                SalesOrderId = item.OrderId,
+                Type = type,
+                Status = PrintJobStatus.Queued,
+                IdempotencyKey = Guid.CreateVersion7(),
+                PayloadJson = JsonSerializer.Serialize(payload, ReceiptSerialization.Options)
+            };
+            db.PrintJobs.Add(job);
+            jobs.Add(job);
+        }
+        return jobs;
+    }
+
+    /// <summary>
+    /// Cancels the open preparation tickets of the item whose every line is now fully voided and
+    /// returns their ids. The item's unsaved voided quantity counts, since it is read tracked.
+    /// </summary>
+    private static async Task<List<Guid>> CancelEmptyPreparationTicketsAsync(
+        Guid businessId, OrderItem item, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        var tickets = await db.PreparationTickets
+            .Where(ticket => ticket.BusinessId == businessId
+                && ticket.Status != PreparationTicketStatus.Served
+                && ticket.Status != PreparationTicketStatus.Cancelled
+                && db.PreparationTicketItems.Any(link => link.PreparationTicketId == ticket.Id && link.OrderItemId == item.Id))
+            .ToListAsync(cancellationToken);
+        var cancelled = new List<Guid>();
+        foreach (var ticket in tickets)
+        {
+            var lines = await (
+                    from link in db.PreparationTicketItems
+                    join line in db.OrderItems on link.OrderItemId equals line.Id
+                    where link.PreparationTicketId == ticket.Id
+                    select line)
+                .ToListAsync(cancellationToken);
+            if (lines.Any(line => line.Quantity - line.VoidedQuantity > 0m)) continue;
+            ticket.Status = PreparationTicketStatus.Cancelled;
+            ticket.CancelledAt = DateTimeOffset.UtcNow;
+            ticket.Version++;
+            cancelled.Add(ticket.Id);
+        }
+        return cancelled;
     }
 
     private static IResult? ValidateSensitive(

@@ -73,7 +73,7 @@ public static partial class AdjustmentEndpoints
         db.AuditEvents.Add(new AuditEvent
         {
             BusinessId = businessId,
-            ActorUserId = approval.Actor.UserId,
+            ActorUserId = approval.Actor!.UserId,
             ApproverUserId = approval.Approver!.Id,
             CommandId = commandId,
             EventType = eventType,

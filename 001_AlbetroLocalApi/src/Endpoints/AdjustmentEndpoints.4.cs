@@ -23,17 +23,17 @@ public static partial class AdjustmentEndpoints
             .AsNoTracking()
             .Join(db.Orders.AsNoTracking(), item => item.OrderId, order => order.Id, (item, order) => new { item, order })
             .Where(pair => pair.order.CheckId == checkId
-                           && pair.order.Status != OrderStatus.Voided
+                           && pair.order.Status != OrderStatus.Cancelled
                            && pair.item.Id != changedItem.Id
                            && pair.item.Quantity - pair.item.VoidedQuantity > 0m)
             .Select(pair => pair.item.Id)
             .AnyAsync(cancellationToken);
     }
 
-    private static async Task<(SalesCheck Check, OrderItem Item)?> LoadCheckAndItemAsync(
-        Guid itemId,
-        Guid checkId,
+    private static async Task<(SalesCheck Check, OrderItem Item)?> LoadItemContextAsync(
         Guid businessId,
+        Guid checkId,
+        Guid itemId,
         AlbetroDbContext db,
         CancellationToken cancellationToken)
     {

@@ -2,33 +2,31 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
-using Albetro.LocalApi.Diagnostics;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Realtime;
 
 namespace Albetro.LocalApi.Endpoints;
 
 public static partial class AdjustmentEndpoints
 {
-    private static async Task<decimal> GetPaidQuantityAsync(
-        AlbetroDbContext db,
+    private static async Task<decimal> PaidQuantityAsync(
         Guid checkId,
         Guid itemId,
+        AlbetroDbContext db,
         CancellationToken cancellationToken)
     {
-        // A reversal is itself an Applied payment with error code PAYMENT_REVERSAL that points at
+        // A reversal is itself a Reversed payment with error code PAYMENT_REVERSAL that points at
         // the payment it undoes; collecting those targets lets the sum skip originals that were
         // reversed.
         var reversedIds = await db.Payments.AsNoTracking()
             .Where(x =>
                 x.CheckId == checkId &&
-                x.Status == PaymentStatus.Applied &&
+                x.Status == PaymentStatus.Reversed &&
                 x.ErrorCode == "PAYMENT_REVERSAL" &&
                 x.ReversalOfPaymentId != null)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToListAsync(cancellationToken);
 
-        // Only Approved or Confirmed payments on this check count, and allocation quantities are
+        // Only Succeeded or ReversalPending payments on this check count, and allocation quantities are
         // summed, so the result is a quantity, not money.
         var paid = await db.PaymentItemAllocations.AsNoTracking()
             .Join(
@@ -38,7 +36,7 @@ public static partial class AdjustmentEndpoints
                 (allocation, payment) => new { allocation, payment })
             .Where(x =>
                 x.payment.CheckId == checkId &&
-                (x.payment.Status == PaymentStatus.Approved || x.payment.Status == PaymentStatus.Confirmed) &&
+                (x.payment.Status == PaymentStatus.Succeeded || x.payment.Status == PaymentStatus.ReversalPending) &&
                 !reversedIds.Contains(x.payment.Id) &&
                 x.allocation.OrderItemId == itemId)
             .SumAsync(x => (decimal?)x.allocation.Quantity, cancellationToken);

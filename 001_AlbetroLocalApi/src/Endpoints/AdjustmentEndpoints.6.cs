@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
+using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Printing;
 using Albetro.LocalApi.Services;
@@ -9,7 +10,7 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static partial class AdjustmentEndpoints
 {
-    private static async Task<IResult> PrintOfflineRefund(
+    private static async Task<IResult> PrintRefundReceiptAsync(
         PrintRefundReceiptRequest request, Guid businessId, Guid refundId, Guid checkId,
         AlbetroDbContext db, CancellationToken cancellationToken)
     {
@@ -32,16 +33,16 @@ public static partial class AdjustmentEndpoints
             return Results.Ok(PrinterEndpoints.ToPrintJobResponse(existing));
         }
 
-        // The payment must be a refunded row that reverses another payment, belongs to this check
-        // and business, and is not marked with the PAYMENT_REVERSAL error code; anything else
-        // answers 404.
+        // The payment must be a refund row (Reversed, pointing at another payment), belong to this
+        // check and business, and not carry the PAYMENT_REVERSAL error code of a full reversal;
+        // anything else answers 404.
         var refund = await db.Payments
             .AsNoTracking()
             .SingleOrDefaultAsync(x =>
                 x.Id == refundId
                 && x.CheckId == checkId
                 && x.BusinessId == businessId
-                && x.Status == PaymentStatus.Refunded
+                && x.Status == PaymentStatus.Reversed
                 && x.ReversalOfPaymentId != null
                 && x.ErrorCode != "PAYMENT_REVERSAL",
                 cancellationToken);
@@ -50,7 +51,7 @@ public static partial class AdjustmentEndpoints
 
         var adisyon = await db.PrinterRoleAssignments
             .AsNoTracking()
-            .SingleOrDefaultAsync(x => x.BusinessId == businessId && x.Role == PrinterRole.AdisyonReceipt, cancellationToken);
+            .SingleOrDefaultAsync(x => x.BusinessId == businessId && x.Role == PrinterRole.Check, cancellationToken);
         if (adisyon is null)
         {
             return Results.Conflict(new { message = "Adisyon yazıcısı seçilmemiş; Yazıcılar ekranından Adisyon yazıcısını seçin." });
@@ -98,16 +99,15 @@ public static partial class AdjustmentEndpoints
         var payload = new ReceiptPayload(
             PrintJobType.RefundReceipt,
             BusinessName: pointName!,
-            ExpectedPointName: expected,
+            ServicePointName: expected,
             CheckNumber: check.Number,
-            TableNumber: null,
-            OperationDate: refund.CompletedAt ?? refund.UpdatedAt,
+            OrderSequenceNumber: null,
+            CreatedAt: refund.CompletedAt ?? refund.UpdatedAt,
             Items: refundedItems,
-            TotalKurus: refund.AmountKurus,
-            IsRefundReceipt: false,
-            PaymentLines: [new ReceiptPaymentLine(refund.Method.ToString(), refund.AmountKurus, 0)],
+            GrandTotalKurus: refund.AmountKurus,
+            Payments: [new ReceiptPaymentLine(refund.Method.ToString(), refund.AmountKurus, 0)],
             Footer: string.IsNullOrWhiteSpace(prevAudit?.Reason) ? null : $"Neden: {prevAudit!.Reason!.Trim()}",
-            IsOperationalPrint: true);
+            IsRefund: true);
 
         var job = new PrintJob
         {

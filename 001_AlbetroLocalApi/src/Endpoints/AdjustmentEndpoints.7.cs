@@ -6,11 +6,8 @@ using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Platform;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
-using Albetro.LocalApi.Tenancy;
-using Albetro.LocalApi.Validation;
 
 namespace Albetro.LocalApi.Endpoints;
 
@@ -21,7 +18,7 @@ public static partial class AdjustmentEndpoints
     /// Subtotal - Discount. Nothing is saved here. Returns an error message when the new subtotal would fall below
     /// the check-wide discount, or when the new GrandTotal would fall below what has already been paid; otherwise null.
     /// </summary>
-    private static async Task<string?> RecomputeGrandTotalAsync(SalesCheck check, AlbetroDbContext db, CancellationToken cancellationToken)
+    private static async Task<string?> RecalculateCheckAsync(SalesCheck check, AlbetroDbContext db, CancellationToken cancellationToken)
     {
         var survivingItems = await (from item in db.OrderItems
                                     join order in db.Orders on item.OrderId equals order.Id

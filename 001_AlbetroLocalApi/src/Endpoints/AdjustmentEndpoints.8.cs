@@ -15,7 +15,7 @@ public static partial class AdjustmentEndpoints
         RefundRequest request,
         HttpContext context,
         AlbetroDbContext db,
-        ApprovalService approvalService,
+        ActionApprovalService approvalService,
         CashShiftService cashShiftService,
         CancellationToken cancellationToken)
     {
@@ -151,7 +151,7 @@ public static partial class AdjustmentEndpoints
         };
         db.Payments.Add(refund);
 
-        foreach (var allocation in itemResolution.Allocations)
+        foreach (var allocation in itemResolution.Allocations!)
         {
             // Allocations are linked to the refund's Id before saving, so they are written in the
             // same SaveChanges as the refund.
@@ -162,7 +162,7 @@ public static partial class AdjustmentEndpoints
         // Raising the version makes any other terminal still sending the old ExpectedCheckVersion
         // get the check-changed conflict.
         check.Version++;
-        AddAudit(db, businessId, approval, request.CommandId, "payment.refunded", refund.Id, request.Reason, new { checkId, request.AmountKurus, paymentId = target.Id, items = await RefundedItemsAsync(checkId, request.Items, db, cancellationToken) });
+        AddAudit(db, businessId, approval, request.CommandId, "payment.refunded", refund.Id, request.Reason, new { checkId, request.AmountKurus, paymentId = target.Id, refundedItems = await RefundedItemsAsync(checkId, request.Items, db, cancellationToken) });
         db.OutboxEvents.Add(new OutboxEvent
         {
             BusinessId = businessId, AggregateType = "Payment", AggregateId = refund.Id,

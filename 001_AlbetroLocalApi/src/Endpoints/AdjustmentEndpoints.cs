@@ -5,7 +5,6 @@ using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Security;
-using static Albetro.LocalApi.Endpoints.PreparationTicketEndpoints;
 using Albetro.LocalApi.Services;
 namespace Albetro.LocalApi.Endpoints;
 public static partial class AdjustmentEndpoints

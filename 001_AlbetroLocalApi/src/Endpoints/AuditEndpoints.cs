@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Infrastructure;
 using Albetro.LocalApi.Security;
 
 namespace Albetro.LocalApi.Endpoints;
@@ -109,7 +108,6 @@ public static class AuditEndpoints
 
         var query = db.AuditEvents.AsNoTracking()
             .Where(x => x.BusinessId == businessId)
-            .Where(x => principal.AllBusinesses || principal.CheckScopedBusinessIds.Contains(x.BusinessId))
             .Where(x => person == null
                 || x.ActorUserId == person
                 || x.ApproverUserId == person
@@ -243,7 +241,7 @@ public static class AuditEndpoints
                 .Where(x => x.BusinessId == businessId && itemIds.Contains(x.Id))
                 .Select(x => new { x.Id, x.OrderId, x.ProductNameSnapshot, x.UnitPriceKurus })
                 .ToDictionaryAsync(x => x.Id,
-                    x => (x.OrderId, x.ProductNameSnapshot, x.UnitPriceKurus), cancellationToken);
+                    x => (x.OrderId, Name: x.ProductNameSnapshot, Price: x.UnitPriceKurus), cancellationToken);
         foreach (var (auditId, item) in viaItem)
         {
             // An event whose payload already names a check keeps that check; the item's order is
@@ -434,7 +432,6 @@ public static class AuditEndpoints
 
         var events = await db.AuditEvents.AsNoTracking()
             .Where(x => x.BusinessId == businessId)
-            .Where(x => principal.AllBusinesses || principal.CheckScopedBusinessIds.Contains(x.BusinessId))
             .Where(x => summaryTypes.Contains(x.EventType))
             .Where(x => x.OccurredAt >= start.UtcDateTime && x.OccurredAt < end.UtcDateTime)
             .Where(x => person == null || x.ActorUserId == person || x.ApproverUserId == person)

@@ -15,27 +15,19 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static partial class CafeEndpoints
 {
-    public static async Task<IResult> GetProductImageAsync(
-        Guid productId,
+    static async Task<IResult> GetProductImageAsync(
         Guid businessId,
+        Guid productId,
         AlbetroDbContext db,
         CancellationToken cancellationToken)
     {
-        var product = await db.Products
-            .AsNoTracking()
-            .Where(x => x.Id == productId && x.BusinessId == businessId)
-            .Select(x => new { x.ImageBytes, x.ImageContentType, x.ImageUpdatedAt })
-            .SingleOrDefaultAsync(cancellationToken);
-
-        // A missing product, a product from another business and an empty image all return 404
-        // alike.
-        if (product?.ImageBytes is not { Length: > 0 })
-            return Results.NotFound();
-
-        return Results.File(
-            product.ImageBytes,
-            string.IsNullOrWhiteSpace(product.ImageContentType) ? "image/jpeg" : product.ImageContentType,
-            lastModified: product.ImageUpdatedAt);
+        var product = await db.Products.AsNoTracking()
+            .SingleOrDefaultAsync(
+                x => x.Id == productId && x.BusinessId == businessId,
+                cancellationToken);
+        // Products that do not exist, belong to another business, or have no image all give 404.
+        if (product?.Image is null) return Results.NotFound();
+        return Results.File(product.Image, product.ImageContentType);
     }
 
     public static async Task<IResult> OpenCheckAsync(OpenCheckRequest request, Guid servicePointId, Guid businessId, LicenseService licenses, SessionAuthService auth, AlbetroDbContext db, HttpContext context, CancellationToken cancellationToken)
@@ -142,72 +134,6 @@ public static partial class CafeEndpoints
         });
     }
 
-    private static async Task<string?> StockShortageAsync(
-        Guid businessId,
-        IEnumerable<Product> products,
-        IEnumerable<(Guid ProductId, decimal Quantity)> items,
-        AlbetroDbContext db,
-        CancellationToken cancellationToken)
-    {
-        var blocked = products.Where(x => x.BlockWhenOutOfStock).ToDictionary(x => x.Id);
-        // Returns null when nothing needs blocking; any non-null result is the user-facing reason
-        // the order was refused.
-        if (blocked.Count == 0) return null;
-
-        // Stock blocking applies only when both inventory and recipes are on; a business with no
-        // settings row reads as disabled.
-        var enabled = await db.BusinessSettings.AsNoTracking()
-            .Where(x => x.BusinessId == businessId)
-            .Select(x => x.InventoryEnabled && x.RecipeEnabled)
-            .SingleOrDefaultAsync(cancellationToken);
-        if (!enabled) return null;
-
-        var blockedIds = blocked.Keys.ToList();
-        var lines = await db.RecipeLines.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && blockedIds.Contains(x.ProductId) && x.Quantity > 0)
-            .ToListAsync(cancellationToken);
-        if (lines.Count == 0) return null;
-
-        var stockIds = lines.Select(x => x.StockItemId).Distinct().ToList();
-        var stock = await db.StockItems.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && !x.IsDeleted && stockIds.Contains(x.Id))
-            .ToDictionaryAsync(x => x.Id, cancellationToken);
-
-        // Quantities for the same product across several basket lines are summed first, so
-        // splitting an order into lines cannot slip past the check.
-        var quantities = items
-            .Where(x => blocked.ContainsKey(x.ProductId))
-            .GroupBy(x => x.ProductId)
-            .ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
-
-        var required = new Dictionary<Guid, decimal>();
-        foreach (var line in lines)
-        {
-            // Recipe lines pointing at deleted or missing stock items are ignored, so they never
-            // block an order and never cause a lookup failure.
-            if (!stock.ContainsKey(line.StockItemId)) continue;
-            if (!quantities.TryGetValue(line.ProductId, out var qty)) continue;
-            required[line.StockItemId] = required.GetValueOrDefault(line.StockItemId) + line.Quantity * qty;
-        }
-
-        // Demand is compared per stock item, summed across every blocked product that uses it. For
-        // example, two products each needing 0.2 of one item, ordered 3 and 2 times, require 1.0;
-        // with 0.8 on hand the item is short.
-        var shortIds = required.Where(x => x.Value > stock[x.Key].Quantity).Select(x => x.Key).ToHashSet();
-        if (shortIds.Count == 0) return null;
-
-        // Names only the ordered products that consume a short item, sorted so the message is
-        // stable between calls.
-        var products2 = lines
-            .Where(x => shortIds.Contains(x.StockItemId) && quantities.ContainsKey(x.ProductId))
-            .Select(x => blocked[x.ProductId].Name)
-            .Distinct().Order(StringComparer.CurrentCulture);
-        var stocks = shortIds.Select(x => stock[x].Name).Order(StringComparer.CurrentCulture);
-        return $"Sipariş gönderilmedi: {string.Join(", ", products2)} için stok yetmiyor " +
-               $"({string.Join(", ", stocks)}). Bu ürünler stok bitince satılmıyor; sepetten " +
-               "çıkarıp ya da azaltıp yeniden gönderin.";
-    }
-
     private static async Task<Dictionary<Guid, string>> GetUserNamesAsync(IEnumerable<SalesCheck> checks, AlbetroDbContext db, CancellationToken cancellationToken)
     {
         // Checks with no opener are skipped. An empty id list returns without a query.
@@ -215,4 +141,170 @@ public static partial class CafeEndpoints
         if (ids.Count == 0) return new Dictionary<Guid, string>();
         return await db.LocalUsers.AsNoTracking().Where(x => ids.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.DisplayName, cancellationToken);
     }
+
+   internal static async Task<List<CheckResponse>> BuildCheckResponsesAsync(
+      IReadOnlyList<Guid> checkIds,
+      AlbetroDbContext db,
+      CancellationToken cancellationToken)
+   {
+      if (checkIds.Count == 0)
+      {
+         return [];
+      }
+
+      // Output follows database order of the loaded checks, not the order of checkIds, and unknown
+      // ids are dropped.
+      var checks = await db.Checks.AsNoTracking().Where(x => checkIds.Contains(x.Id)).ToListAsync(cancellationToken);
+      var openerNames = await OpenerNamesAsync(checks, db, cancellationToken);
+
+      // Only lines with positive quantity count toward the item count and last prepared time.
+      var items = await db.OrderItems.AsNoTracking()
+         .Where(x => checkIds.Contains(x.CheckId) && x.Quantity > 0)
+         .GroupBy(x => x.CheckId)
+         .Select(g => new
+         {
+            CheckId = g.Key,
+            ItemCount = g.Sum(x => x.Quantity),
+            LastPreparedAt = g.Max(x => x.PrintedAt)
+         })
+         .ToDictionaryAsync(x => x.CheckId, cancellationToken);
+
+      var sales = checks
+         .Where(x => x.Status is CheckStatus.Closed or CheckStatus.Refunded)
+         .Select(x => x.Id)
+         .ToList();
+      // For closed or refunded checks the latest sale payment by PaidAt supplies the shown payment
+      // method.
+      var sale = sales.Count == 0
+         ? null
+         : (await db.Payments.AsNoTracking()
+               .Where(x => x.PaymentType == PaymentType.Sale && sales.Contains(x.CheckId))
+               .ToListAsync(cancellationToken))
+            .GroupBy(x => x.CheckId)
+            .ToDictionary(g => g.Key, g => g.MaxBy(x => x.PaidAt));
+
+      var tableSessionIds = checks.Where(x => x.TableSessionId.HasValue).Select(x => x.TableSessionId!.Value).Distinct().ToList();
+      var tables = tableSessionIds.Count == 0
+         ? new Dictionary<Guid, int>()
+         : await db.TableSessions.AsNoTracking()
+            .Where(x => tableSessionIds.Contains(x.Id))
+            .Join(db.PhysicalTables, x => x.PhysicalTableId, x => x.Id, (session, table) => new { session.Id, table.Number })
+            .ToDictionaryAsync(x => x.Id, x => x.Number, cancellationToken);
+
+      var roomIds = checks.Where(x => x.RoomId.HasValue).Select(x => x.RoomId!.Value).Distinct().ToList();
+      var rooms = roomIds.Count == 0
+         ? new Dictionary<Guid, (string Number, string? GuestName)>()
+         : await db.Rooms.AsNoTracking()
+            .Where(x => roomIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => (x.Number, x.GuestName), cancellationToken);
+      // Registered person names are loaded only for checks with a room; otherwise the room's guest
+      // name is used when present.
+      var registeredIds = checks.Where(x => x.RoomId.HasValue && x.RegisteredPersonId.HasValue).Select(x => x.RegisteredPersonId!.Value).Distinct().ToList();
+      var registeredNames = registeredIds.Count == 0
+         ? new Dictionary<Guid, string>()
+         : await db.RegisteredPeople.AsNoTracking()
+            .Where(x => registeredIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.DisplayName, cancellationToken);
+
+      var responses = new List<CheckResponse>(checks.Count);
+      foreach (var check in checks)
+      {
+         responses.Add(new CheckResponse(
+            check.Id,
+            check.Number,
+            check.Channel,
+            check.Status,
+            check.ServicePointId,
+            check.Channel == SalesChannel.Room && check.RoomId is { } roomId && rooms.TryGetValue(roomId, out var room)
+               ? CheckPlaceName(check.Channel, check.CustomerName, RoomLabel(room.Number))
+               : check.Channel == SalesChannel.Table && check.TableSessionId is { } sessionId && tables.TryGetValue(sessionId, out var tableNumber)
+                  ? CheckPlaceName(check.Channel, check.CustomerName, $"Masa {tableNumber}")
+                  : null,
+            check.RoomId is { } checkRoomId && rooms.TryGetValue(checkRoomId, out var checkRoom)
+               ? RoomLabel(checkRoom.Number)
+               : null,
+            check.RegisteredPersonId is { } registeredId && registeredNames.TryGetValue(registeredId, out var registeredName)
+               ? registeredName
+               : check.RoomId is { } guestRoomId && rooms.TryGetValue(guestRoomId, out var hotelRoom)
+                  ? hotelRoom.GuestName
+                  : null,
+            check.ResidentNote,
+            check.Channel == SalesChannel.QuickSale ? null : OrderEndpoints.SourceName(check.ServicePointId),
+            check.RoomId == null && check.CustomerName is { Length: > 0 } customerName ? customerName : null,
+            check.TableSessionId.HasValue && tables.TryGetValue(check.TableSessionId.Value, out var number) ? number : null,
+            check.AssignedStaffId,
+            check.AssignedStaffId.HasValue && openerNames.TryGetValue(check.AssignedStaffId.Value, out var openerName)
+               ? openerName
+               : null,
+            items.TryGetValue(check.Id, out var item) ? item.ItemCount : 0,
+            check.SubtotalKurus,
+            check.DiscountKurus,
+            check.GrandTotalKurus,
+            check.PaidTotalKurus,
+            check.RefundedTotalKurus,
+            check.GrandTotalKurus - check.PaidTotalKurus,
+            item?.LastPreparedAt,
+            check.ClosedAt,
+            sale is not null && sale.TryGetValue(check.Id, out var salePayment) ? salePayment?.PaymentMethod : null,
+            check.CreatedAt,
+            check.MergedIntoCheckId,
+            check.MergedIntoCheckId is { } targetId
+               ? checks.Concat(await db.Checks.AsNoTracking().Where(x => x.Id == targetId).ToListAsync(cancellationToken)).FirstOrDefault(x => x.Id == targetId)?.Number
+               : null,
+            check.ShareToken,
+            check.AcikHesapRehberId,
+            check.AcikHesapUyeId,
+            check.AcikHesapRehberId is { } ahrId
+            && await db.CustomerDirectoryEntries.AsNoTracking()
+               .Where(r => r.Id == ahrId).Select(r => r.FullName).SingleOrDefaultAsync(cancellationToken) is { } ahrAdi
+               ? ahrAdi : null,
+            CheckKisiSecimi.MusteriAdi(check.CikarilanMusteriAdi, check.AcikHesapRehberId, check.AcikHesapUyeId, check.AcikHesapTarihi),
+            check.VerilmisAcikHesapUyeId is { } vuid
+            && await db.AcikHesapUyeleri.AsNoTracking().Where(u => u.Id == vuid).Select(u => u.Ad).SingleOrDefaultAsync(cancellationToken)
+               is { } vAdi
+               && await db.AcikHesapUyeleri.AsNoTracking().Where(u => u.Id == vuid).Select(u => u.AcikHesapRehberId).SingleOrDefaultAsync(cancellationToken)
+                  is { } vrid
+               && await db.CustomerDirectoryEntries.AsNoTracking().Where(r => r.Id == vrid).Select(r => r.FullName).SingleOrDefaultAsync(cancellationToken)
+                  is { } vAhAdi
+                  ? CheckKisiSecimi.VerilenMetin(vAdi, vAhAdi) : null,
+            check.VerilmisAcikHesapUyeId,
+            check.CiktiAdisyonLimiti is { } ct2
+               ? new CiktiAdisyonLimitiDto((CiktiAdisyonLimiti)ct2, await CiktiAlinanKisiListesiAsync(check.Id, db, cancellationToken))
+               : null,
+            check.AdisyonKimlikDogrulandi,
+            check.AlikoyulmamisLimit is { } lim
+               ? new AlikoyulmamisLimitDto(lim, await AlikoyulmamisKisiListesiAsync(check.Id, db, cancellationToken))
+               : null));
+      }
+
+      return responses;
+   }
+
+   private static async Task<Dictionary<Guid, string>> OpenerNamesAsync(
+      IEnumerable<SalesCheck> checks,
+      AlbetroDbContext db,
+      CancellationToken cancellationToken)
+   {
+      var ids = checks.Select(x => x.AssignedStaffId).Where(x => x.HasValue)
+         .Select(x => x!.Value).Distinct().ToList();
+      if (ids.Count == 0)
+      {
+         return new Dictionary<Guid, string>();
+      }
+
+      // Open sessions sort first, then most recently closed or opened; TryAdd keeps the first name
+      // per user, so the current or latest operator name wins.
+      var sessions = await db.PosOperatorSessions.AsNoTracking()
+         .Where(x => ids.Contains(x.PosUserId))
+         .OrderBy(x => x.ClosedAt == null ? 0 : 1)
+         .ThenByDescending(x => x.ClosedAt ?? x.OpenedAt)
+         .ToListAsync(cancellationToken);
+      var result = new Dictionary<Guid, string>();
+      foreach (var session in sessions)
+      {
+         result.TryAdd(session.PosUserId, session.OperatorName);
+      }
+
+      return result;
+   }
 }

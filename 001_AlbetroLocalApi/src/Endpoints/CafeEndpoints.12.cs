@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Dtos;
-using Albetro.LocalApi.Extensions;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
 
@@ -17,11 +15,11 @@ public static partial class CafeEndpoints
     /// an equivalent code, or null when the code is free. Pass the edited point's id as
     /// exceptServicePointId so a point never collides with itself; pass null when adding.
     /// </summary>
-    private static async Task<string?> FindDuplicateCodeAsync(
-        Guid businessId,
-        Guid? exceptServicePointId,
-        string code,
+    private static async Task<string?> ServicePointCodeConflictAsync(
         AlbetroDbContext db,
+        Guid businessId,
+        string code,
+        Guid? exceptServicePointId,
         CancellationToken cancellationToken)
     {
         var key = NameUniqueness.Key(code);

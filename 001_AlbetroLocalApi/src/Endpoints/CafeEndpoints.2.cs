@@ -127,7 +127,7 @@ public static partial class CafeEndpoints
         }
         catch (DbUpdateException exception) when (IsUniqueViolationOn(exception, CategoryNameIndex))
         {
-            return NameTaken("kategori", hasCommand: true);
+            return NameTaken("kategori", true);
         }
         // A non-null id means another request with the same command id was saved first; the stored
         // category is returned with 200 rather than reporting this insert as created.
@@ -158,7 +158,7 @@ public static partial class CafeEndpoints
         if (await RequireManagerIfConfiguredAsync(businessId, context, db, auth, cancellationToken) is { } denied)
             return denied;
 
-        var errors = ValidateCommandAndName(request.CommandId, request.Name, maximum: 160);
+        var errors = ValidateCommandAndName(request.CommandId, request.Name, 160);
         if (request.PriceKurus < 0) errors["PriceKurus"] = ["Satış fiyatı negatif olamaz."];
         // Rates are in basis points, where 10000 is 100% and 1800 is 18%.
         if (request.TaxRateBasisPoints is < 0 or > 10_000)
@@ -196,7 +196,7 @@ public static partial class CafeEndpoints
         }
         var preparationGroupIds = await ResolveProductPreparationGroupIdsAsync(
             businessId,
-            request.PreparationGroupIds,
+            request.PreparationGroupIds ?? [],
             db,
             cancellationToken);
         // A null result means at least one requested preparation group could not be resolved; an
@@ -267,20 +267,5 @@ public static partial class CafeEndpoints
         return Results.Created($"/api/v1/businesses/{businessId}/catalog", ToProductResponse(
             product,
             preparationGroupIds: preparationGroupIds));
-    }
-
-    static async Task<IResult> GetProductImageAsync(
-        Guid businessId,
-        Guid productId,
-        AlbetroDbContext db,
-        CancellationToken cancellationToken)
-    {
-        var product = await db.Products.AsNoTracking()
-            .SingleOrDefaultAsync(
-                x => x.Id == productId && x.BusinessId == businessId,
-                cancellationToken);
-        // Products that do not exist, belong to another business, or have no image all give 404.
-        if (product?.Image is null) return Results.NotFound();
-        return Results.File(product.Image, product.ImageContentType);
     }
 }

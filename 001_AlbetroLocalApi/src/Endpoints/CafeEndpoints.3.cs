@@ -172,8 +172,8 @@ public static partial class CafeEndpoints
 
         return Results.Ok(new MenuPdfImportPreviewResponse(
             PreviewId: previewId,
-            Total: candidates.Count,
-            WithImage: candidates.Count(c => c.HasImage),
+            TotalCount: candidates.Count,
+            WithImageCount: candidates.Count(c => c.HasImage),
             Items: candidates));
     }
 
@@ -199,6 +199,15 @@ public static partial class CafeEndpoints
         var forbidden = await RequireManagerIfConfiguredAsync(businessId, context, db, auth, cancellationToken);
         if (forbidden is not null) return forbidden;
 
+        if (request.CommandId == Guid.Empty) return MissingCommandId();
+        // A repeated command answers with the counts its first run stored, without importing again.
+        var replay = await db.AuditEvents.AsNoTracking()
+            .Where(x => x.CommandId == request.CommandId && x.EventType == "catalog.pdf_imported")
+            .Select(x => x.DataJson)
+            .SingleOrDefaultAsync(cancellationToken);
+        if (replay is not null)
+            return Results.Ok(JsonSerializer.Deserialize<MenuPdfImportCommitResponse>(replay));
+
         var entry = store.Get(request.PreviewId, businessId);
         if (entry is null)
         {
@@ -206,86 +215,108 @@ public static partial class CafeEndpoints
                 { [nameof(request.PreviewId)] = new[] { "Önizleme süresi doldu; PDF'i yeniden seçin." } });
         }
 
-        // An empty or missing selection imports every parsed item. Indexes out of range are
-        // dropped silently rather than rejected.
-        IEnumerable<int> selection = request.SelectedIndexes is { Count: > 0 }
-            ? request.SelectedIndexes
-            : Enumerable.Range(0, entry.Count);
-        var selected = selection.Where(i => i >= 0 && i < entry.Count).Select(i => entry[i]).ToList();
+        // An empty or missing item list imports every parsed item as parsed. Indexes out of range
+        // are dropped silently rather than rejected.
+        IEnumerable<MenuPdfImportCommitItem> selection = request.Items is { Count: > 0 }
+            ? request.Items
+            : entry.Select((item, index) => new MenuPdfImportCommitItem(index, item.Category ?? string.Empty, item.Name, item.PriceKurus, item.Description));
+        var selected = selection.Where(x => x.Index >= 0 && x.Index < entry.Count).ToList();
         // If nothing valid is selected, the preview is kept, so the user can retry with the same
         // PreviewId.
         if (selected.Count == 0) return Results.NoContent();
 
-        // The product count before the import is returned, so the client can show the change the
-        // import made.
-        var before = await db.Products.CountAsync(x => x.BusinessId == businessId, cancellationToken);
-        var created = 0; var updated = 0;
+        var errors = new Dictionary<string, string[]>();
+        for (var i = 0; i < selected.Count; i++)
+        {
+            if (string.IsNullOrWhiteSpace(selected[i].Name) || selected[i].Name.Trim().Length > 160)
+                errors[$"items[{i}].name"] = new[] { "Ad 1-160 karakter olmalıdır." };
+            if (selected[i].PriceKurus < 0)
+                errors[$"items[{i}].priceKurus"] = new[] { "Satış fiyatı negatif olamaz." };
+            if ((selected[i].CategoryName?.Trim().Length ?? 0) > 100)
+                errors[$"items[{i}].categoryName"] = new[] { "Kategori adı en çok 100 karakter olabilir." };
+        }
+        if (errors.Count > 0) return Results.ValidationProblem(errors);
 
-        // These are normalised "DisplayName Barcode" strings of barcode entries. A new product
-        // whose normalised name is in this set gets " (menü)" appended, so it stays
-        // distinguishable from the barcode items.
-        var knownNames = (await db.ProductBarcodes.AsNoTracking()
-            .Where(x => x.BusinessId == businessId)
-            .Select(x => x.DisplayName + " " + x.Barcode).ToListAsync(cancellationToken))
-            .Select(Normalize).ToHashSet();
+        // Categories are matched by their NameUniqueness key, so "TATLILAR" lands in "Tatlılar". A
+        // blank category name goes to "Menü".
+        var categories = await db.ProductCategories.Where(x => x.BusinessId == businessId).ToListAsync(cancellationToken);
+        var nextCategorySort = categories.Count == 0 ? 1 : categories.Max(x => x.SortOrder) + 1;
+        var created = 0; var withImage = 0; var createdCategories = 0;
+        var nextSortByCategory = new Dictionary<Guid, int>();
 
         foreach (var item in selected)
         {
-            var category = NormalizeList(item.Category);
-            var nameKey = NormalizeKey(item.Name);
-            // The oldest product with the same category and lower-cased name is updated instead of
-            // creating a duplicate. nameKey must match the lower-cased database value, or every
-            // import would add new rows.
-            var existing = await db.Products.OrderBy(x => x.CreatedAt).FirstOrDefaultAsync(
-                x => x.BusinessId == businessId && x.Category == category && x.Name.ToLower() == nameKey,
-                cancellationToken);
+            var categoryName = string.IsNullOrWhiteSpace(item.CategoryName) ? "Menü" : item.CategoryName.Trim();
+            var category = categories.FirstOrDefault(x => NameUniqueness.Key(x.Name) == NameUniqueness.Key(categoryName));
+            if (category is null)
+            {
+                category = new ProductCategory { BusinessId = businessId, Name = categoryName, SortOrder = nextCategorySort++ };
+                db.ProductCategories.Add(category);
+                categories.Add(category);
+                createdCategories++;
+            }
+            // An inactive category that receives imported products is shown again.
+            category.IsActive = true;
+
+            var parsed = entry[item.Index];
+            var image = item.IncludeImage && parsed.ImageBytes is { Length: > 0 } ? parsed.ImageBytes : null;
+            var name = item.Name.Trim();
+            var nameKey = NameUniqueness.Key(name);
+            // The oldest product with the same category and name key is updated instead of creating
+            // a duplicate.
+            var existing = db.Products.Local.FirstOrDefault(x => x.BusinessId == businessId && x.CategoryId == category.Id && NameUniqueness.Key(x.Name) == nameKey)
+                ?? (await db.Products.Where(x => x.BusinessId == businessId && x.CategoryId == category.Id).OrderBy(x => x.CreatedAt)
+                    .ToListAsync(cancellationToken)).FirstOrDefault(x => NameUniqueness.Key(x.Name) == nameKey);
             if (existing is null)
             {
-                var nkey = Normalize(item.Name);
-                var taken = knownNames.Contains(nkey);
-                var name = taken ? item.Name + " (menü)" : item.Name;
-                // The final name is added to the set, so later items in the same batch are checked
-                // against it too.
-                knownNames.Add(Normalize(name));
-                existing = new Product { BusinessId = businessId, Category = category, Name = name, PriceKurus = item.PriceKurus, Description = item.Description, ImageBytes = item.ImageBytes, ImageContentType = item.ImageContentType, ImageUpdatedAt = item.ImageBytes is null ? null : DateTimeOffset.UtcNow, IsActive = true };
+                if (!nextSortByCategory.TryGetValue(category.Id, out var sortOrder))
+                    sortOrder = await AppendedProductSortOrderAsync(db, businessId, category.Id, cancellationToken: cancellationToken);
+                nextSortByCategory[category.Id] = sortOrder + 1;
+                existing = new Product { BusinessId = businessId, CategoryId = category.Id, SortOrder = sortOrder, Name = name, PriceKurus = item.PriceKurus, TaxRateBasisPoints = 1000, Description = ImportedDescription(item.Description), ImageBytes = image, ImageContentType = image is null ? null : parsed.ImageContentType ?? "image/jpeg", ImageUpdatedAt = image is null ? null : DateTimeOffset.UtcNow, IsActive = true };
                 db.Products.Add(existing);
                 created++;
             }
             else
             {
                 existing.PriceKurus = item.PriceKurus;
-                existing.Description = item.Description;
+                existing.Description = ImportedDescription(item.Description);
                 existing.IsActive = true;
                 // An item without an image keeps the product's existing photo. Prices, description
                 // and active state are always overwritten.
-                if (item.ImageBytes is not null)
+                if (image is not null)
                 {
-                    existing.ImageBytes = item.ImageBytes;
-                    existing.ImageContentType = item.ImageContentType;
+                    existing.ImageBytes = image;
+                    existing.ImageContentType = parsed.ImageContentType ?? "image/jpeg";
                     existing.ImageUpdatedAt = DateTimeOffset.UtcNow;
                 }
-                updated++;
             }
+            if (image is not null) withImage++;
         }
 
+        var response = new MenuPdfImportCommitResponse(created, withImage, createdCategories);
+        AddAudit(db, businessId, request.CommandId, "catalog.pdf_imported", "Business", businessId, response);
         await db.SaveChangesAsync(cancellationToken);
         // The preview is removed only after a successful save. A failed save leaves it available
         // for another commit.
         store.Remove(request.PreviewId);
-        return Results.Ok(new MenuPdfImportCommitResponse(created, updated, before, selected.Count));
+        return Results.Ok(response);
     }
 
     /// <summary>
     /// Only active service points are loaded. Areas are sorted by SortOrder then Name, and points
-    /// by SortOrder then Label.
+    /// by SortOrder then Name.
     /// </summary>
     private static async Task<IResult> GetServiceAreasAsync(
-        Guid businessId, AlbetroDbContext db, CancellationToken cancellationToken) =>
-        Results.Ok((await db.ServiceAreas.AsNoTracking().Where(x => x.BusinessId == businessId)
-                .Include(x => x.Points.Where(y => y.IsActive))
-                .OrderBy(x => x.SortOrder).ThenBy(x => x.Name).ToListAsync(cancellationToken))
-            .Select(x => new AreaResponse(x.Id, x.Name, x.SortOrder, x.IsActive, x.Points.OrderBy(y => y.SortOrder).ThenBy(y => y.Label)
+        Guid businessId, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        var areas = await db.ServiceAreas.AsNoTracking().Where(x => x.BusinessId == businessId)
+            .OrderBy(x => x.SortOrder).ThenBy(x => x.Name).ToListAsync(cancellationToken);
+        var points = (await db.ServicePoints.AsNoTracking().Where(x => x.BusinessId == businessId && x.IsActive)
+            .ToListAsync(cancellationToken)).ToLookup(x => x.AreaId);
+        return Results.Ok(areas
+            .Select(x => new AreaResponse(x.Id, x.Name, x.SortOrder, x.IsActive, points[x.Id].OrderBy(y => y.SortOrder).ThenBy(y => y.Name)
                 .Select(ToServicePointResponse).ToList())).ToList());
+    }
 
     // Kapanış toplamına yalnızca başarılı ya da iptali beklenen ödemeler yazılır;
     // bir iptal kaydıyla geri alınmış ödemeler toplamdan düşülür.

@@ -187,7 +187,7 @@ public static partial class CafeEndpoints
         }
         catch (DbUpdateException exception) when (IsUniqueViolationOn(exception, CategoryNameIndex))
         {
-            return NameTaken("kategori", updated: true);
+            return NameTaken("kategori", true);
         }
 
         return Results.Ok(new CategoryResponse(category.Id, category.Name, category.SortOrder, category.IsActive));

@@ -123,7 +123,7 @@ public static partial class CafeEndpoints
     /// other products. Maximum 7 gives 8. No other products, or a maximum of 0 or below, gives 0.
     /// The product itself is excluded so its own old value cannot raise the result.
     /// </summary>
-    private static async Task<int> AppendedProductSortOrderAsync(AlbetroDbContext db, Guid businessId, Guid categoryId, Guid exceptProductId, CancellationToken cancellationToken)
+    private static async Task<int> AppendedProductSortOrderAsync(AlbetroDbContext db, Guid businessId, Guid categoryId, Guid exceptProductId = default, CancellationToken cancellationToken = default)
     {
         // Append after the category's current maximum; a category without positive sort
         // orders yields 0.

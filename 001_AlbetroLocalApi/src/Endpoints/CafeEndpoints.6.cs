@@ -11,7 +11,6 @@ using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Printing;
-using Albetro.LocalApi.Realtime;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
 
@@ -157,7 +156,8 @@ public static partial class CafeEndpoints
 
       // Idempotency is checked against the audit log before loading the check; a replayed
       // CommandId reports alreadyApplied without touching state.
-      var existing = await FindAuditEntityAsync(db, request.CommandId, "check.bill_requested", cancellationToken);
+      var eventType = request.Cancel ? "check.bill_request_cancelled" : "check.bill_requested";
+      var existing = await FindAuditEntityAsync(db, request.CommandId, eventType, cancellationToken);
       if (existing.HasValue)
       {
          return Results.Ok(new { alreadyApplied = true });
@@ -169,29 +169,27 @@ public static partial class CafeEndpoints
          return Results.NotFound();
       }
 
-      // Aynı hesabın bir PIN hesabı varsa bilgi toast'u için önceden al; akış bloklayıcı değil.
-      string? waiterPinName = null;
-      // The waiter name is looked up only when the check has no registered person and the caller
-      // has a "pos" session; it is informational and never blocks the request.
-      if (check.RegisteredPersonId == null)
+      // Withdrawing clears the request; a check without one is left alone.
+      if (request.Cancel)
       {
-         var session = SessionAuthService.CachedPrincipal(context);
-         if (session?.AccountKind == "pos")
+         if (check.BillRequestedAt is not null)
          {
-            waiterPinName = await db.RegisteredPeople
-               .Where(x => x.BusinessId == businessId && x.Status != RegisteredPersonStatus.Removed
-                  && x.AccountUserId == session.UserId && x.Kind != PersonKind.Customer)
-               .Select(x => x.DisplayName)
-               .SingleOrDefaultAsync(cancellationToken);
+            check.BillRequestedAt = null;
+            check.BillRequestedBy = null;
+            AddAudit(db, businessId, request.CommandId, eventType, "SalesCheck", check.Id, new { check.Number });
+            await db.SaveChangesAsync(cancellationToken);
          }
+
+         return Results.Ok(new { alreadyApplied = false });
       }
 
-      // A check already in Requested state is left alone: no new audit row, no second bill-request
-      // slip, and nothing is saved, yet the call still reports alreadyApplied = false.
-      if (check.Status != CheckStatus.Requested)
+      // A check that already has a bill request is left alone: no new audit row, no second
+      // bill-request slip, and nothing is saved, yet the call still reports alreadyApplied = false.
+      if (check.BillRequestedAt is null)
       {
-         check.Status = CheckStatus.Requested;
-         AddAudit(db, businessId, request.CommandId, "check.bill_requested", "SalesCheck", check.Id, new { check.Number });
+         check.BillRequestedAt = DateTimeOffset.UtcNow;
+         check.BillRequestedBy = SessionAuthService.CachedPrincipal(context)?.DisplayName;
+         AddAudit(db, businessId, request.CommandId, eventType, "SalesCheck", check.Id, new { check.Number });
 
          var printer = await db.PrinterRoleAssignments
             .AsNoTracking()
@@ -204,14 +202,14 @@ public static partial class CafeEndpoints
                .Join(db.Rooms, roomId => roomId, room => room.Id, (_, room) => room.Number)
                .SingleOrDefaultAsync(cancellationToken);
             var place = room is null ? "Masa" : $"Oda {room}";
-            var payload = new ReceiptPayload(PrintJobType.BillRequest, "Hesap talebi", place, check.Number, null, DateTimeOffset.UtcNow, []);
+            var payload = new ReceiptPayload(PrintJobType.BillRequest, "Hesap talebi", place, check.Number, null, DateTimeOffset.UtcNow, [], check.GrandTotalKurus);
             db.PrintJobs.Add(NewPrintJob(businessId, printer.PrinterId, PrintJobType.BillRequest, request.CommandId, payload));
          }
 
          await db.SaveChangesAsync(cancellationToken);
       }
 
-      return Results.Ok(new { alreadyApplied = false, waiterPinName });
+      return Results.Ok(new { alreadyApplied = false });
    }
 
    private static async Task<IResult> GetBillRequestsAsync(
@@ -221,15 +219,24 @@ public static partial class CafeEndpoints
    {
       var checks = await db.Checks
          .AsNoTracking()
-         .Where(x => x.BusinessId == businessId && x.Status == CheckStatus.Requested)
+         .Where(x => x.BusinessId == businessId && x.BillRequestedAt != null && ActiveCheckStatuses.Contains(x.Status))
+         .OrderBy(x => x.BillRequestedAt)
          .ToListAsync(cancellationToken);
-      // The place name falls back to "Masa" when the check has no customer name.
-      return Results.Ok(checks.Select(x => new {
-         checkId = x.Id,
-         checkNumber = x.Number,
-         placeName = x.CustomerName ?? "Masa",
-         createdAt = x.CreatedAt
-      }).ToList());
+      var responses = new List<BillRequestResponse>(checks.Count);
+      foreach (var check in checks)
+      {
+         responses.Add(new BillRequestResponse(
+            check.Id,
+            check.Number,
+            await CheckPlaceNameAsync(check.Channel, check.CustomerName, check.ServicePointId, db, cancellationToken, check.RoomId),
+            check.Channel,
+            check.CustomerName,
+            check.BillRequestedAt!.Value,
+            check.BillRequestedBy,
+            Math.Max(0, check.GrandTotalKurus - await CheckPaymentTotals.EffectivePaidAsync(check.Id, db, cancellationToken))));
+      }
+
+      return Results.Ok(responses);
    }
 
    private static async Task<IResult> SetGuestCountAsync(
@@ -265,9 +272,9 @@ public static partial class CafeEndpoints
       var existing = await FindAuditEntityAsync(db, request.CommandId, "check.guest_count_changed", cancellationToken);
       if (existing is null)
       {
-         // A closed, refunded or merged check rejects a new guest count, but a replay of an
+         // A closed or merged check rejects a new guest count, but a replay of an
          // already applied command still succeeds.
-         if (check.Status is CheckStatus.Closed or CheckStatus.Refunded or CheckStatus.Merged)
+         if (check.Status is CheckStatus.Closed or CheckStatus.Merged)
          {
             return Results.Conflict(new { error = "Adisyon kapanmış; kişi sayısı değiştirilemez." });
          }
@@ -347,7 +354,7 @@ public static partial class CafeEndpoints
       var payload = new ReceiptPayload(
          PrintJobType.CheckReceipt,
          businessName,
-         checkResponse.ServicePointName,
+         checkResponse.ServicePointName!,
          check.Number,
          null,
          DateTimeOffset.UtcNow,
@@ -477,171 +484,5 @@ public static partial class CafeEndpoints
       // Assumes the check exists; an unknown id leaves the list empty and indexing throws.
       var rows = await BuildCheckResponsesAsync([checkId], db, cancellationToken);
       return rows[0];
-   }
-
-   internal static async Task<List<CheckResponse>> BuildCheckResponsesAsync(
-      IReadOnlyList<Guid> checkIds,
-      AlbetroDbContext db,
-      CancellationToken cancellationToken)
-   {
-      if (checkIds.Count == 0)
-      {
-         return [];
-      }
-
-      // Output follows database order of the loaded checks, not the order of checkIds, and unknown
-      // ids are dropped.
-      var checks = await db.Checks.AsNoTracking().Where(x => checkIds.Contains(x.Id)).ToListAsync(cancellationToken);
-      var openerNames = await OpenerNamesAsync(checks, db, cancellationToken);
-
-      // Only lines with positive quantity count toward the item count and last prepared time.
-      var items = await db.OrderItems.AsNoTracking()
-         .Where(x => checkIds.Contains(x.CheckId) && x.Quantity > 0)
-         .GroupBy(x => x.CheckId)
-         .Select(g => new
-         {
-            CheckId = g.Key,
-            ItemCount = g.Sum(x => x.Quantity),
-            LastPreparedAt = g.Max(x => x.PrintedAt)
-         })
-         .ToDictionaryAsync(x => x.CheckId, cancellationToken);
-
-      var sales = checks
-         .Where(x => x.Status is CheckStatus.Closed or CheckStatus.Refunded)
-         .Select(x => x.Id)
-         .ToList();
-      // For closed or refunded checks the latest sale payment by PaidAt supplies the shown payment
-      // method.
-      var sale = sales.Count == 0
-         ? null
-         : (await db.Payments.AsNoTracking()
-               .Where(x => x.PaymentType == PaymentType.Sale && sales.Contains(x.CheckId))
-               .ToListAsync(cancellationToken))
-            .GroupBy(x => x.CheckId)
-            .ToDictionary(g => g.Key, g => g.MaxBy(x => x.PaidAt));
-
-      var tableSessionIds = checks.Where(x => x.TableSessionId.HasValue).Select(x => x.TableSessionId!.Value).Distinct().ToList();
-      var tables = tableSessionIds.Count == 0
-         ? new Dictionary<Guid, int>()
-         : await db.TableSessions.AsNoTracking()
-            .Where(x => tableSessionIds.Contains(x.Id))
-            .Join(db.PhysicalTables, x => x.PhysicalTableId, x => x.Id, (session, table) => new { session.Id, table.Number })
-            .ToDictionaryAsync(x => x.Id, x => x.Number, cancellationToken);
-
-      var roomIds = checks.Where(x => x.RoomId.HasValue).Select(x => x.RoomId!.Value).Distinct().ToList();
-      var rooms = roomIds.Count == 0
-         ? new Dictionary<Guid, (string Number, string? GuestName)>()
-         : await db.Rooms.AsNoTracking()
-            .Where(x => roomIds.Contains(x.Id))
-            .ToDictionaryAsync(x => x.Id, x => (x.Number, x.GuestName), cancellationToken);
-      // Registered person names are loaded only for checks with a room; otherwise the room's guest
-      // name is used when present.
-      var registeredIds = checks.Where(x => x.RoomId.HasValue && x.RegisteredPersonId.HasValue).Select(x => x.RegisteredPersonId!.Value).Distinct().ToList();
-      var registeredNames = registeredIds.Count == 0
-         ? new Dictionary<Guid, string>()
-         : await db.RegisteredPeople.AsNoTracking()
-            .Where(x => registeredIds.Contains(x.Id))
-            .ToDictionaryAsync(x => x.Id, x => x.DisplayName, cancellationToken);
-
-      var responses = new List<CheckResponse>(checks.Count);
-      foreach (var check in checks)
-      {
-         responses.Add(new CheckResponse(
-            check.Id,
-            check.Number,
-            check.Channel,
-            check.Status,
-            check.ServicePointId,
-            check.Channel == SalesChannel.Room && check.RoomId is { } roomId && rooms.TryGetValue(roomId, out var room)
-               ? CheckPlaceName(check.Channel, check.CustomerName, RoomLabel(room.Number))
-               : check.Channel == SalesChannel.Table && check.TableSessionId is { } sessionId && tables.TryGetValue(sessionId, out var tableNumber)
-                  ? CheckPlaceName(check.Channel, check.CustomerName, $"Masa {tableNumber}")
-                  : null,
-            check.RoomId is { } checkRoomId && rooms.TryGetValue(checkRoomId, out var checkRoom)
-               ? RoomLabel(checkRoom.Number)
-               : null,
-            check.RegisteredPersonId is { } registeredId && registeredNames.TryGetValue(registeredId, out var registeredName)
-               ? registeredName
-               : check.RoomId is { } guestRoomId && rooms.TryGetValue(guestRoomId, out var hotelRoom)
-                  ? hotelRoom.GuestName
-                  : null,
-            check.ResidentNote,
-            check.Channel == SalesChannel.QuickSale ? null : OrderEndpoints.SourceName(check.ServicePointId),
-            check.RoomId == null && check.CustomerName is { Length: > 0 } customerName ? customerName : null,
-            check.TableSessionId.HasValue && tables.TryGetValue(check.TableSessionId.Value, out var number) ? number : null,
-            check.AssignedStaffId,
-            check.AssignedStaffId.HasValue && openerNames.TryGetValue(check.AssignedStaffId.Value, out var openerName)
-               ? openerName
-               : null,
-            items.TryGetValue(check.Id, out var item) ? item.ItemCount : 0,
-            check.SubtotalKurus,
-            check.DiscountKurus,
-            check.GrandTotalKurus,
-            check.PaidTotalKurus,
-            check.RefundedTotalKurus,
-            check.GrandTotalKurus - check.PaidTotalKurus,
-            item?.LastPreparedAt,
-            check.ClosedAt,
-            sale is not null && sale.TryGetValue(check.Id, out var salePayment) ? salePayment?.PaymentMethod : null,
-            check.CreatedAt,
-            check.MergedIntoCheckId,
-            check.MergedIntoCheckId is { } targetId
-               ? checks.Concat(await db.Checks.AsNoTracking().Where(x => x.Id == targetId).ToListAsync(cancellationToken)).FirstOrDefault(x => x.Id == targetId)?.Number
-               : null,
-            check.ShareToken,
-            check.AcikHesapRehberId,
-            check.AcikHesapUyeId,
-            check.AcikHesapRehberId is { } ahrId
-            && await db.CustomerDirectoryEntries.AsNoTracking()
-               .Where(r => r.Id == ahrId).Select(r => r.FullName).SingleOrDefaultAsync(cancellationToken) is { } ahrAdi
-               ? ahrAdi : null,
-            CheckKisiSecimi.MusteriAdi(check.CikarilanMusteriAdi, check.AcikHesapRehberId, check.AcikHesapUyeId, check.AcikHesapTarihi),
-            check.VerilmisAcikHesapUyeId is { } vuid
-            && await db.AcikHesapUyeleri.AsNoTracking().Where(u => u.Id == vuid).Select(u => u.Ad).SingleOrDefaultAsync(cancellationToken)
-               is { } vAdi
-               && await db.AcikHesapUyeleri.AsNoTracking().Where(u => u.Id == vuid).Select(u => u.AcikHesapRehberId).SingleOrDefaultAsync(cancellationToken)
-                  is { } vrid
-               && await db.CustomerDirectoryEntries.AsNoTracking().Where(r => r.Id == vrid).Select(r => r.FullName).SingleOrDefaultAsync(cancellationToken)
-                  is { } vAhAdi
-                  ? CheckKisiSecimi.VerilenMetin(vAdi, vAhAdi) : null,
-            check.VerilmisAcikHesapUyeId,
-            check.CiktiAdisyonLimiti is { } ct2
-               ? new CiktiAdisyonLimitiDto((CiktiAdisyonLimiti)ct2, await CiktiAlinanKisiListesiAsync(check.Id, db, cancellationToken))
-               : null,
-            check.AdisyonKimlikDogrulandi,
-            check.AlikoyulmamisLimit is { } lim
-               ? new AlikoyulmamisLimitDto(lim, await AlikoyulmamisKisiListesiAsync(check.Id, db, cancellationToken))
-               : null));
-      }
-
-      return responses;
-   }
-
-   private static async Task<Dictionary<Guid, string>> OpenerNamesAsync(
-      IEnumerable<SalesCheck> checks,
-      AlbetroDbContext db,
-      CancellationToken cancellationToken)
-   {
-      var ids = checks.Select(x => x.AssignedStaffId).Where(x => x.HasValue)
-         .Select(x => x!.Value).Distinct().ToList();
-      if (ids.Count == 0)
-      {
-         return new Dictionary<Guid, string>();
-      }
-
-      // Open sessions sort first, then most recently closed or opened; TryAdd keeps the first name
-      // per user, so the current or latest operator name wins.
-      var sessions = await db.PosOperatorSessions.AsNoTracking()
-         .Where(x => ids.Contains(x.PosUserId))
-         .OrderBy(x => x.ClosedAt == null ? 0 : 1)
-         .ThenByDescending(x => x.ClosedAt ?? x.OpenedAt)
-         .ToListAsync(cancellationToken);
-      var result = new Dictionary<Guid, string>();
-      foreach (var session in sessions)
-      {
-         result.TryAdd(session.PosUserId, session.OperatorName);
-      }
-
-      return result;
    }
 }

@@ -8,7 +8,6 @@ using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Printing;
-using Albetro.LocalApi.Realtime;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
 
@@ -151,97 +150,6 @@ public static partial class CafeEndpoints
         return payment.ErrorCode == "PAYMENT_REVERSAL" ? "Reversal" : "Refund";
     }
 
-    private static async Task<SubmitOrderResponse> BuildSubmitOrderResponseAsync(
-        SalesOrder order,
-        AlbetroDbContext db,
-        CancellationToken cancellationToken)
-    {
-        var unordered = await db.OrderItems.AsNoTracking()
-            .Where(x => x.OrderId == order.Id && x.UnorderedQuantity > 0)
-            .Select(x => new UnorderedDetailResponse(
-                x.ProductId,
-                x.ProductNameSnapshot,
-                x.UnorderedQuantity,
-                x.UnorderedReason))
-            .ToListAsync(cancellationToken);
-        // Newest first, so First() per product picks the price from the most recent line;
-        // CreatedAt ties are broken by Id to keep the pick deterministic.
-        var orderedUnitPrices = await db.OrderItems.AsNoTracking()
-            .Where(x => x.OrderId == order.Id && x.ProductId != null)
-            .OrderByDescending(x => x.CreatedAt)
-            .ThenByDescending(x => x.Id)
-            .Select(x => new { item = x.ProductId!.Value, price = x.UnitPriceKurus })
-            .ToListAsync(cancellationToken);
-        var units = orderedUnitPrices
-            .GroupBy(x => x.item)
-            .ToDictionary(x => x.Key, x => x.First().price);
-        return new SubmitOrderResponse(
-            order.Id,
-            order.CheckId,
-            order.CheckNumber,
-            order.Status,
-            order.SubtotalKurus,
-            order.SubtotalKurus - order.DiscountKurus,
-            order.ServiceChargeKurus,
-            order.VatKurus,
-            order.GrandTotalKurus,
-            order.SubtotalKurus + order.ServiceChargeKurus + order.VatKurus,
-            unordered,
-            units);
-    }
-
-    internal static async Task<RecipeFacts> RecipeFactsAsync(AlbetroDbContext db, Guid businessId, IReadOnlyList<Guid> productIds, CancellationToken cancellationToken)
-    {
-        // Product ids bind as {2}..{n+1} because {0} is the business id and {1} is the sales
-        // window; e.g. three products give "{2}, {3}, {4}". An empty list yields "IN ()", so
-        // callers must pass at least one id.
-        var placeholders = string.Join(", ", Enumerable.Range(2, productIds.Count).Select(i => "{" + i + "}"));
-        var parameters = new object[] { businessId, BusinessRules.RecipeSoldUnitsWindowDays }.Concat(productIds).ToArray();
-        // Only products with a positive cost get a margin; e.g. price 200 and cost 50 give
-        // (200-50)*100/200 = 75. A zero price with positive cost would divide by zero.
-        var saleableMargins = await db.Products.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && productIds.Contains(x.Id) && x.CostKurus > 0)
-            .Select(x => new { productId = x.Id, margin = (decimal)(x.PriceKurus - x.CostKurus) * 100 / x.PriceKurus })
-            .ToListAsync(cancellationToken);
-        // The first half finds products with a live recipe line of Preparation kind, or of Stock
-        // kind whose stock item belongs to this business. The second half finds recipes that use a
-        // requested product as an ingredient, but only where a non-skipping product appears in an
-        // order inside the window, with a check-closing successful payment and not fully voided.
-        var recipedProductIds = (await db.Database.SqlQueryRaw<Guid>($$"""
-                                                                      SELECT DISTINCT product_id AS "Value"
-                                                                      FROM recipe_ingredients
-                                                                      WHERE business_id = {0} AND archived_at IS NULL
-                                                                        AND product_id IN ({{placeholders}})
-                                                                        AND (ingredient_kind = 'Preparation'
-                                                                             OR (ingredient_kind = 'Stock' AND stock_item_id IS NOT NULL
-                                                                                 AND stock_item_id IN (SELECT id FROM stock_items WHERE business_id = {0})))
-                                                                      UNION
-                                                                      SELECT DISTINCT r.product_id AS "Value"
-                                                                      FROM order_items oi
-                                                                      JOIN orders o ON o.id = oi.order_id
-                                                                      JOIN payments p ON p.order_id = o.id AND p.status = 'Succeeded' AND p.closes_check
-                                                                      JOIN products prep ON prep.id = oi.product_id AND prep.skips_preparation = false
-                                                                      JOIN recipe_ingredients r ON r.business_id = {0} AND r.ingredient_kind = 'Product' AND r.archived_at IS NULL
-                                                                        AND r.ingredient_product_id IN ({{placeholders}})
-                                                                      WHERE oi.business_id = {0} AND oi.product_id IS NOT NULL
-                                                                        AND o.submitted_at >= now() - (({1} - 1) * interval '1 day') AND oi.voided_quantity < oi.quantity
-                                                                      """, parameters, cancellationToken)).ToHashSet();
-        // Recipe products left without a margin are those costed at zero (or not in the requested
-        // list), and they are returned by name.
-        var zeroCostRecipedProductIds = recipedProductIds.Except(saleableMargins.Select(x => x.productId)).ToHashSet();
-        var zeroCostProducts = await db.Products.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && zeroCostRecipedProductIds.Contains(x.Id))
-            .Select(x => new { productId = x.Id, name = x.Name })
-            .ToListAsync(cancellationToken);
-        return new RecipeFacts(recipedProductIds,
-            (await db.Products.AsNoTracking()
-                .Where(x => x.BusinessId == businessId && productIds.Contains(x.Id) && x.SkipsPreparation).Select(x => x.Id)
-                .ToListAsync(cancellationToken)).ToHashSet(),
-            saleableMargins.GroupBy(x => x.productId).ToDictionary(x => x.Key, x => x.Min(margin => margin.margin)),
-            null,
-            zeroCostProducts);
-    }
-
     /// <summary>Ürün yanıtı; seçenek grupları, hazırlık grupları ve kalan porsiyon da verilebilir.</summary>
     private static ProductResponse ToProductResponse(
         Product product,
@@ -287,11 +195,11 @@ public static partial class CafeEndpoints
                 new[] { "Konaklama vergisi yalnızca konaklama hizmetlerinde kullanılabilir." };
     }
 
-    /// <summary>Ürüne takılacak hazırlık grubu kimlikleri: yalnız bu işletmeye ait ve istasyonu olanlar; zaten bağlı gruplar korunur.</summary>
+    /// <summary>Ürüne takılacak hazırlık grubu kimlikleri: yalnız bu işletmeye ait ve etkin olanlar; zaten bağlı gruplar korunur.</summary>
     private static async Task<IReadOnlyList<Guid>> ResolveProductPreparationGroupIdsAsync(Guid businessId, IReadOnlyList<Guid> requestedIds, AlbetroDbContext db, CancellationToken cancellationToken, IReadOnlyCollection<Guid>? linkedGroupIds = null)
     {
         var activeKnown = await db.PreparationGroups.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && requestedIds.Contains(x.Id) && x.PreparationStationId != null)
+            .Where(x => x.BusinessId == businessId && requestedIds.Contains(x.Id) && x.IsActive)
             .Select(x => x.Id)
             .ToListAsync(cancellationToken);
         // Requested order is kept. Groups already linked to the product stay even if they no
@@ -378,9 +286,7 @@ public static partial class CafeEndpoints
         return "Sipariş gönderilmedi: " + string.Join(", ", reasons) + "; sepetten çıkarıp yeniden gönderin.";
     }
 
-    private static IResult NameTaken(string noun, bool takenByActive) => Results.Conflict(ErrorEnvelope.Create(
-        takenByActive ? $"Bu adla bir {noun} zaten var."
-            : $"Bu adı pasif bir {noun} kullanıyor; onu etkinleştirin."));
+    private static IResult NameTaken(string noun, bool takenByActive) => NameUniqueness.Taken(noun, [takenByActive])!;
 
     /// <summary>
     /// Matching on the constraint name lets callers tell which unique index was hit.
@@ -389,44 +295,6 @@ public static partial class CafeEndpoints
         exception.InnerException is PostgresException p
         && p.SqlState == PostgresErrorCodes.UniqueViolation
         && p.ConstraintName == indexName;
-
-    private static async Task<IResult?> CategoryNameTakenAsync(AlbetroDbContext db, Guid businessId, string name, Guid? exceptId, CancellationToken cancellationToken)
-    {
-        // ILike with a contains pattern only narrows rows in the database; exact equality is then
-        // checked in memory. The pattern is escaped so % and _ in names match literally.
-        var active = await db.ProductCategories.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && x.IsActive
-                && EF.Functions.ILike(x.Name, $"%{EscapeLike(name)}%", @"\") && (exceptId == null || x.Id != exceptId))
-            .Select(x => x.Name)
-            .ToListAsync(cancellationToken);
-        // Active names are checked before inactive ones so a live clash reports first. Category
-        // names compare with the current culture, while area names compare ordinally.
-        if (active.Contains(name.Trim(), StringComparer.CurrentCultureIgnoreCase)) return NameTaken("kategori", true);
-
-        var purged = await db.ProductCategories.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && !x.IsActive
-                && EF.Functions.ILike(x.Name, $"%{EscapeLike(name)}%", @"\") && (exceptId == null || x.Id != exceptId))
-            .Select(x => x.Name)
-            .ToListAsync(cancellationToken);
-        return purged.Contains(name.Trim(), StringComparer.CurrentCultureIgnoreCase) ? NameTaken("kategori", false) : null;
-    }
-
-    private static async Task<IResult?> AreaNameTakenAsync(AlbetroDbContext db, Guid businessId, string name, Guid? exceptId, CancellationToken cancellationToken)
-    {
-        var active = await db.Areas.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && x.IsActive
-                && EF.Functions.ILike(x.Name, $"%{EscapeLike(name)}%", @"\") && (exceptId == null || x.Id != exceptId))
-            .Select(x => x.Name)
-            .ToListAsync(cancellationToken);
-        if (active.Contains(name.Trim(), StringComparer.OrdinalIgnoreCase)) return NameTaken("salon", true);
-
-        var purged = await db.Areas.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && !x.IsActive
-                && EF.Functions.ILike(x.Name, $"%{EscapeLike(name)}%", @"\") && (exceptId == null || x.Id != exceptId))
-            .Select(x => x.Name)
-            .ToListAsync(cancellationToken);
-        return purged.Contains(name.Trim(), StringComparer.OrdinalIgnoreCase) ? NameTaken("salon", false) : null;
-    }
 
     internal static async Task<Guid?> SaveSetupCommandAsync(
         AlbetroDbContext db,
@@ -512,7 +380,7 @@ public static partial class CafeEndpoints
         var principal = await auth.GetPrincipalAsync(context, businessId, db, cancellationToken);
         return await PermissionGate.AllowsAsync(db, businessId, principal, Permission.Management, cancellationToken)
             ? null
-            : Results.Json(ErrorEnvelope.Create("Bu işlem için yönetim yetkiniz yok."), statusCode: 403);
+            : Results.Json(new ErrorResponse("Bu işlem için yönetim yetkiniz yok."), statusCode: 403);
     }
 
     internal static IResult MissingCommandId() => Results.ValidationProblem(new Dictionary<string, string[]> { ["commandId"] = new[] { "commandId zorunludur." } });

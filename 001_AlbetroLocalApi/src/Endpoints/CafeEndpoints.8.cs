@@ -22,18 +22,23 @@ public static partial class CafeEndpoints
         if (productIds.Count == 0) return map;
         // Groups and choices are ordered by SortOrder then Name, so ties in SortOrder still give a
         // stable order on menus and tickets.
-        var groupsByProduct = (await db.ProductOptionGroups
+        var groups = await db.ProductOptionGroups.AsNoTracking()
             .Where(x => productIds.Contains(x.ProductId))
-            .Include(x => x.Choices)
+            .ToListAsync(cancellationToken);
+        var groupIds = groups.Select(x => x.Id).ToList();
+        var choicesByGroup = (await db.ProductOptionValues.AsNoTracking()
+            .Where(x => groupIds.Contains(x.GroupId))
             .ToListAsync(cancellationToken))
+            .ToLookup(x => x.GroupId);
+        var groupsByProduct = groups
             .GroupBy(x => x.ProductId)
-            .ToDictionary(g => g.Key, g => g
+            .ToDictionary(g => g.Key, g => (IReadOnlyList<ProductOptionGroupResponse>)g
                 .OrderBy(x => x.SortOrder)
                 .ThenBy(x => x.Name)
-                .Select(x => new ProductOptionGroupResponse(x.Id, x.Name, x.SelectionType, x.IsRequired, x.MinSelections, x.MaxSelections, x.SortOrder, x.Choices
+                .Select(x => new ProductOptionGroupResponse(x.Id, x.Name, x.IsRequired, x.MinimumSelection, x.MaximumSelection, x.SortOrder, choicesByGroup[x.Id]
                     .OrderBy(choice => choice.SortOrder)
                     .ThenBy(choice => choice.Name)
-                    .Select(choice => new ProductOptionChoiceResponse(choice.Id, choice.Name, choice.PriceDeltaKurus, choice.RequiresStockDeduction, choice.StockVariantId, choice.IsDefault, choice.SortOrder, choice.IsActive || choice.StockVariant is { Active: true, RemainingQuantity: > 0 }))
+                    .Select(choice => new ProductOptionValueResponse(choice.Id, choice.Name, choice.PriceDeltaKurus, choice.SortOrder))
                     .ToList()))
                 .ToList());
         // Overwrites the empty defaults only for products that have groups.
@@ -105,6 +110,53 @@ public static partial class CafeEndpoints
     internal static string? NormalizeOptional(string? value, int maxLength) => string.IsNullOrWhiteSpace(value) ? null : value.Trim().Length <= maxLength ? value.Trim() : value.Trim()[..maxLength];
 
     internal sealed record RecipeFacts(Dictionary<Guid, int> Portions, HashSet<Guid> WithRecipe);
+
+    internal static async Task<RecipeFacts> RecipeFactsAsync(AlbetroDbContext db, Guid businessId, IReadOnlyList<Guid> productIds, CancellationToken cancellationToken)
+    {
+        var products = new List<Guid>();
+        foreach (var id in productIds) if (!products.Contains(id)) products.Add(id);
+        var quantities = new Dictionary<Guid, int>();
+        var linked = new HashSet<Guid>();
+        if (products.Count == 0) return new RecipeFacts(quantities, linked);
+        var settings = await db.BusinessSettings.AsNoTracking()
+            .Where(x => x.BusinessId == businessId)
+            .Select(x => new { x.InventoryEnabled, x.RecipeEnabled })
+            .SingleOrDefaultAsync(cancellationToken);
+
+        var allLines = await db.RecipeLines.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && products.Contains(x.ProductId))
+            .ToListAsync(cancellationToken);
+        foreach (var line in allLines) linked.Add(line.ProductId);
+        // Linked products are filled before this return, so products are marked as having recipes
+        // even when inventory or recipes are off.
+        if (settings is null || !settings.InventoryEnabled || !settings.RecipeEnabled || allLines.Count == 0) return new RecipeFacts(quantities, linked);
+
+        var stockIds = allLines.Select(x => x.StockItemId).Distinct().ToList();
+        var stock = await db.StockItems.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && !x.IsDeleted && stockIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.Quantity, cancellationToken);
+
+        foreach (var group in allLines.GroupBy(x => x.ProductId))
+        {
+            int? maximum = null;
+            foreach (var line in group)
+            {
+                // Lines with no positive quantity, or whose stock item is deleted or missing,
+                // don't limit the product.
+                if (line.Quantity <= 0 || !stock.TryGetValue(line.StockItemId, out var available)) continue;
+                // Portions from one ingredient round down; for example, 7.5 in stock at 2 per
+                // portion gives 3. Empty or negative stock gives 0.
+                var producible = available <= 0 ? 0 : (int)Math.Floor(available / line.Quantity);
+                // A product is limited by its scarcest ingredient, so the smallest count across
+                // its lines wins.
+                maximum = maximum is null ? producible : Math.Min(maximum.Value, producible);
+            }
+            // If every line was skipped, the product gets no quantity entry at all.
+            if (maximum is not null) quantities[group.Key] = maximum.Value;
+        }
+        return new RecipeFacts(quantities, linked);
+    }
+
     private sealed record SelectedOptionSnapshot(Guid Id, string GroupName, string Name, long PriceDeltaKurus);
 
     internal static IResult LicenseBlocked() => Results.Json(new { error = "Lisans yeni satış açmaya izin vermiyor. Açık hesapları tamamlayabilir, rapor ve yedeklerinizi kullanabilirsiniz.", code = "license_new_sales_blocked" }, statusCode: StatusCodes.Status403Forbidden);

@@ -11,20 +11,17 @@ using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
-using AdjustmentType = Albetro.LocalApi.Domain.ProductOptionAdjustmentType;
-using InventoryEntryType = Albetro.LocalApi.Domain.InventoryEntryType;
-using OpenSessionStatus = Albetro.LocalApi.Services.OpenSessionStatus;
 
 namespace Albetro.LocalApi.Endpoints;
 
-public static class CafeEndpoints
+public static partial class CafeEndpoints
 {
     // ---- Name-uniqueness helpers ------------------------------------------
     //
     // Names are compared case-insensitively and whitespace-collapsed within
     // one business; the matching rows' active flags decide the result.
-    private static async Task<IResult> ServiceAreaNameTakenAsync(
-        AlbetroDbContext db, Guid businessId, Guid? exceptId, string name, CancellationToken cancellationToken)
+    private static async Task<IResult?> AreaNameTakenAsync(
+        AlbetroDbContext db, Guid businessId, string name, Guid? exceptId = null, CancellationToken cancellationToken = default)
     {
         var normalized = NameUniqueness.Key(name);
 
@@ -44,8 +41,8 @@ public static class CafeEndpoints
         return NameUniqueness.Taken("alan", matches);
     }
 
-    private static async Task<IResult> ProductCategoryNameTakenAsync(
-        AlbetroDbContext db, Guid businessId, Guid? exceptId, string name, CancellationToken cancellationToken)
+    private static async Task<IResult?> CategoryNameTakenAsync(
+        AlbetroDbContext db, Guid businessId, string name, Guid? exceptId = null, CancellationToken cancellationToken = default)
     {
         var normalized = NameUniqueness.Key(name);
 

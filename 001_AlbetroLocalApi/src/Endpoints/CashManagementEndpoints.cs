@@ -6,7 +6,6 @@ using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
-using Albetro.LocalApi.Support;
 
 namespace Albetro.LocalApi.Endpoints;
 
@@ -452,6 +451,268 @@ public static partial class CashManagementEndpoints
         var depositOpenKurus = (await AccommodationEndpoints.OpenDepositsAsync(businessId, db, cancellationToken))
             .Sum(x => x.RemainingKurus);
         return (byMethod, receivedKurus, depositOpenKurus);
+    }
+
+    /// <summary>
+    /// Sales report over [start, end) in the business's time zone. Money comes from the payment
+    /// ledger by completion time: sales, refunds and post-close reversals; counts, discounts, comps,
+    /// voids, products, hours, staff and guests come from the checks closed in the window. Net is
+    /// sales less refunds; profit also takes the reversals out. Without explicit bounds the previous
+    /// period is the equal-length window just before start. Null when the business is unknown.
+    /// </summary>
+    internal static async Task<SalesReportResponse?> BuildSalesReportAsync(
+        AlbetroDbContext db,
+        Guid businessId,
+        DateTimeOffset start,
+        DateTimeOffset end,
+        DateTimeOffset? previousFrom,
+        DateTimeOffset? previousTo,
+        bool showCost,
+        CancellationToken cancellationToken)
+    {
+        var timeZone = await db.Businesses.AsNoTracking()
+            .Where(x => x.Id == businessId).Select(x => x.TimeZone)
+            .SingleOrDefaultAsync(cancellationToken);
+        if (timeZone is null) return null;
+        var zone = FindTimeZone(timeZone);
+
+        var payments = await LedgerAsync(db, businessId, start, end, cancellationToken);
+        var checks = await ClosedChecksAsync(db, businessId, start, end, cancellationToken);
+        var sales = payments.Where(x => x.Status != PaymentStatus.Reversed).ToList();
+        var refunds = payments.Where(x => IsOtherReversal(x.Status, x.ErrorCode)).ToList();
+        var reversals = payments.Where(x => IsPaymentReversal(x.Status, x.ErrorCode)).ToList();
+        var grossKurus = sales.Sum(x => x.AmountKurus);
+        var refundsKurus = refunds.Sum(x => x.AmountKurus);
+        var reversalsKurus = reversals.Sum(x => x.AmountKurus + x.TipKurus);
+        var netKurus = grossKurus - refundsKurus;
+
+        // Items of the closed checks and of every check the window's payments touch (for tax).
+        var paymentCheckIds = payments.Select(x => x.CheckId).Distinct().ToList();
+        var checkIds = checks.Select(x => x.Id).Concat(paymentCheckIds).Distinct().ToList();
+        var lines = await (
+                from item in db.OrderItems.AsNoTracking()
+                join order in db.Orders.AsNoTracking() on item.OrderId equals order.Id
+                where checkIds.Contains(order.CheckId) && order.Status != OrderStatus.Cancelled
+                select new { order.CheckId, Item = item })
+            .ToListAsync(cancellationToken);
+        var closedIds = checks.Select(x => x.Id).ToHashSet();
+        var closedItems = lines.Where(x => closedIds.Contains(x.CheckId)).Select(x => x.Item).ToList();
+
+        var methods = payments.Select(x => x.Method).Distinct().Order()
+            .Select(method => new PaymentMethodReportResponse(
+                method,
+                sales.Where(x => x.Method == method).Sum(x => x.AmountKurus + x.TipKurus),
+                refunds.Where(x => x.Method == method).Sum(x => x.AmountKurus),
+                sales.Where(x => x.Method == method).Sum(x => x.AmountKurus + x.TipKurus)
+                    - refunds.Where(x => x.Method == method).Sum(x => x.AmountKurus),
+                reversals.Where(x => x.Method == method).Sum(x => x.AmountKurus + x.TipKurus)))
+            .ToList();
+
+        var daily = payments.Select(x => LocalDate(x.CompletedAt!.Value, zone))
+            .Concat(checks.Select(x => LocalDate(x.ClosedAt!.Value, zone)))
+            .Distinct().Order()
+            .Select(day =>
+            {
+                bool OnDay(Payment payment) => LocalDate(payment.CompletedAt!.Value, zone) == day;
+                var dayGross = sales.Where(OnDay).Sum(x => x.AmountKurus);
+                var dayRefund = refunds.Where(OnDay).Sum(x => x.AmountKurus);
+                return new DailySalesReportResponse(
+                    day,
+                    checks.Count(x => LocalDate(x.ClosedAt!.Value, zone) == day),
+                    dayGross,
+                    dayRefund,
+                    dayGross - dayRefund,
+                    reversals.Where(OnDay).Sum(x => x.AmountKurus + x.TipKurus));
+            })
+            .ToList();
+
+        var hourly = checks.GroupBy(x => LocalHour(x.ClosedAt!.Value, zone))
+            .OrderBy(x => x.Key)
+            .Select(x => new HourlySalesReportResponse(x.Key, x.Count(), x.Sum(check => check.GrandTotalKurus)))
+            .ToList();
+
+        // Products are priced by their line totals, which already leave voided and comped units out.
+        var productIds = closedItems.Where(x => x.ProductId is not null).Select(x => x.ProductId!.Value).Distinct().ToList();
+        var products = await db.Products.AsNoTracking()
+            .Where(x => productIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, cancellationToken);
+        var categoryIds = products.Values.Select(x => x.CategoryId).Distinct().ToList();
+        var categories = await db.ProductCategories.AsNoTracking()
+            .Where(x => categoryIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.Name, cancellationToken);
+        var productRows = closedItems
+            .GroupBy(x => (x.ProductId, x.ProductNameSnapshot))
+            .Select(group =>
+            {
+                var product = group.Key.ProductId is { } id ? products.GetValueOrDefault(id) : null;
+                var quantity = group.Sum(x => x.Quantity - x.VoidedQuantity - x.CompedQuantity);
+                var lineNet = group.Sum(x => x.LineTotalKurus);
+                var cost = showCost && product is not null
+                    ? (long)decimal.Round(quantity * product.CostKurus, 0, MidpointRounding.AwayFromZero)
+                    : 0;
+                return (Product: product, Row: new ProductSalesReportResponse(
+                    group.Key.ProductId,
+                    group.Key.ProductNameSnapshot,
+                    product is null ? "" : categories.GetValueOrDefault(product.CategoryId, ""),
+                    quantity,
+                    lineNet,
+                    cost,
+                    showCost ? lineNet - cost : 0));
+            })
+            .Where(x => x.Row.Quantity > 0)
+            .OrderByDescending(x => x.Row.NetKurus)
+            .ToList();
+        var costKurus = productRows.Sum(x => x.Row.CostKurus);
+
+        var taxChecks = await db.Checks.AsNoTracking()
+            .Where(x => paymentCheckIds.Contains(x.Id))
+            .Select(x => new { x.Id, x.GrandTotalKurus })
+            .ToListAsync(cancellationToken);
+        var tax = TaxReportCalculator.Calculate(
+            taxChecks.Select(check => new TaxReportCheckInput(
+                check.Id,
+                check.GrandTotalKurus,
+                lines.Where(x => x.CheckId == check.Id)
+                    .Select(x => new TaxReportLineInput(
+                        x.Item.LineTotalKurus,
+                        x.Item.TaxRateBasisPoints,
+                        x.Item.IsAccommodation ? x.Item.AccommodationTaxRateBasisPoints : 0))
+                    .ToList()))
+                .ToList(),
+            payments.Select(x => new TaxReportPaymentInput(x.CheckId, SignedAmountKurus(x.Status, x.AmountKurus))).ToList());
+
+        var staff = await StaffSalesAsync(db, businessId, start, end, checks, cancellationToken);
+
+        var guestChecks = checks.Where(x => x.GuestCount is > 0).ToList();
+        var guestCount = guestChecks.Sum(x => x.GuestCount!.Value);
+        var (depositMethods, depositsKeptKurus, openDepositsKurus) = await DepositReportAsync(db, businessId, start, end, cancellationToken);
+
+        var previousStart = previousFrom ?? start - (end - start);
+        var previousEnd = previousTo ?? start;
+        var previousPayments = await LedgerAsync(db, businessId, previousStart, previousEnd, cancellationToken);
+        var previousChecks = await ClosedChecksAsync(db, businessId, previousStart, previousEnd, cancellationToken);
+
+        return new SalesReportResponse(
+            start,
+            end,
+            checks.Count,
+            grossKurus,
+            refundsKurus,
+            netKurus,
+            checks.Sum(x => x.DiscountKurus),
+            closedItems.Sum(x => (long)decimal.Round(x.CompedQuantity * x.UnitPriceKurus, 0, MidpointRounding.AwayFromZero)),
+            closedItems.Sum(x => (long)decimal.Round(x.VoidedQuantity * x.UnitPriceKurus, 0, MidpointRounding.AwayFromZero)),
+            RoundedAverage(checks.Sum(x => x.GrandTotalKurus), checks.Count),
+            methods,
+            daily,
+            productRows.Select(x => x.Row).ToList(),
+            new TaxSummaryReportResponse(
+                tax.BaseKurus,
+                tax.VatKurus,
+                tax.AccommodationTaxKurus,
+                tax.GrossKurus,
+                tax.VatRates.Select(x => new TaxRateReportResponse(x.RateBasisPoints, x.BaseKurus, x.TaxKurus)).ToList(),
+                tax.AccommodationTaxRates.Select(x => new TaxRateReportResponse(x.RateBasisPoints, x.BaseKurus, x.TaxKurus)).ToList()),
+            hourly,
+            staff,
+            costKurus,
+            showCost ? netKurus - costKurus - reversalsKurus : 0,
+            sales.Sum(x => x.TipKurus),
+            new PreviousPeriodReportResponse(
+                previousStart,
+                previousEnd,
+                previousChecks.Count,
+                previousPayments.Where(x => x.Status != PaymentStatus.Reversed).Sum(x => x.AmountKurus)
+                    - previousPayments.Where(x => IsOtherReversal(x.Status, x.ErrorCode)).Sum(x => x.AmountKurus),
+                RoundedAverage(previousChecks.Sum(x => x.GrandTotalKurus), previousChecks.Count)),
+            reversalsKurus,
+            guestCount,
+            guestChecks.Count,
+            RoundedAverage(guestChecks.Sum(x => x.GrandTotalKurus), guestCount),
+            depositMethods,
+            depositsKeptKurus,
+            openDepositsKurus,
+            showCost
+                ? productRows.Where(x => x.Product is not null && x.Product.CostKurus == 0)
+                    .Select(x => x.Row.ProductName).Distinct().Order().ToList()
+                : null);
+    }
+
+    /// <summary>
+    /// Succeeded, reversal-pending and reversed payments completed in [start, end).
+    /// </summary>
+    private static Task<List<Payment>> LedgerAsync(
+        AlbetroDbContext db, Guid businessId, DateTimeOffset start, DateTimeOffset end, CancellationToken cancellationToken) =>
+        db.Payments.AsNoTracking()
+            .Where(x => x.BusinessId == businessId
+                && (x.Status == PaymentStatus.Succeeded || x.Status == PaymentStatus.ReversalPending || x.Status == PaymentStatus.Reversed)
+                && x.CompletedAt >= start && x.CompletedAt < end)
+            .ToListAsync(cancellationToken);
+
+    private static Task<List<SalesCheck>> ClosedChecksAsync(
+        AlbetroDbContext db, Guid businessId, DateTimeOffset start, DateTimeOffset end, CancellationToken cancellationToken) =>
+        db.Checks.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.Status == CheckStatus.Closed
+                && x.ClosedAt >= start && x.ClosedAt < end)
+            .ToListAsync(cancellationToken);
+
+    /// <summary>
+    /// One row per staff member who opened closed checks in the window, most checks first; checks
+    /// with no opener form the row without a user. Serve times are ticket ready-to-served spans up
+    /// to MaxServeDuration; voids and comps come from the audit trail of the window.
+    /// </summary>
+    private static async Task<List<StaffSalesReportResponse>> StaffSalesAsync(
+        AlbetroDbContext db,
+        Guid businessId,
+        DateTimeOffset start,
+        DateTimeOffset end,
+        IReadOnlyList<SalesCheck> checks,
+        CancellationToken cancellationToken)
+    {
+        var checkIds = checks.Select(x => x.Id).ToList();
+        var served = await (
+                from ticket in db.PreparationTickets.AsNoTracking()
+                join order in db.Orders.AsNoTracking() on ticket.OrderId equals order.Id
+                where checkIds.Contains(order.CheckId) && ticket.ReadyAt != null && ticket.ServedAt != null
+                select new { order.CheckId, ticket.OrderId, ReadyAt = ticket.ReadyAt!.Value, ServedAt = ticket.ServedAt!.Value })
+            .ToListAsync(cancellationToken);
+        var openerOf = checks.ToDictionary(x => x.Id, x => x.OpenedByUserId);
+
+        var entries = await CheckAdjustmentLog.LoadAsync(db, businessId, start, end, cancellationToken);
+        var itemIds = entries.Where(x => x.ItemId is not null).Select(x => x.ItemId!.Value).Distinct().ToList();
+        var basis = await db.OrderItems.AsNoTracking()
+            .Where(x => itemIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => new StaffAdjustmentTotals.ItemBasis(x.UnitPriceKurus, true), cancellationToken);
+        var adjustments = StaffAdjustmentTotals.Compute(entries, basis);
+
+        var userIds = checks.Where(x => x.OpenedByUserId is not null).Select(x => x.OpenedByUserId!.Value).Distinct().ToList();
+        var names = await db.Users.AsNoTracking()
+            .Where(x => userIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.DisplayName, cancellationToken);
+
+        return checks.GroupBy(x => x.OpenedByUserId)
+            .Select(group =>
+            {
+                var spans = served
+                    .Where(x => openerOf[x.CheckId] == group.Key)
+                    .Select(x => new { x.OrderId, Span = x.ServedAt - x.ReadyAt })
+                    .Where(x => x.Span >= TimeSpan.Zero && x.Span <= MaxServeDuration)
+                    .ToList();
+                var totals = adjustments.GetValueOrDefault(group.Key ?? Guid.Empty);
+                return new StaffSalesReportResponse(
+                    group.Key,
+                    group.Key is { } userId ? names.GetValueOrDefault(userId) : null,
+                    group.Count(),
+                    group.Sum(x => x.GrandTotalKurus),
+                    spans.Select(x => x.OrderId).Distinct().Count(),
+                    spans.Count == 0 ? null : (int)Math.Round(spans.Average(x => x.Span.TotalSeconds), MidpointRounding.AwayFromZero),
+                    totals?.VoidCount ?? 0,
+                    totals?.VoidedKurus ?? 0,
+                    totals?.CompCount ?? 0,
+                    totals?.CompedKurus ?? 0);
+            })
+            .OrderByDescending(x => x.CheckCount)
+            .ToList();
     }
 
     /// <summary>

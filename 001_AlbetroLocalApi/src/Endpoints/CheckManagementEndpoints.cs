@@ -167,8 +167,8 @@ public static partial class CheckManagementEndpoints
             return TargetVersionConflict(target);
         }
 
-        if (source.Channel is not SalesChannel.TableService
-            || target.Channel is not SalesChannel.TableService
+        if (source.Channel is not SalesChannel.Table
+            || target.Channel is not SalesChannel.Table
             || !ActiveStatuses.Contains(source.Status)
             || !ActiveStatuses.Contains(target.Status)
             || source.ServicePointId is null
@@ -755,6 +755,735 @@ public static partial class CheckManagementEndpoints
         return Results.Ok(await BuildResponseAsync(source.Id, target.Id, db, cancellationToken));
     }
 
+    /// <summary>
+    /// Moves an open table check to an empty table. A table that already holds an active check is
+    /// refused with <see cref="TargetOccupiedError"/>; the two checks can be merged instead.
+    /// </summary>
+    private static async Task<IResult> MoveCheckAsync(
+        Guid businessId,
+        Guid checkId,
+        MoveCheckRequest request,
+        HttpContext context,
+        AlbetroDbContext db,
+        ActionApprovalService approvalService,
+        CancellationToken cancellationToken)
+    {
+        if (Validate(request.CommandId, request.ExpectedCheckVersion, request.Reason) is { } invalid)
+        {
+            return invalid;
+        }
+
+        if (await ReadReplayTargetAsync(request.CommandId, "check.moved", db, cancellationToken)
+            is { } replayTargetId)
+        {
+            return Results.Ok(await BuildResponseAsync(checkId, replayTargetId, db, cancellationToken));
+        }
+
+        var approval = await approvalService.AuthorizeSensitiveAsync(
+            context,
+            businessId,
+            SensitiveOperation.MergeChecks,
+            request.ApproverUserId,
+            request.ApproverPin,
+            db,
+            cancellationToken);
+        if (!approval.IsApproved)
+        {
+            return ApprovalError(approval);
+        }
+
+        var check = await db.Checks
+            .SingleOrDefaultAsync(x => x.Id == checkId && x.BusinessId == businessId, cancellationToken);
+        if (check is null)
+        {
+            return Results.NotFound();
+        }
+
+        if (check.Version != request.ExpectedCheckVersion)
+        {
+            return VersionConflict(check);
+        }
+
+        if (check.Channel is not SalesChannel.Table
+            || !ActiveStatuses.Contains(check.Status)
+            || check.ServicePointId is not { } sourcePointId)
+        {
+            return Results.Conflict(new { error = "Yalnızca açık bir masa adisyonu taşınabilir." });
+        }
+
+        if (request.TargetServicePointId == sourcePointId)
+        {
+            return Results.Conflict(new { error = "Adisyon zaten bu masada." });
+        }
+
+        var target = await db.ServicePoints.AsNoTracking()
+            .SingleOrDefaultAsync(x => x.Id == request.TargetServicePointId && x.BusinessId == businessId && x.IsActive, cancellationToken);
+        if (target is null)
+        {
+            return Results.ValidationProblem(new Dictionary<string, string[]> { ["TargetServicePointId"] = ["Etkin hedef masa bulunamadı."] });
+        }
+
+        if (await db.Checks.AnyAsync(x => x.ServicePointId == target.Id && ActiveStatuses.Contains(x.Status), cancellationToken))
+        {
+            return TargetOccupied();
+        }
+
+        var oldServicePointName = await ServicePointLabels.LabelAsync(sourcePointId, db, cancellationToken);
+        check.ServicePointId = target.Id;
+        check.Version++;
+        AddAudit(
+            db,
+            businessId,
+            approval,
+            request.CommandId,
+            "check.moved",
+            check.Id,
+            request.Reason,
+            new
+            {
+                targetCheckId = check.Id,
+                checkNumber = check.Number,
+                fromServicePointId = sourcePointId,
+                toServicePointId = target.Id,
+                oldServicePointName,
+                newServicePointName = await ServicePointLabels.LabelAsync(target.Id, db, cancellationToken)
+            });
+        db.OutboxEvents.Add(new OutboxEvent
+        {
+            BusinessId = businessId,
+            AggregateType = "SalesCheck",
+            AggregateId = check.Id,
+            EventType = "check.moved",
+            PayloadJson = JsonSerializer.Serialize(new { checkId = check.Id, fromServicePointId = sourcePointId, toServicePointId = target.Id })
+        });
+        try
+        {
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        catch (DbUpdateConcurrencyException)
+        {
+            db.ChangeTracker.Clear();
+            var current = await db.Checks.AsNoTracking().SingleAsync(x => x.Id == checkId, cancellationToken);
+            return VersionConflict(current);
+        }
+        catch (DbUpdateException exception)
+            when (exception.InnerException is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation })
+        {
+            // Another terminal opened a check on the target table in between.
+            return TargetOccupied();
+        }
+
+        return Results.Ok(await BuildResponseAsync(check.Id, check.Id, db, cancellationToken));
+    }
+
+    /// <summary>
+    /// Undoes a merge within <see cref="UnmergeWindow"/>: the moved orders and payments go back to
+    /// the merged check, which opens again at its own table, and the target's totals drop by the
+    /// amounts the merge added. Refused once either check changed after the merge.
+    /// </summary>
+    private static async Task<IResult> UnmergeCheckAsync(
+        Guid businessId,
+        Guid checkId,
+        UnmergeCheckRequest request,
+        HttpContext context,
+        AlbetroDbContext db,
+        ActionApprovalService approvalService,
+        CancellationToken cancellationToken)
+    {
+        if (request.CommandId == Guid.Empty || request.ExpectedTargetVersion < 1)
+        {
+            return Results.ValidationProblem(new Dictionary<string, string[]>
+            {
+                ["CommandId"] = ["commandId ve birleşen adisyonun sürümü zorunludur."]
+            });
+        }
+
+        if (await ReadReplayTargetAsync(request.CommandId, "check.unmerged", db, cancellationToken)
+            is { } replayTargetId)
+        {
+            return Results.Ok(await BuildResponseAsync(checkId, replayTargetId, db, cancellationToken));
+        }
+
+        var approval = await approvalService.AuthorizeWithoutApprovalAsync(
+            context,
+            businessId,
+            db,
+            [Permission.Orders, Permission.Payments],
+            "Birleştirmeyi geri almak için sipariş ya da ödeme yetkisi gerekir.",
+            cancellationToken);
+        if (!approval.IsApproved)
+        {
+            return ApprovalError(approval);
+        }
+
+        var merge = await db.AuditEvents.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.EventType == "check.merged" && x.EntityId == checkId)
+            .OrderByDescending(x => x.OccurredAt)
+            .Select(x => new { x.OccurredAt, x.DataJson })
+            .FirstOrDefaultAsync(cancellationToken);
+        var undo = merge is null ? null : MergeUndo.Parse(merge.DataJson);
+        if (merge is null || undo is null)
+        {
+            return Results.Conflict(new { error = "Geri alınacak birleştirme bulunamadı." });
+        }
+
+        if (DateTimeOffset.UtcNow - merge.OccurredAt > UnmergeWindow)
+        {
+            return Results.Conflict(new { error = "Birleştirme artık geri alınamaz; ürünleri \"Kalemleri ayır\" ile taşıyın." });
+        }
+
+        var source = await db.Checks.SingleOrDefaultAsync(x => x.Id == checkId && x.BusinessId == businessId, cancellationToken);
+        if (source is null)
+        {
+            return Results.NotFound();
+        }
+
+        var target = source.MergedIntoCheckId is { } targetId
+            ? await db.Checks.SingleOrDefaultAsync(x => x.Id == targetId && x.BusinessId == businessId, cancellationToken)
+            : null;
+        if (source.Status != CheckStatus.Merged || target is null)
+        {
+            return Results.Conflict(new { error = "Adisyon birleştirilmiş değil; geri alınacak bir şey yok." });
+        }
+
+        if (target.Version != request.ExpectedTargetVersion ||
+            target.Version != undo.TargetVersionAfter ||
+            !ActiveStatuses.Contains(target.Status))
+        {
+            return Results.Conflict(new
+            {
+                error = $"Adisyon #{target.Number} birleştirmeden sonra değişti; birleştirme geri alınamaz.",
+                code = "check_changed",
+                checkVersion = target.Version,
+                scope = new { side = "target" }
+            });
+        }
+
+        if (await HasUnresolvedPaymentAsync(target.Id, db, cancellationToken))
+        {
+            return Results.Conflict(new { error = "Bekleyen veya sonucu belirsiz ödeme varken birleştirme geri alınamaz." });
+        }
+
+        var orderIds = undo.Orders.Select(x => x.Id).ToList();
+        var orders = await db.Orders
+            .Where(x => orderIds.Contains(x.Id) && x.CheckId == target.Id)
+            .ToDictionaryAsync(x => x.Id, cancellationToken);
+        var paymentIds = undo.PaymentIds.ToList();
+        var payments = await db.Payments
+            .Where(x => paymentIds.Contains(x.Id) && x.CheckId == target.Id)
+            .ToListAsync(cancellationToken);
+        if (orders.Count != orderIds.Count || payments.Count != paymentIds.Count)
+        {
+            return Results.Conflict(new
+            {
+                error = $"Adisyon #{target.Number} birleştirmeden sonra değişti; birleştirme geri alınamaz.",
+                code = "check_changed",
+                checkVersion = target.Version,
+                scope = new { side = "target" }
+            });
+        }
+
+        foreach (var moved in undo.Orders)
+        {
+            orders[moved.Id].CheckId = source.Id;
+            orders[moved.Id].SequenceNumber = moved.Sequence;
+        }
+
+        foreach (var payment in payments)
+        {
+            payment.CheckId = source.Id;
+        }
+
+        // The merge added the source's totals to the target unchanged, so the same amounts come off.
+        target.SubtotalKurus = checked(target.SubtotalKurus - source.SubtotalKurus);
+        target.DiscountKurus = checked(target.DiscountKurus - source.DiscountKurus);
+        target.GrandTotalKurus = checked(target.GrandTotalKurus - source.GrandTotalKurus);
+        var sourcePaid = CheckPaymentTotals.EffectivePaid(payments);
+        var targetPaid = CheckPaymentTotals.EffectivePaid(
+            (await db.Payments.AsNoTracking().Where(x => x.CheckId == target.Id).ToListAsync(cancellationToken))
+                .Where(x => !paymentIds.Contains(x.Id)));
+        target.Status = StatusAfterUnmerge(target.GrandTotalKurus, targetPaid);
+        target.Version++;
+        source.Status = StatusAfterUnmerge(source.GrandTotalKurus, sourcePaid);
+        source.MergedIntoCheckId = null;
+        source.ClosedAt = null;
+        source.Version++;
+        AddAudit(
+            db,
+            businessId,
+            approval,
+            request.CommandId,
+            "check.unmerged",
+            source.Id,
+            "Birleştirme geri alındı",
+            new
+            {
+                sourceCheckId = source.Id,
+                targetCheckId = target.Id,
+                sourceNumber = source.Number,
+                targetNumber = target.Number,
+                returnedGrandTotalKurus = source.GrandTotalKurus,
+                returnedOrderIds = orderIds,
+                returnedPaymentIds = paymentIds
+            });
+        db.OutboxEvents.Add(new OutboxEvent
+        {
+            BusinessId = businessId,
+            AggregateType = "SalesCheck",
+            AggregateId = source.Id,
+            EventType = "check.unmerged",
+            PayloadJson = JsonSerializer.Serialize(new { sourceCheckId = source.Id, targetCheckId = target.Id, grandTotalKurus = target.GrandTotalKurus })
+        });
+        try
+        {
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        catch (DbUpdateException exception)
+            when (exception.InnerException is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation })
+        {
+            // The merged check's table got a new check after the merge; it cannot open there again.
+            return TargetOccupied();
+        }
+
+        return Results.Ok(await BuildResponseAsync(source.Id, target.Id, db, cancellationToken));
+    }
+
+    /// <summary>
+    /// Moves unpaid quantities of some lines to another table: to that table's open check, or to a
+    /// new check opened on an empty table. A line moved in full keeps its row; a part of a line
+    /// becomes a new row in a copy of its order on the target. What was created is stored in the
+    /// audit row, so <see cref="UnsplitItemsAsync"/> can undo it.
+    /// </summary>
+    private static async Task<IResult> SplitItemsAsync(
+        Guid businessId,
+        Guid checkId,
+        SplitCheckItemsRequest request,
+        HttpContext context,
+        AlbetroDbContext db,
+        ActionApprovalService approvalService,
+        CancellationToken cancellationToken)
+    {
+        if ((Validate(request.CommandId, request.ExpectedSourceVersion, request.Reason) ?? ValidateSplit(request)) is { } invalid)
+        {
+            return invalid;
+        }
+
+        if (await ReadReplayTargetAsync(request.CommandId, SplitEventType, db, cancellationToken)
+            is { } replayTargetId)
+        {
+            return Results.Ok(await BuildResponseAsync(checkId, replayTargetId, db, cancellationToken));
+        }
+
+        var approval = await approvalService.AuthorizeSensitiveAsync(
+            context,
+            businessId,
+            SensitiveOperation.MergeChecks,
+            request.ApproverUserId,
+            request.ApproverPin,
+            db,
+            cancellationToken);
+        if (!approval.IsApproved)
+        {
+            return ApprovalError(approval);
+        }
+
+        var source = await db.Checks
+            .SingleOrDefaultAsync(x => x.Id == checkId && x.BusinessId == businessId, cancellationToken);
+        if (source is null)
+        {
+            return Results.NotFound();
+        }
+
+        if (source.Version != request.ExpectedSourceVersion)
+        {
+            return VersionConflict(source);
+        }
+
+        if (!ActiveStatuses.Contains(source.Status))
+        {
+            return Results.Conflict(new { error = "Yalnızca açık bir adisyonun kalemleri ayrılabilir." });
+        }
+
+        SalesCheck target;
+        var targetCreated = request.TargetCheckId is null;
+        if (request.TargetCheckId is { } targetCheckId)
+        {
+            if (targetCheckId == source.Id)
+            {
+                return Results.Conflict(new { error = "Kalemler aynı adisyona ayrılamaz." });
+            }
+
+            var existingTarget = await db.Checks
+                .SingleOrDefaultAsync(x => x.Id == targetCheckId && x.BusinessId == businessId, cancellationToken);
+            if (existingTarget is null)
+            {
+                return Results.NotFound();
+            }
+
+            if (existingTarget.Channel is not SalesChannel.Table)
+            {
+                return Results.Conflict(new { error = "Kalemler yalnız bir masanın adisyonuna ayrılabilir." });
+            }
+
+            if (existingTarget.Version != request.ExpectedTargetVersion || !ActiveStatuses.Contains(existingTarget.Status))
+            {
+                return SplitTargetConflict(existingTarget);
+            }
+
+            target = existingTarget;
+        }
+        else
+        {
+            var point = await db.ServicePoints.AsNoTracking()
+                .SingleOrDefaultAsync(x => x.Id == request.TargetServicePointId && x.BusinessId == businessId && x.IsActive, cancellationToken);
+            if (point is null)
+            {
+                return Results.ValidationProblem(new Dictionary<string, string[]> { ["TargetServicePointId"] = ["Etkin hedef masa bulunamadı."] });
+            }
+
+            if (await db.Checks.AnyAsync(x => x.ServicePointId == point.Id && ActiveStatuses.Contains(x.Status), cancellationToken))
+            {
+                return TargetOccupied();
+            }
+
+            target = new SalesCheck
+            {
+                BusinessId = businessId,
+                ServicePointId = point.Id,
+                CommandId = request.CommandId,
+                Number = await NextCheckNumberAsync(db, cancellationToken),
+                Channel = SalesChannel.Table,
+                Status = CheckStatus.Open,
+                OpenedByUserId = approval.Actor!.IsWebUser ? null : approval.Actor.UserId
+            };
+            db.Checks.Add(target);
+        }
+
+        if (await HasUnresolvedPaymentAsync(source.Id, db, cancellationToken) ||
+            (!targetCreated && await HasUnresolvedPaymentAsync(target.Id, db, cancellationToken)))
+        {
+            return Results.Conflict(new { error = "Bekleyen veya sonucu belirsiz ödeme varken kalem ayrılamaz." });
+        }
+
+        var itemIds = request.Items.Select(x => x.OrderItemId).ToList();
+        var rows = await (from item in db.OrderItems
+                          join order in db.Orders on item.OrderId equals order.Id
+                          where itemIds.Contains(item.Id) && order.CheckId == source.Id && order.Status != OrderStatus.Cancelled
+                          select new { item, order })
+            .ToDictionaryAsync(x => x.item.Id, cancellationToken);
+        if (rows.Count != itemIds.Count)
+        {
+            return Results.Conflict(new
+            {
+                error = "İşlem kaydedilmedi: seçilen kalemlerden biri bu arada adisyondan çıktı. Adisyonu yenileyip yeniden seçin.",
+                code = "check_changed",
+                checkVersion = source.Version
+            });
+        }
+
+        var sourcePayments = await db.Payments.AsNoTracking().Where(x => x.CheckId == source.Id).ToListAsync(cancellationToken);
+        var paidQuantities = await PaidItemQuantitiesAsync(sourcePayments, db, cancellationToken);
+        var plans = new List<SplitPlan>(request.Items.Count);
+        foreach (var line in request.Items)
+        {
+            var (item, order) = (rows[line.OrderItemId].item, rows[line.OrderItemId].order);
+            var paid = paidQuantities.GetValueOrDefault(item.Id);
+            // Paid units stay on the source, so only the unpaid, not voided, not comped part moves
+            // at full price; comped units move as comped.
+            var movable = item.Quantity - item.VoidedQuantity - item.CompedQuantity - paid;
+            if (line.Quantity > movable)
+            {
+                return Results.Conflict(new { error = SplitQuantityMessage(item, paid, Math.Max(0, movable)), code = SplitQuantityError, checkVersion = source.Version });
+            }
+
+            if (line.CompedQuantity > item.CompedQuantity)
+            {
+                return Results.Conflict(new { error = $"{item.ProductNameSnapshot} için en çok {Count(item.CompedQuantity)} ikram adedi ayrılabilir.", code = SplitQuantityError, checkVersion = source.Version });
+            }
+
+            var whole = paid == 0 && item.VoidedQuantity == 0
+                && line.Quantity == item.Quantity - item.CompedQuantity && line.CompedQuantity == item.CompedQuantity;
+            // Both halves are priced the way every line is, so rounding follows the same rule.
+            var moved = new OrderItem
+            {
+                UnitPriceKurus = item.UnitPriceKurus,
+                Quantity = line.Quantity + line.CompedQuantity,
+                CompedQuantity = line.CompedQuantity
+            };
+            var left = new OrderItem
+            {
+                UnitPriceKurus = item.UnitPriceKurus,
+                Quantity = item.Quantity - line.Quantity - line.CompedQuantity,
+                VoidedQuantity = item.VoidedQuantity,
+                CompedQuantity = item.CompedQuantity - line.CompedQuantity
+            };
+            plans.Add(whole
+                ? new SplitPlan(item, order, line, true, 0, item.LineTotalKurus)
+                : new SplitPlan(item, order, line, false, AdjustmentEndpoints.CalculateLineTotal(left), AdjustmentEndpoints.CalculateLineTotal(moved)));
+        }
+
+        // The source keeps its discount, so it must still cover it and what was already paid.
+        var movedKurus = plans.Sum(x => x.MovedAmount);
+        var sourceSubtotal = checked(source.SubtotalKurus - plans.Sum(x => x.Item.LineTotalKurus - x.SourceLineAfter));
+        var sourcePaid = CheckPaymentTotals.EffectivePaid(sourcePayments);
+        if (source.DiscountKurus > sourceSubtotal)
+        {
+            return CheckTotalRule($"Ayırma, adisyonun ara toplamını indirimin ({SplitMoney(source.DiscountKurus)}) altına düşürür. Önce indirimi düşürün ya da kaldırın.", source);
+        }
+
+        if (sourceSubtotal - source.DiscountKurus < sourcePaid)
+        {
+            return CheckTotalRule($"Ayırma, adisyon toplamını alınan ödemelerin ({SplitMoney(sourcePaid)}) altına düşürür. Önce ödemelerden birini geri alın.", source);
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        var nextSequence = targetCreated
+            ? 0
+            : await db.Orders.Where(x => x.CheckId == target.Id).MaxAsync(x => (int?)x.SequenceNumber, cancellationToken) ?? 0;
+        var targetOrders = new Dictionary<Guid, SalesOrder>();
+        var undoLines = new List<SplitUndoLine>(plans.Count);
+        var createdLinkIds = new List<Guid>();
+        var createdDestinationIds = new List<Guid>();
+        foreach (var plan in plans.OrderBy(x => x.Order.SequenceNumber))
+        {
+            if (!targetOrders.TryGetValue(plan.Order.Id, out var targetOrder))
+            {
+                targetOrder = new SalesOrder
+                {
+                    BusinessId = businessId,
+                    CheckId = target.Id,
+                    CommandId = Guid.CreateVersion7(),
+                    SequenceNumber = ++nextSequence,
+                    Status = plan.Order.Status,
+                    SubmittedAt = plan.Order.SubmittedAt
+                };
+                db.Orders.Add(targetOrder);
+                targetOrders[plan.Order.Id] = targetOrder;
+            }
+
+            if (plan.Whole)
+            {
+                plan.Item.OrderId = targetOrder.Id;
+                plan.Item.UpdatedAt = now;
+                undoLines.Add(new SplitUndoLine(plan.Item.Id, plan.Item.Id, plan.Order.Id, true, plan.Line.Quantity, plan.Line.CompedQuantity, plan.MovedAmount));
+                continue;
+            }
+
+            var copy = new OrderItem
+            {
+                BusinessId = businessId,
+                OrderId = targetOrder.Id,
+                ProductId = plan.Item.ProductId,
+                ProductNameSnapshot = plan.Item.ProductNameSnapshot,
+                SelectedOptionsJson = plan.Item.SelectedOptionsJson,
+                UnitPriceKurus = plan.Item.UnitPriceKurus,
+                Quantity = plan.Line.Quantity + plan.Line.CompedQuantity,
+                CompedQuantity = plan.Line.CompedQuantity,
+                TaxRateBasisPoints = plan.Item.TaxRateBasisPoints,
+                IsAccommodation = plan.Item.IsAccommodation,
+                AccommodationTaxRateBasisPoints = plan.Item.AccommodationTaxRateBasisPoints,
+                LineTotalKurus = plan.MovedAmount,
+                Note = plan.Item.Note
+            };
+            db.OrderItems.Add(copy);
+            plan.Item.Quantity -= plan.Line.Quantity + plan.Line.CompedQuantity;
+            plan.Item.CompedQuantity -= plan.Line.CompedQuantity;
+            plan.Item.LineTotalKurus = plan.SourceLineAfter;
+            plan.Item.UpdatedAt = now;
+
+            // The new row joins the kitchen tickets and printer routes of the row it came from, so
+            // the kitchen still sees the whole quantity.
+            foreach (var ticketId in await db.PreparationTicketItems.AsNoTracking()
+                         .Where(x => x.OrderItemId == plan.Item.Id).Select(x => x.PreparationTicketId).ToListAsync(cancellationToken))
+            {
+                var link = new PreparationTicketItem { BusinessId = businessId, PreparationTicketId = ticketId, OrderItemId = copy.Id };
+                db.PreparationTicketItems.Add(link);
+                createdLinkIds.Add(link.Id);
+            }
+
+            foreach (var route in await db.OrderItemPrintDestinations.AsNoTracking()
+                         .Where(x => x.OrderItemId == plan.Item.Id).ToListAsync(cancellationToken))
+            {
+                var destination = new OrderItemPrintDestination { BusinessId = businessId, OrderItemId = copy.Id, PreparationGroupId = route.PreparationGroupId, PrinterId = route.PrinterId };
+                db.OrderItemPrintDestinations.Add(destination);
+                createdDestinationIds.Add(destination.Id);
+            }
+
+            undoLines.Add(new SplitUndoLine(plan.Item.Id, copy.Id, plan.Order.Id, false, plan.Line.Quantity, plan.Line.CompedQuantity, plan.MovedAmount));
+        }
+
+        source.SubtotalKurus = sourceSubtotal;
+        source.GrandTotalKurus = sourceSubtotal - source.DiscountKurus;
+        source.Version++;
+        target.SubtotalKurus = checked(target.SubtotalKurus + movedKurus);
+        target.GrandTotalKurus = target.SubtotalKurus - target.DiscountKurus;
+        if (!targetCreated)
+        {
+            target.Version++;
+        }
+
+        AddAudit(
+            db,
+            businessId,
+            approval,
+            request.CommandId,
+            SplitEventType,
+            source.Id,
+            request.Reason,
+            new
+            {
+                sourceCheckId = source.Id,
+                targetCheckId = target.Id,
+                targetCreated,
+                sourceVersionAfter = source.Version,
+                targetVersionAfter = target.Version,
+                sourceNumber = source.Number,
+                targetNumber = target.Number,
+                sourceServicePointLabel = source.ServicePointId is { } sourcePointId
+                    ? await ServicePointLabels.LabelAsync(sourcePointId, db, cancellationToken)
+                    : null,
+                targetServicePointLabel = target.ServicePointId is { } targetPointId
+                    ? await ServicePointLabels.LabelAsync(targetPointId, db, cancellationToken)
+                    : null,
+                movedKurus,
+                lines = undoLines,
+                createdOrderIds = targetOrders.Values.Select(x => x.Id).ToArray(),
+                createdLinkIds,
+                createdDestinationIds
+            });
+        db.OutboxEvents.Add(new OutboxEvent
+        {
+            BusinessId = businessId,
+            AggregateType = "SalesCheck",
+            AggregateId = source.Id,
+            EventType = SplitEventType,
+            PayloadJson = JsonSerializer.Serialize(new { sourceCheckId = source.Id, targetCheckId = target.Id, movedKurus })
+        });
+        try
+        {
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        catch (DbUpdateConcurrencyException)
+        {
+            db.ChangeTracker.Clear();
+            var current = await db.Checks.AsNoTracking().SingleAsync(x => x.Id == checkId, cancellationToken);
+            return VersionConflict(current);
+        }
+        catch (DbUpdateException exception)
+            when (targetCreated && exception.InnerException is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation })
+        {
+            // Another terminal opened a check on the target table in between.
+            return TargetOccupied();
+        }
+
+        return Results.Ok(await BuildResponseAsync(source.Id, target.Id, db, cancellationToken));
+    }
+
+    /// <summary>
+    /// Closes an open check whose balance is zero, because everything on it was paid or was comped
+    /// or discounted away. A staying guest's room account is not closed this way.
+    /// </summary>
+    private static async Task<IResult> CloseZeroBalanceCheckAsync(
+        Guid businessId,
+        Guid checkId,
+        CloseZeroCheckRequest request,
+        AlbetroDbContext db,
+        CancellationToken cancellationToken)
+    {
+        if (request.CommandId == Guid.Empty)
+        {
+            return Results.ValidationProblem(new Dictionary<string, string[]> { ["commandId"] = ["commandId zorunludur."] });
+        }
+
+        var check = await db.Checks
+            .SingleOrDefaultAsync(x => x.Id == checkId && x.BusinessId == businessId, cancellationToken);
+        if (check is null)
+        {
+            return Results.NotFound();
+        }
+
+        var replayed = await db.AuditEvents.AsNoTracking().AnyAsync(
+            x => x.BusinessId == businessId && x.CommandId == request.CommandId && x.EventType == "check.closed",
+            cancellationToken);
+        if (replayed || check.Status is CheckStatus.Closed)
+        {
+            return Results.Ok(new CloseZeroCheckResponse(check.Id, check.Version, CheckStatus.Closed.ToString()));
+        }
+
+        if (!ActiveStatuses.Contains(check.Status))
+        {
+            return Results.Conflict(new { error = SourceConflictMessage(check) });
+        }
+
+        if (check.Channel is SalesChannel.Room &&
+            check.ReservationId is { } reservationId &&
+            await db.Reservations.AnyAsync(x => x.Id == reservationId && x.Status == ReservationStatus.CheckedIn, cancellationToken))
+        {
+            return Results.Conflict(new { error = "Konaklayan konuğun oda hesabı kapatılmaz; hesap çıkışta kapanır." });
+        }
+
+        if (await HasUnresolvedPaymentAsync(check.Id, db, cancellationToken))
+        {
+            return Results.Conflict(new { error = "Bekleyen veya sonucu belirsiz ödeme varken adisyon kapatılamaz." });
+        }
+
+        var balance = check.GrandTotalKurus - await CheckPaymentTotals.EffectivePaidAsync(check.Id, db, cancellationToken);
+        if (balance != 0)
+        {
+            return Results.Conflict(new
+            {
+                error = balance > 0
+                    ? $"Adisyon kapatılmadı: {SplitMoney(balance)} ödenmemiş tutar var. Ödemeyi alın."
+                    : "Adisyon kapatılmadı: alınan ödemeler adisyon toplamını aşıyor. Fazla ödemeyi geri alın.",
+                code = "check_total_rule",
+                checkVersion = check.Version
+            });
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        check.Status = CheckStatus.Closed;
+        check.ClosedAt = now;
+        check.Version++;
+        await CheckClosingReceipt.QueueAsync(businessId, check, db, cancellationToken);
+        db.AuditEvents.Add(new AuditEvent
+        {
+            BusinessId = businessId,
+            CommandId = request.CommandId,
+            EventType = "check.closed",
+            EntityType = "SalesCheck",
+            EntityId = check.Id,
+            Reason = string.IsNullOrWhiteSpace(request.Reason) ? null : request.Reason.Trim(),
+            DataJson = JsonSerializer.Serialize(new { closedAt = now, totalPaidKurus = check.GrandTotalKurus, zeroBalance = true })
+        });
+        db.OutboxEvents.Add(new OutboxEvent
+        {
+            BusinessId = businessId,
+            AggregateType = "SalesCheck",
+            AggregateId = check.Id,
+            EventType = "check.closed",
+            PayloadJson = JsonSerializer.Serialize(new { checkId = check.Id, closedAt = now })
+        });
+        try
+        {
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        catch (DbUpdateConcurrencyException)
+        {
+            db.ChangeTracker.Clear();
+            var current = await db.Checks.AsNoTracking().SingleAsync(x => x.Id == checkId, cancellationToken);
+            return VersionConflict(current);
+        }
+
+        return Results.Ok(new CloseZeroCheckResponse(check.Id, check.Version, check.Status.ToString()));
+    }
+
+    private static IResult TargetOccupied() =>
+        Results.Conflict(new
+        {
+            error = "Hedef masada açık adisyon var; adisyonları birleştirin ya da başka bir masa seçin.",
+            code = TargetOccupiedError
+        });
+
     private static async Task<Dictionary<Guid, decimal>> PaidItemQuantitiesAsync(
         IReadOnlyList<Payment> payments,
         AlbetroDbContext db,
@@ -895,8 +1624,8 @@ public static partial class CheckManagementEndpoints
         db.AuditEvents.Add(new AuditEvent
         {
             BusinessId = businessId,
-            ActorUserId = approval.Actor.UserId,
-            ApproverUserId = approval.Approver.Id,
+            ActorUserId = approval.Actor!.UserId,
+            ApproverUserId = approval.Approver!.Id,
             CommandId = commandId,
             EventType = eventType,
             EntityType = "SalesCheck",

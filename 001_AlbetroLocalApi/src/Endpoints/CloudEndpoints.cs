@@ -261,7 +261,7 @@ public static class CloudEndpoints
 
         try
         {
-            var result = await summaries.SendAsync(businessId, force: true, cancellationToken);
+            var result = await summaries.SendAsync(businessId, requestedNow: true, cancellationToken);
             // Yeni paket hazır: arka plan göndericiyi hemen uyandır.
             summaryState.WakeWorker();
             return Results.Ok(result);

@@ -64,7 +64,7 @@ public static class EDocumentEndpoints
             ? await db.EDocumentRequests.AsNoTracking()
                 .Where(x => x.BusinessId == businessId && x.CheckId != null
                     && (x.Status == EDocumentRequestStatus.Waiting
-                        || x.Status == EDocumentRequestStatus.Unanswered
+                        || x.Status == EDocumentRequestStatus.Queued
                         || x.Status == EDocumentRequestStatus.Rejected))
                 .GroupBy(x => x.Status)
                 .Select(x => new { Status = x.Key, Count = x.Count() })
@@ -200,7 +200,7 @@ public static class EDocumentEndpoints
         var existing = await db.EDocumentRequests.SingleOrDefaultAsync(x => x.CheckId == checkId, cancellationToken);
         // Once a request is issued or queued at the centre, it is frozen. Every other status,
         // including Rejected and Cancelled, may be overwritten.
-        if (existing is { Status: EDocumentRequestStatus.Issued or EDocumentRequestStatus.Unanswered })
+        if (existing is { Status: EDocumentRequestStatus.Issued or EDocumentRequestStatus.Queued })
             return Results.Conflict(new
             {
                 error = existing.Status == EDocumentRequestStatus.Issued
@@ -259,7 +259,7 @@ public static class EDocumentEndpoints
         // İstek yoksa tekrar basınca hata yerine sessizce geç.
         if (request is null) return Results.NoContent();
         // Faturası kesilmiş ya da merkezde sıradaki istek kaldırılamaz.
-        if (request.Status is EDocumentRequestStatus.Issued or EDocumentRequestStatus.Unanswered)
+        if (request.Status is EDocumentRequestStatus.Issued or EDocumentRequestStatus.Queued)
             return Results.Conflict(new
             {
                 error = request.Status == EDocumentRequestStatus.Issued
@@ -293,6 +293,8 @@ public static class EDocumentEndpoints
         // The service returns the updated request. Its rules decide whether sending is allowed in
         // the current status.
         var request = await service.SendAsync(id.Value, DateTimeOffset.UtcNow, true, cancellationToken);
+        if (request is null)
+            return Results.NotFound(new { error = "Bu adisyon için fatura istenmemiş.", code = "e_document_request_not_found" });
         var check = await db.Checks.AsNoTracking().SingleAsync(x => x.Id == checkId, cancellationToken);
         return Results.Ok(Response(request, check, true, await RefundedTotalAsync(check.Id, db, cancellationToken)));
     }
@@ -482,7 +484,7 @@ public static class EDocumentEndpoints
     /// Example: name "Ali" and family name "Kaya" give "Ali Kaya". A company has no family name, so
     /// the name is used alone.
     /// </summary>
-    internal static string? BuyerDisplayName(EDocumentRequest request) =>
+    internal static string BuyerDisplayName(EDocumentRequest request) =>
         request.BuyerFamilyName is null ? request.BuyerName : request.BuyerName + " " + request.BuyerFamilyName;
 
     internal static CheckEDocumentResponse Summary(EDocumentRequest request) =>
@@ -497,7 +499,7 @@ public static class EDocumentEndpoints
         new(request.Id, check.Id, check.Number, check.Status, check.GrandTotalKurus, check.ClosedAt,
             request.Status, BuyerDisplayName(request), request.BuyerMaskedTaxId, request.BuyerMaskedTaxId.Length == 10,
             request.BuyerIsEInvoiceUser, request.Kind, request.Number, request.Message, request.Attempts,
-            request.Status is EDocumentRequestStatus.Waiting or EDocumentRequestStatus.Unanswered ? request.NextAttemptAt : null,
+            request.Status is EDocumentRequestStatus.Waiting or EDocumentRequestStatus.Queued ? request.NextAttemptAt : null,
             request.RequestedBy, request.CreatedAt, request.IssuedAt,
             withBuyer ? BuyerDetails(request) : null, refundedKurus);
 

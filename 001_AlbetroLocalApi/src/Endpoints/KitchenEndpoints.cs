@@ -88,9 +88,10 @@ public static class KitchenEndpoints
                     && (allowedStatuses.Contains(item.Status)
                         || (item.Status == PreparationTicketStatus.Served
                             && item.ServedAt >= closedFrom
-                            && db.Checks.Any(check => check.Id == item.OrderId
-                                && check.Status == CheckStatus.Closed
-                                && check.ClosedAt >= closedFrom))
+                            && db.Orders.Any(order => order.Id == item.OrderId
+                                && db.Checks.Any(check => check.Id == order.CheckId
+                                    && check.Status == CheckStatus.Closed
+                                    && check.ClosedAt >= closedFrom)))
                         || (includeCancelled == true
                             && item.Status == PreparationTicketStatus.Cancelled
                             && item.CancelledAt >= DateTimeOffset.UtcNow.AddMinutes(-CancelledTicketMinutes))))
@@ -186,7 +187,6 @@ public static class KitchenEndpoints
                         && db.Orders.Any(other2 => other2.BusinessId == businessId
                             && other2.Status != OrderStatus.Cancelled
                             && other2.Status != OrderStatus.Completed
-                            && other2.Status != OrderStatus.PaymentPending
                             && db.Checks.Any(otherCheck => otherCheck.Id == other.CheckId
                                 && otherCheck.BusinessId == businessId
                                 && otherCheck.Status != CheckStatus.Closed
@@ -597,7 +597,7 @@ public static class KitchenEndpoints
             check.Status is CheckStatus.Closed ? check.ClosedAt : null);
     }
 
-    private static string OptionSummary(string selectedOptionsJson)
+    private static string? OptionSummary(string selectedOptionsJson)
         => CafeEndpoints.OptionSummary(selectedOptionsJson);
 
     private static string StatusLabel(PreparationTicketStatus status)

@@ -93,16 +93,16 @@ public static partial class PaymentEndpoints
             .Where(x => x.Status is PaymentStatus.Succeeded or PaymentStatus.ReversalPending)
             .Where(x => !reversedPaymentIds.Contains(x.Id))
             .Sum(x => x.AmountKurus);
-        // Any unfinished payment (pending, pending withdrawal, pending refund) is handed to the
-        // rules so the bill cannot be closed on top of it.
-        var hasActivePayment = allPayments.Any(x => x.Status is PaymentStatus.Pending or PaymentStatus.PendingWithdrawal or PaymentStatus.PendingRefund);
+        // Any unfinished payment (pending or with an unknown outcome) is handed to the rules so the
+        // bill cannot be closed on top of it.
+        var hasActivePayment = allPayments.Any(x => x.Status is PaymentStatus.Pending or PaymentStatus.OutcomeUnknown);
 
         var decision = CashPaymentRules.EvaluateAndClose(check.GrandTotalKurus, paidKurus, hasActivePayment, request.TenderedAmountKurus);
         if (!decision.Accepted)
         {
             return Results.ValidationProblem(new Dictionary<string, string[]>
             {
-                ["TenderedAmountKurus"] = [decision.Error]
+                ["TenderedAmountKurus"] = [decision.Error!]
             });
         }
 
@@ -110,7 +110,7 @@ public static partial class PaymentEndpoints
         // bağlanır; kapalı kasaya düşmek yerine ödeme reddedilir.
         var shiftResult = await cashShiftService.ResolveForCashOperationAsync(
             context, businessId, db, cancellationToken,
-            forceStaffName: approval.Actor.Role == UserRole.Waiter);
+            forceStaffName: approval.Actor!.Role == UserRole.Waiter);
         if (!shiftResult.IsAllowed)
             return Results.Json(new { error = shiftResult.ErrorMessage }, statusCode: shiftResult.ErrorStatus);
 
@@ -200,6 +200,184 @@ public static partial class PaymentEndpoints
         // payment.
         return Results.Created($"/api/v1/businesses/{businessId}/checks/{checkId}",
             new CashPaymentAndCloseResponse(payment.Id, check.Id, check.Version, check.Status, payment.AmountKurus, payment.TenderedAmountKurus, payment.ChangeAmountKurus, now));
+    }
+
+    /// <summary>
+    /// Records one cash or card payment taken outside an integrated device. A payment that covers
+    /// the remaining balance closes the check; a smaller one leaves it PartiallyPaid.
+    /// </summary>
+    private static async Task<IResult> CreatePaymentAsync(
+        Guid businessId,
+        Guid checkId,
+        CreatePaymentRequest request,
+        HttpContext context,
+        AlbetroDbContext db,
+        CashShiftService cashShiftService,
+        ActionApprovalService approvalService,
+        CancellationToken cancellationToken)
+    {
+        var errors = new Dictionary<string, string[]>();
+        if (request.CommandId == Guid.Empty) errors["CommandId"] = ["commandId zorunludur."];
+        if (request.ExpectedCheckVersion < 1) errors["ExpectedCheckVersion"] = ["Adisyon sürümü geçersizdir."];
+        // Bank transfers, deposits and the integrated card devices have their own routes.
+        if (request.Method is not (PaymentMethod.Cash or PaymentMethod.Card))
+            errors["Method"] = ["Bu uç nokta yalnızca nakit ve kart ödemesi içindir."];
+        if (request.AmountKurus <= 0) errors["AmountKurus"] = ["Ödeme tutarı sıfırdan büyük olmalıdır."];
+        if (request.TipKurus < 0) errors["TipKurus"] = ["Bahşiş negatif olamaz."];
+        // Cash may be tendered above amount plus tip and the excess is change; a card is charged
+        // exactly. For example, 20000 tendered against 17500 gives 2500 in change.
+        var charged = request.AmountKurus + request.TipKurus;
+        if (request.Method == PaymentMethod.Cash ? request.TenderedAmountKurus < charged : request.TenderedAmountKurus != charged)
+            errors["TenderedAmountKurus"] = [request.Method == PaymentMethod.Cash
+                ? "Alınan nakit ödeme tutarından az olamaz."
+                : "Kart ödemesinde alınan ve ödeme tutarı aynı olmalıdır."];
+        if (string.IsNullOrWhiteSpace(request.ActorLabel) || request.ActorLabel.Trim().Length > 120)
+            errors["ActorLabel"] = ["İşlemi yapan adı 1-120 karakter olmalıdır."];
+        if (request.ExternalReference?.Trim().Length > 160)
+            errors["ExternalReference"] = ["Referans en fazla 160 karakter olabilir."];
+        if (errors.Count > 0)
+            return Results.ValidationProblem(errors);
+
+        // A retry is answered from the stored row before approval, as on the cash-and-close path.
+        var replay = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+        if (replay is not null)
+        {
+            return replay.BusinessId == businessId && replay.CheckId == checkId
+                ? Results.Ok(await BuildGeneralResponseAsync(replay, db, cancellationToken))
+                : Results.Conflict(new { error = "commandId daha önce farklı bir ödeme için kullanılmış." });
+        }
+
+        var approval = await approvalService.AuthorizePaymentAsync(
+            context, businessId, request.ApproverUserId, request.ApproverPin, db, cancellationToken);
+        if (!approval.IsApproved)
+            return ApprovalError(approval);
+
+        var check = await db.Checks.SingleOrDefaultAsync(x => x.Id == checkId && x.BusinessId == businessId, cancellationToken);
+        if (check is null) return Results.NotFound();
+        if (check.Status is not (CheckStatus.Open or CheckStatus.PartiallyPaid))
+            return await NotPayableConflictAsync(check, request.Method, db, cancellationToken);
+
+        if (check.Version != request.ExpectedCheckVersion)
+        {
+            var livePaid = await EffectivePaidTotalAsync(checkId, db, cancellationToken);
+            return Results.Conflict(new
+            {
+                error = VersionConflictMessage(check.GrandTotalKurus, livePaid, request.Method),
+                version = check.Version
+            });
+        }
+
+        var depositAck = await RoomDeposits.ApplyBeforePaymentAsync(check, request.Method, db, cancellationToken);
+        if (depositAck is not null)
+            return depositAck;
+
+        // A kapora drawn just above is still unsaved, so the tracked payments are counted too.
+        var payments = await db.Payments.AsNoTracking().Where(x => x.CheckId == checkId).ToListAsync(cancellationToken);
+        var paidKurus = CheckPaymentTotals.EffectivePaid(payments.Concat(db.Payments.Local.Where(x => x.CheckId == checkId)));
+        var dueKurus = check.GrandTotalKurus - paidKurus;
+        if (request.AmountKurus > dueKurus)
+        {
+            return Results.ValidationProblem(new Dictionary<string, string[]>
+            {
+                ["AmountKurus"] = [$"Ödeme tutarı kalan bakiyeyi ({(Math.Max(0, dueKurus) / 100m).ToString("N2", CultureInfo.GetCultureInfo("tr-TR"))} ₺) aşamaz."]
+            });
+        }
+
+        var resolved = await ResolveAllocationsAsync(
+            businessId, checkId, request.AmountKurus, request.ItemAllocations, db, cancellationToken);
+        if (resolved.Error is not null)
+        {
+            return Results.ValidationProblem(new Dictionary<string, string[]>
+            {
+                ["ItemAllocations"] = [resolved.Error]
+            });
+        }
+
+        // Only cash lands in a cash shift; a closed till refuses the payment instead.
+        CashShift? shift = null;
+        if (request.Method == PaymentMethod.Cash)
+        {
+            var shiftResult = await cashShiftService.ResolveForCashOperationAsync(
+                context, businessId, db, cancellationToken,
+                forceStaffName: approval.Actor!.Role == UserRole.Waiter);
+            if (!shiftResult.IsAllowed)
+                return Results.Json(new { error = shiftResult.ErrorMessage }, statusCode: shiftResult.ErrorStatus);
+            shift = shiftResult.Shift;
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        var payment = new Payment
+        {
+            BusinessId = businessId,
+            CheckId = checkId,
+            CommandId = request.CommandId,
+            CashShiftId = shift?.Id,
+            Method = request.Method,
+            Status = PaymentStatus.Succeeded,
+            AmountKurus = request.AmountKurus,
+            TenderedAmountKurus = request.TenderedAmountKurus,
+            ChangeAmountKurus = request.TenderedAmountKurus - charged,
+            TipKurus = request.TipKurus,
+            ExternalReference = string.IsNullOrWhiteSpace(request.ExternalReference) ? null : request.ExternalReference.Trim(),
+            StartedAt = now,
+            CompletedAt = now
+        };
+        db.Payments.Add(payment);
+        foreach (var allocation in resolved.Allocations)
+        {
+            allocation.PaymentId = payment.Id;
+            db.PaymentItemAllocations.Add(allocation);
+        }
+
+        var closes = request.AmountKurus == dueKurus;
+        check.Status = closes ? CheckStatus.Closed : CheckStatus.PartiallyPaid;
+        check.ClosedAt = closes ? now : null;
+        check.Version++;
+        if (closes)
+            await CheckClosingReceipt.QueueAsync(businessId, check, db, cancellationToken);
+
+        AddAudit(db, businessId, request.CommandId, "payment.succeeded", nameof(Payment), payment.Id,
+            new { checkId, method = payment.Method, amountKurus = payment.AmountKurus, tenderedAmountKurus = payment.TenderedAmountKurus, changeAmountKurus = payment.ChangeAmountKurus, tipKurus = payment.TipKurus, actorLabel = request.ActorLabel.Trim() }, approval);
+        db.OutboxEvents.Add(new OutboxEvent
+        {
+            BusinessId = businessId,
+            AggregateType = nameof(Payment),
+            AggregateId = payment.Id,
+            EventType = "payment.succeeded",
+            PayloadJson = JsonSerializer.Serialize(new { payment.Id, checkId, payment.Method, payment.AmountKurus })
+        });
+        if (closes)
+        {
+            AddAudit(db, businessId, request.CommandId, "check.closed", nameof(SalesCheck), check.Id,
+                new { paymentId = payment.Id, closedAt = now, totalPaidKurus = check.GrandTotalKurus, actorLabel = request.ActorLabel.Trim() }, approval);
+            db.OutboxEvents.Add(new OutboxEvent
+            {
+                BusinessId = businessId,
+                AggregateType = nameof(SalesCheck),
+                AggregateId = check.Id,
+                EventType = "check.closed",
+                PayloadJson = JsonSerializer.Serialize(new { checkId = check.Id, paymentId = payment.Id, closedAt = now })
+            });
+        }
+
+        try
+        {
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        catch (DbUpdateException e) when (e is DbUpdateConcurrencyException
+            || e.InnerException is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation })
+        {
+            // As on the cash-and-close path: a parallel request with the same command won, or the
+            // check changed underneath and the client must look again.
+            db.ChangeTracker.Clear();
+            var winning = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+            return winning is not null
+                ? Results.Ok(await BuildGeneralResponseAsync(winning, db, cancellationToken))
+                : Results.Conflict(new { error = "Ödeme kaydedilmedi: adisyon bu arada değişti. Tutarı kontrol edip yeniden deneyin." });
+        }
+
+        return Results.Created($"/api/v1/businesses/{businessId}/checks/{checkId}",
+            await BuildGeneralResponseAsync(payment, db, cancellationToken));
     }
 
     private static async Task<CashPaymentAndCloseResponse> BuildResponseAsync(
@@ -355,7 +533,102 @@ public static partial class PaymentEndpoints
     private static IResult ApprovalError(ApprovalOutcome approval)
         => Results.Json(new { error = approval.ErrorMessage }, statusCode: approval.ErrorStatus);
 
-    private sealed partial record AllocationResolution(
+    /// <summary>
+    /// Turns the requested item shares of a payment into allocation rows. An empty request gives an
+    /// empty list; otherwise every item must be on this check, no item may take more than its
+    /// unvoided, uncomped quantity not yet paid, and the rounded shares must add up to the payment.
+    /// </summary>
+    internal static async Task<AllocationResolution> ResolveAllocationsAsync(
+        Guid businessId,
+        Guid checkId,
+        long amountKurus,
+        IReadOnlyList<PaymentItemAllocationRequest>? requests,
+        AlbetroDbContext db,
+        CancellationToken cancellationToken)
+    {
+        if (requests is null || requests.Count == 0)
+            return new AllocationResolution([], null);
+
+        if (requests.Any(x => x.OrderItemId == Guid.Empty || x.Quantity <= 0))
+            return new AllocationResolution([], "Ürün payı geçersiz: her satırda ürün ve sıfırdan büyük miktar olmalıdır.");
+
+        // Repeated lines for the same item are merged, e.g. two requests of 1 unit each become 2
+        // units.
+        var requested = requests
+            .GroupBy(x => x.OrderItemId)
+            .ToDictionary(x => x.Key, x => x.Sum(value => value.Quantity));
+        var itemIds = requested.Keys.ToArray();
+
+        var items = await (
+                from item in db.OrderItems.AsNoTracking()
+                join order in db.Orders.AsNoTracking() on item.OrderId equals order.Id
+                where item.BusinessId == businessId && order.CheckId == checkId && itemIds.Contains(item.Id)
+                select item)
+            .ToListAsync(cancellationToken);
+        // Every requested item must belong to this business and check, or the whole request fails.
+        if (items.Count != itemIds.Length)
+            return new AllocationResolution([], "Seçilen ürünlerden biri bu adisyonda yok; adisyonu yenileyin.");
+
+        // Units already paid through allocations of effective, not reversed payments reduce what
+        // can still be allocated for each item.
+        var payments = await db.Payments.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.CheckId == checkId)
+            .ToListAsync(cancellationToken);
+        var reversedIds = payments
+            .Where(x => x.Status == PaymentStatus.Reversed &&
+                        x.ErrorCode == "PAYMENT_REVERSAL" &&
+                        x.ReversalOfPaymentId != null)
+            .Select(x => x.ReversalOfPaymentId!.Value)
+            .ToHashSet();
+        var effectiveIds = payments
+            .Where(x => x.Status is PaymentStatus.Succeeded or PaymentStatus.ReversalPending && !reversedIds.Contains(x.Id))
+            .Select(x => x.Id)
+            .ToList();
+        var allocated = (await db.PaymentItemAllocations.AsNoTracking()
+                .Where(x => effectiveIds.Contains(x.PaymentId))
+                .ToListAsync(cancellationToken))
+            .GroupBy(x => x.OrderItemId)
+            .ToDictionary(x => x.Key, x => x.Sum(value => value.Quantity));
+
+        var allocations = new List<(OrderItem Item, decimal Quantity, decimal AmountKurus)>();
+        foreach (var item in items)
+        {
+            var quantity = requested[item.Id];
+            var effective = item.Quantity - item.VoidedQuantity - item.CompedQuantity;
+            var remaining = effective - allocated.GetValueOrDefault(item.Id, decimal.Zero);
+            // Each item may take at most its unvoided, uncomped quantity minus what is already
+            // allocated.
+            if (remaining <= decimal.Zero)
+                return new AllocationResolution([], $"{item.ProductNameSnapshot} için ödenecek adet kalmadı.");
+            if (quantity > remaining)
+                return new AllocationResolution([], $"{item.ProductNameSnapshot} için en çok {remaining.ToString("0.###", CultureInfo.GetCultureInfo("tr-TR"))} adet ödenebilir.");
+
+            // Each allocation is priced by its share of the line total, which already leaves voided
+            // and comped units out, e.g. 9000 for 3 units gives 6000 for 2 units.
+            allocations.Add((
+                item,
+                quantity,
+                Math.Round(item.LineTotalKurus * quantity / effective, MidpointRounding.AwayFromZero)));
+        }
+
+        // The rounded allocation amounts must add up exactly to the payment amount, or the request
+        // is refused.
+        if (allocations.Sum(x => x.AmountKurus) != amountKurus)
+            return new AllocationResolution([], "Seçilen ürünlerin tutarı ödeme tutarıyla aynı olmalıdır.");
+
+        return new AllocationResolution(allocations
+            .Select(x => new PaymentItemAllocation
+            {
+                BusinessId = businessId,
+                PaymentId = Guid.Empty,
+                OrderItemId = x.Item.Id,
+                Quantity = x.Quantity,
+                AmountKurus = (long)x.AmountKurus
+            })
+            .ToArray(), null);
+    }
+
+    internal sealed partial record AllocationResolution(
         IReadOnlyList<PaymentItemAllocation> Allocations,
         string? Error);
 }

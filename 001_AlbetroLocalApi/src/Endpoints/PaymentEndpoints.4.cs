@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
+using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
@@ -9,15 +10,15 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static partial class PaymentEndpoints
 {
-    private static async Task<IResult> CreateBekoX30PaymentAsync(
+    private static async Task<IResult> CreateBekoX30CardPaymentAsync(
         HttpContext context,
         Guid businessId,
         Guid checkId,
         CreatePaymentRequest request,
-        AppDbContext db,
-        ApprovalService approvalService,
+        AlbetroDbContext db,
+        ActionApprovalService approvalService,
         LicenseService licenseService,
-        BekoX30Client bekoX30,
+        IBekoX30Service bekoX30,
         CancellationToken cancellationToken)
     {
         var errors = new Dictionary<string, string[]>();
@@ -151,14 +152,14 @@ public static partial class PaymentEndpoints
         // At most one pending e-document request with a buyer tax id may exist for the check;
         // SingleOrDefaultAsync throws if there are more.
         var infoReceipt = await db.EDocumentRequests.AsNoTracking()
-            .Where(x => x.CheckId == checkId && x.Status == EDocumentRequestStatus.Pending && x.BuyerTaxId != null)
-            .Select(x => new BekoX30InfoReceipt(x.BuyerIsEInvoiceUser == true, x.BuyerTaxId, "FSD"))
+            .Where(x => x.CheckId == checkId && x.Status == EDocumentRequestStatus.Waiting && x.BuyerTaxId != null)
+            .Select(x => new BekoX30InfoReceipt(x.BuyerIsEInvoiceUser == true, x.BuyerTaxId!, "FSD"))
             .SingleOrDefaultAsync(cancellationToken);
 
         // The basket id goes into the pending payment's external reference, so a basket whose
         // outcome is unknown can be matched later.
         var basketId = Guid.CreateVersion7().ToString();
-        BekoX30Basket basket;
+        string basket;
         try
         {
             basket = BekoX30BasketBuilder.Build(

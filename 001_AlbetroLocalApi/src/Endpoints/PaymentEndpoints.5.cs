@@ -2,8 +2,8 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
+using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Infrastructure;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
 
@@ -16,13 +16,13 @@ public static partial class PaymentEndpoints
     /// Reversed, reopening the bill and writing audit and outbox records in one SaveChangesAsync.
     /// Any rejection returns before anything is added to the context, so nothing is persisted.
     /// </summary>
-    public static async Task<IResult> ReverseAsync(
+    public static async Task<IResult> ReversePaymentAsync(
         Guid paymentId,
         ReversePaymentRequest request,
         Guid businessId,
         HttpContext context,
-        AppDb db,
-        ApprovalService approvalService,
+        AlbetroDbContext db,
+        ActionApprovalService approvalService,
         CashShiftService cashShiftService,
         CancellationToken cancellationToken)
     {
@@ -82,7 +82,7 @@ public static partial class PaymentEndpoints
         // which would leave two live bills at one table.
         if (check.ServicePointId is { } servicePointId &&
             check.Status == CheckStatus.Closed &&
-            await db.Checks.AnyAsync(x => x.Id != check.Id && x.BusinessId == businessId && x.ServicePointId == servicePointId && (x.Status == CheckStatus.Open || x.Status == CheckStatus.HeldByCashier || x.Status == CheckStatus.Partial || x.Status == CheckStatus.HeldForMobilePayment), cancellationToken))
+            await db.Checks.AnyAsync(x => x.Id != check.Id && x.BusinessId == businessId && x.ServicePointId == servicePointId && (x.Status == CheckStatus.Open || x.Status == CheckStatus.PartiallyPaid || x.Status == CheckStatus.PaymentPending), cancellationToken))
             return Results.Conflict(new { message = "Masada yeni bir adisyon açık olduğu için eski ödeme geri alınamaz." });
 
         // Only cash payments need an open cash shift; other methods keep the original payment's
@@ -135,10 +135,10 @@ public static partial class PaymentEndpoints
             .Where(x => earlierReversedIds.Contains(x.Id))
             .SumAsync(x => (long?)x.AmountKurus, cancellationToken) ?? 0;
         // Both values are floored at zero; with nothing left paid the bill goes back to Open,
-        // otherwise Partial.
+        // otherwise PartiallyPaid.
         var paidAmount = Math.Max(0, paid - earlierReversedAmount);
         var remaining = Math.Max(0, check.GrandTotalKurus - paidAmount);
-        check.Status = paidAmount == 0 ? CheckStatus.Open : CheckStatus.Partial;
+        check.Status = paidAmount == 0 ? CheckStatus.Open : CheckStatus.PartiallyPaid;
         // Keeps the first close time across repeated reopen and close cycles before clearing
         // ClosedAt.
         check.FirstClosedAt ??= check.ClosedAt;

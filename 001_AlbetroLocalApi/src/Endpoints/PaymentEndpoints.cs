@@ -237,7 +237,7 @@ public static partial class PaymentEndpoints
         // attempt blocks new attempts until it is resolved.
         if (check.Status != CheckStatus.Open && check.Status != CheckStatus.PartiallyPaid)
         {
-            return await NotPayableConflictAsync(check, PaymentMethod.Card, db, cancellationToken, allowBeko: true);
+            return await NotPayableConflictAsync(check, PaymentMethod.Card, db, cancellationToken, integratedDevice: true);
         }
 
         // Optimistic concurrency: the caller must have seen the current check version. The
@@ -248,7 +248,7 @@ public static partial class PaymentEndpoints
             var livePaid = await EffectivePaidTotalAsync(checkId, db, cancellationToken);
             return TypedResults.Conflict(new
             {
-                error = VersionConflictMessage(liveTotal, livePaid, PaymentMethod.Card, allowBeko: true),
+                error = VersionConflictMessage(liveTotal, livePaid, PaymentMethod.Card, integratedDevice: true),
                 currentVersion = check.Version
             });
         }

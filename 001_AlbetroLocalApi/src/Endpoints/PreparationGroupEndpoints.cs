@@ -51,7 +51,7 @@ public static class PreparationGroupEndpoints
 
         if (!await db.Businesses.AnyAsync(x => x.Id == businessId && x.IsActive, cancellationToken))
             return Results.NotFound();
-        var normalizedName = request.Name.Trim();
+        var normalizedName = request.Name!.Trim();
         if (await GroupNameTakenAsync(db, businessId, normalizedName, null, cancellationToken) is { } nameConflict)
             return nameConflict;
 
@@ -111,7 +111,7 @@ public static class PreparationGroupEndpoints
             cancellationToken);
         if (group is null) return Results.NotFound();
 
-        var normalizedName = request.Name.Trim();
+        var normalizedName = request.Name!.Trim();
         if (await GroupNameTakenAsync(db, businessId, normalizedName, groupId, cancellationToken) is { } nameConflict)
             return nameConflict;
 

@@ -16,8 +16,8 @@ public static partial class PrinterEndpoints
     private const string AllItemsVoidedSummary = "Bütün ürünleri sonradan iptal edildi";
     private static readonly ReceiptItem[] SampleItems =
     [
-        new("Örnek ürün", 2, 4_500, 9_000),
-        new("Örnek içecek", 1, 3_000, 3_000)
+        new("Örnek ürün", 2, 4_500, 9_000, null),
+        new("Örnek içecek", 1, 3_000, 3_000, null)
     ];
 
     public static IEndpointRouteBuilder MapPrinterEndpoints(this IEndpointRouteBuilder routes)
@@ -52,6 +52,20 @@ public static partial class PrinterEndpoints
             // gets a generic hint. Both map to 503.
             return Results.Problem(ex is PrinterSpoolException spool ? $"Windows hata kodu: {spool.NativeErrorCode}" : "Windows yazdırma hizmetini kontrol edin.", statusCode: StatusCodes.Status503ServiceUnavailable, title: "Windows yazıcıları listelenemedi.");
         }
+    }
+
+    private static async Task<IResult> GetAssignmentsAsync(Guid businessId, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        if (!await db.Businesses.AnyAsync(x => x.Id == businessId && x.IsActive, cancellationToken)) return Results.NotFound();
+        var assignmentIds = await db.PrinterRoleAssignments.AsNoTracking()
+            .Where(x => x.BusinessId == businessId)
+            .OrderBy(x => x.Role)
+            .Select(x => x.Id)
+            .ToListAsync(cancellationToken);
+        var responses = new List<PrinterAssignmentResponse>(assignmentIds.Count);
+        foreach (var assignmentId in assignmentIds)
+            responses.Add(await BuildAssignmentResponseAsync(assignmentId, db, cancellationToken));
+        return Results.Ok(responses);
     }
 
     private static async Task<IResult> AssignRoleAsync(Guid businessId, AssignPrinterRoleRequest request, AlbetroDbContext db, PrinterDiscoveryService discovery, CancellationToken cancellationToken)
@@ -341,11 +355,53 @@ public static partial class PrinterEndpoints
         return job is null ? Results.NotFound() : Results.Ok(ToPrintJobResponse(job));
     }
 
+    /// <summary>
+    /// Lists the jobs that failed for good, newest first: the ones reprint or dismiss take off the
+    /// list. Test pages are left out; they are sent again by reselecting the printer role.
+    /// </summary>
+    private static async Task<IResult> GetFailedPrintJobsAsync(Guid businessId, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        var jobs = await db.PrintJobs.AsNoTracking()
+            .Where(x => x.BusinessId == businessId && x.Status == PrintJobStatus.Failed && x.Type != PrintJobType.TestPage)
+            .OrderByDescending(x => x.CreatedAt)
+            .ToListAsync(cancellationToken);
+        var printerIds = jobs.Select(x => x.PrinterId).Distinct().ToArray();
+        var printerNames = await db.Printers.AsNoTracking()
+            .Where(x => printerIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.WindowsName, cancellationToken);
+
+        var responses = new List<FailedPrintJobResponse>(jobs.Count);
+        foreach (var job in jobs)
+        {
+            var payload = JsonSerializer.Deserialize<ReceiptPayload>(job.PayloadJson, ReceiptSerialization.Options);
+            // A kitchen ticket is described by its order's current lines, the ones a reprint would
+            // send; an empty list means every line was voided after the ticket failed.
+            var current = await CurrentKitchenItemsAsync(db, job, cancellationToken);
+            var items = current ?? payload?.Items ?? [];
+            var allVoided = current is { Count: 0 };
+            responses.Add(new FailedPrintJobResponse(
+                job.Id,
+                job.Type,
+                printerNames.GetValueOrDefault(job.PrinterId) ?? string.Empty,
+                payload?.ServicePointName,
+                payload is { CheckNumber: > 0 } ? payload.CheckNumber : null,
+                allVoided
+                    ? AllItemsVoidedSummary
+                    : items.Count == 0 ? null : string.Join(", ", items.Select(x => $"{x.Quantity.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} x {x.Name}")),
+                job.ErrorCode,
+                allVoided || items.Any(x => x.VoidedQuantity > 0),
+                job.CreatedAt,
+                allVoided));
+        }
+
+        return Results.Ok(responses);
+    }
+
     private static async Task<IReadOnlyList<ReceiptItem>?> CurrentKitchenItemsAsync(AlbetroDbContext db, PrintJob job, CancellationToken cancellationToken)
     {
         // Null means "keep the stored payload". That happens for non-kitchen jobs, jobs without an
         // order, and printers that no remaining destination row points at.
-        if (job.Type != PrintJobType.KitchenTicket || job.SalesOrderId is not { } orderId) return null;
+        if (job.Type != PrintJobType.KitchenOrder || job.SalesOrderId is not { } orderId) return null;
         var items = await db.OrderItems.AsNoTracking()
             .Where(x => x.OrderId == orderId && db.OrderItemPrintDestinations
                 .Any(d => d.OrderItemId == x.Id && d.PrinterId == job.PrinterId))
@@ -389,7 +445,7 @@ public static partial class PrinterEndpoints
 
         job.Status = PrintJobStatus.Cancelled;
         var printerName = await db.Printers.AsNoTracking().Where(x => x.Id == job.PrinterId).Select(x => x.WindowsName).SingleOrDefaultAsync(cancellationToken);
-        AddAudit(db, businessId, request.CommandId, "print_job.failure_dismissed", nameof(PrintJob), job.Id, request.ActorLabel,
+        AddAudit(db, businessId, request.CommandId, "print_job.failure_dismissed", nameof(PrintJob), job.Id, request.ActorLabel!,
             new { Type = job.Type.ToString(), printerName, job.ErrorCode });
         await db.SaveChangesAsync(cancellationToken);
         return Results.NoContent();
@@ -417,7 +473,7 @@ public static partial class PrinterEndpoints
 
         // Only failed kitchen tickets tied to an order are re-routed through current station
         // printers.
-        if (original.Status == PrintJobStatus.Failed && original.Type == PrintJobType.KitchenTicket && original.SalesOrderId is { } orderId)
+        if (original.Status == PrintJobStatus.Failed && original.Type == PrintJobType.KitchenOrder && original.SalesOrderId is { } orderId)
         {
             // Arka ofis bir yönlendirmeyi düzenlediyse reddedilen çıktı eski bilgiyi hâlâ taşır.
             var route = await RouteFailedOrderTicketAsync(db, businessId, original, orderId, cancellationToken);
@@ -447,6 +503,74 @@ public static partial class PrinterEndpoints
 
         await db.SaveChangesAsync(cancellationToken);
         return Results.Accepted($"/api/v1/businesses/{businessId}/print-jobs/{job.Id}", ToReprintResponse(job, [originalPrinter.WindowsName], false));
+    }
+
+    /// <summary>
+    /// Works out where a failed kitchen ticket's lines print now. A line whose preparation group
+    /// still prints on the ticket's printer stays there; a group moved elsewhere takes its lines to
+    /// its current printers, and those destination rows are returned as moved. No destination rows
+    /// give no targets, so the ticket is reprinted on its own printer. Printers are chosen as
+    /// an order's kitchen slips are: active, confirmed routings to active printers.
+    /// </summary>
+    private static async Task<ReprintRoute> RouteFailedOrderTicketAsync(AlbetroDbContext db, Guid businessId, PrintJob original, Guid orderId, CancellationToken cancellationToken)
+    {
+        var destinations = await db.OrderItemPrintDestinations
+            .Where(x => x.BusinessId == businessId && x.PrinterId == original.PrinterId
+                && db.OrderItems.Any(item => item.Id == x.OrderItemId && item.OrderId == orderId))
+            .ToListAsync(cancellationToken);
+        if (destinations.Count == 0) return new ReprintRoute([], [], null);
+
+        var groupIds = destinations.Select(x => x.PreparationGroupId).Distinct().ToArray();
+        var groups = await db.PreparationGroups.AsNoTracking()
+            .Where(x => groupIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, cancellationToken);
+        var routings = await (
+                from routing in db.PreparationGroupPrinters.AsNoTracking()
+                join printer in db.Printers.AsNoTracking() on routing.PrinterId equals printer.Id
+                where groupIds.Contains(routing.PreparationGroupId) && routing.IsActive
+                    && routing.Status == PrinterAssignmentStatus.Confirmed && printer.IsActive
+                select new { routing.PreparationGroupId, PrinterId = printer.Id, printer.WindowsName })
+            .ToListAsync(cancellationToken);
+
+        var targets = new Dictionary<Guid, (string PrinterName, Dictionary<Guid, List<Guid>> Items)>();
+        var moved = new List<OrderItemPrintDestination>();
+        foreach (var destination in destinations)
+        {
+            var printers = routings.Where(x => x.PreparationGroupId == destination.PreparationGroupId).ToList();
+            if (printers.Count == 0)
+                return new ReprintRoute([], [], $"{groups.GetValueOrDefault(destination.PreparationGroupId)?.Name ?? "Yazdırma"} grubunun etkin yazıcısı yok; önce Yazıcılar ekranından bir yazıcı seçin.");
+            if (printers.Any(x => x.PrinterId == original.PrinterId))
+                printers = printers.Where(x => x.PrinterId == original.PrinterId).ToList();
+            else
+                moved.Add(destination);
+
+            foreach (var printer in printers)
+            {
+                if (!targets.TryGetValue(printer.PrinterId, out var target))
+                    targets[printer.PrinterId] = target = (printer.WindowsName, new Dictionary<Guid, List<Guid>>());
+                if (!target.Items.TryGetValue(destination.OrderItemId, out var itemGroups))
+                    target.Items[destination.OrderItemId] = itemGroups = [];
+                itemGroups.Add(destination.PreparationGroupId);
+            }
+        }
+
+        // The ticket's own printer comes first.
+        return new ReprintRoute(
+            targets
+                .OrderBy(x => x.Key == original.PrinterId ? 0 : 1)
+                .ThenBy(x => x.Value.PrinterName)
+                .Select(x => new ReprintTarget(
+                    x.Key,
+                    x.Value.PrinterName,
+                    x.Value.Items.Select(item => new ReprintTargetItem(item.Key, item.Value)).ToArray(),
+                    x.Value.Items.Values.SelectMany(ids => ids).Distinct()
+                        .Select(id => groups[id])
+                        .OrderBy(group => group.SortOrder).ThenBy(group => group.Name)
+                        .Select(group => group.Name)
+                        .ToArray()))
+                .ToArray(),
+            moved,
+            null);
     }
 
     private static async Task<IResult> ReprintToGroupPrintersAsync(AlbetroDbContext db, Guid businessId, PrintJob original, Guid orderId, ReceiptPayload payload, ReprintRoute route, ReprintRequest request, CancellationToken cancellationToken)
@@ -582,7 +706,7 @@ public static partial class PrinterEndpoints
     private static ReprintResponse ToReprintResponse(PrintJob job, IReadOnlyList<string> printerNames, bool rerouted) =>
         new(job.Id, job.Type, job.Status, job.AttemptCount, job.WindowsJobId, job.ErrorCode, job.CreatedAt, job.UpdatedAt, printerNames, rerouted);
 
-    private static Dictionary<string, string[]> ValidateActorCommand(Guid commandId, string actorLabel)
+    private static Dictionary<string, string[]> ValidateActorCommand(Guid commandId, string? actorLabel)
     {
         var errors = new Dictionary<string, string[]>();
         if (commandId == Guid.Empty) errors["commandId"] = ["commandId zorunludur."];

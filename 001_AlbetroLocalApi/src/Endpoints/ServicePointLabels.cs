@@ -72,7 +72,7 @@ internal static class ServicePointLabels
         });
     }
 
-    internal static string OffTableName(SalesChannel channel, string customerName)
+    internal static string OffTableName(SalesChannel channel, string? customerName)
     {
         // Takeaway wins even when a customer name is given.
         if (channel == SalesChannel.Takeaway) return "Paket / Al-Götür";

@@ -126,7 +126,7 @@ public static partial class SettingsAndTransferEndpoints
         // İndirim üst sınırını yalnız işletme sahibi değiştirebilir.
         var previousMaxDiscount = settings?.MaxDiscountPercent;
         if (request.MaxDiscountPercent != previousMaxDiscount
-            && requester.Role != Albetro.LocalApi.Domain.BusinessRole.Owner)
+            && requester.Role != UserRole.Owner)
             return Results.Json(new { error = "İndirim üst sınırını yalnız işletme sahibi değiştirebilir." },
                 statusCode: StatusCodes.Status403Forbidden);
 
@@ -140,7 +140,7 @@ public static partial class SettingsAndTransferEndpoints
         settings.AccountHolder = Normalize(request.AccountHolder, 160);
         settings.BankName = Normalize(request.BankName, 120);
         settings.CustomerDisplayEnabled = request.CustomerDisplayEnabled;
-        settings.UiTheme = request.UiTheme;
+        settings.UiTheme = request.UiTheme!;
         settings.BekoX30Enabled = request.BekoX30Enabled;
         settings.KitchenDisplayEnabled = request.KitchenDisplayEnabled;
         settings.WaiterDisplayEnabled = request.WaiterDisplayEnabled;
@@ -358,6 +358,24 @@ public static partial class SettingsAndTransferEndpoints
             BuildBankTransferResponse(payment, check.Version, settings.Iban, settings.AccountHolder, settings.BankName));
     }
 
+    /// <summary>
+    /// Checks the item shares of a pending transfer (payment null) or records them against it, with
+    /// the same rules as a card or cash payment. Returns the refusal message, or null.
+    /// </summary>
+    private static async Task<string?> AddPendingAllocationsAsync(
+        Guid businessId, Guid checkId, long amountKurus, IReadOnlyList<PaymentItemAllocationRequest>? requests,
+        Payment? payment, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        var resolved = await PaymentEndpoints.ResolveAllocationsAsync(businessId, checkId, amountKurus, requests, db, cancellationToken);
+        if (resolved.Error is not null || payment is null) return resolved.Error;
+        foreach (var allocation in resolved.Allocations)
+        {
+            allocation.PaymentId = payment.Id;
+            db.PaymentItemAllocations.Add(allocation);
+        }
+        return null;
+    }
+
     // Confirms that the transfer has arrived — a teller action (money actually landed
     // in the account); the guest doesn't press anything.
     private static async Task<IResult> ConfirmBankTransferAsync(
@@ -375,7 +393,7 @@ public static partial class SettingsAndTransferEndpoints
         if (payment is null) return Results.NotFound();
         if (payment.Status == PaymentStatus.Succeeded)
         {
-            var actorUserId = approval.Actor.UserId;
+            var actorUserId = approval.Actor!.UserId;
             var confirmedHere = await db.AuditEvents.AsNoTracking().AnyAsync(
                 x => x.EntityId == payment.Id
                      && x.EventType == "payment.bank_transfer_confirmed"
@@ -605,8 +623,8 @@ public static partial class SettingsAndTransferEndpoints
         db.AuditEvents.Add(new AuditEvent
         {
             BusinessId = businessId,
-            ActorUserId = approval.Actor.UserId,
-            ApproverUserId = approval.Approver.Id,
+            ActorUserId = approval.Actor!.UserId,
+            ApproverUserId = approval.Approver!.Id,
             CommandId = commandId,
             EventType = eventType,
             EntityType = nameof(Payment),

@@ -2,17 +2,17 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
-using Albetro.LocalApi.Auth;
 using Albetro.LocalApi.Contracts;
+using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Infrastructure;
+using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
 
 namespace Albetro.LocalApi.Endpoints;
 
 public static partial class StockEndpoints
 {
-    private static async Task<IResult> UpdateRecipeAsync(UpdateRecipeRequest request, Guid productId, Guid businessId, AlbetroDbContext db, AlbetroDbSetup principal, CancellationToken cancellationToken)
+    private static async Task<IResult> UpdateLockedRecipeAsync(Guid businessId, Guid productId, UpdateRecipeRequest request, SessionPrincipal principal, AlbetroDbContext db, CancellationToken cancellationToken)
     {
         // A repeated command ID makes this call idempotent. A replay for the same product returns
         // the current recipe and changes nothing. The same ID used for another product is refused.

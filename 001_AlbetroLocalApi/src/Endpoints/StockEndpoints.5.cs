@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
-using Albetro.LocalApi.Platform;
 using Albetro.LocalApi.Security;
 using Albetro.LocalApi.Services;
 
@@ -16,7 +15,7 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static partial class StockEndpoints
 {
-    public static async Task<RecipeResponse> BuildRecipeAsync(Guid businessId, Guid productId, AlbetroDbContext db, CancellationToken cancellationToken)
+    public static async Task<RecipeResponse> BuildRecipeAsync(AlbetroDbContext db, Guid businessId, Guid productId, CancellationToken cancellationToken)
     {
         // The inner join drops recipe lines whose stock item no longer exists.
         var lines = await db.RecipeLines.AsNoTracking()

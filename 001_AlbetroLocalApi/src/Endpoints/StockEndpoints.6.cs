@@ -13,7 +13,7 @@ public static partial class StockEndpoints
     /// mas só mostra alertas se os avisos de stock e o inventário estiverem ligados;
     /// aparecem itens ativos com quantidade zero ou igual/abaixo do mínimo definido.
     /// </summary>
-    public static async Task<IResult> GetStockAlerts(Guid businessId, SessionAuthService auth, HttpContext context, AlbetroDbContext db, CancellationToken cancellationToken)
+    public static async Task<IResult> GetStockAlertsAsync(Guid businessId, SessionAuthService auth, HttpContext context, AlbetroDbContext db, CancellationToken cancellationToken)
     {
         var principal = await auth.GetPrincipalAsync(context, businessId, db, cancellationToken);
         // The session is checked before any settings or stock data is read for this business.
@@ -90,21 +90,7 @@ public static partial class StockEndpoints
         // Items with no matching recipe line, or with recipes off, get an empty product array
         // rather than null.
         var items = candidates
-            .Select(x => new StockAlertItemResponse(
-                x.Id,
-                x.Name,
-                x.Unit,
-                StockPlanningCalculator.ToPlanningQuantity(x),
-                StockPlanningCalculator.ToPlanningMinimum(x),
-                StockPlanningCalculator.ToPlanningReorderQuantity(x),
-                StockPlanningCalculator.ToPlanningUnit(x),
-                x.IsActive,
-                x.IsRawMaterial,
-                x.ManufactureInHouse,
-                x.ConsumesOtherStockItems,
-                x.AutoMirrorProductionToWarehouse,
-                x.TrackCost,
-                byItem.Contains(x.Id) ? byItem[x.Id].ToArray() : Array.Empty<StockAlertProductResponse>()))
+            .Select(x => ToAlertItem(x, byItem))
             .ToArray();
 
         return Results.Ok(new StockAlertsResponse(true, checkedAt, items));

@@ -16,14 +16,14 @@ public static partial class StockEndpoints
     /// back as is. An active clash always conflicts, while an inactive clash conflicts only when
     /// newName is set.
     /// </summary>
-    private static async Task<Microsoft.AspNetCore.Http.IResult?> EnsureUniqueAsync(
+    private static async Task<Microsoft.AspNetCore.Http.IResult?> NameAndUnitTakenAsync(
+        AlbetroDbContext db,
         Guid businessId,
-        Guid? exceptId,
         string name,
         string unit,
-        AlbetroDbContext db,
-        CancellationToken cancellationToken,
-        bool newName)
+        Guid? exceptId,
+        bool newName,
+        CancellationToken cancellationToken)
     {
         var nameKey = NameUniqueness.Key(name);
         var unitKey = NameUniqueness.Key(unit);
@@ -37,9 +37,9 @@ public static partial class StockEndpoints
         var clashes = others.Where(x => NameUniqueness.Key(x.Name) == nameKey && NameUniqueness.Key(x.Unit) == unitKey).Select(x => x.IsActive).ToList();
         // An active clash takes precedence over an inactive one.
         if (clashes.Contains(true))
-            return Results.Conflict(new ApiMessage("Bu ad ve birimle bir malzeme zaten var."));
+            return Results.Conflict(new ErrorResponse("Bu ad ve birimle bir malzeme zaten var."));
         if (newName && clashes.Count > 0)
-            return Results.Conflict(new ApiMessage("Bu adı pasif bir malzeme kullanıyor; onu etkinleştirin."));
+            return Results.Conflict(new ErrorResponse("Bu adı pasif bir malzeme kullanıyor; onu etkinleştirin."));
         return null;
     }
 }

@@ -9,7 +9,7 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static partial class StockEndpoints
 {
-    public static async Task<Microsoft.AspNetCore.Http.IResult> UpdateStockItem(
+    public static async Task<Microsoft.AspNetCore.Http.IResult> UpdateAsync(
         Guid itemId, Guid businessId, UpdateStockItemRequest request, AlbetroDbContext db,
         SessionAuthService auth, CancellationToken cancellationToken, HttpContext context)
     {
@@ -84,7 +84,7 @@ public static partial class StockEndpoints
             // The uniqueness check also runs on reactivation with an unchanged name and unit,
             // since another active item may have taken that pair while this one was inactive;
             // nameChanged is passed so the check can tell the two cases apart.
-            var conflict = await NameAndUnitTakenAsync(db, businessId, name, unit, excludeStockItemId: item.Id, nameChanged, cancellationToken);
+            var conflict = await NameAndUnitTakenAsync(db, businessId, name, unit, exceptId: item.Id, nameChanged, cancellationToken);
             if (conflict is not null)
             {
                 return conflict;
@@ -104,7 +104,7 @@ public static partial class StockEndpoints
         db.AuditEvents.Add(new AuditEvent
         {
             BusinessId = businessId,
-            ActorUserId = principal.IsWebUser ? null : principal.UserId,
+            ActorUserId = principal!.IsWebUser ? null : principal.UserId,
             ActorLabel = principal.IsWebUser ? principal.DisplayName : null,
             CommandId = Guid.CreateVersion7(),
             EventType = "stock.item_updated",

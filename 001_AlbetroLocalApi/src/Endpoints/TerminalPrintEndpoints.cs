@@ -126,7 +126,7 @@ public static class TerminalPrintEndpoints
             cancellationToken);
         if (attempt is null || job.Status != PrintJobStatus.Processing)
         {
-            return Results.Conflict(new ApiError("Baskı teslimi artık geçerli değil."));
+            return Results.Conflict(new ErrorResponse("Baskı teslimi artık geçerli değil."));
         }
 
         if (request.Success)

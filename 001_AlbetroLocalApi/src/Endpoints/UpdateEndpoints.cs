@@ -75,7 +75,7 @@ public static class UpdateEndpoints
             {
                 AuditTrail.Add(
                     db, businessId, principal.UserId,
-                    "update.preferences_changed", nameof(UpdatePreferences), businessId,
+                    "update.preferences_changed", "UpdatePreferences", businessId,
                     new
                     {
                         automaticChecksEnabled = result.AutomaticChecksEnabled,
@@ -125,7 +125,7 @@ public static class UpdateEndpoints
         }
         AuditTrail.Add(
             db, businessId, principal.UserId,
-            "update.preferences_changed", nameof(UpdatePreferences), businessId,
+            "update.preferences_changed", "UpdatePreferences", businessId,
             new
             {
                 automaticChecksEnabled = request.AutomaticChecksEnabled,

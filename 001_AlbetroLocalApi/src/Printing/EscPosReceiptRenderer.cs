@@ -125,7 +125,7 @@ public sealed class EscPosReceiptRenderer
         lines.Add(new ReceiptRasterLine($"ÖDENECEK {Money(payload.AmountDueKurus)}", ReceiptTextAlignment.Right, Bold: true, Size: ReceiptTextSize.Large));
     }
 
-    private static void RenderFooter(ICollection<ReceiptRasterLine> lines, string footer)
+    private static void RenderFooter(ICollection<ReceiptRasterLine> lines, string? footer)
     {
         if (string.IsNullOrWhiteSpace(footer))
         {

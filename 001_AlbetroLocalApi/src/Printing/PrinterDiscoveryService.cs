@@ -37,7 +37,7 @@ public sealed class PrinterDiscoveryService(IWindowsPrinterSpooler spooler, Term
     /// The name match trims the input and ignores case using the current culture. SingleOrDefault
     /// throws if one agent reports the same name twice.
     /// </summary>
-    public DiscoveredPrinter? Find(Guid businessId, string printAgentId, string windowsPrinterName)
+    public DiscoveredPrinter? Find(Guid businessId, string? printAgentId, string windowsPrinterName)
     {
         var normalizedAgent = PrintAgentIds.Normalize(printAgentId);
         return GetAvailable(businessId).SingleOrDefault(printer =>

@@ -14,7 +14,7 @@ public sealed record ReceiptPayload(
     int? OrderSequenceNumber,
     DateTimeOffset CreatedAt,
     IReadOnlyList<ReceiptItem> Items,
-    long GrandTotalKurus,
+    long GrandTotalKurus = 0,
     bool IsReprint = false,
     string? ReprintReason = null,
     string? OutputGroupName = null,

@@ -11,7 +11,7 @@ internal static class TestPrintStatus
     {
         // A null job fails the pattern, so it falls through and yields null; only ErrorCode
         // presence matters, not its value.
-        if (job is { Status: PrintJobStatus.Queued or PrintJobStatus.Printing, ErrorCode: not null })
+        if (job is { Status: PrintJobStatus.Queued or PrintJobStatus.Processing, ErrorCode: not null })
         {
             return PrintJobStatus.RetryWait;
         }

@@ -25,7 +25,8 @@ public sealed class UserAlreadySignedInException : Exception
 /// <summary>
 /// Thrown when sign-in would exceed the allowed number of terminals.
 /// </summary>
-public sealed class TerminalLimitExceededException : Exception
+public sealed class TerminalLimitExceededException(int maxTerminals)
+    : Exception($"Lisansınızdaki {maxTerminals} kasa hakkı dolu.")
 {
-    public int MaxTerminals { get; }
+    public int MaxTerminals { get; } = maxTerminals;
 }

@@ -46,8 +46,8 @@ public sealed class SessionAuthService(
 
     public async Task<(AppSession Session, string Token)> CreateSessionAsync(
         AppUser user,
-        string terminalId,
-        string terminalName,
+        string? terminalId,
+        string? terminalName,
         AlbetroDbContext db,
         CancellationToken cancellationToken)
     {
@@ -156,6 +156,30 @@ public sealed class SessionAuthService(
             x.BusinessId == businessId && x.UserId == closed.UserId && x.RevokedAt == null
             && x.ExpiresAt > now && x.LastSeenAt >= now - SessionHeartbeatTimeout
             && x.CreatedAt >= closed.RevokedAt, cancellationToken);
+    }
+
+    /// <summary>
+    /// Roles that may read the audit trail (the operational roles the access middleware lets
+    /// through); which people's events each sees is narrowed by <see cref="AuditPersonScope"/>.
+    /// </summary>
+    public static readonly IReadOnlyCollection<UserRole> AuditRoles =
+        [UserRole.Owner, UserRole.Manager, UserRole.Cashier, UserRole.Waiter];
+
+    /// <summary>The session principal of this business when its role is one of the given roles, else null.</summary>
+    public async Task<SessionPrincipal?> AuthorizeBusinessAsync(
+        HttpContext context, Guid businessId, IReadOnlyCollection<UserRole> roles, CancellationToken cancellationToken)
+    {
+        var db = context.RequestServices.GetRequiredService<AlbetroDbContext>();
+        var principal = await GetPrincipalAsync(context, businessId, db, cancellationToken);
+        return principal is not null && roles.Contains(principal.Role) ? principal : null;
+    }
+
+    /// <summary>The session principal, or a 401 result when the request carries no session.</summary>
+    public async Task<(SessionPrincipal? Principal, IResult? Failure)> RequireSessionAsync(
+        HttpContext context, Guid businessId, AlbetroDbContext db, CancellationToken cancellationToken)
+    {
+        var principal = await GetPrincipalAsync(context, businessId, db, cancellationToken);
+        return principal is null ? (null, Results.Unauthorized()) : (principal, null);
     }
 
     public async Task<SessionPrincipal?> GetPrincipalAsync(

@@ -29,26 +29,26 @@ public static class BekoX30BasketBuilder
         // The terminal's basketID must parse as a GUID. Any other format is rejected before any
         // other work is done.
         if (!Guid.TryParse(basketId, out _))
-            throw new BekoX30Exception("Beko sepet kimliği UUID olmalıdır.", userCanCorrect: false);
+            throw new BekoX30Exception("Beko sepet kimliği UUID olmalıdır.", outcomeUnknown: false);
         if (orderLines.Count == 0)
-            throw new BekoX30Exception("Boş adisyon Beko X30 TR'ye gönderilemez.", userCanCorrect: false);
+            throw new BekoX30Exception("Boş adisyon Beko X30 TR'ye gönderilemez.", outcomeUnknown: false);
         if (grandTotalKurus <= 0)
-            throw new BekoX30Exception("Adisyon toplamı sıfırdan büyük olmalıdır.", userCanCorrect: false);
+            throw new BekoX30Exception("Adisyon toplamı sıfırdan büyük olmalıdır.", outcomeUnknown: false);
         // The discount can be zero, but it may not exceed the item subtotal. It is sent as a
         // single basket-level adjustment, not spread across the lines.
         if (discountKurus < 0 || discountKurus > subtotalKurus)
-            throw new BekoX30Exception("Adisyon indirimi mali fişle uyumlu değil.", userCanCorrect: false);
+            throw new BekoX30Exception("Adisyon indirimi mali fişle uyumlu değil.", outcomeUnknown: false);
         // Payments must add up exactly to the grand total. An empty payment list gives a total of
         // 0, which the positive grand total check already rules out.
         var paymentTotal = paymentLines.Sum(line => line.AmountKurus);
         if (paymentTotal != grandTotalKurus)
-            throw new BekoX30Exception("Beko X30 TR'ye gönderilen ödeme planı adisyon toplamına eşit olmalıdır.", userCanCorrect: false);
+            throw new BekoX30Exception("Beko X30 TR'ye gönderilen ödeme planı adisyon toplamına eşit olmalıdır.", outcomeUnknown: false);
 
         // Line totals must add up exactly to the subtotal. Lines are never rounded or split here,
         // so any mismatch is reported to staff.
         var linesSubtotal = orderLines.Sum(line => line.LineTotalKurus);
         if (linesSubtotal != subtotalKurus)
-            throw new BekoX30Exception("Adisyon ürün toplamı mali sepetle eşleşmiyor.", userCanCorrect: false);
+            throw new BekoX30Exception("Adisyon ürün toplamı mali sepetle eşleşmiyor.", outcomeUnknown: false);
 
         var items = orderLines.Select(line =>
         {
@@ -58,13 +58,13 @@ public static class BekoX30BasketBuilder
             var section = fiscalSections.FirstOrDefault(candidate => candidate.TaxPercent == line.TaxRateBasisPoints)
                 ?? throw new BekoX30Exception(
                     $"Beko X30 TR'de %{(decimal)line.TaxRateBasisPoints / 100:0.##} KDV için mali kısım bulunamadı.",
-                    userCanCorrect: false);
+                    outcomeUnknown: false);
             // Quantity goes out in thousandths, so 1.5 becomes 1500. The cast truncates, and the
             // next check rejects any quantity with more than three decimals or one that rounds to
             // zero, so 0.0004 gives 0 and 1.2345 gives 1234, which no longer equals 1.2345.
             var quantityThousandths = (int)(line.Quantity * 1000m);
             if (quantityThousandths <= 0 || (decimal)quantityThousandths / 1000m != line.Quantity)
-                throw new BekoX30Exception(line.Name + " miktarı Beko X30 TR'nin desteklediği hassasiyete uygun değil.", userCanCorrect: false);
+                throw new BekoX30Exception(line.Name + " miktarı Beko X30 TR'nin desteklediği hassasiyete uygun değil.", outcomeUnknown: false);
             return new BasketItem(
                 Barcode: string.Empty,
                 Name: Clip(line.Name, 80),
@@ -109,7 +109,7 @@ public static class BekoX30BasketBuilder
         PaymentMethod.Cash => 1,
         PaymentMethod.Card => 3,
         PaymentMethod.BankTransfer => 18,
-        _ => throw new BekoX30Exception($"{method} ödeme şekli Beko X30 TR tarafından desteklenmiyor.", userCanCorrect: false)
+        _ => throw new BekoX30Exception($"{method} ödeme şekli Beko X30 TR tarafından desteklenmiyor.", outcomeUnknown: false)
     };
 
     /// <summary>
@@ -131,7 +131,7 @@ public static class BekoX30BasketBuilder
     private static int ToInt(long value, string field)
     {
         if (value < 0 || value > int.MaxValue)
-            throw new BekoX30Exception($"{field} Beko X30 TR sınırını aşıyor.", userCanCorrect: false);
+            throw new BekoX30Exception($"{field} Beko X30 TR sınırını aşıyor.", outcomeUnknown: false);
         return (int)value;
     }
 

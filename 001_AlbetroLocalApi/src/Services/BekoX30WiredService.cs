@@ -158,7 +158,7 @@ public sealed class BekoX30WiredService(
   /// repeat calls don't create a second one.
   /// </summary>
   private void Initialize() {
-    if (disposed || !OperatingSystem.IsWindows()) return;
+    if (disposed || !OperatingSystem.IsWindows() && string.IsNullOrWhiteSpace(configuration["BekoX30:NativeLibraryDirectory"])) return;
     if (communication != 0) return;
 
     try {

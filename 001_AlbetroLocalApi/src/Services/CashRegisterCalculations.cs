@@ -14,10 +14,10 @@ public sealed record CashShiftTotals(
 );
 
 /// <summary>
-/// RegisterId may be null while RegisterName is always required.
+/// RegisterId and RegisterName are always set.
 /// </summary>
 public sealed record CashRegisterScope(
-    string? RegisterId,
+    string RegisterId,
     string RegisterName,
     string DeviceMode,
     bool IsShared

@@ -63,6 +63,56 @@ public sealed partial class ChannelSyncService(
     }
 
     /// <summary>
+    /// One business's pass: nothing while it is paused or has no stored credential; otherwise the
+    /// bookings central holds are applied and availability is pushed. Central reporting no channel
+    /// setup, or not knowing the endpoint, pauses the business for a while.
+    /// </summary>
+    private async Task<ChannelSyncResult> SyncAsync(Guid businessId, DateTimeOffset now, CancellationToken cancellationToken)
+    {
+        var business = state.For(businessId);
+        if (business.PausedUntil is { } pausedUntil && pausedUntil > now)
+        {
+            return ChannelSyncResult.None;
+        }
+
+        var credential = await credentialStore.ReadAsync(businessId, cancellationToken);
+        if (string.IsNullOrEmpty(credential))
+        {
+            return ChannelSyncResult.None;
+        }
+
+        CentralChannelBookingsResponse pending;
+        try
+        {
+            pending = await centralApi.GetPendingChannelBookingsAsync(credential, cancellationToken);
+        }
+        catch (CentralApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
+        {
+            business.PausedUntil = now + UnknownEndpointRetry;
+            business.PauseReason = "Merkez kanal yöneticisi uç noktasını tanımıyor.";
+            return ChannelSyncResult.None;
+        }
+
+        if (pending.Configured == false)
+        {
+            business.PausedUntil = now + NotConfiguredRetry;
+            business.PauseReason = "Kanal yöneticisi merkezde kurulu değil.";
+            return ChannelSyncResult.None;
+        }
+
+        business.PausedUntil = null;
+        business.PauseReason = null;
+        var (applied, issues) = await ApplyPendingAsync(businessId, credential, business, pending, cancellationToken);
+        if (applied + issues > 0)
+        {
+            business.LastApplyAt = now;
+        }
+
+        var pushed = await PushAvailabilityAsync(businessId, credential, business, now, cancellationToken);
+        return new ChannelSyncResult(applied, issues, pushed);
+    }
+
+    /// <summary>
     /// Returns counts for this pass only; a message that cannot be read or throws is counted
     /// nowhere and stays queued centrally.
     /// </summary>

@@ -18,7 +18,7 @@ public sealed class DeviceHealthRegistry
         Guid businessId,
         string terminalId,
         string terminalName,
-        string deviceMode,
+        string? deviceMode,
         bool customerDisplayExpected,
         bool customerDisplayRunning,
         DateTimeOffset? observedAt = null,

@@ -317,7 +317,7 @@ public sealed partial class EDocumentRequestService(
             .ToListAsync(cancellationToken);
 
         // Cancelled and no-show stays are let through so StayReadyAsync can settle them: they are
-        // not Reserved or Occupied, and end rejected when nothing closed has a positive total.
+        // not Reserved or CheckedIn, and end rejected when nothing closed has a positive total.
         var dueStays = await db.EDocumentRequests.AsNoTracking()
             .Join(db.Reservations.AsNoTracking(),
                 request => request.ReservationId,
@@ -613,7 +613,7 @@ public sealed partial class EDocumentRequestService(
             .SingleAsync(cancellationToken);
         // Only the reservation's status is read here; a stay with no check-out yet just changes
         // its message and keeps its current next attempt time.
-        if (status is ReservationStatus.Reserved or ReservationStatus.Occupied)
+        if (status is ReservationStatus.Reserved or ReservationStatus.CheckedIn)
         {
             // Not checked out yet.
             Wait(request, NotEndedMessage, now, null);

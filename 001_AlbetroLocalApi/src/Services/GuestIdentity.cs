@@ -35,6 +35,34 @@ public static class GuestIdentity
     }
 
     /// <summary>
+    /// A guest counts as identified when the identity has not been purged, both names and the
+    /// document number are filled in, and, for a document other than a Turkish ID, the birth date
+    /// and gender are known too.
+    /// </summary>
+    public static bool IsComplete(ReservationGuest guest) =>
+        guest.IdentityPurgedAt is null
+        && !string.IsNullOrEmpty(guest.FirstName)
+        && !string.IsNullOrEmpty(guest.LastName)
+        && !string.IsNullOrEmpty(guest.DocumentNumber)
+        && (guest.DocumentType == GuestDocumentType.TurkishId || guest.BirthDate is not null && guest.Gender is not null);
+
+    public static ReservationGuestResponse ToResponse(ReservationGuest guest) => new(
+        guest.SortOrder,
+        guest.FirstName,
+        guest.LastName,
+        guest.DocumentType.ToString(),
+        guest.Nationality,
+        guest.DocumentNumber ?? string.Empty,
+        guest.FatherName ?? string.Empty,
+        guest.MotherName ?? string.Empty,
+        guest.BirthDate,
+        guest.BirthPlace ?? string.Empty,
+        guest.Gender?.ToString() ?? string.Empty,
+        IsComplete(guest),
+        guest.IdentityPurgedAt is not null,
+        DepartedAt: guest.DepartedAt);
+
+    /// <summary>
     /// Validates and normalises a guest list. Returns <c>null</c> when the list is
     /// missing, too long, or any error has been recorded.
     /// </summary>
@@ -144,7 +172,7 @@ public static class GuestIdentity
         int erased = await db.ReservationGuests
             .Where(guest => guest.IdentityPurgedAt == null &&
                 db.Reservations.Any(reservation => reservation.Id == guest.ReservationId &&
-                    (reservation.Status is ReservationStatus.CheckedOut or ReservationStatus.NoShow or ReservationStatus.Cancelled) &&
+                    (reservation.Status == ReservationStatus.CheckedOut || reservation.Status == ReservationStatus.NoShow || reservation.Status == ReservationStatus.Cancelled) &&
                     (reservation.CheckedOutAt != null ? reservation.CheckedOutAt <= cutoff :
                     reservation.DepartureDate <= cutoffDay)))
             .ExecuteUpdateAsync(setters => setters

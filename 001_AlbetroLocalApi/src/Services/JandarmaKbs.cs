@@ -327,7 +327,7 @@ public static class JandarmaKbs
     /// </summary>
     private static string Room(string number) => number.Length > RoomNumberLength ? number[..RoomNumberLength] : number;
 
-    private static (bool Foreign, string Number)? Key(string recordKey) => recordKey switch
+    private static (bool Foreign, string Number)? Key(string? recordKey) => recordKey switch
     {
         ['K', ':', .. var number] when number.Length > 0 => (false, number),
         ['Y', ':', .. var number] when number.Length > 0 => (true, number),

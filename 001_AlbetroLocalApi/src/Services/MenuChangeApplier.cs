@@ -230,7 +230,7 @@ public sealed class MenuChangeApplier
             SoldOutToday: BoolField(fields, "soldOutToday"));
 
         return await InvokeAsync(businessId, change.Id, context =>
-            CafeEndpoints.UpdateProductAsync(businessId, product.Id, request, context, _db, _auth, cancellationToken));
+            CafeEndpoints.UpdateProductAsync(businessId, product.Id, request, context, _db, _auth, cancellationToken), cancellationToken);
     }
 
     private async Task<(bool Applied, string? Reason)> ApplyCategoryAsync(
@@ -256,7 +256,7 @@ public sealed class MenuChangeApplier
             BoolField(fields, "isActive") ?? category.IsActive);
 
         return await InvokeAsync(businessId, change.Id, context =>
-            CafeEndpoints.UpdateCategoryAsync(businessId, category.Id, request, context, _db, _auth, cancellationToken));
+            CafeEndpoints.UpdateCategoryAsync(businessId, category.Id, request, context, _db, _auth, cancellationToken), cancellationToken);
     }
 
     private async Task<(bool Applied, string? Reason)> ApplyProductOrderAsync(
@@ -280,7 +280,7 @@ public sealed class MenuChangeApplier
         var request = new ReorderCategoryProductsRequest(change.Id, orderedIds);
         return await InvokeAsync(businessId, change.Id, context =>
             CafeEndpoints.ReorderCategoryProductsAsync(
-                businessId, category.Id, request, context, _db, _auth, cancellationToken));
+                businessId, category.Id, request, context, _db, _auth, cancellationToken), cancellationToken);
     }
 
     private async Task<(bool Applied, string? Reason)> ReplaceOptionsAsync(
@@ -333,7 +333,7 @@ public sealed class MenuChangeApplier
         var request = new ReplaceProductOptionsRequest(change.Id, groupRequests);
         return await InvokeAsync(businessId, change.Id, context =>
             CafeEndpoints.ReplaceProductOptionsAsync(
-                businessId, product.Id, request, context, _db, _auth, cancellationToken));
+                businessId, product.Id, request, context, _db, _auth, cancellationToken), cancellationToken);
     }
 
     private async Task<(bool Applied, string? Reason)> CreateCategoryAsync(
@@ -350,7 +350,7 @@ public sealed class MenuChangeApplier
             sortOrder);
 
         return await InvokeAsync(businessId, change.Id, context =>
-            CafeEndpoints.CreateCategoryAsync(businessId, request, context, _db, _auth, cancellationToken));
+            CafeEndpoints.CreateCategoryAsync(businessId, request, context, _db, _auth, cancellationToken), cancellationToken);
     }
 
     private async Task<(bool Applied, string? Reason)> CreateProductAsync(
@@ -391,7 +391,7 @@ public sealed class MenuChangeApplier
             BlockWhenOutOfStock: false);
 
         return await InvokeAsync(businessId, change.Id, context =>
-            CafeEndpoints.CreateProductAsync(businessId, request, context, _db, _auth, cancellationToken));
+            CafeEndpoints.CreateProductAsync(businessId, request, context, _db, _auth, cancellationToken), cancellationToken);
     }
 
     // POS ucunu süreç içinde çalıştırır; başarılıysa denetim kaydının nedenini

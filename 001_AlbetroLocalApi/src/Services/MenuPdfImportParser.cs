@@ -49,7 +49,7 @@ public static partial class MenuPdfImportParser
             // Images are sorted top-down by vertical center; claimed[j] marks images already
             // paired, so each image goes to at most one item on the page.
             var allImages = page.GetImages()
-                .Select(img => new { img, CenterY = img.Bounds.Bottom + (img.Bounds.Height / 2) })
+                .Select(img => new { img, CenterY = img.BoundingBox.Bottom + (img.BoundingBox.Height / 2) })
                 .OrderByDescending(x => x.CenterY)
                 .ToList();
             var claimed = new bool[allImages.Count];
@@ -214,7 +214,7 @@ public static partial class MenuPdfImportParser
     {
         // Each step falls through on null or empty input, ending in (null, null) when no format is
         // recognised.
-        byte[]? raw = image.RawBytes?.ToArray();
+        byte[]? raw = image.RawBytes.ToArray();
 
         if (LooksJpeg(raw))
             return (raw, "image/jpeg");
@@ -232,7 +232,7 @@ public static partial class MenuPdfImportParser
         {
             // TryGetPng may throw on unsupported image data; the exception is swallowed so one bad
             // picture does not fail the whole import.
-            if (image.TryGetPng(out byte[] png) && png is { Length: > 0 })
+            if (image.TryGetPng(out byte[]? png) && png is { Length: > 0 })
                 return (png, "image/png");
         }
         catch

@@ -15,10 +15,10 @@ public sealed class MenuSnapshotState
     private readonly SemaphoreSlim _wake = new(0, 1);
 
     /// <summary>
-    /// Per branch, the fingerprint of the snapshot last handed on for publishing
-    /// and the time it was first seen.
+    /// Per branch, the publish key of the snapshot last handed on for publishing
+    /// and the time it was sent.
     /// </summary>
-    internal ConcurrentDictionary<Guid, (string Hash, DateTimeOffset FirstSeen)> Sent { get; } = new();
+    internal ConcurrentDictionary<Guid, (string RevisionSignature, DateTimeOffset SentAt)> Sent { get; } = new();
 
     /// <summary>
     /// Per-product image key cache, keyed by product id and tagged with the

@@ -224,4 +224,61 @@ public static partial class NightCharges
             return count;
         });
     }
+
+    /// <summary>Posts the given unposted, priced nights onto the stay's open room account as one order of
+    /// accommodation lines and marks each night posted; returns the number of nights posted. Nothing is saved
+    /// here, the caller saves.</summary>
+    public static async Task<int> PostAsync(
+        AlbetroDbContext db, Reservation reservation, Room room, BusinessSettings settings,
+        IReadOnlyList<ReservationNight> nights, DateTimeOffset now, CancellationToken cancellationToken)
+    {
+        var priced = nights.Where(x => x.PostedAt is null && x.PriceKurus is not null).ToList();
+        // FindAsync also sees an account opened earlier in the same unit of work and not saved yet.
+        // Only an account that still takes new lines is charged.
+        if (priced.Count == 0 || reservation.RoomAccountCheckId is not { } checkId
+            || await db.Checks.FindAsync([checkId], cancellationToken) is not { } account
+            || account.Status is not (CheckStatus.Open or CheckStatus.PartiallyPaid))
+        {
+            return 0;
+        }
+        var sequence = await db.Orders.Where(x => x.CheckId == checkId)
+            .MaxAsync(x => (int?)x.SequenceNumber, cancellationToken) ?? 0;
+        var order = new SalesOrder
+        {
+            BusinessId = reservation.BusinessId,
+            CheckId = checkId,
+            CommandId = Guid.CreateVersion7(),
+            SequenceNumber = sequence + 1,
+            Status = OrderStatus.Submitted,
+            SubmittedAt = now
+        };
+        db.Orders.Add(order);
+        foreach (var night in priced)
+        {
+            var price = night.PriceKurus!.Value;
+            var item = new OrderItem
+            {
+                BusinessId = reservation.BusinessId,
+                OrderId = order.Id,
+                ProductNameSnapshot = LineName,
+                UnitPriceKurus = price,
+                Quantity = 1,
+                TaxRateBasisPoints = settings.AccommodationVatBasisPoints,
+                IsAccommodation = true,
+                AccommodationTaxRateBasisPoints = settings.AccommodationTaxBasisPoints,
+                LineTotalKurus = price,
+                Note = $"Oda {room.Number} • {Day(night.NightDate)} gecesi"
+            };
+            db.OrderItems.Add(item);
+            night.OrderItemId = item.Id;
+            night.PostedAt = now;
+            account.SubtotalKurus += price;
+            account.GrandTotalKurus += price;
+        }
+        account.Version++;
+        return priced.Count;
+    }
 }
+
+/// <summary>One night's resolved price; Posted marks a night already charged to the stay.</summary>
+public sealed record NightPrice(DateOnly Date, long? PriceKurus, NightPriceSource Source, bool Posted = false);

@@ -147,7 +147,7 @@ public sealed partial class OwnerSummaryService(
         new(
             Id: check.Id,
             Number: check.Number,
-            Place: PlaceName(check),
+            PlaceName: PlaceName(check),
             Channel: check.Channel,
             Status: check.Status,
             ClosedAt: check.ClosedAt,
@@ -155,8 +155,8 @@ public sealed partial class OwnerSummaryService(
             SubtotalKurus: check.SubtotalKurus,
             DiscountKurus: check.DiscountKurus,
             GrandTotalKurus: check.GrandTotalKurus,
-            SucceededPaymentTotalKurus: check.SucceededPaymentTotalKurus,
-            RefundedTotalKurus: check.RefundedTotalKurus,
+            PaidKurus: check.SucceededPaymentTotalKurus,
+            RefundedKurus: check.RefundedTotalKurus,
             Items: check.Items.Select(item => new OwnerCheckItemSummary(
                 Name: item.Name,
                 OptionSummary: item.OptionSummary,

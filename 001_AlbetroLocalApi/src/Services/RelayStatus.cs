@@ -26,7 +26,7 @@ public sealed class RelayStatus
     /// Overwrites any earlier entry and stamps the change with the current UTC time, even when the
     /// connected flag is unchanged, so ChangedAt records the latest call.
     /// </summary>
-    internal void Set(Guid businessId, bool connected, string? lastError) =>
+    internal void Set(Guid businessId, bool connected, string? lastError = null) =>
         _states[businessId] = new RelayConnectionState(connected, DateTimeOffset.UtcNow, lastError);
 
     /// <summary>

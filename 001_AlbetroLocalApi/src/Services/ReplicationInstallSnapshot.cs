@@ -201,4 +201,4 @@ public sealed class ReplicationInstallSnapshot : IAsyncDisposable
     }
 }
 
-public sealed record CloudInstallProbe(string Refused, bool Required);
+public sealed record CloudInstallProbe(string? Refused, bool Required);

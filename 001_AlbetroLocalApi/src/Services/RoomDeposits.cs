@@ -37,9 +37,9 @@ internal static class RoomDeposits
         // Duplicates are removed so each reservation appears once as a dictionary key; every id
         // given gets an entry, zeros when it has no deposit rows.
         var ids = reservationIds.Distinct().ToArray();
-        var entries = await db.ReservationDepositEntries.AsNoTracking()
+        var entries = await db.ReservationDeposits.AsNoTracking()
             .Where(x => ids.Contains(x.ReservationId))
-            .Select(x => new { x.ReservationId, x.Type, x.Amount })
+            .Select(x => new { x.ReservationId, x.Type, x.AmountKurus })
             .ToListAsync(cancellationToken);
 
         // Only stays with deposit entries are queried for deposit payments, which keeps the second
@@ -63,7 +63,7 @@ internal static class RoomDeposits
         return ids.ToDictionary(id => id, id =>
         {
             long Sum(DepositEntryType type) =>
-                entries.Where(x => x.ReservationId == id && x.Type == type).Sum(x => x.Amount);
+                entries.Where(x => x.ReservationId == id && x.Type == type).Sum(x => x.AmountKurus);
 
             return new Totals(
                 ReceivedKurus: Sum(DepositEntryType.Received),
@@ -152,7 +152,7 @@ internal static class RoomDeposits
         CancellationToken cancellationToken)
     {
         // Methods other than cash and the register POS are refused while the stay holds kapora.
-        if (method is not (PaymentMethod.Cash or PaymentMethod.Pos))
+        if (method is not (PaymentMethod.Cash or PaymentMethod.Card))
         {
             if (await HasDepositAsync(check, db, cancellationToken))
                 return FiscalBlocked();

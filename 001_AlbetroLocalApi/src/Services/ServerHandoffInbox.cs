@@ -43,6 +43,28 @@ internal static partial class ServerHandoffInbox
         }
     }
 
+    /// <summary>
+    /// Reads one handoff file; an oversized or unreadable file is logged and gives null, so the
+    /// next older file is tried.
+    /// </summary>
+    private static Payload? TryRead(FileInfo file, Action<string> log)
+    {
+        if (file.Length > MaximumFileBytes)
+        {
+            log($"Teslim dosyası çok büyük, okunmadı: {file.Name}.");
+            return null;
+        }
+        try
+        {
+            return JsonSerializer.Deserialize<Payload>(File.ReadAllText(file.FullName), JsonOptions);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            log($"Teslim dosyası okunamadı: {file.Name} ({ex.GetType().Name}).");
+            return null;
+        }
+    }
+
     /// <summary>Replaces the stored credential only when it no longer works and the new one does.</summary>
     internal static bool ShouldReplaceDatabasePassword(string? existing, string candidate, Func<string, DatabaseLogin> tryLogin) =>
         string.IsNullOrEmpty(existing)

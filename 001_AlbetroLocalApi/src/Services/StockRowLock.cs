@@ -124,15 +124,15 @@ public static class StockRowLock
             entry.Entity.Quantity = current.GetValueOrDefault(entry.Entity.Id, 0m)
                 - baseQuantity + newQuantity;
 
-            // Only the newest pending movement of the item is updated to the rebased difference;
-            // earlier added movements keep their values.
+            // Only the newest pending movement of the item takes the rebased balance as its
+            // QuantityAfter; its delta and earlier added movements keep their values.
             var adjustment = db.ChangeTracker.Entries<StockMovement>()
                 .Where(x => x.State == EntityState.Added
                     && x.Entity.StockItemId == entry.Entity.Id)
                 .LastOrDefault();
             if (adjustment is not null)
             {
-                adjustment.Entity.SignedQuantity = entry.Entity.Quantity - baseQuantity;
+                adjustment.Entity.QuantityAfter = entry.Entity.Quantity;
             }
         }
     }

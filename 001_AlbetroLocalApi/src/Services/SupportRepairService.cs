@@ -1129,7 +1129,7 @@ public sealed class SupportRepairService(
         // Counts as rolled back only if something was cancelled and the last poll saw no job that
         // might have printed. If any job could have reached paper, the result is reported as
         // Failed rather than RolledBack.
-        var rolledBack = cancelled > 0 && !statuses.Any(item => item is PrintJobStatus.InFlight or PrintJobStatus.Spooled or PrintJobStatus.OutcomeUnknown);
+        var rolledBack = cancelled > 0 && !statuses.Any(item => item is PrintJobStatus.Processing or PrintJobStatus.Spooled or PrintJobStatus.OutcomeUnknown);
         var result = new SupportRepairResult(proposalId, actionCode, rolledBack ? "RolledBack" : "Failed", rolledBack ? "Doğrulama tamamlanamadı; gönderilmemiş işler iptal edilerek geri alındı." : "Yazdırma sonucu güvenle doğrulanamadı; aynı iş otomatik tekrar basılmayacak.", false, rolledBack, jobIds, DateTimeOffset.UtcNow);
         await RecordResultAsync(businessId, approval, rolledBack ? RolledBackEvent : FailedEvent, result, cancellationToken);
         return result;
@@ -1146,8 +1146,8 @@ public sealed class SupportRepairService(
         db.AuditEvents.Add(new AuditEvent
         {
             BusinessId = businessId,
-            ActorUserId = approval.Actor.UserId,
-            ApproverUserId = approval.Approver.Id,
+            ActorUserId = approval.Actor!.UserId,
+            ApproverUserId = approval.Approver!.Id,
             CommandId = request.ProposalId,
             EventType = ApprovedEvent,
             EntityType = "SupportRepairProposal",
@@ -1168,8 +1168,8 @@ public sealed class SupportRepairService(
         db.AuditEvents.Add(new AuditEvent
         {
             BusinessId = businessId,
-            ActorUserId = approval.Actor.UserId,
-            ApproverUserId = approval.Approver.Id,
+            ActorUserId = approval.Actor!.UserId,
+            ApproverUserId = approval.Approver!.Id,
             CommandId = proposalId,
             EventType = ExecutedEvent,
             EntityType = "SupportRepairProposal",
@@ -1185,8 +1185,8 @@ public sealed class SupportRepairService(
         db.AuditEvents.Add(new AuditEvent
         {
             BusinessId = businessId,
-            ActorUserId = approval.Actor.UserId,
-            ApproverUserId = approval.Approver.Id,
+            ActorUserId = approval.Actor!.UserId,
+            ApproverUserId = approval.Approver!.Id,
             CommandId = result.ProposalId,
             EventType = eventType,
             EntityType = "SupportRepairProposal",
@@ -1239,9 +1239,4 @@ public sealed class SupportRepairService(
     }
 
     private sealed record ProposalAudit(string ActionCode, string Title, string Description, DateTimeOffset ExpiresAt, bool RequiresApproval, bool RollbackSupported, string? Arguments = null, string? TerminalName = null);
-}
-
-public sealed class SupportRepairException(int statusCode, string message) : Exception(message)
-{
-    public int StatusCode { get; } = statusCode;
 }

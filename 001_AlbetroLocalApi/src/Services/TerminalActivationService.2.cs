@@ -5,10 +5,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Albetro.LocalApi.Api;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
-using Albetro.LocalApi.Models;
 
 namespace Albetro.LocalApi.Services;
 
@@ -50,6 +48,27 @@ public sealed class TerminalPinThrottle
     /// MaximumFailures.
     /// </summary>
     public void Reset(Guid businessId) { lock (_gate) _failures.Remove(businessId); }
+}
+
+/// <summary>
+/// Spaces out the central re-checks of each terminal: one attempt per terminal per interval,
+/// whatever its outcome, so a failing check does not call the central service on every request.
+/// </summary>
+public sealed class TerminalValidationThrottle
+{
+    private readonly Dictionary<Guid, DateTimeOffset> _lastAttempts = [];
+    private readonly object _gate = new();
+
+    /// <summary>True, and the attempt recorded, when the terminal's last attempt is at least interval old.</summary>
+    public bool ShouldAttempt(Guid terminalId, DateTimeOffset now, TimeSpan interval)
+    {
+        lock (_gate)
+        {
+            if (_lastAttempts.TryGetValue(terminalId, out var last) && now - last < interval) return false;
+            _lastAttempts[terminalId] = now;
+            return true;
+        }
+    }
 }
 
 /// <summary>Renderer'a sızdırmadan terminal işlemlerinin sınıflandırılmış hataları.</summary>

@@ -154,7 +154,7 @@ public sealed class TerminalActivationService
         var business = connected.Business;
         var connection = connected.Connection;
 
-        var authorizer = await VerifyAuthorizerAsync(business.Id, request.AuthorizerPin, terminalName, cancellationToken);
+        var authorizer = await VerifyAuthorizerAsync(business.Id, request.AuthorizerPin!, terminalName, cancellationToken);
 
         var credential = await _credentialStore.ReadAsync(business.Id, cancellationToken)
             ?? throw new TerminalActivationException(ServerCredentialRejectedMessage, StatusCodes.Status409Conflict);
@@ -207,6 +207,86 @@ public sealed class TerminalActivationService
         return added;
     }
 
+    /// <summary>
+    /// First-time activation of a terminal with a one-time pairing code from the panel. The code
+    /// pairs the terminal at Albetro Central under the server's business; with
+    /// ReplaceExistingTerminal the terminal takes over an existing terminal code (the central
+    /// credential is rotated and the local row holding the code is retired).
+    /// </summary>
+    public async Task<TerminalActivationResponse> ActivateAsync(
+        TerminalActivationRequest request,
+        CancellationToken cancellationToken)
+    {
+        var validation = ValidateActivationRequest(request);
+        if (validation is not null)
+            throw new TerminalActivationException(validation, StatusCodes.Status400BadRequest);
+
+        var terminalId = Guid.Parse(request.TerminalId);
+        var terminalName = request.TerminalName.Trim();
+        var terminalCode = request.TerminalCode.Trim().ToUpperInvariant();
+        var pairingCode = NormalizePairingCode(request.PairingCode);
+        var (business, connection) = await ConnectedBusinessAsync(request.BusinessId, cancellationToken);
+
+        var existing = await _db.Terminals.SingleOrDefaultAsync(
+            x => x.Id == terminalId && x.BusinessId == business.Id,
+            cancellationToken);
+        var occupant = await _db.Terminals.SingleOrDefaultAsync(
+            x => x.BusinessId == business.Id && x.TerminalCode == terminalCode && x.Id != terminalId && x.IsActive,
+            cancellationToken);
+        // The code check comes before the central call, so a one-time pairing code is not used up
+        // by a request that is refused anyway.
+        if (occupant is not null && !request.ReplaceExistingTerminal)
+            throw new TerminalActivationException(
+                "\"" + terminalCode + "\" kodu başka bir kasada kullanılıyor. O kasanın yerine geçmek için değiştirmeyi onaylayın.",
+                StatusCodes.Status409Conflict,
+                errorCode: "terminal_code_in_use",
+                conflict: new TerminalConflictInfo(occupant.Name, occupant.TerminalCode, occupant.LastValidatedAt));
+        await EnsureNameIsFreeAsync(business.Id, terminalId, terminalName,
+            request.ReplaceExistingTerminal ? terminalCode : null, cancellationToken);
+
+        CentralPairTerminalResponse paired;
+        try
+        {
+            paired = request.ReplaceExistingTerminal
+                ? await _centralApi.RotateAsync(
+                    new CentralRotateTerminalRequest(connection.BusinessCode, pairingCode, terminalCode),
+                    cancellationToken)
+                : await _centralApi.PairAsync(
+                    new CentralPairTerminalRequest(connection.BusinessCode, pairingCode, terminalCode, terminalName),
+                    cancellationToken);
+        }
+        catch (CentralApiException exception)
+        {
+            throw new TerminalActivationException(
+                exception.StatusCode is null
+                    ? "Terminali etkinleştirmek için Server'ın internete bağlı olması gerekir. " + exception.Message
+                    : exception.Message,
+                ToLocalStatusCode(exception.StatusCode),
+                exception.ErrorCode);
+        }
+
+        if (paired.BusinessId != connection.CentralBusinessId)
+            throw new TerminalActivationException("Merkezin yanıtı bu Server işletmesine ait değil.", StatusCodes.Status409Conflict);
+
+        if (occupant is not null) await RetireReplacedTerminalAsync(occupant, paired.TerminalCode, cancellationToken);
+
+        AuditTrail.Add(
+            _db,
+            business.Id,
+            null,
+            occupant is null ? "terminal.activated" : "terminal.replaced",
+            "Terminal",
+            terminalId,
+            new { name = terminalName, code = paired.TerminalCode, replaced = occupant?.Name });
+
+        var activated = await SaveActivatedTerminalAsync(
+            business, existing, terminalId, terminalName, paired,
+            "Terminal etkinleştirildi. PIN ile oturum açabilirsiniz.", cancellationToken);
+
+        await RefreshLicenseCopyIfBehindAsync(business.Id, cancellationToken);
+        return activated;
+    }
+
     private async Task<AppUser> VerifyAuthorizerAsync(
         Guid businessId,
         string pin,
@@ -220,7 +300,7 @@ public sealed class TerminalActivationService
         var authorizers = users.Where(x => x.IsBusinessOwner || policy.Allows(x.Role, Permission.Management)).ToList();
         if (authorizers.Count == 0)
             throw new TerminalActivationException("Önce Server bilgisayarında işletme sahibini oluşturun.",
-                StatusCodes.Status409Conflict, ErrorCode: "owner_setup_required");
+                StatusCodes.Status409Conflict, errorCode: "owner_setup_required");
 
         // One timestamp is used for the lock check, throttle reservation, failure recording and
         // wait messages, so they all agree.
@@ -230,7 +310,7 @@ public sealed class TerminalActivationService
         var open = authorizers.Where(x => !SessionAuthService.IsLocked(x, reservationTime)).ToList();
         if (open.Count == 0)
             throw new TerminalActivationException(LockedAuthorizersMessage(authorizers, reservationTime),
-                StatusCodes.Status423Locked, ErrorCode: "authorizer_locked");
+                StatusCodes.Status423Locked, errorCode: "authorizer_locked");
         // The throttle is per business and shared across all instances through a static field. A
         // slot is reserved before any hash is checked, so parallel guesses count against the same
         // limit.
@@ -240,7 +320,7 @@ public sealed class TerminalActivationService
                 $"{Math.Max(1, (int)Math.Ceiling(wait.TotalMinutes))} " +
                 "dakika sonra yeniden deneyin.",
                 StatusCodes.Status429TooManyRequests,
-                ErrorCode: "authorizer_pin_rate_limited");
+                errorCode: "authorizer_pin_rate_limited");
 
         // The first open authorizer whose PIN hash matches is accepted. Two authorizers sharing a
         // PIN resolve in list order.
@@ -268,11 +348,11 @@ public sealed class TerminalActivationService
         await _db.SaveChangesAsync(cancellationToken);
         if (locked)
             throw new TerminalActivationException(LockedAuthorizersMessage(authorizers, reservationTime),
-                StatusCodes.Status423Locked, ErrorCode: "authorizer_locked");
+                StatusCodes.Status423Locked, errorCode: "authorizer_locked");
         // The flag adds a hint that the PIN may belong to a locked user when at least one
         // authorizer was skipped.
         throw new TerminalActivationException(WrongAuthorizerPinMessage(attemptsLeft, open.Count < authorizers.Count),
-            StatusCodes.Status403Forbidden, ErrorCode: "authorizer_pin_rejected");
+            StatusCodes.Status403Forbidden, errorCode: "authorizer_pin_rejected");
     }
 
     private static string WrongAuthorizerPinMessage(int attemptsLeft, bool someoneIsLocked)
@@ -319,7 +399,7 @@ public sealed class TerminalActivationService
             throw new TerminalActivationException(
                 "\"" + terminalName + "\" adı başka bir kasada kullanılıyor. Bu kasaya başka bir ad verin.",
                 StatusCodes.Status409Conflict,
-                ErrorCode: "terminal_name_in_use");
+                errorCode: "terminal_name_in_use");
     }
 
     private async Task<CentralPairTerminalResponse> RegisterAtCentralAsync(
@@ -354,8 +434,8 @@ public sealed class TerminalActivationService
             throw new TerminalActivationException(
                 exception.Message,
                 StatusCodes.Status409Conflict,
-                ErrorCode: "terminal_limit_reached",
-                TerminalLimit: exception.TerminalLimit);
+                errorCode: "terminal_limit_reached",
+                limit: exception.TerminalLimit);
         }
         catch (CentralApiException exception)
         {
@@ -381,7 +461,7 @@ public sealed class TerminalActivationService
     {
         var limit = await _db.LicenseLeases.AsNoTracking()
             .Where(x => x.BusinessId == businessId)
-            .Select(x => x.MaxTerminals)
+            .Select(x => (int?)x.MaxTerminals)
             .SingleOrDefaultAsync(cancellationToken);
         var used = await _db.Terminals.AsNoTracking()
             .CountAsync(x => x.BusinessId == businessId && x.IsActive, cancellationToken);
@@ -416,7 +496,7 @@ public sealed class TerminalActivationService
             business = candidates.SingleOrDefault();
         }
 
-        business ??= throw new TerminalActivationException("Önce Albetro Server işletme kurulumunu tamamlayın.",
+        business = business ?? throw new TerminalActivationException("Önce Albetro Server işletme kurulumunu tamamlayın.",
             StatusCodes.Status409Conflict);
         var connection = await _db.CloudConnections.AsNoTracking()
             .SingleOrDefaultAsync(x => x.BusinessId == business.Id && x.IsEnabled, cancellationToken);

@@ -9,38 +9,66 @@ namespace Albetro.LocalApi.Data.Migrations;
 [Migration("20261026213141_AddCheckEqualSplits")]
 public partial class AddCheckEqualSplits : Migration
 {
+    /// <summary>
+    /// Each performed equal split of a check is one row; a check has at most one.
+    /// </summary>
     protected override void Up(MigrationBuilder migrationBuilder)
     {
-        // Non-nullable with a default of false, so existing split rows get false when the column
-        // is added and need no backfill.
-        migrationBuilder.AddColumn<bool>(
-            name: "IsEqualSplit",
-            table: "splits",
-            type: "boolean",
-            nullable: false,
-            defaultValue: false);
+        migrationBuilder.CreateTable(
+            name: "check_equal_splits",
+            schema: "albetro",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uuid", nullable: false),
+                BusinessId = table.Column<Guid>(type: "uuid", nullable: false),
+                CheckId = table.Column<Guid>(type: "uuid", nullable: false),
+                People = table.Column<int>(type: "integer", nullable: false),
+                StartBalanceKurus = table.Column<long>(type: "bigint", nullable: false),
+                GrandTotalKurus = table.Column<long>(type: "bigint", nullable: false),
+                CreatedAt = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false),
+                UpdatedAt = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_check_equal_splits", x => x.Id);
+                table.ForeignKey(
+                    name: "FK_check_equal_splits_businesses_BusinessId",
+                    column: x => x.BusinessId,
+                    principalSchema: "albetro",
+                    principalTable: "businesses",
+                    principalColumn: "Id",
+                    onDelete: ReferentialAction.Restrict);
+                table.ForeignKey(
+                    name: "FK_check_equal_splits_sales_checks_CheckId",
+                    column: x => x.CheckId,
+                    principalSchema: "albetro",
+                    principalTable: "sales_checks",
+                    principalColumn: "Id",
+                    onDelete: ReferentialAction.Cascade);
+            });
 
-        // Nullable, so splits outside an equal division keep null; 36 characters is the maximum
-        // stored length.
-        migrationBuilder.AddColumn<string>(
-            name: "EqualSplitGroupId",
-            table: "splits",
-            type: "character varying(36)",
-            maxLength: 36,
-            nullable: true);
+        migrationBuilder.CreateIndex(
+            name: "IX_check_equal_splits_BusinessId",
+            schema: "albetro",
+            table: "check_equal_splits",
+            column: "BusinessId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_check_equal_splits_CheckId",
+            schema: "albetro",
+            table: "check_equal_splits",
+            column: "CheckId",
+            unique: true);
     }
 
     /// <summary>
-    /// Dropping these columns discards any equal-split flags and group identifiers already stored.
+    /// Dropping the table discards the record of every equal split already performed; the
+    /// payments made by those splits stay.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
-        migrationBuilder.DropColumn(
-            name: "IsEqualSplit",
-            table: "splits");
-
-        migrationBuilder.DropColumn(
-            name: "EqualSplitGroupId",
-            table: "splits");
+        migrationBuilder.DropTable(
+            name: "check_equal_splits",
+            schema: "albetro");
     }
 }

@@ -15,6 +15,50 @@ using Microsoft.EntityFrameworkCore.Migrations;
 public partial class AddFrontAccountingPurchases : Migration
 {
     /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.AddColumn<Guid>(
+            name: "DocumentId",
+            schema: "albetro",
+            table: "stock_movements",
+            type: "uuid",
+            nullable: true);
+
+        migrationBuilder.CreateTable(
+            name: "fin_document_lines",
+            schema: "albetro",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uuid", nullable: false),
+                BusinessId = table.Column<Guid>(type: "uuid", nullable: false),
+                CreatedAt = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false),
+                UpdatedAt = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_fin_document_lines", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_stock_movements_DocumentId",
+            schema: "albetro",
+            table: "stock_movements",
+            column: "DocumentId");
+
+        // A stock movement may point at the purchase document it came from; that document cannot
+        // be deleted while a movement still points at it.
+        migrationBuilder.AddForeignKey(
+            name: "FK_stock_movements_fin_documents_DocumentId",
+            schema: "albetro",
+            table: "stock_movements",
+            column: "DocumentId",
+            principalSchema: "albetro",
+            principalTable: "fin_documents",
+            principalColumn: "Id",
+            onDelete: ReferentialAction.Restrict);
+    }
+
+    /// <inheritdoc />
     protected override void Down(MigrationBuilder migrationBuilder)
     {
         // Dropped first because the foreign key depends on the DocumentId column removed below,

@@ -1,5 +1,3 @@
-using Albetro.LocalApi.Data.Retail;
-
 namespace Albetro.LocalApi.Services.Fiscal;
 
 /// <summary>

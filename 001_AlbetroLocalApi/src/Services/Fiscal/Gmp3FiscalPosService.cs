@@ -138,8 +138,8 @@ public sealed class Gmp3FiscalPosService(ILogger<Gmp3FiscalPosService> logger)
             _status = BuildStatus(reachable: true, secure: false, error: "Ödeme zaman aşımı (sonuç belirsiz)");
             // Reached only when the linked token fired but the caller's did not, meaning the
             // per-payment timeout elapsed. The terminal may already have charged the card, so the
-            // result is reported as unknown with timedOut set rather than as a failure.
-            throw new FiscalPosException("Yazarkasa POS ödeme cevabı zaman aşımına uğradı; sonuç belirsiz.", timedOut: true);
+            // result is reported as unknown with outcomeUnknown set rather than as a failure.
+            throw new FiscalPosException("Yazarkasa POS ödeme cevabı zaman aşımına uğradı; sonuç belirsiz.", outcomeUnknown: true);
         }
         catch (FiscalPosException)
         {
@@ -213,7 +213,7 @@ public sealed class Gmp3FiscalPosService(ILogger<Gmp3FiscalPosService> logger)
         DeviceLabel: _status.DeviceLabel,
         ConnectionType: _config.ConnectionType,
         Endpoint: ResolveEndpointText(_config),
-        Reachable: reachable,
+        DeviceReachable: reachable,
         SecureChannelOpen: secure,
         LastError: error,
         UpdatedAt: DateTimeOffset.Now);
