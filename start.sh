@@ -60,7 +60,7 @@ export BekoX30__NativeLibraryDirectory="$root/stubs/bekox30/bin"
 export ALBETRO_SPOOL_DIRECTORY="$data/spool" LD_LIBRARY_PATH="$root/stubs/winspool/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export ALBETRO_DPAPI_DIRECTORY="$data/dpapi"
 export Licensing__RequireActivationForNewBusiness=false
-export Security__SupportAdminPassword="${ALBETRO_SUPPORT_ADMIN_PASSWORD:-Yerel-Destek-Sifresi}"
+export Security__SupportAdminPassword="${ALBETRO_SUPPORT_ADMIN_PASSWORD:-YerelDestek-2026}"
 dotnet "$root/001_AlbetroLocalApi/bin/Debug/net10.0/Albetro.LocalApi.dll" >"$data/logs/server.log" 2>&1 &
 pids+=($!)
 

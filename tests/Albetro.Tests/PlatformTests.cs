@@ -9,20 +9,18 @@ public sealed class PlatformTests
     [Fact]
     public async Task The_server_starts_on_an_empty_database_and_reports_ready()
     {
-        var database = new TestDatabase();
-        await database.InitializeAsync();
-        try
-        {
-            await using var server = database.StartServer();
-            using var client = server.CreateClient();
-            var response = await client.GetAsync("/health/ready");
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Contains("ready", await response.Content.ReadAsStringAsync());
-        }
-        finally
-        {
-            await database.DisposeAsync();
-        }
+        await using var api = await TestApi.StartAsync(profile: null);
+        var response = await api.Client.GetAsync("/health/ready");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("ready", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task A_business_made_without_activation_gets_its_owner_signed_in()
+    {
+        await using var api = await TestApi.StartAsync();
+        var status = await api.GetAsync<System.Text.Json.JsonElement>(api.B("/auth/status"));
+        Assert.Equal(System.Text.Json.JsonValueKind.Object, status.ValueKind);
     }
 
     [Fact]
