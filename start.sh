@@ -2,7 +2,8 @@
 # Starts Albetro on this machine, in console mode: a PostgreSQL 15 cluster kept in .data/postgres, the stand-ins
 # under stubs/ (central cloud API with the relay, KBS service, print spooler, Beko X30 SDK, DPAPI), then the server,
 # which migrates its database on start. Prints the URL; Ctrl-C stops everything it started.
-# Ports can be moved with ALBETRO_HTTP_PORT, ALBETRO_PG_PORT, ALBETRO_CENTRAL_PORT and ALBETRO_KBS_PORT.
+# Ports can be moved with ALBETRO_HTTP_PORT, ALBETRO_TLS_PORT, ALBETRO_RELAY_PORT, ALBETRO_PG_PORT, ALBETRO_CENTRAL_PORT
+# and ALBETRO_KBS_PORT.
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 data="$root/.data"
@@ -53,6 +54,7 @@ pids+=($!)
 # The server, with this machine's settings on top of appsettings.json.
 export ALBETRO_DB_CONNECTION="Host=127.0.0.1;Port=$pg_port;Username=albetro;Database=albetro"
 export LocalApi__HttpPort=$http_port LocalApi__LoopbackOnly=true
+export Security__LocalApiTlsPort=${ALBETRO_TLS_PORT:-5181} Relay__Port=${ALBETRO_RELAY_PORT:-5189}
 export Cloud__BaseUrl="http://127.0.0.1:$central_port" Kbs__JandarmaEndpoint="http://127.0.0.1:$kbs_port/KBS_Tesis_Servis/SrvShsYtkTml.svc"
 export Cloud__CredentialDirectory="$data/secrets" Update__DataDirectory="$data/updates" Backup__Directory="$data/backups"
 export DeviceInventory__RuntimeConfigurationPath="$data/terminal.json"
