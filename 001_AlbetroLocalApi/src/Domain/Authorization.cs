@@ -92,9 +92,9 @@ public sealed class RolePermissionPolicy
         return new RolePermissionPolicy(normalized);
     }
 
-    /// <summary>Returns whether a role grants a permission; admin is always granted.</summary>
+    /// <summary>Returns whether a role grants a permission; the owner and admin are always granted.</summary>
     public bool Allows(UserRole role, Permission permission) =>
-        role == UserRole.Admin || _grants.TryGetValue(role, out var permissions) && permissions.Contains(permission);
+        role is UserRole.Owner or UserRole.Admin || _grants.TryGetValue(role, out var permissions) && permissions.Contains(permission);
 
     /// <summary>Maps a <see cref="SensitiveOperation"/> to the <see cref="Permission"/> that grants it outright.</summary>
     public static Permission SelfPermission(SensitiveOperation operation) => operation switch

@@ -427,6 +427,8 @@ public static class KitchenEndpoints
                     : activeStatuses.Any(status => status is PreparationTicketStatus.InPreparation or PreparationTicketStatus.Ready or PreparationTicketStatus.Served)
                         ? OrderStatus.InPreparation
                         : OrderStatus.Submitted;
+        // The waiter alerts look back from the time the order was served.
+        if (order.Status == OrderStatus.Served) order.ServedAt ??= changedTicket.ServedAt;
     }
 
     private sealed record DisplayAvailability(bool KitchenDisplayEnabled, bool WaiterDisplayEnabled);

@@ -37,12 +37,13 @@ public static class RefundAndAdjustmentEndpoints
             return Results.NotFound();
 
         // The discount names the check as its entity; every other kind carries the check id in its
-        // data, so the text filter narrows the rows and the parsed id decides.
+        // data (a jsonb column), so the containment filter narrows the rows and the parsed id decides.
         var types = Kinds.Select(x => x.EventType).ToArray();
-        var checkText = checkId.ToString();
+        var checkData = JsonSerializer.Serialize(new { checkId });
+        var pascalCheckData = JsonSerializer.Serialize(new { CheckId = checkId });
         var events = await db.AuditEvents.AsNoTracking()
             .Where(x => x.BusinessId == businessId && types.Contains(x.EventType)
-                && (x.EntityId == checkId || x.DataJson.Contains(checkText)))
+                && (x.EntityId == checkId || EF.Functions.JsonContains(x.DataJson, checkData) || EF.Functions.JsonContains(x.DataJson, pascalCheckData)))
             .OrderBy(x => x.OccurredAt)
             .ToListAsync(cancellationToken);
         events = events

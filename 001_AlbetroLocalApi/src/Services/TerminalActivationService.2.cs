@@ -116,6 +116,7 @@ public sealed class WindowsDpapiTerminalCredentialStore(IConfiguration configura
     /// </summary>
     private readonly string _directory = configuration["Cloud:CredentialDirectory"]
         ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Albetro", "Secrets");
+    private readonly bool _directoryConfigured = !string.IsNullOrWhiteSpace(configuration["Cloud:CredentialDirectory"]);
     /// <summary>Bu depo, açık çevrimdışı fallback sunucusu tarafından da kullanılır ve yalnız o yolla etiketlenir.</summary>
     public bool IsFallbackSnapshot { get; } = configuration.GetValue("Server:FallbackMode", false);
 
@@ -166,7 +167,7 @@ public sealed class WindowsDpapiTerminalCredentialStore(IConfiguration configura
     public async Task<string?> ReadRemoteAsync(Guid businessId, Guid terminalId, CancellationToken cancellationToken)
         => await ReadProtectedAsync(RemoteCredentialPath(businessId, terminalId), cancellationToken);
 
-    private static async Task<string?> ReadProtectedAsync(string path, CancellationToken cancellationToken)
+    private async Task<string?> ReadProtectedAsync(string path, CancellationToken cancellationToken)
     {
         EnsureWindows();
         // A missing file reads as null rather than an error.
@@ -241,11 +242,11 @@ public sealed class WindowsDpapiTerminalCredentialStore(IConfiguration configura
     private string LicenseKeyPath(Guid businessId) => Path.Combine(_directory, $"license-{businessId:N}.bin");
     private string RecoveryCodePath(Guid businessId) => Path.Combine(_directory, $"recovery-{businessId:N}.bin");
     private string RemoteCredentialPath(Guid businessId, Guid terminalId) => Path.Combine(_directory, $"remote-terminal-{businessId:N}-{terminalId:N}.bin");
-    private static void EnsureWindows()
+    private void EnsureWindows()
     {
         // This check runs before any file access, so on other platforms nothing is read or
-        // written.
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Terminal anahtarı yalnızca Windows DPAPI ile saklanabilir.");
+        // written unless a credential directory is configured for a DPAPI provider there.
+        if (!OperatingSystem.IsWindows() && !_directoryConfigured) throw new PlatformNotSupportedException("Terminal anahtarı yalnızca Windows DPAPI ile saklanabilir.");
     }
     private static byte[] Protect(byte[] plain) => MachineDpapi.Protect(plain, OptionalEntropy);
     private static byte[] Unprotect(byte[] protectedBytes) => MachineDpapi.Unprotect(protectedBytes, OptionalEntropy);
