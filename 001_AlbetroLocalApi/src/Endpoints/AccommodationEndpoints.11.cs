@@ -116,6 +116,7 @@ public static partial class AccommodationEndpoints
                 StartDate = start,
                 EndDate = request.EndDate,
                 Reason = reason!,
+                CreatedByUserId = principal!.IsWebUser ? null : principal.UserId,
             };
             db.RoomMaintenances.Add(maintenance);
             // Starting maintenance takes the room out of order right away, even when StartDate is

@@ -56,7 +56,8 @@ public sealed class ReplicationInstaller(
             var reply = await SendAsync(link.Credential, "InstallProbe", null, null, cancellationToken);
             return new CloudInstallProbe(reply.Response.Error is null ? null : Describe(reply.Response.Error), required);
         }
-        catch (CentralApiException ex)
+        // The probe exchange reports an unreachable central or cloud server as a ReplicationInstallException.
+        catch (Exception ex) when (ex is CentralApiException or ReplicationInstallException)
         {
             return new CloudInstallProbe(ex.Message, false);
         }
