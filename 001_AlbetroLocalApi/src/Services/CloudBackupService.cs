@@ -169,7 +169,7 @@ public sealed class CloudBackupService(
 
     private async Task<string> LicenseKeyAsync(Guid businessId, CancellationToken cancellationToken) =>
         await credentials.ReadLicenseKeyAsync(businessId, cancellationToken)
-        ?? throw new InvalidOperationException("Yedeği şifrelemek için lisans anahtarı bulunamadı.");
+        ?? throw new InvalidOperationException("Yedek şifresi için lisans anahtarı bulunamadı.");
 
     private static async Task<string> HashAsync(string path, CancellationToken cancellationToken)
     {
