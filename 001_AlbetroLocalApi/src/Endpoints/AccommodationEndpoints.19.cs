@@ -26,7 +26,8 @@ public static partial class AccommodationEndpoints
         }
 
         var reservation = await db.Reservations
-            .SingleAsync(x => x.Id == reservationId, cancellationToken);
+            .SingleOrDefaultAsync(x => x.Id == reservationId && x.BusinessId == businessId, cancellationToken);
+        if (reservation is null) return Results.NotFound();
         if (reservation.Status != ReservationStatus.CheckedIn)
             return Results.Conflict(new { error = "Kişi yalnız konaklama sürerken erken ayrılabilir." });
 
