@@ -184,7 +184,7 @@ public sealed class BackupJobTests
     [Fact]
     public async Task J37_An_on_site_server_and_its_cloud_copy_exchange_checks_and_the_cloud_becomes_active_when_told()
     {
-        using var leaseKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var leaseKey = new TestLeaseKey();
         var central = new TestCentral();
         await using var site = await BackupServer.StartAsync(central, leaseKey);
         await site.LinkAsync();
@@ -286,48 +286,35 @@ public sealed class BackupJobTests
 /// the DPAPI credential store (in memory) and, when a lease key is given, the licence signature check,
 /// which then trusts only leases the test signs with that key. Backups and updates live in a temporary folder.
 /// </summary>
-internal sealed class BackupServer : IAsyncDisposable
+internal sealed class BackupServer : TestApi
 {
     public const string LicenseKey = "VRY-TEST-AAAA-BBBB-CCCC-DDDD";
-    private const string LeaseKeyId = "backup-test";
     /// <summary>One identity key for every cloud copy of the test process, so the cached sealed model always matches.</summary>
     private static readonly string IdentityKey = Convert.ToBase64String(SHA256.HashData("albetro-backup-tests"u8));
 
-    private readonly TestDatabase _database;
-    private readonly WebApplicationFactory<Program> _server;
     private readonly TestCentral _central;
-    private readonly ECDsa? _leaseKey;
+    private readonly TestLeaseKey? _leaseKey;
 
-    private BackupServer(TestDatabase database, WebApplicationFactory<Program> server, TestCentral central, ECDsa? leaseKey, string folder,
-        TestCredentials credentials)
+    private BackupServer(TestDatabase database, WebApplicationFactory<Program> server, TestCentral central, TestLeaseKey? leaseKey, string folder,
+        TestCredentials credentials) : base(database, server)
     {
-        _database = database;
         Credentials = credentials;
-        _server = server;
         _central = central;
         _leaseKey = leaseKey;
         Folder = folder;
-        Client = server.CreateClient();
     }
 
-    public HttpClient Client { get; }
-    public Guid BusinessId { get; private set; }
     public string Folder { get; }
     public string BackupDirectory => Path.Combine(Folder, "backups");
     public string UpdateDirectory => Path.Combine(Folder, "updates");
     public TestCredentials Credentials { get; }
-    public IServiceProvider Services => _server.Services;
-    public TestServer Server => _server.Server;
-    public string DatabaseConnectionString => _database.ConnectionString;
+    public TestServer Server => Factory.Server;
 
     /// <summary>An on-site server with a Restaurant business and its owner signed in (PIN 1234).</summary>
-    public static async Task<BackupServer> StartAsync(TestCentral central, ECDsa? leaseKey = null, params (string Key, string Value)[] settings)
+    public static async Task<BackupServer> StartAsync(TestCentral central, TestLeaseKey? leaseKey = null, params (string Key, string Value)[] settings)
     {
         var server = await StartCoreAsync(central, leaseKey, onSite: true, settings);
-        var business = await server.PostAsync<JsonElement>("/api/v1/businesses", new { commandId = Guid.NewGuid(), name = "Deneme Lokanta", profile = "Restaurant" });
-        server.BusinessId = business.GetProperty("id").GetGuid();
-        var session = await server.PostAsync<JsonElement>(server.B("/auth/bootstrap-owner"), new { displayName = "Ayşe Sahip", pin = "1234" });
-        server.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.GetProperty("token").GetString());
+        await server.CreateBusinessAsync("Deneme Lokanta", "Restaurant");
         return server;
     }
 
@@ -335,7 +322,7 @@ internal sealed class BackupServer : IAsyncDisposable
     /// The business's cloud copy: Deployment:Mode=Cloud with the Cloud:* settings on its own database; the
     /// central's replication exchange reaches it (see <see cref="TestCentral"/>).
     /// </summary>
-    public static async Task<BackupServer> StartCloudAsync(TestCentral central, Guid businessId, string origin, ECDsa? leaseKey = null)
+    public static async Task<BackupServer> StartCloudAsync(TestCentral central, Guid businessId, string origin, TestLeaseKey? leaseKey = null)
     {
         var folder = Directory.CreateTempSubdirectory("albetro-cloud-").FullName;
         await File.WriteAllTextAsync(Path.Combine(folder, "credential"), "bulut-kimligi");
@@ -357,23 +344,20 @@ internal sealed class BackupServer : IAsyncDisposable
         return server;
     }
 
-    private static async Task<BackupServer> StartCoreAsync(TestCentral central, ECDsa? leaseKey, bool onSite, (string Key, string Value)[] settings)
+    private static async Task<BackupServer> StartCoreAsync(TestCentral central, TestLeaseKey? leaseKey, bool onSite, (string Key, string Value)[] settings)
     {
         var folder = Directory.CreateTempSubdirectory("albetro-backup-").FullName;
-        var database = new TestDatabase();
-        await database.InitializeAsync();
         var credentials = new TestCredentials();
-        var factory = database.StartServer(
-        [
-            ("Licensing:RequireActivationForNewBusiness", "false"), ("Security:SupportAdminPassword", "TestDestek-12345"),
-            ("Backup:Directory", Path.Combine(folder, "backups")), ("Update:DataDirectory", Path.Combine(folder, "updates")),
-            ("Cloud:BaseUrl", "http://central.test"), .. settings,
-        ]).WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+        var (database, factory) = await StartServerAsync(services =>
         {
             services.AddHttpClient<ICentralApiClient, CentralApiClient>().ConfigurePrimaryHttpMessageHandler(() => central);
             if (onSite) services.Replace(ServiceDescriptor.Singleton<ITerminalCredentialStore>(credentials));
-            if (leaseKey is not null) services.Replace(ServiceDescriptor.Singleton<ILicenseSignatureVerifier>(new TestLeaseVerifier(leaseKey)));
-        }));
+            if (leaseKey is not null) services.Replace(ServiceDescriptor.Singleton(leaseKey.Verifier));
+        },
+        [
+            ("Backup:Directory", Path.Combine(folder, "backups")), ("Update:DataDirectory", Path.Combine(folder, "updates")),
+            ("Cloud:BaseUrl", "http://central.test"), .. settings,
+        ]);
         return new BackupServer(database, factory, central, leaseKey, folder, credentials);
     }
 
@@ -399,23 +383,9 @@ internal sealed class BackupServer : IAsyncDisposable
 
     private async Task SignLeaseAsync()
     {
-        var now = DateTimeOffset.UtcNow;
-        var payload = JsonSerializer.Serialize(new
-        {
-            leaseId = Guid.NewGuid(), subscriptionId = Guid.NewGuid(), businessId = _central.CentralBusinessId, state = "active",
-            planCode = "test", planName = "Test", maxTerminals = 5, activeTerminalCount = 1, entitlements = new Dictionary<string, bool>(),
-            issuedAt = now, serverUtc = now, refreshAfter = now.AddDays(1), expiresAt = now.AddDays(30), graceUntil = now.AddDays(37),
-        });
-        var signature = Convert.ToBase64String(_leaseKey!.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256,
-            DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
         await WithDbAsync(async db =>
         {
-            db.LicenseLeases.Add(new LicenseLeaseState
-            {
-                BusinessId = BusinessId, State = "active", PlanCode = "test", PlanName = "Test", MaxTerminals = 5, IssuedAt = now, ServerUtc = now,
-                RefreshAfter = now.AddDays(1), ExpiresAt = now.AddDays(30), GraceUntil = now.AddDays(37),
-                Algorithm = "ES256", KeyId = LeaseKeyId, Payload = payload, Signature = signature,
-            });
+            db.LicenseLeases.Add(_leaseKey!.Lease(BusinessId, _central.CentralBusinessId));
             await db.SaveChangesAsync();
         });
     }
@@ -476,49 +446,10 @@ internal sealed class BackupServer : IAsyncDisposable
         await db.SaveChangesAsync();
     });
 
-    public string B(string relative = "") => $"/api/v1/businesses/{BusinessId}{relative}";
-
-    public async Task<T> GetAsync<T>(string path)
+    public override async ValueTask DisposeAsync()
     {
-        using var response = await Client.GetAsync(path);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PostAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PostAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PutAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PutAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    /// <summary>Sends a request whose refusal the test checks: the status and the server's text.</summary>
-    public async Task<(HttpStatusCode Status, string Text)> SendAsync(HttpMethod method, string path, object? body = null)
-    {
-        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body, options: TestApi.Json) };
-        using var response = await Client.SendAsync(request);
-        return (response.StatusCode, await response.Content.ReadAsStringAsync());
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        Client.Dispose();
-        await _server.DisposeAsync();
-        await _database.DisposeAsync();
+        await base.DisposeAsync();
         Directory.Delete(Folder, recursive: true);
-    }
-
-    /// <summary>Trusts only leases signed with the test's own key.</summary>
-    private sealed class TestLeaseVerifier(ECDsa key) : ILicenseSignatureVerifier
-    {
-        public bool Verify(string algorithm, string keyId, string payload, string signature) =>
-            algorithm == "ES256" && keyId == LeaseKeyId
-            && key.VerifyData(Encoding.UTF8.GetBytes(payload), Convert.FromBase64String(signature), HashAlgorithmName.SHA256,
-                DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }
 

@@ -162,7 +162,7 @@ public sealed class BackupRuleTests
     [Fact]
     public async Task Incoming_rows_apply_by_last_writer_stay_deleted_park_until_their_parent_comes_and_a_second_table_check_becomes_a_quick_sale()
     {
-        using var leaseKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var leaseKey = new TestLeaseKey();
         await using var api = await BackupServer.StartAsync(new TestCentral(), leaseKey);
         await api.LinkAsync();
         await using var connection = new NpgsqlConnection(api.DatabaseConnectionString);

@@ -1,11 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using UglyToad.PdfPig.Core;
@@ -34,7 +30,7 @@ public sealed class CafeJobTests
         await using var api = await TestApi.StartAsync();
         var drinks = Id(await api.PostAsync<JsonElement>(api.B("/categories"), new { commandId = Guid.NewGuid(), name = "Sıcak İçecekler" }));
         var desserts = Id(await api.PostAsync<JsonElement>(api.B("/categories"), new { commandId = Guid.NewGuid(), name = "Tatlılar" }));
-        var (status, _) = await Send(api.Client, HttpMethod.Post, api.B("/categories"), new { commandId = Guid.NewGuid(), name = "TATLILAR" });
+        var (status, _) = await api.SendAsync(HttpMethod.Post, api.B("/categories"), new { commandId = Guid.NewGuid(), name = "TATLILAR" });
         Assert.Equal(HttpStatusCode.Conflict, status);
         async Task<Guid> Product(Guid category, string name, long price) =>
             Id(await api.PostAsync<JsonElement>(api.B("/products"), new { commandId = Guid.NewGuid(), categoryId = category, name, priceKurus = price }));
@@ -45,7 +41,7 @@ public sealed class CafeJobTests
         await api.PutAsync<JsonElement>(api.B($"/products/{coffee}"), new { commandId = Guid.NewGuid(), categoryId = drinks, name = "Türk Kahvesi (Orta)", priceKurus = 5000, taxRateBasisPoints = 1000, kitchenRoutingKey = (string?)null, isActive = true });
         var prices = await api.PostAsync<JsonElement>(api.B("/products/prices"), new { commandId = Guid.NewGuid(), items = new[] { new { productId = tea, expectedPriceKurus = 1500L, priceKurus = 2000L } } });
         Assert.Equal(1, prices.GetProperty("updatedCount").GetInt32());
-        (status, var stale) = await Send(api.Client, HttpMethod.Post, api.B("/products/prices"), new { commandId = Guid.NewGuid(), items = new[] { new { productId = tea, expectedPriceKurus = 1500L, priceKurus = 2500L } } });
+        (status, var stale) = await api.SendAsync(HttpMethod.Post, api.B("/products/prices"), new { commandId = Guid.NewGuid(), items = new[] { new { productId = tea, expectedPriceKurus = 1500L, priceKurus = 2500L } } });
         Assert.Equal(HttpStatusCode.Conflict, status);
         Assert.Contains("prices_changed", stale);
         await api.PutAsync<JsonElement>(api.B($"/products/{coffee}/options"), new
@@ -57,9 +53,9 @@ public sealed class CafeJobTests
         Assert.Equal(OnePixelPng, await api.Client.GetByteArrayAsync(api.B($"/products/{baklava}/image")));
         await api.PutAsync<JsonElement>(api.B("/categories/order"), new { commandId = Guid.NewGuid(), categoryIds = new[] { desserts, drinks } });
         await api.PutAsync<JsonElement>(api.B($"/categories/{drinks}/product-order"), new { commandId = Guid.NewGuid(), productIds = new[] { coffee, tea } });
-        (status, _) = await Send(api.Client, HttpMethod.Delete, api.B($"/categories/{desserts}"), new { commandId = Guid.NewGuid() });
+        (status, _) = await api.SendAsync(HttpMethod.Delete, api.B($"/categories/{desserts}"), new { commandId = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.Conflict, status);
-        (status, _) = await Send(api.Client, HttpMethod.Delete, api.B($"/products/{baklava}"), new { commandId = Guid.NewGuid() });
+        (status, _) = await api.SendAsync(HttpMethod.Delete, api.B($"/products/{baklava}"), new { commandId = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.NoContent, status);
 
         var preview = await api.PostAsync<JsonElement>(api.B("/catalog/import/pdf/preview"), new { dataBase64 = Convert.ToBase64String(MenuPdf()) });
@@ -89,14 +85,14 @@ public sealed class CafeJobTests
         await using var api = await TestApi.StartAsync();
         var garden = Id(await api.PostAsync<JsonElement>(api.B("/service-areas"), new { commandId = Guid.NewGuid(), name = "Bahçe" }));
         var terrace = Id(await api.PostAsync<JsonElement>(api.B("/service-areas"), new { commandId = Guid.NewGuid(), name = "Teras" }));
-        var (status, _) = await Send(api.Client, HttpMethod.Post, api.B("/service-areas"), new { commandId = Guid.NewGuid(), name = "BAHÇE" });
+        var (status, _) = await api.SendAsync(HttpMethod.Post, api.B("/service-areas"), new { commandId = Guid.NewGuid(), name = "BAHÇE" });
         Assert.Equal(HttpStatusCode.Conflict, status);
         async Task<Guid> Table(Guid area, string code, string name) =>
             Id(await api.PostAsync<JsonElement>(api.B("/service-points"), new { commandId = Guid.NewGuid(), areaId = area, code, name, capacity = 4 }));
         var b1 = await Table(garden, "B1", "Bahçe 1");
         var b2 = await Table(garden, "B2", "Bahçe 2");
         var t1 = await Table(terrace, "T1", "Teras 1");
-        (status, var taken) = await Send(api.Client, HttpMethod.Post, api.B("/service-points"), new { commandId = Guid.NewGuid(), areaId = terrace, code = "b1", name = "Teras 2" });
+        (status, var taken) = await api.SendAsync(HttpMethod.Post, api.B("/service-points"), new { commandId = Guid.NewGuid(), areaId = terrace, code = "b1", name = "Teras 2" });
         Assert.Equal(HttpStatusCode.BadRequest, status);
         Assert.Contains("Bahçe 1", taken);
 
@@ -104,11 +100,11 @@ public sealed class CafeJobTests
         await api.PutAsync<JsonElement>(api.B($"/service-points/{b2}"), new { commandId = Guid.NewGuid(), areaId = garden, code = "B2", name = "Bahçe İki", type = "Table", capacity = 2, sortOrder = 2, isActive = true });
         await api.PutAsync<JsonElement>(api.B("/service-areas/order"), new { commandId = Guid.NewGuid(), areaIds = new[] { terrace, garden } });
         await api.PutAsync<JsonElement>(api.B($"/service-areas/{garden}/point-order"), new { commandId = Guid.NewGuid(), servicePointIds = new[] { b2, b1 } });
-        (status, _) = await Send(api.Client, HttpMethod.Delete, api.B($"/service-areas/{terrace}"), new { commandId = Guid.NewGuid() });
+        (status, _) = await api.SendAsync(HttpMethod.Delete, api.B($"/service-areas/{terrace}"), new { commandId = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.Conflict, status);
-        (status, _) = await Send(api.Client, HttpMethod.Delete, api.B($"/service-points/{t1}"), new { commandId = Guid.NewGuid() });
+        (status, _) = await api.SendAsync(HttpMethod.Delete, api.B($"/service-points/{t1}"), new { commandId = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.NoContent, status);
-        (status, _) = await Send(api.Client, HttpMethod.Delete, api.B($"/service-areas/{terrace}"), new { commandId = Guid.NewGuid() });
+        (status, _) = await api.SendAsync(HttpMethod.Delete, api.B($"/service-areas/{terrace}"), new { commandId = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.NoContent, status);
 
         var areas = await api.GetAsync<JsonElement>(api.B("/service-areas"));
@@ -123,11 +119,11 @@ public sealed class CafeJobTests
         await using var api = await TestApi.StartAsync();
         var area = Id(await api.PostAsync<JsonElement>(api.B("/service-areas"), new { commandId = Guid.NewGuid(), name = "Salon" }));
         var table = Id(await api.PostAsync<JsonElement>(api.B("/service-points"), new { commandId = Guid.NewGuid(), areaId = area, code = "M1", name = "Masa 1" }));
-        var (status, text) = await Send(api.Client, HttpMethod.Post, api.B($"/service-points/{table}/open-check"), new { commandId = Guid.NewGuid() });
+        var (status, text) = await api.SendAsync(HttpMethod.Post, api.B($"/service-points/{table}/open-check"), new { commandId = Guid.NewGuid() });
         Assert.Equal((HttpStatusCode.Forbidden, true), (status, text.Contains("license_new_sales_blocked")));
-        (status, text) = await Send(api.Client, HttpMethod.Post, api.B("/checks/open-direct"), new { commandId = Guid.NewGuid(), channel = "Takeaway", customerName = "Mehmet" });
+        (status, text) = await api.SendAsync(HttpMethod.Post, api.B("/checks/open-direct"), new { commandId = Guid.NewGuid(), channel = "Takeaway", customerName = "Mehmet" });
         Assert.Equal((HttpStatusCode.Forbidden, true), (status, text.Contains("license_new_sales_blocked")));
-        (status, text) = await Send(api.Client, HttpMethod.Post, api.B("/cash-shifts/open"), new { commandId = Guid.NewGuid(), openingCashKurus = 50000 });
+        (status, text) = await api.SendAsync(HttpMethod.Post, api.B("/cash-shifts/open"), new { commandId = Guid.NewGuid(), openingCashKurus = 50000 });
         Assert.Equal((HttpStatusCode.Forbidden, true), (status, text.Contains("license_new_shift_blocked")));
     }
 
@@ -141,7 +137,7 @@ public sealed class CafeJobTests
         Assert.Equal(Id(check), Id(await api.PostAsync<JsonElement>(api.B($"/service-points/{menu.Tables[0]}/open-check"), new { commandId = Guid.NewGuid() })));
         var takeaway = await api.PostAsync<JsonElement>(api.B("/checks/open-direct"), new { commandId = Guid.NewGuid(), channel = "Takeaway", customerName = "Mehmet Yılmaz" });
         var first = await menu.OrderAsync(Id(check), (menu.Tea, 2m), (menu.Coffee, 1m));
-        var (status, _) = await Send(api.Client, HttpMethod.Post, api.B($"/checks/{Id(check)}/orders"), new { commandId = Guid.NewGuid(), expectedCheckVersion = 1, items = new[] { new { productId = menu.Baklava, quantity = 1m } } });
+        var (status, _) = await api.SendAsync(HttpMethod.Post, api.B($"/checks/{Id(check)}/orders"), new { commandId = Guid.NewGuid(), expectedCheckVersion = 1, items = new[] { new { productId = menu.Baklava, quantity = 1m } } });
         Assert.Equal(HttpStatusCode.Conflict, status);
         var second = await menu.OrderAsync(Id(check), (menu.Baklava, 1m), (menu.Tea, 1m));
         Assert.Equal((1, 2), (first.GetProperty("sequenceNumber").GetInt32(), second.GetProperty("sequenceNumber").GetInt32()));
@@ -190,15 +186,15 @@ public sealed class CafeJobTests
 
         var equal = await api.PutAsync<JsonElement>(api.B($"/checks/{a}/equal-split"), new { people = 3 });
         Assert.Equal((3, 12000L), (equal.GetProperty("people").GetInt32(), equal.GetProperty("startBalanceKurus").GetInt64()));
-        var (status, _) = await Send(api.Client, HttpMethod.Put, api.B($"/checks/{a}/equal-split"), new { people = 1 });
+        var (status, _) = await api.SendAsync(HttpMethod.Put, api.B($"/checks/{a}/equal-split"), new { people = 1 });
         Assert.Equal(HttpStatusCode.BadRequest, status);
 
-        (status, _) = await Send(api.Client, HttpMethod.Post, api.B($"/checks/{a}/cancel"), new { commandId = Guid.NewGuid(), reason = "x" });
+        (status, _) = await api.SendAsync(HttpMethod.Post, api.B($"/checks/{a}/cancel"), new { commandId = Guid.NewGuid(), reason = "x" });
         Assert.Equal(HttpStatusCode.Conflict, status);
         var empty = Id(await api.PostAsync<JsonElement>(api.B("/checks/open-direct"), new { commandId = Guid.NewGuid(), channel = "QuickSale" }));
         Assert.Equal("Cancelled", Text(await api.PostAsync<JsonElement>(api.B($"/checks/{empty}/cancel"), new { commandId = Guid.NewGuid(), reason = "Boş" }), "status"));
 
-        (status, _) = await Send(api.Client, HttpMethod.Post, api.B($"/checks/{a}/close-zero"), new { commandId = Guid.NewGuid() });
+        (status, _) = await api.SendAsync(HttpMethod.Post, api.B($"/checks/{a}/close-zero"), new { commandId = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.Conflict, status);
         var coffee = (await menu.CheckAsync(b)).GetProperty("items")[0];
         await api.PostAsync<JsonElement>(api.B($"/checks/{b}/items/{Id(coffee)}/comp"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(b), quantity = 1m, reason = "İkram" });
@@ -219,7 +215,7 @@ public sealed class CafeJobTests
 
         api.Use(waiterToken);
         var voidTea = new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), quantity = 1m, reason = "Yanlış sipariş" };
-        var (status, _) = await Send(api.Client, HttpMethod.Post, api.B($"/checks/{check}/items/{items["Çay"]}/void"), voidTea);
+        var (status, _) = await api.SendAsync(HttpMethod.Post, api.B($"/checks/{check}/items/{items["Çay"]}/void"), voidTea);
         Assert.Equal(HttpStatusCode.Forbidden, status);
         async Task<long> Adjust(string action, Guid item) => (await api.PostAsync<JsonElement>(api.B($"/checks/{check}/items/{item}/{action}"),
             new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), quantity = 1m, reason = action, approverUserId = managerId, approverPin = "5678" })).GetProperty("grandTotalKurus").GetInt64();
@@ -229,7 +225,7 @@ public sealed class CafeJobTests
         await api.PostAsync<JsonElement>(api.B($"/checks/{check}/items/{items["Baklava"]}/note"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), note = "Dondurmalı" });
 
         api.Use(managerToken);
-        (status, var above) = await Send(api.Client, HttpMethod.Post, api.B($"/checks/{check}/discount"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), discountKurus = 5000L, reason = "Yüksek" });
+        (status, var above) = await api.SendAsync(HttpMethod.Post, api.B($"/checks/{check}/discount"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), discountKurus = 5000L, reason = "Yüksek" });
         Assert.Equal(HttpStatusCode.Forbidden, status);
         Assert.Contains("%10", above);
         var discounted = await api.PostAsync<JsonElement>(api.B($"/checks/{check}/discount"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), discountKurus = 1500L, reason = "Bekleme" });
@@ -257,13 +253,13 @@ public sealed class CafeJobTests
 
         var cash = await menu.PayAsync(check, "Cash", 2000);
         Assert.Equal(("PartiallyPaid", 10000L), (Text(cash, "checkStatus"), cash.GetProperty("balanceKurus").GetInt64()));
-        var (status, text) = await Send(api.Client, HttpMethod.Post, api.B($"/checks/{check}/payments"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), method = "Card", amountKurus = 10001L, tenderedAmountKurus = 10001L, actorLabel = "Kasa 1" });
+        var (status, text) = await api.SendAsync(HttpMethod.Post, api.B($"/checks/{check}/payments"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), method = "Card", amountKurus = 10001L, tenderedAmountKurus = 10001L, actorLabel = "Kasa 1" });
         Assert.Equal((HttpStatusCode.BadRequest, true), (status, text.Contains("aşamaz")));
         var card = await menu.PayAsync(check, "Card", 9000, new[] { new { orderItemId = Id(baklava), quantity = 1m } });
         Assert.Equal(1000, card.GetProperty("balanceKurus").GetInt64());
 
         var reverse = new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), reason = "Yanlış kart", actorLabel = "Kasa 1" };
-        (status, _) = await Send(api.Client, HttpMethod.Post, api.B($"/payments/{card.GetProperty("paymentId").GetGuid()}/reverse"), reverse);
+        (status, _) = await api.SendAsync(HttpMethod.Post, api.B($"/payments/{card.GetProperty("paymentId").GetGuid()}/reverse"), reverse);
         Assert.Equal(HttpStatusCode.Forbidden, status);
         var reversed = await api.PostAsync<JsonElement>(api.B($"/payments/{card.GetProperty("paymentId").GetGuid()}/reverse"), new { reverse.commandId, reverse.expectedCheckVersion, reverse.reason, reverse.actorLabel, approverUserId = managerId, approverPin = "5678" });
         Assert.Equal(10000, reversed.GetProperty("balanceKurus").GetInt64());
@@ -281,7 +277,7 @@ public sealed class CafeJobTests
         async Task<JsonElement> StartTransfer() => await api.PostAsync<JsonElement>(api.B($"/checks/{transfer}/bank-transfer"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(transfer), amountKurus = 9000L, actorLabel = "Kasa 1" });
         var pending = await StartTransfer();
         Assert.Equal(("PaymentPending", "TR330006100519786457841326"), (Text(await menu.CheckAsync(transfer), "status"), Text(pending, "iban")));
-        (status, _) = await Send(api.Client, HttpMethod.Post, api.B($"/payments/{pending.GetProperty("paymentId").GetGuid()}/bank-transfer/cancel"), new { commandId = Guid.NewGuid(), actorLabel = "Kasa 1" });
+        (status, _) = await api.SendAsync(HttpMethod.Post, api.B($"/payments/{pending.GetProperty("paymentId").GetGuid()}/bank-transfer/cancel"), new { commandId = Guid.NewGuid(), actorLabel = "Kasa 1" });
         Assert.Equal((HttpStatusCode.NoContent, "Open"), (status, Text(await menu.CheckAsync(transfer), "status")));
         var confirmed = await api.PostAsync<JsonElement>(api.B($"/payments/{(await StartTransfer()).GetProperty("paymentId").GetGuid()}/bank-transfer/confirm"), new { commandId = Guid.NewGuid(), actorLabel = "Kasa 1" });
         Assert.Equal(("Closed", "BankTransfer"), (Text(confirmed, "checkStatus"), Text(confirmed, "method")));
@@ -301,7 +297,7 @@ public sealed class CafeJobTests
         var ticket = (await api.GetAsync<JsonElement>(api.B("/kitchen/tickets")))[0];
         Assert.Equal(("Masa 1", "Künefe", 1), (Text(ticket, "servicePointName"), Text(ticket.GetProperty("items")[0], "name"), ticket.GetProperty("items").GetArrayLength()));
         async Task<(HttpStatusCode, string)> Move(int version, string status) =>
-            await Send(api.Client, HttpMethod.Post, api.B($"/kitchen/tickets/{Id(ticket)}/status"), new { commandId = Guid.NewGuid(), expectedVersion = version, status });
+            await api.SendAsync(HttpMethod.Post, api.B($"/kitchen/tickets/{Id(ticket)}/status"), new { commandId = Guid.NewGuid(), expectedVersion = version, status });
         Assert.Equal(HttpStatusCode.OK, (await Move(1, "InPreparation")).Item1);
         Assert.Equal(HttpStatusCode.Conflict, (await Move(1, "Ready")).Item1);
         Assert.Equal(HttpStatusCode.Conflict, (await Move(2, "Served")).Item1);
@@ -332,14 +328,14 @@ public sealed class CafeJobTests
             totalKurus = 18000L, mode = "Basket", message = (string?)null, iban = (string?)null, accountHolder = (string?)null,
             transferReference = (string?)null, qrPayload = (string?)null, updatedAt = DateTimeOffset.UtcNow,
         };
-        var (status, _) = await Send(api.Client, HttpMethod.Put, api.B("/customer-display/state"), state);
+        var (status, _) = await api.SendAsync(HttpMethod.Put, api.B("/customer-display/state"), state);
         Assert.Equal(HttpStatusCode.NoContent, status);
         var shown = await api.GetAsync<JsonElement>(api.B("/customer-display/state"));
         Assert.Equal((api.BusinessId, "Basket", 18000L, "Baklava"), (shown.GetProperty("businessId").GetGuid(), Text(shown, "mode"), shown.GetProperty("totalKurus").GetInt64(), Text(shown.GetProperty("items")[0], "name")));
         Assert.Equal(OnePixelPng, await api.Client.GetByteArrayAsync(api.B($"/customer-display/product-image/{baklava}")));
 
         api.Client.DefaultRequestHeaders.Authorization = null;
-        (status, _) = await Send(api.Client, HttpMethod.Put, api.B("/customer-display/state"), state);
+        (status, _) = await api.SendAsync(HttpMethod.Put, api.B("/customer-display/state"), state);
         Assert.Equal(HttpStatusCode.Unauthorized, status);
     }
 
@@ -355,7 +351,7 @@ public sealed class CafeJobTests
         await api.PostAsync<JsonElement>(api.B($"/checks/{check}/cash-payment-and-close"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), tenderedAmountKurus = 20000L, actorLabel = "Kasa 1" });
         await api.PostAsync<JsonElement>(api.B($"/cash-shifts/{shift}/movements"), new { commandId = Guid.NewGuid(), type = "CashIn", amountKurus = 10000L, reason = "Bozuk para" });
         await api.PostAsync<JsonElement>(api.B($"/cash-shifts/{shift}/movements"), new { commandId = Guid.NewGuid(), type = "CashOut", amountKurus = 3000L, reason = "Ekmek" });
-        var (status, _) = await Send(api.Client, HttpMethod.Post, api.B($"/cash-shifts/{shift}/movements"), new { commandId = Guid.NewGuid(), type = "CashOut", amountKurus = 1_000_000L, reason = "Fazla" });
+        var (status, _) = await api.SendAsync(HttpMethod.Post, api.B($"/cash-shifts/{shift}/movements"), new { commandId = Guid.NewGuid(), type = "CashOut", amountKurus = 1_000_000L, reason = "Fazla" });
         Assert.Equal(HttpStatusCode.BadRequest, status);
 
         var closed = await api.PostAsync<JsonElement>(api.B($"/cash-shifts/{shift}/close"), new { commandId = Guid.NewGuid(), countedCashKurus = 68500L, note = "Eksik" });
@@ -379,14 +375,14 @@ public sealed class CafeJobTests
             Id(await api.PostAsync<JsonElement>(api.B("/stock-items"), new { commandId = Guid.NewGuid(), name, unit, initialQuantity = quantity, minQuantity = min, costKurus = cost }));
         var milk = await Item("Süt", "L", 10m, 2m, 3000);
         var powder = await Item("Salep Tozu", "kg", 1m, 0.5m, 40000);
-        var (status, _) = await Send(api.Client, HttpMethod.Post, api.B("/stock-items"), new { commandId = Guid.NewGuid(), name = "süt", unit = "L", initialQuantity = 1m, minQuantity = 1m, costKurus = 0L });
+        var (status, _) = await api.SendAsync(HttpMethod.Post, api.B("/stock-items"), new { commandId = Guid.NewGuid(), name = "süt", unit = "L", initialQuantity = 1m, minQuantity = 1m, costKurus = 0L });
         Assert.Equal(HttpStatusCode.Conflict, status);
         async Task<decimal> Move(Guid item, string type, decimal quantity) =>
             (await api.PostAsync<JsonElement>(api.B($"/stock-items/{item}/movements"), new { commandId = Guid.NewGuid(), type, quantity, reason = type })).GetProperty("quantity").GetDecimal();
         Assert.Equal(15m, await Move(milk, "purchase", 5m));
         Assert.Equal(14m, await Move(milk, "waste", 1m));
         Assert.Equal(0.8m, await Move(powder, "count", 0.8m));
-        (status, _) = await Send(api.Client, HttpMethod.Post, api.B($"/stock-items/{milk}/movements"), new { commandId = Guid.NewGuid(), type = "sale", quantity = 1m });
+        (status, _) = await api.SendAsync(HttpMethod.Post, api.B($"/stock-items/{milk}/movements"), new { commandId = Guid.NewGuid(), type = "sale", quantity = 1m });
         Assert.Equal(HttpStatusCode.BadRequest, status);
         Assert.Equal(["waste", "purchase", "count"], (await api.GetAsync<JsonElement>(api.B($"/stock-items/{milk}/movements"))).EnumerateArray().Select(x => Text(x, "movementType")));
 
@@ -413,14 +409,6 @@ public sealed class CafeJobTests
     internal static Guid Id(JsonElement element) => element.GetProperty("id").GetGuid();
 
     internal static string Text(JsonElement element, string name) => element.GetProperty(name).GetString()!;
-
-    /// <summary>Sends a request whose answer the test checks itself: the status and the server's text.</summary>
-    internal static async Task<(HttpStatusCode Status, string Text)> Send(HttpClient client, HttpMethod method, string path, object? body = null)
-    {
-        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body, options: TestApi.Json) };
-        using var response = await client.SendAsync(request);
-        return (response.StatusCode, await response.Content.ReadAsStringAsync());
-    }
 
     /// <summary>A menu PDF in the program's own layout: one category heading per page, names, prices, a description and a photo.</summary>
     private static byte[] MenuPdf()
@@ -510,54 +498,30 @@ internal sealed class CafeMenu(LicensedCafe api)
 /// in its own service collection with one that trusts only that key; no product class or setting
 /// is changed. The owner is signed in (PIN 1234).
 /// </summary>
-internal sealed class LicensedCafe : IAsyncDisposable
+internal sealed class LicensedCafe : TestApi
 {
-    private const string KeyId = "cafe-test";
-    private readonly TestDatabase _database;
-    private readonly WebApplicationFactory<Program> _server;
-    private readonly ECDsa _key;
+    private readonly TestLeaseKey _key;
 
-    private LicensedCafe(TestDatabase database, WebApplicationFactory<Program> server, ECDsa key)
-    {
-        _database = database;
-        _server = server;
-        _key = key;
-        Client = server.CreateClient();
-    }
-
-    public HttpClient Client { get; }
-
-    public Guid BusinessId { get; private set; }
-
-    public string Token { get; private set; } = "";
-
-    public IServiceProvider Services => _server.Services;
+    private LicensedCafe(TestDatabase database, WebApplicationFactory<Program> server, TestLeaseKey key) : base(database, server) => _key = key;
 
     public static async Task<LicensedCafe> StartAsync(int? kestrelPort = null, string profile = "Restaurant")
     {
-        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var database = new TestDatabase();
-        await database.InitializeAsync();
+        var key = new TestLeaseKey();
         (string, string)[] settings = kestrelPort is { } port
             ? [("LocalApi:HttpPort", port.ToString()), ("LocalApi:LoopbackOnly", "true"), ("Relay:Port", (port + 1).ToString())]
             : [];
-        settings = [("Licensing:RequireActivationForNewBusiness", "false"), ("Security:SupportAdminPassword", "TestDestek-12345"), .. settings];
-        var server = database.StartServer(settings).WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+        var (database, server) = await StartServerAsync(services =>
         {
-            services.Replace(ServiceDescriptor.Singleton<ILicenseSignatureVerifier>(new TestLeaseVerifier(key)));
+            services.Replace(ServiceDescriptor.Singleton(key.Verifier));
             services.Replace(ServiceDescriptor.Singleton<IWindowsPrinterSpooler>(new TestSpooler()));
-        }));
+        }, settings);
         if (kestrelPort is not null)
         {
             server.UseKestrel();
             server.StartServer();
         }
         var api = new LicensedCafe(database, server, key);
-        var business = await api.PostAsync<JsonElement>("/api/v1/businesses", new { commandId = Guid.NewGuid(), name = "Deneme Lokanta", profile });
-        api.BusinessId = business.GetProperty("id").GetGuid();
-        var session = await api.PostAsync<JsonElement>(api.B("/auth/bootstrap-owner"), new { displayName = "Ayşe Sahip", pin = "1234" });
-        api.Token = session.GetProperty("token").GetString()!;
-        api.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", api.Token);
+        await api.CreateBusinessAsync("Deneme Lokanta", profile);
         await api.SignLeaseAsync();
         return api;
     }
@@ -565,29 +529,13 @@ internal sealed class LicensedCafe : IAsyncDisposable
     /// <summary>Stores an active lease for the business, signed with the test's own key.</summary>
     private async Task SignLeaseAsync()
     {
-        var now = DateTimeOffset.UtcNow;
         var centralBusinessId = Guid.NewGuid();
-        var payload = JsonSerializer.Serialize(new
-        {
-            leaseId = Guid.NewGuid(), subscriptionId = Guid.NewGuid(), businessId = centralBusinessId, state = "active",
-            planCode = "test", planName = "Test", maxTerminals = 5, activeTerminalCount = 1,
-            entitlements = new Dictionary<string, bool>(), issuedAt = now, serverUtc = now, refreshAfter = now.AddDays(1),
-            expiresAt = now.AddDays(30), graceUntil = now.AddDays(37),
-        });
-        var signature = Convert.ToBase64String(_key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
         using var scope = Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AlbetroDbContext>();
-        db.CloudConnections.Add(new CloudConnection { BusinessId = BusinessId, CentralBusinessId = centralBusinessId, PairedAt = now, IsEnabled = false });
-        db.LicenseLeases.Add(new LicenseLeaseState
-        {
-            BusinessId = BusinessId, State = "active", PlanCode = "test", PlanName = "Test", MaxTerminals = 5, IssuedAt = now, ServerUtc = now,
-            RefreshAfter = now.AddDays(1), ExpiresAt = now.AddDays(30), GraceUntil = now.AddDays(37),
-            Algorithm = "ES256", KeyId = KeyId, Payload = payload, Signature = signature,
-        });
+        db.CloudConnections.Add(new CloudConnection { BusinessId = BusinessId, CentralBusinessId = centralBusinessId, PairedAt = DateTimeOffset.UtcNow, IsEnabled = false });
+        db.LicenseLeases.Add(_key.Lease(BusinessId, centralBusinessId));
         await db.SaveChangesAsync();
     }
-
-    public string B(string relative = "") => $"/api/v1/businesses/{BusinessId}{relative}";
 
     /// <summary>Adds a staff member and signs them in; returns the user id and their session token.</summary>
     public async Task<(Guid Id, string Token)> AddUserAsync(string displayName, string role, string pin)
@@ -613,29 +561,9 @@ internal sealed class LicensedCafe : IAsyncDisposable
         await PostAsync<JsonElement>(B("/printer-assignments/Check/confirm-test"), new { commandId = Guid.NewGuid(), success = true, actorLabel = "Ayşe" });
     }
 
-    public async Task<T> GetAsync<T>(string path)
+    public override async ValueTask DisposeAsync()
     {
-        using var response = await Client.GetAsync(path);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PostAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PostAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PutAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PutAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        Client.Dispose();
-        await _server.DisposeAsync();
-        await _database.DisposeAsync();
+        await base.DisposeAsync();
         _key.Dispose();
     }
 
@@ -651,13 +579,5 @@ internal sealed class LicensedCafe : IAsyncDisposable
         public uint? GetJobStatus(string printerName, int windowsJobId) => null;
 
         public uint? GetPrinterStatus(string printerName) => 0;
-    }
-
-    /// <summary>Trusts only leases signed with the test's own key.</summary>
-    private sealed class TestLeaseVerifier(ECDsa key) : ILicenseSignatureVerifier
-    {
-        public bool Verify(string algorithm, string keyId, string payload, string signature) =>
-            algorithm == "ES256" && keyId == KeyId
-            && key.VerifyData(Encoding.UTF8.GetBytes(payload), Convert.FromBase64String(signature), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }

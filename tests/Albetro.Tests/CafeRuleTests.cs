@@ -77,7 +77,7 @@ public sealed class CafeRuleTests
         var check = await menu.OpenAsync(0);
         await menu.OrderAsync(check, (menu.Baklava, 1m), (menu.Tea, 1m));
         async Task<(HttpStatusCode Status, string Text)> Discount(long amount) =>
-            await Send(api.Client, HttpMethod.Post, api.B($"/checks/{check}/discount"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), discountKurus = amount, reason = "İndirim" });
+            await api.SendAsync(HttpMethod.Post, api.B($"/checks/{check}/discount"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), discountKurus = amount, reason = "İndirim" });
 
         api.Use(managerToken);
         Assert.Equal(HttpStatusCode.OK, (await Discount(1050)).Status);
@@ -102,7 +102,7 @@ public sealed class CafeRuleTests
         var items = (await menu.CheckAsync(check)).GetProperty("items").EnumerateArray().ToDictionary(x => Text(x, "name"), Id);
         await api.PostAsync<JsonElement>(api.B($"/checks/{check}/discount"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), discountKurus = 6500L, reason = "Dost" });
         async Task<(HttpStatusCode Status, string Text)> Void(string name) =>
-            await Send(api.Client, HttpMethod.Post, api.B($"/checks/{check}/items/{items[name]}/void"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), quantity = 1m, reason = "İptal" });
+            await api.SendAsync(HttpMethod.Post, api.B($"/checks/{check}/items/{items[name]}/void"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), quantity = 1m, reason = "İptal" });
 
         var (status, text) = await Void("Baklava");
         Assert.Equal((HttpStatusCode.Conflict, true), (status, text.Contains("check_total_rule")));
@@ -123,10 +123,10 @@ public sealed class CafeRuleTests
         await menu.OrderAsync(check, (menu.Baklava, 2m), (menu.Tea, 1m));
         var baklava = Id((await menu.CheckAsync(check)).GetProperty("items").EnumerateArray().First(x => Text(x, "name") == "Baklava"));
         var payment = await menu.PayAsync(check, "Card", 18000, new[] { new { orderItemId = baklava, quantity = 2m } });
-        var (status, _) = await Send(api.Client, HttpMethod.Post, api.B($"/checks/{check}/payments"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), method = "Cash", amountKurus = 1500L, tenderedAmountKurus = 1500L, actorLabel = "Kasa 1", itemAllocations = new[] { new { orderItemId = baklava, quantity = 1m } } });
+        var (status, _) = await api.SendAsync(HttpMethod.Post, api.B($"/checks/{check}/payments"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), method = "Cash", amountKurus = 1500L, tenderedAmountKurus = 1500L, actorLabel = "Kasa 1", itemAllocations = new[] { new { orderItemId = baklava, quantity = 1m } } });
         Assert.Equal(HttpStatusCode.BadRequest, status);
         async Task<(HttpStatusCode Status, string Text)> Adjust(string action) =>
-            await Send(api.Client, HttpMethod.Post, api.B($"/checks/{check}/items/{baklava}/{action}"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), quantity = 1m, reason = action });
+            await api.SendAsync(HttpMethod.Post, api.B($"/checks/{check}/items/{baklava}/{action}"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), quantity = 1m, reason = action });
         Assert.Equal(HttpStatusCode.Conflict, (await Adjust("void")).Status);
         Assert.Equal(HttpStatusCode.Conflict, (await Adjust("comp")).Status);
 
@@ -179,7 +179,7 @@ public sealed class CafeRuleTests
         async Task<decimal> Stock() => (await api.GetAsync<JsonElement>(api.B("/stock-items")))[0].GetProperty("quantity").GetDecimal();
 
         var check = await menu.OpenAsync(0);
-        var (status, text) = await Send(api.Client, HttpMethod.Post, api.B($"/checks/{check}/orders"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), items = new[] { new { productId = kunefe, quantity = 2m }, new { productId = kunefe, quantity = 1m } } });
+        var (status, text) = await api.SendAsync(HttpMethod.Post, api.B($"/checks/{check}/orders"), new { commandId = Guid.NewGuid(), expectedCheckVersion = await menu.VersionAsync(check), items = new[] { new { productId = kunefe, quantity = 2m }, new { productId = kunefe, quantity = 1m } } });
         Assert.Equal(HttpStatusCode.Conflict, status);
         Assert.Contains("Künefe Hamuru", text);
         Assert.Equal(2m, await Stock());
@@ -198,7 +198,7 @@ public sealed class CafeRuleTests
     {
         await using var api = await TestApi.StartAsync();
         async Task<(HttpStatusCode Status, string Text)> Category(string name) =>
-            await Send(api.Client, HttpMethod.Post, api.B("/categories"), new { commandId = Guid.NewGuid(), name });
+            await api.SendAsync(HttpMethod.Post, api.B("/categories"), new { commandId = Guid.NewGuid(), name });
         var light = await Category("Işık Menü");
         Assert.Equal(HttpStatusCode.Created, light.Status);
         foreach (var taken in new[] { "ışık menü", "  IŞIK MENÜ ", "ışık MENÜ" })
@@ -210,7 +210,7 @@ public sealed class CafeRuleTests
         var (status, text) = await Category("ışık menü");
         Assert.Equal((HttpStatusCode.Conflict, true), (status, text.Contains("pasif")));
 
-        Assert.Equal(HttpStatusCode.Created, (await Send(api.Client, HttpMethod.Post, api.B("/service-areas"), new { commandId = Guid.NewGuid(), name = "İç Salon" })).Status);
-        Assert.Equal(HttpStatusCode.Conflict, (await Send(api.Client, HttpMethod.Post, api.B("/service-areas"), new { commandId = Guid.NewGuid(), name = "iç salon" })).Status);
+        Assert.Equal(HttpStatusCode.Created, (await api.SendAsync(HttpMethod.Post, api.B("/service-areas"), new { commandId = Guid.NewGuid(), name = "İç Salon" })).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await api.SendAsync(HttpMethod.Post, api.B("/service-areas"), new { commandId = Guid.NewGuid(), name = "iç salon" })).Status);
     }
 }

@@ -316,34 +316,21 @@ public sealed class CloudJobTests
 /// the test. Paired with the central unless asked not to; licensed means the business holds a lease
 /// the fake central signs with the test's own key, which the replaced verifier alone trusts.
 /// </summary>
-internal sealed class CloudApi : IAsyncDisposable
+internal sealed class CloudApi : TestApi
 {
-    private readonly TestDatabase _database;
-    private readonly WebApplicationFactory<Program> _server;
     private readonly string _secrets;
 
-    private CloudApi(TestDatabase database, WebApplicationFactory<Program> server, FakeCentral central, string secrets)
-    {
-        (_database, _server, Central, _secrets) = (database, server, central, secrets);
-        Client = server.CreateClient();
-    }
+    private CloudApi(TestDatabase database, WebApplicationFactory<Program> server, FakeCentral central, string secrets) : base(database, server) =>
+        (Central, _secrets) = (central, secrets);
 
     public FakeCentral Central { get; }
-    public HttpClient Client { get; }
-    public Guid BusinessId { get; private set; }
-    public string Token { get; private set; } = "";
-    public IServiceProvider Services => _server.Services;
 
     public static async Task<CloudApi> StartAsync(bool paired = true, bool licensed = false, params (string Key, string Value)[] settings)
     {
-        var database = new TestDatabase();
-        await database.InitializeAsync();
         var central = new FakeCentral();
         var secrets = Directory.CreateTempSubdirectory("albetro-cloud-").FullName;
         WebApplicationFactory<Program>? server = null;
-        server = database.StartServer([("Licensing:RequireActivationForNewBusiness", "false"), ("Security:SupportAdminPassword", "TestDestek-12345"),
-                ("Cloud:CredentialDirectory", secrets), ("Printing:WorkerEnabled", "false"), ("Relay:Port", FreePort().ToString()), .. settings])
-            .WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+        (var database, server) = await StartServerAsync(services =>
             {
                 services.AddHttpClient<ICentralApiClient, CentralApiClient>().ConfigurePrimaryHttpMessageHandler(() => central);
                 services.Replace(ServiceDescriptor.Singleton<ILicenseSignatureVerifier>(central));
@@ -353,13 +340,10 @@ internal sealed class CloudApi : IAsyncDisposable
                     context.Connection.LocalPort = RelayEndpoint.Port;
                     context.Connection.RemoteIpAddress = IPAddress.Loopback;
                 }));
-            }));
+            },
+            [("Cloud:CredentialDirectory", secrets), ("Printing:WorkerEnabled", "false"), ("Relay:Port", FreePort().ToString()), .. settings]);
         var api = new CloudApi(database, server, central, secrets);
-        var business = await api.PostAsync<JsonElement>("/api/v1/businesses", new { commandId = Guid.NewGuid(), name = "Deneme Kafe", profile = "Restaurant" });
-        api.BusinessId = business.GetProperty("id").GetGuid();
-        var session = await api.PostAsync<JsonElement>(api.B("/auth/bootstrap-owner"), new { displayName = "Ayşe Sahip", pin = "1234" });
-        api.Token = session.GetProperty("token").GetString()!;
-        api.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", api.Token);
+        await api.CreateBusinessAsync("Deneme Kafe", "Restaurant");
         if (paired || licensed) await api.PostAsync<JsonElement>(api.B("/cloud/pair"), PairBody(FakeCentral.PairingCode));
         if (licensed) Assert.True((await api.PostAsync<JsonElement>(api.B("/license/refresh"), null)).GetProperty("canStartNewSales").GetBoolean());
         return api;
@@ -382,36 +366,8 @@ internal sealed class CloudApi : IAsyncDisposable
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    public string B(string relative = "") => $"/api/v1/businesses/{BusinessId}{relative}";
-
     /// <summary>Another screen on this machine, with no one signed in.</summary>
-    public HttpClient NewClient() => _server.CreateClient();
-
-    public async Task<T> GetAsync<T>(string path)
-    {
-        using var response = await Client.GetAsync(path);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PostAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PostAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PutAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PutAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    /// <summary>Sends a request whose answer the test checks: the status and the server's text.</summary>
-    public async Task<(HttpStatusCode Status, string Text)> SendAsync(HttpMethod method, string path, object? body = null)
-    {
-        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body, options: TestApi.Json) };
-        using var response = await Client.SendAsync(request);
-        return (response.StatusCode, await response.Content.ReadAsStringAsync());
-    }
+    public HttpClient NewClient() => Factory.CreateClient();
 
     public async Task<Guid> CreateProductAsync(Guid category, string name, long priceKurus, params Guid[] preparationGroupIds) =>
         (await PostAsync<JsonElement>(B("/products"), new { commandId = Guid.NewGuid(), categoryId = category, name, priceKurus, preparationGroupIds }))
@@ -489,11 +445,9 @@ internal sealed class CloudApi : IAsyncDisposable
         return reservation.GetProperty("id").GetGuid();
     }
 
-    public async ValueTask DisposeAsync()
+    public override async ValueTask DisposeAsync()
     {
-        Client.Dispose();
-        await _server.DisposeAsync();
-        await _database.DisposeAsync();
+        await base.DisposeAsync();
         Directory.Delete(_secrets, recursive: true);
     }
 }

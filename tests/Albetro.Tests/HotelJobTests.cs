@@ -1,13 +1,10 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -38,9 +35,9 @@ public sealed class HotelJobTests
         Assert.Equal(["201", "202", "203", "204"], range.GetProperty("rooms").EnumerateArray().Select(x => x.GetProperty("number").GetString()));
 
         // A duplicate room number is refused, alone or inside a range, and the range adds nothing.
-        var (status, text) = await Send(api.Client, HttpMethod.Post, a + "/rooms", new { commandId = Guid.NewGuid(), blockId = blockB, number = "101" });
+        var (status, text) = await api.SendAsync(HttpMethod.Post, a + "/rooms", new { commandId = Guid.NewGuid(), blockId = blockB, number = "101" });
         Assert.Equal(HttpStatusCode.Conflict, status);
-        (status, text) = await Send(api.Client, HttpMethod.Post, a + "/rooms/range", new { commandId = Guid.NewGuid(), blockId = blockB, firstNumber = 203, lastNumber = 206 });
+        (status, text) = await api.SendAsync(HttpMethod.Post, a + "/rooms/range", new { commandId = Guid.NewGuid(), blockId = blockB, firstNumber = 203, lastNumber = 206 });
         Assert.Equal((HttpStatusCode.Conflict, true), (status, text.Contains("203, 204")));
 
         await api.PutAsync<JsonElement>(a + $"/blocks/{blockA}", new { commandId = Guid.NewGuid(), expectedVersion = 1, name = "A Blok Deniz", sortOrder = 0, isActive = true });
@@ -361,13 +358,6 @@ public sealed class HotelJobTests
 
     /// <summary>Valid Turkish identity numbers (check digits included).</summary>
     internal static readonly string[] TurkishIds = ["12345678950", "22345678928", "34567891238", "10000000146"];
-
-    internal static async Task<(HttpStatusCode Status, string Text)> Send(HttpClient client, HttpMethod method, string path, object? body = null)
-    {
-        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body, options: TestApi.Json) };
-        using var response = await client.SendAsync(request);
-        return (response.StatusCode, await response.Content.ReadAsStringAsync());
-    }
 }
 
 /// <summary>
@@ -481,59 +471,38 @@ public sealed class HotelRoomGuestJobTests
 /// with one that trusts only that key. Relay: the server listens on Kestrel with its relay port, so
 /// room guests reach it through RelayForwarder as the central's relay brings them.
 /// </summary>
-internal sealed class HotelApi : IAsyncDisposable
+internal sealed class HotelApi : TestApi
 {
-    private const string KeyId = "hotel-test";
-    private readonly TestDatabase _database;
-    private readonly WebApplicationFactory<Program> _server;
-    private readonly ECDsa _key;
+    private readonly TestLeaseKey _key;
     private readonly string _secrets;
 
-    private HotelApi(TestDatabase database, WebApplicationFactory<Program> server, ECDsa key, string secrets)
+    private HotelApi(TestDatabase database, WebApplicationFactory<Program> server, TestLeaseKey key, string secrets) : base(database, server)
     {
-        _database = database;
-        _server = server;
         _key = key;
         _secrets = secrets;
-        Client = server.CreateClient();
     }
-
-    public HttpClient Client { get; }
-
-    public Guid BusinessId { get; private set; }
-
-    public IServiceProvider Services => _server.Services;
 
     public static async Task<HotelApi> StartAsync(bool licensed = true, bool relay = false, Action<IServiceCollection>? services = null)
     {
-        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var key = new TestLeaseKey();
         var secrets = Directory.CreateTempSubdirectory("albetro-hotel-").FullName;
-        var database = new TestDatabase();
-        await database.InitializeAsync();
-        List<(string, string)> settings =
-        [
-            ("Licensing:RequireActivationForNewBusiness", "false"), ("Security:SupportAdminPassword", "TestDestek-12345"),
-            ("Cloud:CredentialDirectory", secrets),
-        ];
+        List<(string, string)> settings = [("Cloud:CredentialDirectory", secrets)];
         if (relay)
         {
             settings.AddRange([("LocalApi:HttpPort", FreePort().ToString()), ("LocalApi:LoopbackOnly", "true"), ("Relay:Port", FreePort().ToString())]);
         }
-        var server = database.StartServer([.. settings]).WithWebHostBuilder(builder => builder.ConfigureTestServices(collection =>
+        var (database, server) = await StartServerAsync(collection =>
         {
-            collection.Replace(ServiceDescriptor.Singleton<ILicenseSignatureVerifier>(new TestLeaseVerifier(key)));
+            collection.Replace(ServiceDescriptor.Singleton(key.Verifier));
             services?.Invoke(collection);
-        }));
+        }, [.. settings]);
         if (relay)
         {
             server.UseKestrel();
             server.StartServer();
         }
         var api = new HotelApi(database, server, key, secrets);
-        var business = await api.PostAsync<JsonElement>("/api/v1/businesses", new { commandId = Guid.NewGuid(), name = "Deneme Otel", profile = "Restaurant" });
-        api.BusinessId = business.GetProperty("id").GetGuid();
-        var session = await api.PostAsync<JsonElement>(api.B("/auth/bootstrap-owner"), new { displayName = "Ayşe Sahip", pin = "1234" });
-        api.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.GetProperty("token").GetString());
+        await api.CreateBusinessAsync("Deneme Otel", "Restaurant");
         if (licensed)
         {
             await api.SignLeaseAsync();
@@ -552,25 +521,11 @@ internal sealed class HotelApi : IAsyncDisposable
     /// <summary>Stores an active lease for the business, signed with the test's own key.</summary>
     private async Task SignLeaseAsync()
     {
-        var now = DateTimeOffset.UtcNow;
         var centralBusinessId = Guid.NewGuid();
-        var payload = JsonSerializer.Serialize(new
-        {
-            leaseId = Guid.NewGuid(), subscriptionId = Guid.NewGuid(), businessId = centralBusinessId, state = "active",
-            planCode = "test", planName = "Test", maxTerminals = 5, activeTerminalCount = 1,
-            entitlements = new Dictionary<string, bool>(), issuedAt = now, serverUtc = now, refreshAfter = now.AddDays(1),
-            expiresAt = now.AddDays(30), graceUntil = now.AddDays(37),
-        });
-        var signature = Convert.ToBase64String(_key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
         await WithDbAsync(async db =>
         {
-            db.CloudConnections.Add(new CloudConnection { BusinessId = BusinessId, CentralBusinessId = centralBusinessId, PairedAt = now, IsEnabled = false });
-            db.LicenseLeases.Add(new LicenseLeaseState
-            {
-                BusinessId = BusinessId, State = "active", PlanCode = "test", PlanName = "Test", MaxTerminals = 5, IssuedAt = now, ServerUtc = now,
-                RefreshAfter = now.AddDays(1), ExpiresAt = now.AddDays(30), GraceUntil = now.AddDays(37),
-                Algorithm = "ES256", KeyId = KeyId, Payload = payload, Signature = signature,
-            });
+            db.CloudConnections.Add(new CloudConnection { BusinessId = BusinessId, CentralBusinessId = centralBusinessId, PairedAt = DateTimeOffset.UtcNow, IsEnabled = false });
+            db.LicenseLeases.Add(_key.Lease(BusinessId, centralBusinessId));
             await db.SaveChangesAsync();
         });
     }
@@ -586,8 +541,6 @@ internal sealed class HotelApi : IAsyncDisposable
         await using var scope = Services.CreateAsyncScope();
         return await work(scope.ServiceProvider.GetRequiredService<AlbetroDbContext>());
     }
-
-    public string B(string relative = "") => $"/api/v1/businesses/{BusinessId}{relative}";
 
     public string A(string relative = "") => B("/accommodation" + relative);
 
@@ -679,42 +632,11 @@ internal sealed class HotelApi : IAsyncDisposable
     public Task<int> SendKbsDueAsync() => WithDbAsync(db => KbsNotifications.SendDueAsync(
         db, Services.GetRequiredService<IKbsTransport>(), Services.GetRequiredService<IKbsPasswordStore>(), DateTimeOffset.UtcNow, null, CancellationToken.None));
 
-    public async Task<T> GetAsync<T>(string path)
+    public override async ValueTask DisposeAsync()
     {
-        using var response = await Client.GetAsync(path);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PostAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PostAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PutAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PutAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public Task<(HttpStatusCode Status, string Text)> SendAsync(HttpMethod method, string path, object? body = null) =>
-        HotelJobTests.Send(Client, method, path, body);
-
-    public async ValueTask DisposeAsync()
-    {
-        Client.Dispose();
-        await _server.DisposeAsync();
-        await _database.DisposeAsync();
+        await base.DisposeAsync();
         _key.Dispose();
         Directory.Delete(_secrets, recursive: true);
-    }
-
-    /// <summary>Trusts only leases signed with the test's own key.</summary>
-    private sealed class TestLeaseVerifier(ECDsa key) : ILicenseSignatureVerifier
-    {
-        public bool Verify(string algorithm, string keyId, string payload, string signature) =>
-            algorithm == "ES256" && keyId == KeyId
-            && key.VerifyData(Encoding.UTF8.GetBytes(payload), Convert.FromBase64String(signature), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }
 

@@ -4,13 +4,11 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -450,8 +448,8 @@ public sealed class PlatformJobTests
     [Fact]
     public async Task Behind_the_licence_a_signed_lease_grants_its_entitlements_and_limits_the_seats()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        await using var host = await PlatformHost.StartAsync(services => services.AddSingleton<ILicenseSignatureVerifier>(new TestLeaseVerifier(key)));
+        using var key = new TestLeaseKey();
+        await using var host = await PlatformHost.StartAsync(services => services.AddSingleton(key.Verifier));
         var owner = await host.CreateBusinessAsync();
         await host.PairAsync(owner);
 
@@ -478,7 +476,7 @@ public sealed class PlatformJobTests
         await host.LoginAsync(cashier, "2345", PlatformHost.OwnerTerminal);
     }
 
-    private static CentralSignedLicenseLeaseResponseBody SignedLease(ECDsa key, Guid centralBusinessId)
+    private static CentralSignedLicenseLeaseResponseBody SignedLease(TestLeaseKey key, Guid centralBusinessId)
     {
         var now = DateTimeOffset.UtcNow;
         var payload = JsonSerializer.Serialize(new
@@ -488,8 +486,7 @@ public sealed class PlatformJobTests
             entitlements = new Dictionary<string, bool> { ["bekoX30"] = true, ["fiscalPos"] = false },
             issuedAt = now, serverUtc = now, refreshAfter = now.AddDays(1), expiresAt = now.AddDays(7), graceUntil = now.AddDays(14),
         }, TestApi.Json);
-        var signature = key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return new CentralSignedLicenseLeaseResponseBody(EcdsaLicenseSignatureVerifier.Algorithm, "test", payload, Convert.ToBase64String(signature));
+        return new CentralSignedLicenseLeaseResponseBody(EcdsaLicenseSignatureVerifier.Algorithm, TestLeaseKey.KeyId, payload, key.Sign(payload));
     }
 
     private static async Task RunVerbAsync(TestDatabase database, string verb)
@@ -545,15 +542,6 @@ public sealed class PlatformJobTests
 
     /// <summary>The lease answer of the central, as its client reads it.</summary>
     private sealed record CentralSignedLicenseLeaseResponseBody(string Algorithm, string KeyId, string Payload, string Signature);
-
-    /// <summary>Accepts leases the test signed with its own key, and nothing else.</summary>
-    private sealed class TestLeaseVerifier(ECDsa key) : ILicenseSignatureVerifier
-    {
-        public bool Verify(string algorithm, string keyId, string payload, string signature) =>
-            algorithm == EcdsaLicenseSignatureVerifier.Algorithm && keyId == "test"
-            && key.VerifyData(Encoding.UTF8.GetBytes(payload), Convert.FromBase64String(signature), HashAlgorithmName.SHA256,
-                DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-    }
 
     /// <summary>
     /// The central cloud API answered in the test: pairing and terminal registration succeed, and
@@ -656,20 +644,16 @@ public sealed class PlatformJobTests
 
         public static async Task<PlatformHost> StartAsync(Action<IServiceCollection>? services, params (string Key, string Value)[] settings)
         {
-            var database = new TestDatabase();
-            await database.InitializeAsync();
             var secrets = Directory.CreateTempSubdirectory("albetro-platform-").FullName;
             var central = new FakeCentral();
-            var server = database.StartServer(
-                    [("Licensing:RequireActivationForNewBusiness", "false"), ("Security:SupportAdminPassword", "TestDestek-12345"),
-                     ("Cloud:CredentialDirectory", secrets), ("Cloud:BaseUrl", "http://127.0.0.1:9"), .. settings])
-                .WithWebHostBuilder(builder => builder.ConfigureTestServices(collection =>
+            var (database, server) = await TestApi.StartServerAsync(collection =>
                 {
                     collection.AddSingleton<IStartupFilter, RemoteAddressFilter>();
                     collection.AddHttpClient<ICentralApiClient, CentralApiClient>()
                         .ConfigurePrimaryHttpMessageHandler(() => new FakeCentralHandler(central));
                     services?.Invoke(collection);
-                }));
+                },
+                [("Cloud:CredentialDirectory", secrets), ("Cloud:BaseUrl", "http://127.0.0.1:9"), .. settings]);
             return new PlatformHost(database, server, central, secrets);
         }
 

@@ -2,11 +2,8 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -398,71 +395,32 @@ internal sealed class RecordingSpooler(params string[] printers) : IWindowsPrint
 /// manager's session is used), and, when entitlements are given, a licence lease the test signs
 /// with its own key and a verifier in the test's service collection that trusts only that key.
 /// </summary>
-internal sealed class DeviceApi : IAsyncDisposable
+internal sealed class DeviceApi : TestApi
 {
-    private const string KeyId = "test-key";
-    private readonly TestDatabase _database;
-    private readonly WebApplicationFactory<Program> _server;
-
-    private DeviceApi(TestDatabase database, WebApplicationFactory<Program> server)
+    private DeviceApi(TestDatabase database, WebApplicationFactory<Program> server) : base(database, server)
     {
-        _database = database;
-        _server = server;
-        Client = server.CreateClient();
     }
-
-    public HttpClient Client { get; }
-
-    public Guid BusinessId { get; private set; }
-
-    public IServiceProvider Services => _server.Services;
 
     public static async Task<DeviceApi> StartAsync(string[]? entitlements, IWindowsPrinterSpooler? spooler = null, params (string Key, string Value)[] settings)
     {
-        var database = new TestDatabase();
-        await database.InitializeAsync();
-        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var server = database.StartServer([("Licensing:RequireActivationForNewBusiness", "false"), ("Security:SupportAdminPassword", "TestDestek-12345"), .. settings])
-            .WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+        var key = new TestLeaseKey();
+        var (database, server) = await StartServerAsync(services =>
+        {
+            services.RemoveAll<ILicenseSignatureVerifier>();
+            services.AddSingleton(key.Verifier);
+            if (spooler is not null)
             {
-                services.RemoveAll<ILicenseSignatureVerifier>();
-                services.AddSingleton<ILicenseSignatureVerifier>(new TestLicenseVerifier(key));
-                if (spooler is not null)
-                {
-                    services.RemoveAll<IWindowsPrinterSpooler>();
-                    services.AddSingleton(spooler);
-                }
-            }));
+                services.RemoveAll<IWindowsPrinterSpooler>();
+                services.AddSingleton(spooler);
+            }
+        }, settings);
         var api = new DeviceApi(database, server);
-        var business = await api.PostAsync<JsonElement>("/api/v1/businesses", new { commandId = Guid.NewGuid(), name = "Deneme Kafe", profile = "Restaurant" });
-        api.BusinessId = business.GetProperty("id").GetGuid();
-        var owner = await api.PostAsync<JsonElement>(api.B("/auth/bootstrap-owner"), new { displayName = "Ayşe Sahip", pin = "1234" });
-        api.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", owner.GetProperty("token").GetString());
+        await api.CreateBusinessAsync("Deneme Kafe", "Restaurant");
         if (entitlements is not null) await api.SeedLeaseAsync(key, entitlements);
         var manager = await api.PostAsync<JsonElement>(api.B("/users"), new { displayName = "Mehmet Müdür", role = "Manager", pin = "4826" });
         var session = await api.PostAsync<JsonElement>(api.B("/auth/login"), new { userId = manager.GetProperty("id").GetGuid(), pin = "4826" });
         api.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.GetProperty("token").GetString());
         return api;
-    }
-
-    public string B(string relative = "") => $"/api/v1/businesses/{BusinessId}{relative}";
-
-    public async Task<T> GetAsync<T>(string path)
-    {
-        using var response = await Client.GetAsync(path);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PostAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PostAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
-    }
-
-    public async Task<T> PutAsync<T>(string path, object? body)
-    {
-        using var response = await Client.PutAsJsonAsync(path, body, TestApi.Json);
-        return await TestApi.ReadAsync<T>(response);
     }
 
     public async Task<T> QueryAsync<T>(Func<AlbetroDbContext, Task<T>> query)
@@ -547,43 +505,14 @@ internal sealed class DeviceApi : IAsyncDisposable
         }
     }
 
-    private async Task SeedLeaseAsync(ECDsa key, string[] entitlements)
+    private async Task SeedLeaseAsync(TestLeaseKey key, string[] entitlements)
     {
         var centralBusinessId = Guid.NewGuid();
-        var now = DateTimeOffset.UtcNow;
-        var payload = JsonSerializer.Serialize(new
-        {
-            leaseId = Guid.NewGuid(), subscriptionId = Guid.NewGuid(), businessId = centralBusinessId, state = "active",
-            planCode = "pro", planName = "Pro", maxTerminals = 5, activeTerminalCount = 1,
-            entitlements = entitlements.ToDictionary(x => x, _ => true),
-            issuedAt = now, serverUtc = now, refreshAfter = now.AddDays(1), expiresAt = now.AddDays(7), graceUntil = now.AddDays(14)
-        });
-        var signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
         await QueryAsync(async db =>
         {
-            db.CloudConnections.Add(new CloudConnection { BusinessId = BusinessId, CentralBusinessId = centralBusinessId, BusinessCode = "TEST", TerminalCode = "T1", DisplayName = "Deneme", PairedAt = now, IsEnabled = false });
-            db.LicenseLeases.Add(new LicenseLeaseState
-            {
-                BusinessId = BusinessId, State = "active", PlanCode = "pro", PlanName = "Pro", MaxTerminals = 5,
-                Algorithm = "ES256", KeyId = KeyId, Payload = payload, Signature = signature, IssuedAt = now, ServerUtc = now,
-                RefreshAfter = now.AddDays(1), ExpiresAt = now.AddDays(7), GraceUntil = now.AddDays(14)
-            });
+            db.CloudConnections.Add(new CloudConnection { BusinessId = BusinessId, CentralBusinessId = centralBusinessId, BusinessCode = "TEST", TerminalCode = "T1", DisplayName = "Deneme", PairedAt = DateTimeOffset.UtcNow, IsEnabled = false });
+            db.LicenseLeases.Add(key.Lease(BusinessId, centralBusinessId, "pro", "Pro", entitlements.ToDictionary(x => x, _ => true), expiresInDays: 7, graceDays: 14));
             return await db.SaveChangesAsync();
         });
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        Client.Dispose();
-        await _server.DisposeAsync();
-        await _database.DisposeAsync();
-    }
-
-    /// <summary>Trusts only leases signed with the test's own key.</summary>
-    private sealed class TestLicenseVerifier(ECDsa key) : ILicenseSignatureVerifier
-    {
-        public bool Verify(string algorithm, string keyId, string payload, string signature) =>
-            algorithm == "ES256" && keyId == KeyId
-            && key.VerifyData(Encoding.UTF8.GetBytes(payload), Convert.FromBase64String(signature), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }
