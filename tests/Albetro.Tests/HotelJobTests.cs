@@ -197,14 +197,12 @@ public sealed class HotelJobTests
         // Reception takes a payment on the stay, never more than is unpaid.
         var (status, text) = await api.SendAsync(HttpMethod.Post, api.A($"/reservations/{Id(stay)}/payments"), new { commandId = Guid.NewGuid(), method = "Cash", amountKurus = 60000L });
         Assert.Equal((HttpStatusCode.Conflict, true), (status, text.Contains("room_payment_too_large")));
-        await api.PostAsync<JsonElement>(api.A($"/reservations/{Id(stay)}/payments"), new { commandId = Guid.NewGuid(), method = "Card", amountKurus = 20000L });
+        var part = await api.PostAsync<JsonElement>(api.A($"/reservations/{Id(stay)}/payments"), new { commandId = Guid.NewGuid(), method = "Card", amountKurus = 20000L });
+        Assert.Equal(("PartiallyPaid", 30000L), (part.GetProperty("checkStatus").GetString(), part.GetProperty("balanceKurus").GetInt64()));
 
-        // The rest is paid at the till, which closes the account, and the guest checks out.
-        check = await api.GetAsync<JsonElement>(api.B($"/checks/{account}"));
-        var payment = await api.PostAsync<JsonElement>(api.B($"/checks/{account}/payments"), new
-        {
-            commandId = Guid.NewGuid(), expectedCheckVersion = Version(check), method = "Cash", amountKurus = 30000L, tenderedAmountKurus = 30000L, actorLabel = "Resepsiyon",
-        });
+        // The rest paid at reception closes the account, and the guest checks out.
+        var payment = await api.PostAsync<JsonElement>(api.A($"/reservations/{Id(stay)}/payments"), new { commandId = Guid.NewGuid(), method = "Cash", amountKurus = 30000L });
+        Assert.Equal(("Closed", 0L), (payment.GetProperty("checkStatus").GetString(), payment.GetProperty("balanceKurus").GetInt64()));
         stay = await api.GetReservationAsync(Id(stay));
         await api.PostAsync<JsonElement>(api.A($"/reservations/{Id(stay)}/check-out"), new { commandId = Guid.NewGuid(), expectedVersion = Version(stay) });
 

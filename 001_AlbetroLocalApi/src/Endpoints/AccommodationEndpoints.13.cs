@@ -63,7 +63,7 @@ public static partial class AccommodationEndpoints
             return Results.NotFound();
         }
         SalesCheck? account = reservation.Status == ReservationStatus.CheckedIn && reservation.RoomAccountCheckId is Guid accountId
-            ? await db.Checks.AsNoTracking().SingleOrDefaultAsync(
+            ? await db.Checks.SingleOrDefaultAsync(
                 x => x.Id == accountId && (x.Status == CheckStatus.Open || x.Status == CheckStatus.PartiallyPaid), cancellationToken)
             : null;
         if (account is null)
@@ -99,8 +99,18 @@ public static partial class AccommodationEndpoints
             CompletedAt = now,
         };
         db.Payments.Add(payment);
+        // As RoomDeposits.ApplyAsync: partially paid while a balance remains, closed (with the
+        // closing receipt queued as the till does) when the payment settles it.
+        long balance = unpaid - request.AmountKurus;
+        account.Status = balance == 0 ? CheckStatus.Closed : CheckStatus.PartiallyPaid;
+        account.ClosedAt = balance == 0 ? now : null;
+        account.Version += 1;
+        if (balance == 0)
+        {
+            await CheckClosingReceipt.QueueAsync(businessId, account, db, cancellationToken);
+        }
         CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.room_payment_received", nameof(Payment), payment.Id,
-            new { reservation.GuestName, reservationId, checkId = account.Id, method = payment.Method.ToString(), payment.AmountKurus, remainingKurus = unpaid - request.AmountKurus });
+            new { reservation.GuestName, reservationId, checkId = account.Id, method = payment.Method.ToString(), payment.AmountKurus, remainingKurus = balance });
         db.OutboxEvents.Add(new OutboxEvent
         {
             BusinessId = businessId,
