@@ -13,7 +13,7 @@ public sealed record StartBankTransferRequest(
     [Range(0, int.MaxValue)]
     int ExpectedCheckVersion,
 
-    [Range(typeof(decimal), "0.01", "999999999.99")]
+    [Range(0.01, 999999999.99)]
     long AmountKurus,
 
     [Required]
