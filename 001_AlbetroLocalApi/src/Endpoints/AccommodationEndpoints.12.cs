@@ -389,10 +389,10 @@ public static partial class AccommodationEndpoints
         if (principal.IsWebUser)
             return Forbidden("Ödemeyi resepsiyon ekranından alın.");
 
-        // Idempotency check by CommandId alone, before the late charge is looked up. A repeated
+        // Idempotency check by CommandId within the business, before the late charge is looked up. A repeated
         // command returns the first payment's result even if the charge has since been paid off or
         // the amount now exceeds what is unpaid.
-        var existing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+        var existing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
         if (existing is not null)
             return Results.Ok(await RoomPaymentResponseAsync(existing.Id, existing.CheckId, db, cancellationToken));
 
@@ -467,7 +467,7 @@ public static partial class AccommodationEndpoints
             db.ChangeTracker.Clear();
             var racing = await db.Payments
                 .AsNoTracking()
-                .SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+                .SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
             return racing is not null
                 ? Results.Ok(await RoomPaymentResponseAsync(racing.Id, racing.CheckId, db, cancellationToken))
                 : Results.Conflict(new { error = "Hesap bu arada değişti; yeniden deneyin.", code = "room_account_changed" });
