@@ -221,11 +221,11 @@ public sealed class HotelRuleTests
         var (rooms, standard) = await api.SetUpRoomsAsync();
         var today = await api.TodayAsync();
         await api.PutAsync<JsonElement>(api.A("/channel/room-types"), new { commandId = Guid.NewGuid(), items = new[] { new { roomTypeId = standard, channelRoomTypeCode = "STD" } } });
-        async Task<ChannelBookingResult> ApplyAsync(string bookingId, int revision, ChannelBookingKind kind, string code, int arrival, int departure)
+        async Task<ChannelBookingResult> ApplyAsync(string bookingId, int revision, ChannelBookingKind kind, string code, int? arrival, int departure)
         {
             await using var scope = api.Services.CreateAsyncScope();
             return await scope.ServiceProvider.GetRequiredService<ChannelBookingService>().ApplyAsync(api.BusinessId, new ChannelBookingMessage(
-                "Booking.com", bookingId, revision, kind, code, today.AddDays(arrival), today.AddDays(departure), "Kanal Konuk " + bookingId), CancellationToken.None);
+                "Booking.com", bookingId, revision, kind, code, arrival is { } from ? today.AddDays(from) : null, today.AddDays(departure), "Kanal Konuk " + bookingId), CancellationToken.None);
         }
 
         var created = await ApplyAsync("BK-1", 1, ChannelBookingKind.New, "STD", 10, 12);
@@ -242,13 +242,15 @@ public sealed class HotelRuleTests
         Assert.Equal(ChannelBookingOutcome.Cancelled, (await ApplyAsync("BK-2", 2, ChannelBookingKind.Cancelled, "DLX", 10, 12)).Outcome);
         foreach (var booking in new[] { "BK-3", "BK-4", "BK-5" })
             Assert.Equal(ChannelBookingOutcome.Created, (await ApplyAsync(booking, 1, ChannelBookingKind.New, "STD", 30, 31)).Outcome);
+        // A change that gives only a departure still needs a night after the stored arrival.
+        Assert.Equal(ChannelBookingOutcome.Issue, (await ApplyAsync("BK-3", 2, ChannelBookingKind.Modified, "STD", null, 29)).Outcome);
         Assert.Equal(ChannelBookingOutcome.Issue, (await ApplyAsync("BK-6", 1, ChannelBookingKind.New, "STD", 30, 31)).Outcome);
         Assert.Equal(ChannelBookingOutcome.Issue, (await ApplyAsync("BK-7", 1, ChannelBookingKind.New, "STD", 40, 40)).Outcome);
         Assert.Equal(ChannelBookingOutcome.Issue, (await ApplyAsync("BK-9", 1, ChannelBookingKind.Cancelled, "STD", 10, 12)).Outcome);
         Assert.Equal(ChannelBookingOutcome.Cancelled, (await ApplyAsync("BK-1", 3, ChannelBookingKind.Cancelled, "STD", 11, 14)).Outcome);
 
         var issues = await api.GetAsync<JsonElement>(api.A("/channel/issues"));
-        Assert.Equal([("BK-6", "NoRoom"), ("BK-7", "InvalidBooking"), ("BK-9", "UnknownBooking")],
+        Assert.Equal([("BK-3", "InvalidBooking"), ("BK-6", "NoRoom"), ("BK-7", "InvalidBooking"), ("BK-9", "UnknownBooking")],
             issues.EnumerateArray().Select(x => (x.GetProperty("bookingId").GetString(), x.GetProperty("reason").GetString())).OrderBy(x => x.Item1));
         Assert.Equal("Cancelled", (await api.GetAsync<JsonElement>(api.A("/reservations/cancelled"))).EnumerateArray().Single().GetProperty("reservation").GetProperty("status").GetString());
     }

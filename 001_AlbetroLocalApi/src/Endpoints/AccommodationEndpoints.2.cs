@@ -150,6 +150,8 @@ public static partial class AccommodationEndpoints
         // the stay while arrival stays put.
         var arrival = message.ArrivalDate ?? reservation.ArrivalDate;
         var departure = message.DepartureDate ?? reservation.DepartureDate;
+        if (departure <= arrival)
+            return await ChannelIssueAsync(context, ChannelIssueReason.InvalidBooking, reservation, db, cancellationToken);
         // The current room is preferred and the booking itself is left out of the overlap check,
         // so a change that still fits does not move the guest.
         var room = await FreeRoomOfTypeAsync(context, arrival, departure, reservation.Id, reservation.RoomId,
