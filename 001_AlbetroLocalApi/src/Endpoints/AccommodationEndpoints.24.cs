@@ -94,7 +94,7 @@ public static partial class AccommodationEndpoints
         var confirmationCodes = requests.Select(x => x.ConfirmationCode).ToArray();
         var orderRows = await db.Orders
             .AsNoTracking()
-            .Where(x => x.BusinessId == businessId && confirmationCodes.Contains(x.OriginReference!) && confirmationCodes.Contains(x.ConfirmationToken!))
+            .Where(x => x.BusinessId == businessId && confirmationCodes.Contains(x.OriginReference!))
             .ToListAsync(cancellationToken);
 
         var ordersByReference = orderRows
@@ -442,7 +442,7 @@ public static partial class AccommodationEndpoints
             if (!string.IsNullOrWhiteSpace(normalizedEmail))
             {
                 workflowQuery = workflowQuery.Where(x =>
-                    x.NormalizedContactEmail == normalizedEmail ||
+                    x.NormalizedContactEmail == normalizedEmail &&
                     x.CreatedAt >= recentWindow);
             }
             else
@@ -494,7 +494,7 @@ public static partial class AccommodationEndpoints
                 .Where(x => x.BusinessId == business.Id && menuItemIds.Contains(x.Id) && x.IsActive)
                 .ToListAsync(cancellationToken);
 
-            if (menuItems.Count != request.Items.Count)
+            if (menuItems.Count != menuItemIds.Distinct().Count())
             {
                 return Results.BadRequest(new { error = "One or more requested menu items are unavailable for this active tenant business." });
             }
@@ -786,7 +786,7 @@ public static partial class AccommodationEndpoints
             if (!string.IsNullOrWhiteSpace(normalizedEmail))
             {
                 workflowQuery = workflowQuery.Where(x =>
-                    x.NormalizedContactEmail == normalizedEmail ||
+                    x.NormalizedContactEmail == normalizedEmail &&
                     x.CreatedAt >= recentWindow);
             }
             else
