@@ -50,8 +50,10 @@ public static partial class AccommodationEndpoints
             "chat" => "chat",
             "whatsapp" => "whatsapp",
             "general" => "general",
-            _ => throw new ArgumentException("Invalid order_type.")
+            _ => null
         };
+        if (orderType is null)
+            return Results.BadRequest(new { error = "invalid_order_type" });
 
         if (!ModuleCatalog.OrderTypeModuleSatisfied(licenses.GetBusinessPurchasedProductIds(businessId), orderType))
             return Results.Problem("Licensed product required for this order_type.", statusCode: StatusCodes.Status403Forbidden);
@@ -114,6 +116,8 @@ public static partial class AccommodationEndpoints
             _ => null,
             _ => null,
             cancellationToken);
+        if (bundledFoodPickupError is not null)
+            return bundledFoodPickupError;
 
         var catalogError = await ValidateCatalogItemsBelongToProductAsync(db, businessId, null, items, cancellationToken);
         if (catalogError.Error is not null)
