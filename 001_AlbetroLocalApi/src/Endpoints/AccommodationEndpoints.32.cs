@@ -294,9 +294,9 @@ public static partial class AccommodationEndpoints
             ["kind"] = deposit.Kind.ToString(),
             ["edoc"] = depositEdocWasEnqueued,
         };
-        // The audit append is not awaited and ignores the request's cancellation, so the response
-        // does not wait for it or depend on whether it succeeds.
-        _ = TransactionalAuditOutbox.AppendEventAsync(
+        // The audit append ignores the request's cancellation, and it is awaited before the
+        // refresh calls below use the same context.
+        await TransactionalAuditOutbox.AppendEventAsync(
             db,
             businessId,
             AuditEventTypes.ReservationDepositCreated,
