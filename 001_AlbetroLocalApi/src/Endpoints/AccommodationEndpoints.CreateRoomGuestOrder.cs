@@ -113,7 +113,7 @@ public static partial class AccommodationEndpoints
                 // most three times in all.
                 if (status == 409 && failureBody.Contains("\"currentVersion\"", StringComparison.Ordinal))
                     continue; // hesap oynadı → tazele
-                if (status == MaxAvailabilityNights)
+                if (status == StatusCodes.Status400BadRequest)
                     return Results.ValidationProblem(new Dictionary<string, string[]>
                         { ["items"] = [MenuChangeApplier.RejectionMessage(status, failureBody)] });
                 return Results.Json(new { message = RoomGuestOrdersOfflineMessage, code = "room_guest_order_rejected" }, statusCode: 409);
