@@ -237,11 +237,13 @@ public static partial class PaymentEndpoints
                 fiscalException = exception;
                 payment.FiscalState = exception.RobotState;
                 payment.ErrorCode = exception.Code;
+                payment.Status = PaymentStatus.Failed;
+                payment.FailedAt = DateTimeOffset.UtcNow;
             }
 
         db.Payments.Add(payment);
 
-        var paidAfter = paidBefore + effectiveAmount;
+        var paidAfter = paidBefore + (fiscalException is null ? effectiveAmount : 0);
 
         // PaidAt is set only when the running total reaches the grand total, and is cleared
         // otherwise.
