@@ -250,7 +250,7 @@ public static partial class PaymentEndpoints
             check.Version++;
             // The closing receipt is queued on the same context, so it is saved together with the
             // closed check.
-            await CheckClosingReceipt.QueueAsync(businessId, check, db, cancellationToken);
+            await CheckClosingReceipt.QueueAsync(businessId, check, db, CancellationToken.None);
             AddAudit(db, businessId, request.CommandId, "payment.beko_x30_succeeded", "Payment", payment.Id,
                 new
                 {
