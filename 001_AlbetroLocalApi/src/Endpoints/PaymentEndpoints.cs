@@ -356,7 +356,7 @@ public static partial class PaymentEndpoints
             check.Version++;
             // The closing receipt is queued in the same unit of work as the close. It is committed
             // or lost together with it.
-            await CheckClosingReceipt.QueueAsync(businessId, check, db, cancellationToken);
+            await CheckClosingReceipt.QueueAsync(businessId, check, db, CancellationToken.None);
             AddAudit(db, businessId, request.CommandId, "payment.fiscal_pos_succeeded",
                 "Payment", pendingPayment.Id,
                 new
