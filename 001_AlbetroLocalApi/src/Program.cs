@@ -125,8 +125,12 @@ public class Program
                     var certificate = new LocalApiCertificateService(
                         builder.Configuration,
                         factory.CreateLogger<LocalApiCertificateService>()).GetOrCreate();
-                    options.ListenAnyIP(builder.Configuration.GetValue("Security:LocalApiTlsPort", 5181), listen =>
-                        listen.UseHttps(certificate));
+                    var tlsPort = builder.Configuration.GetValue("Security:LocalApiTlsPort", 5181);
+                    if (builder.Configuration.GetValue("LocalApi:LoopbackOnly", false))
+                        options.ListenLocalhost(tlsPort, listen => listen.UseHttps(certificate));
+                    else
+                        options.ListenAnyIP(tlsPort, listen =>
+                            listen.UseHttps(certificate));
                 }
                 catch (Exception failure)
                 {
