@@ -23,7 +23,7 @@ public static partial class MenuPdfGenericParser
     private const double ColumnGapRatio = 0.2;
     private const int MinItemsPerColumn = 2;
 
-    [GeneratedRegex(@"(?:(?<cur>₺|TL|TRY)\s*)?(?<num>\d{1,3}(?:[.\s]\d{3})*(?:[.,]\d{1,2})?|\d+(?:[.,]\d{1,2})?)\s*(?<cur2>₺|TL|TRY)?\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, 100)]
+    [GeneratedRegex(@"(?:(?<cur>₺|TL|TRY)\s*)?(?<num>\d{1,3}(?:[.,\s]\d{3})*(?:[.,]\d{1,2})?|\d+(?:[.,]\d{1,2})?)\s*(?<cur2>₺|TL|TRY)?\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, 100)]
     private static partial Regex TrailingPriceRegex();
 
     [GeneratedRegex(@"[.·•\-_\s]{3,}$", RegexOptions.CultureInvariant)]
