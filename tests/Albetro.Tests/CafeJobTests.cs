@@ -60,14 +60,14 @@ public sealed class CafeJobTests
 
         var preview = await api.PostAsync<JsonElement>(api.B("/catalog/import/pdf/preview"), new { dataBase64 = Convert.ToBase64String(MenuPdf()) });
         var candidates = preview.GetProperty("items").EnumerateArray().Select(x => (Category: Text(x, "category"), Name: Text(x, "name"), Price: x.GetProperty("priceKurus").GetInt64())).ToList();
-        Assert.Equal(new[] { ("Sicak Icecekler", "Turk Kahvesi", 8500L), ("Sicak Icecekler", "Salep", 125000L), ("Tatlilar", "Fistikli Baklava", 24000L) }, candidates);
+        Assert.Equal(new[] { ("Sicak Icecekler", "Turk Kahvesi", 8500L), ("Sicak Icecekler", "Salep", 125000L), ("Soguk Icecekler", "Limonata", 9000L), ("Tatlilar", "Fistikli Baklava", 24000L) }, candidates);
         var previewId = preview.GetProperty("previewId").GetGuid();
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, (await api.Client.GetByteArrayAsync(api.B($"/catalog/import/pdf/preview/{previewId}/image/0")))[..4]);
         var committed = await api.PostAsync<JsonElement>(api.B("/catalog/import/pdf/commit"), new { commandId = Guid.NewGuid(), previewId, items = Array.Empty<object>() });
-        Assert.Equal((3, 1, 2), (committed.GetProperty("createdCount").GetInt32(), committed.GetProperty("withImageCount").GetInt32(), committed.GetProperty("categoryCount").GetInt32()));
+        Assert.Equal((4, 1, 3), (committed.GetProperty("createdCount").GetInt32(), committed.GetProperty("withImageCount").GetInt32(), committed.GetProperty("categoryCount").GetInt32()));
 
         var catalog = await api.GetAsync<JsonElement>(api.B("/catalog"));
-        Assert.Equal(["Tatlılar", "Sıcak İçecekler", "Sicak Icecekler", "Tatlilar"], catalog.GetProperty("categories").EnumerateArray().Select(x => Text(x, "name")));
+        Assert.Equal(["Tatlılar", "Sıcak İçecekler", "Sicak Icecekler", "Soguk Icecekler", "Tatlilar"], catalog.GetProperty("categories").EnumerateArray().Select(x => Text(x, "name")));
         var products = catalog.GetProperty("products").EnumerateArray().ToDictionary(x => Text(x, "name"));
         Assert.False(products["Baklava"].GetProperty("isActive").GetBoolean());
         Assert.Equal(2000, products["Çay"].GetProperty("priceKurus").GetInt64());
@@ -410,7 +410,7 @@ public sealed class CafeJobTests
 
     internal static string Text(JsonElement element, string name) => element.GetProperty(name).GetString()!;
 
-    /// <summary>A menu PDF in the program's own layout: one category heading per page, names, prices, a description and a photo.</summary>
+    /// <summary>A menu PDF in the program's own layout: category headings, names, prices, a description and a photo.</summary>
     private static byte[] MenuPdf()
     {
         var builder = new PdfDocumentBuilder();
@@ -423,6 +423,9 @@ public sealed class CafeJobTests
         drinks.AddPng(OnePixelPng, new PdfRectangle(20, 715, 80, 755));
         drinks.AddText("Salep", 11, new PdfPoint(120, 680), font);
         drinks.AddText("1.250 TL", 11, new PdfPoint(120, 665), font);
+        drinks.AddText("Soguk Icecekler · Cold Drinks", 16, new PdfPoint(120, 620), font);
+        drinks.AddText("Limonata", 11, new PdfPoint(120, 580), font);
+        drinks.AddText("90 TL", 11, new PdfPoint(120, 565), font);
         var desserts = builder.AddPage(595, 842);
         desserts.AddText("Tatlilar · Desserts", 16, new PdfPoint(120, 780), font);
         desserts.AddText("Fistikli Baklava", 11, new PdfPoint(120, 740), font);

@@ -54,13 +54,17 @@ public static partial class MenuPdfImportParser
                 .ToList();
             var claimed = new bool[allImages.Count];
 
-            // A large line containing "·" is a category heading; its first part is the category.
-            foreach (var line in lines)
-                if (line.Size >= CategoryMinSize && line.Text.Contains('·'))
-                    category = line.Text.Split('·')[0].Trim();
-
-            for (int i = 0; i < lines.Count;)
+            int h = 0;
+            for (int i = 0; ;)
             {
+                // A large line containing "·" is a category heading; its first part is the category.
+                // Headings are applied in page order up to the current line, so each item takes the
+                // nearest heading above it.
+                for (; h <= i && h < lines.Count; h++)
+                    if (lines[h].Size >= CategoryMinSize && lines[h].Text.Contains('·'))
+                        category = lines[h].Text.Split('·')[0].Trim();
+                if (i >= lines.Count) break;
+
                 // Lines that are not names (headings, stray prices, descriptions) are skipped one
                 // at a time.
                 if (!IsName(lines[i])) { i++; continue; }
