@@ -185,6 +185,7 @@ public sealed class SupportRepairService(
         catch (Exception exception)
         {
             logger.LogError(exception, "Support repair {ProposalId} failed.", request.ProposalId);
+            db.ChangeTracker.Clear();
             var failed = new SupportRepairResult(request.ProposalId, parsed.ActionCode, "Failed", "Onarım güvenle tamamlanamadı; işlem durduruldu.", false, false, [], DateTimeOffset.UtcNow);
             await RecordResultAsync(businessId, approval, FailedEvent, failed, cancellationToken);
             return failed;
@@ -375,6 +376,7 @@ public sealed class SupportRepairService(
         // changes are saved by the SaveChanges inside RecordExecutionAsync.
         if (original.Status == PrintJobStatus.RetryWait)
         {
+            original.Status = PrintJobStatus.Queued;
             original.NextAttemptAt = DateTimeOffset.UtcNow;
             original.ErrorCode = null;
             Guid[] retryWaitJobIds = [original.Id];
@@ -685,10 +687,12 @@ public sealed class SupportRepairService(
             refreshedWindowsNames.Add(printer.WindowsName);
 
             var idempotencyKey = DeterministicGuid(proposalId, printer.Id);
-            var existing = await db.PrintJobs.AsNoTracking().SingleOrDefaultAsync(item => item.IdempotencyKey == idempotencyKey, cancellationToken);
+            var existing = db.PrintJobs.Local.FirstOrDefault(item => item.IdempotencyKey == idempotencyKey)
+                ?? await db.PrintJobs.AsNoTracking().SingleOrDefaultAsync(item => item.IdempotencyKey == idempotencyKey, cancellationToken);
             if (existing is not null)
             {
-                jobIds.Add(existing.Id);
+                // A printer assigned to two roles gets one job, listed once for the verification.
+                if (!jobIds.Contains(existing.Id)) jobIds.Add(existing.Id);
             }
             else
             {
@@ -709,7 +713,7 @@ public sealed class SupportRepairService(
             }
             // Points the assignment at this run's job so the status update after verification can
             // find it by job id.
-            assignment.LastTestPrintJobId = jobIds[^1];
+            assignment.LastTestPrintJobId = existing?.Id ?? jobIds[^1];
             assignment.LastTestedAt = null;
             assignment.LastTestErrorCode = null;
         }
