@@ -7,6 +7,7 @@ public static class TaxReportCalculator
         IReadOnlyList<TaxReportPaymentInput> payments)
     {
         var grossByTaxKey = new Dictionary<TaxKey, long>();
+        var netPaidByCheck = checks.ToDictionary(x => x.CheckId, _ => 0L);
         var checkGrossByTaxKey = checks.ToDictionary(
             x => x.CheckId,
             BuildCheckGrossByTaxKey);
@@ -20,11 +21,15 @@ public static class TaxReportCalculator
                 continue;
 
             var checkTotal = checkGross.Values.Sum();
-            // Refunds are spread like payments and then negated. Capping at the check's allocated
-            // total means overpayment is never reported as taxed revenue.
-            var appliedPositiveKurus = Math.Min(Math.Abs(payment.SignedAmountKurus), checkTotal);
-            var allocated = Allocate(appliedPositiveKurus, checkGross.Select(x => (x.Key, x.Value)).ToArray());
-            AddSignedGross(grossByTaxKey, allocated, Math.Sign(payment.SignedAmountKurus));
+            // Refunds are spread like payments and then negated. Capping the check's running net
+            // at its allocated total means overpayment is never reported as taxed revenue.
+            var previousNet = netPaidByCheck[payment.CheckId];
+            var currentNet = previousNet + payment.SignedAmountKurus;
+            netPaidByCheck[payment.CheckId] = currentNet;
+            var appliedDelta = Math.Clamp(currentNet, -checkTotal, checkTotal)
+                - Math.Clamp(previousNet, -checkTotal, checkTotal);
+            var allocated = Allocate(Math.Abs(appliedDelta), checkGross.Select(x => (x.Key, x.Value)).ToArray());
+            AddSignedGross(grossByTaxKey, allocated, Math.Sign(appliedDelta));
         }
 
         var taxTotals = new Dictionary<int, (long BaseKurus, long VatKurus)>();
