@@ -142,20 +142,19 @@ public sealed class WindowsDpapiTerminalCredentialStore(IConfiguration configura
         try
         {
             await File.WriteAllBytesAsync(temporaryPath, protectedBytes, cancellationToken);
-            // The old file is deleted before the move because File.Move without overwrite fails
-            // when the target exists. Between Delete and Move, no file exists at the path.
+            // The move overwrites the old file in one step, so if it fails the old file stays at
+            // the path.
             if (File.Exists(path))
             {
                 // Salt okunur eski dosyalar da silinebilsin diye öznitelikler sıfırlanır.
                 try { File.SetAttributes(path, FileAttributes.Normal); } catch (Exception) { }
-                File.Delete(path);
             }
-            File.Move(temporaryPath, path);
+            File.Move(temporaryPath, path, overwrite: true);
         }
         finally
         {
             CryptographicOperations.ZeroMemory(protectedBytes);
-            // This removes the temporary file when the write, delete or move failed. After a
+            // This removes the temporary file when the write or move failed. After a
             // successful move the temporary path no longer exists.
             if (File.Exists(temporaryPath)) File.Delete(temporaryPath);
         }
