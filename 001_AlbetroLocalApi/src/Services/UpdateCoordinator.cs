@@ -157,6 +157,7 @@ public sealed class UpdateCoordinator
                             ReminderSnoozedUntil: sameVersion ? previousState?.ReminderSnoozedUntil : null);
                     }
                 }
+                state = state with { OtherChannel = previousState?.OtherChannel, OtherChannelState = previousState?.OtherChannelState };
                 Directory.CreateDirectory(_dataDirectory);
                 await WriteAtomicJsonAsync(_statePath, state, cancellationToken);
                 return ToResponse(preferences, state);
@@ -177,7 +178,7 @@ public sealed class UpdateCoordinator
             {
                 _logger.LogWarning(exception, "Albetro güncelleme denetimi başarısız oldu.");
                 StoredUpdateState? current = null;
-                // The existing state is read only to keep its LastCheckedAt. A corrupt or
+                // The existing state is read only to keep its LastCheckedAt and the parked channel. A corrupt or
                 // unreadable file must not hide the original exception, so those errors are
                 // swallowed here.
                 try { current = await ReadStateAsync(cancellationToken); } catch (JsonException) { } catch (IOException) { }
@@ -186,6 +187,8 @@ public sealed class UpdateCoordinator
                 previousState = new StoredUpdateState("Error", SafeMessage(exception), current?.LastCheckedAt, null, null)
                 {
                     LastAttemptAt = checkedAt,
+                    OtherChannel = current?.OtherChannel,
+                    OtherChannelState = current?.OtherChannelState,
                 };
                 Directory.CreateDirectory(_dataDirectory);
                 await WriteAtomicJsonAsync(_statePath, previousState, cancellationToken);
