@@ -50,7 +50,7 @@ public static partial class AccommodationEndpoints
             return Forbidden("Ödemeyi resepsiyon ekranından alın.");
         }
 
-        Payment? existing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+        Payment? existing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
         if (existing is not null)
         {
             return Results.Ok(await RoomPaymentResponseAsync(existing.Id, existing.CheckId, db, cancellationToken));
@@ -133,7 +133,7 @@ public static partial class AccommodationEndpoints
         {
             // A concurrent request with the same command saved first; its payment is the answer.
             db.ChangeTracker.Clear();
-            Payment? racing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+            Payment? racing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
             return racing is not null
                 ? Results.Ok(await RoomPaymentResponseAsync(racing.Id, racing.CheckId, db, cancellationToken))
                 : Results.Conflict(new { error = "Hesap bu arada değişti; yeniden deneyin.", code = "room_account_changed" });

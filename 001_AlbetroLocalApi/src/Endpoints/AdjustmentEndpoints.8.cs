@@ -29,7 +29,7 @@ public static partial class AdjustmentEndpoints
 
         // A repeated CommandId returns the stored result with 200 before approval or any checks
         // run, so a retried request never refunds twice.
-        var original = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+        var original = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
         if (original is not null)
         {
             return Results.Ok(await BuildRefundResponseAsync(original, db, cancellationToken));
@@ -176,7 +176,7 @@ public static partial class AdjustmentEndpoints
         catch (DbUpdateConcurrencyException)
         {
             db.ChangeTracker.Clear();
-            var winner = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+            var winner = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
             if (winner is not null)
             {
                 return Results.Ok(await BuildRefundResponseAsync(winner, db, cancellationToken));

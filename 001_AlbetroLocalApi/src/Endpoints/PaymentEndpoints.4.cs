@@ -39,7 +39,7 @@ public static partial class PaymentEndpoints
 
         // Idempotency on CommandId: a repeat of a succeeded command returns the same result, and
         // any other earlier state refuses to resend to the terminal.
-        var existing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+        var existing = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
         if (existing is not null)
         {
             if (existing.Status == PaymentStatus.Succeeded) return Results.Ok(await BuildGeneralResponseAsync(existing, db, cancellationToken));

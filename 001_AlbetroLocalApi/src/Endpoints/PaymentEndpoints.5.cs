@@ -39,7 +39,7 @@ public static partial class PaymentEndpoints
         // Replay check: a CommandId already stored on a reversal row returns that earlier result
         // instead of a second reversal, so a retried request is answered without approval or
         // version checks.
-        var receivedCommand = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+        var receivedCommand = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
         if (receivedCommand?.ReversalOfPaymentId is not null)
             return Results.Ok(await BuildReverseResponseAsync(receivedCommand, db, cancellationToken));
 

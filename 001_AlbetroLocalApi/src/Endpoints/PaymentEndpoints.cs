@@ -173,11 +173,11 @@ public static partial class PaymentEndpoints
             return TypedResults.ValidationProblem(validationErrors);
         }
 
-        // Idempotency check keyed on CommandId alone, not on business or check. A replay of a
+        // Idempotency check keyed on CommandId within the business. A replay of a
         // succeeded command returns the original result. Any other prior status is a conflict, so
         // a failed or uncertain command is never retried under the same id.
         var existing = await db.Payments.AsNoTracking()
-            .SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+            .SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
         if (existing is not null)
         {
             if (existing.Status == PaymentStatus.Succeeded)

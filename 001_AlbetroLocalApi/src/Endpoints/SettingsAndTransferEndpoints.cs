@@ -300,7 +300,7 @@ public static partial class SettingsAndTransferEndpoints
         if (string.IsNullOrWhiteSpace(request.ActorLabel) || request.ActorLabel.Trim().Length > 120) errors["ActorLabel"] = ["İşlemi yapan adı zorunludur."];
         if (errors.Count > 0) return Results.ValidationProblem(errors);
 
-        var replay = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId, cancellationToken);
+        var replay = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
         if (replay is not null) return Results.Ok(await BuildBankTransferResponseAsync(replay, db, cancellationToken));
 
         var approval = await approvalService.AuthorizePaymentAsync(
