@@ -75,7 +75,7 @@ public static partial class AccommodationEndpoints
             // This is a repeated command with the same CommandId. The current room state is
             // returned instead of a second maintenance record, so retries stay harmless.
             if (await CafeEndpoints.FindAuditEntityAsync(
-                db, request.CommandId, "room.maintenance_started", cancellationToken) is not null)
+                db, request.CommandId, MaintenanceStarted, cancellationToken) is not null)
             {
                 var response = await RoomResponseAsync(businessId, roomId, db, cancellationToken);
                 return TypedResults.Ok(response);
@@ -130,7 +130,7 @@ public static partial class AccommodationEndpoints
             room.DoNotDisturbDate = null;
             room.HousekeepingVersion++;
             CafeEndpoints.AddAudit(
-                db, businessId, request.CommandId, "room.maintenance_started",
+                db, businessId, request.CommandId, MaintenanceStarted,
                 "RoomMaintenance", maintenance.Id, new
                 {
                     room = room.Number,

@@ -199,9 +199,9 @@ public static partial class AccommodationEndpoints
                 !facilityCode.All(char.IsAsciiDigit))
                 errors["facilityCode"] = ["Jandarma tesis kodu yalnız rakamdan oluşur (karakolun verdiği kod)."];
         }
-        else if (facilityCode.Length > 20 ||
+        else if (facilityCode.Length > KbsFacilityCodeLength ||
                  !facilityCode.All(char.IsAsciiLetterOrDigit))
-            errors["facilityCode"] = [$"Tesis kodu en fazla {20} harf ya da rakam olabilir."];
+            errors["facilityCode"] = [$"Tesis kodu en fazla {KbsFacilityCodeLength} harf ya da rakam olabilir."];
         var userName = string.IsNullOrWhiteSpace(userNameText) ? null : userNameText.Trim();
         if (jandarma)
         {
@@ -459,7 +459,7 @@ public static partial class AccommodationEndpoints
         {
             await db.SaveChangesAsync(cancellationToken);
         }
-        catch (DbUpdateException exception) when (exception.InnerException is PostgresException { SqlState: "23505" })
+        catch (DbUpdateException exception) when (exception.InnerException is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation })
         {
             // The failed insert stays tracked after a unique-key violation; clearing the tracker
             // keeps it from being saved again by the lookup or any later SaveChanges on this

@@ -129,7 +129,7 @@ public static partial class AccommodationEndpoints
         {
             await db.SaveChangesAsync(cancellationToken);
         }
-        catch (DbUpdateException exception) when (exception.InnerException is PostgresException { SqlState: "23505" })
+        catch (DbUpdateException exception) when (exception.InnerException is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation })
         {
             // A concurrent request with the same command saved first; its payment is the answer.
             db.ChangeTracker.Clear();

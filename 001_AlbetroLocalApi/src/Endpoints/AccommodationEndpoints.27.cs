@@ -29,7 +29,7 @@ public static partial class AccommodationEndpoints
                         || (request.Status == EDocumentRequestStatus.Cancelled && request.UpdatedAt >= issuedSince))
                 orderby request.CreatedAt descending
                 select new { Request = request, Reservation = reservation })
-            .Take(200)
+            .Take(StayRequestListLimit)
             .ToListAsync(cancellationToken);
 
         // Room and total facts are loaded once for the whole page rather than per row.

@@ -62,7 +62,7 @@ public static partial class AccommodationEndpoints
         var expectedNights = allowPool
             ? (request.ExpectedNights ?? 1)
             : 1;
-        if (expectedNights < 0 || expectedNights > 365)
+        if (expectedNights < 0 || expectedNights > MaxNights)
             return Results.BadRequest(new { error = "invalid_expected_nights" });
 
         var expectedStayEnd = request.ExpectedStayEnd?.Date;

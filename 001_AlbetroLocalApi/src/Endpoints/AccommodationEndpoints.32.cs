@@ -187,7 +187,7 @@ public static partial class AccommodationEndpoints
             cancellationToken
         );
         if (depositRoom == null)
-            return TypedResults.Problem("Reservation's room not found.", statusCode: 500);
+            return TypedResults.Problem("Reservation's room not found.", statusCode: StatusCodes.Status500InternalServerError);
         var depositTime = await ClientSimulation.EffectiveClockYmdAsync(
             db,
             businessId,

@@ -22,7 +22,7 @@ public static partial class AccommodationEndpoints
 
         var policy = await PermissionGate.GetPolicyAsync(db, businessId, cancellationToken);
         if (!policy.Allows(principal.Role, Permission.Management))
-            return Results.Json(new { error = "Bu işlem için yetkiniz yok." }, statusCode: 403);
+            return Results.Json(new { error = "Bu işlem için yetkiniz yok." }, statusCode: StatusCodes.Status403Forbidden);
 
         var settings = await db.BusinessSettings.SingleOrDefaultAsync(x => x.BusinessId == businessId, cancellationToken);
         // The audit "before" snapshot of a business with no settings row is taken from default

@@ -102,7 +102,7 @@ public static partial class AccommodationEndpoints
         return anyOf.Any(permission => policy.Allows(principal.Role, permission))
             ? (null, principal)
             : (TypedResults.Json(
-                new ErrorResponse("Bu işlem için yetkiniz yok."), statusCode: 403),
+                new ErrorResponse("Bu işlem için yetkiniz yok."), statusCode: StatusCodes.Status403Forbidden),
                 principal);
     }
 

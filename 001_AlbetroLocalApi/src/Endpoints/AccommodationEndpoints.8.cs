@@ -114,7 +114,7 @@ public static partial class AccommodationEndpoints
         code = "cash_shift_not_open"
     });
 
-    static IResult Forbidden(string message) => Results.Json(new { error = message }, statusCode: 403);
+    static IResult Forbidden(string message) => Results.Json(new { error = message }, statusCode: StatusCodes.Status403Forbidden);
 
     static string MovementReason(string kind, Room room, Reservation reservation)
     {
@@ -206,8 +206,8 @@ public static partial class AccommodationEndpoints
             db.EDocumentRequests.Add(entity);
         }
 
-        // This tax ID is never added to the saved buyer list, even when SaveBuyer is set.
-        if (request.SaveBuyer && buyer.TaxId != "11111111111")
+        // The unknown-person tax ID is never added to the saved buyer list, even when SaveBuyer is set.
+        if (request.SaveBuyer && buyer.TaxId != EDocumentTaxIds.UnknownPerson)
         {
             // Kaydedilemezse talep yazılmadan çıkılsın.
             if (await EDocumentEndpoints.SaveToListAsync(businessId, buyer, now, db, cancellationToken) is { } saveFailed)
@@ -368,7 +368,7 @@ public static partial class AccommodationEndpoints
         // principal is returned even when access is refused.
         return await PermissionGate.AllowsAsync(db, businessId, principal, Permission.EDocuments, cancellationToken)
             ? (null, principal)
-            : (Results.Json(new { error = "Fatura kesme yetkiniz yok." }, statusCode: 403), principal);
+            : (Results.Json(new { error = "Fatura kesme yetkiniz yok." }, statusCode: StatusCodes.Status403Forbidden), principal);
     }
 
     static IResult StayRequestNotFound() => Results.NotFound(new

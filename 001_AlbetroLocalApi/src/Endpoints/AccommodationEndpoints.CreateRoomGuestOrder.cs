@@ -23,14 +23,14 @@ public static partial class AccommodationEndpoints
         if (scopeProblem is not null) return scopeProblem;
         if (DeploymentMode.IsCloud(configuration!))
             return Results.Json(
-                new { message = RoomGuestOrdersOfflineMessage, code = "room_guest_orders_offline" }, statusCode: 503);
+                new { message = RoomGuestOrdersOfflineMessage, code = "room_guest_orders_offline" }, statusCode: StatusCodes.Status503ServiceUnavailable);
         if (!scope!.OrdersEnabled) return RoomGuestOrdersClosed();
         var note = CafeEndpoints.CollapseWhitespace(request.Note?.Trim());
         var errors = new Dictionary<string, string[]>();
         if (request.CommandId == Guid.Empty) errors["commandId"] = ["commandId zorunludur."];
         if (request.Items is not { Count: > 0 and <= RoomGuestMaxLines })
             errors["items"] = [$"Sepette 1-{RoomGuestMaxLines} ürün olmalıdır."];
-        else if (request.Items.Any(x => x.ProductId == Guid.Empty || x.Quantity is < 1 or > 20))
+        else if (request.Items.Any(x => x.ProductId == Guid.Empty || x.Quantity is < 1 or > RoomGuestMaxQuantity))
             errors["items"] = ["Bir üründen 1-20 adet sipariş verilir."];
         if (note is not null && note.Length > RoomGuestNoteMaxLength)
             errors["note"] = [$"Not en çok {RoomGuestNoteMaxLength} karakter olabilir."];
@@ -105,18 +105,18 @@ public static partial class AccommodationEndpoints
                 orderId = done.OrderId;
             else
             {
-                var status = submitResult is IStatusCodeHttpResult withStatus ? withStatus.StatusCode ?? 500 : 500;
+                var status = submitResult is IStatusCodeHttpResult withStatus ? withStatus.StatusCode ?? StatusCodes.Status500InternalServerError : StatusCodes.Status500InternalServerError;
                 var failureBody = submitResult is IValueHttpResult { Value: { } failureValue }
                     ? System.Text.Json.JsonSerializer.Serialize(failureValue) : "{}";
                 // A 409 whose body carries currentVersion means the account changed between the
                 // version read and the submit, so the loop rereads the version and tries again, at
                 // most three times in all.
-                if (status == 409 && failureBody.Contains("\"currentVersion\"", StringComparison.Ordinal))
+                if (status == StatusCodes.Status409Conflict && failureBody.Contains("\"currentVersion\"", StringComparison.Ordinal))
                     continue; // hesap oynadı → tazele
                 if (status == StatusCodes.Status400BadRequest)
                     return Results.ValidationProblem(new Dictionary<string, string[]>
                         { ["items"] = [MenuChangeApplier.RejectionMessage(status, failureBody)] });
-                return Results.Json(new { message = RoomGuestOrdersOfflineMessage, code = "room_guest_order_rejected" }, statusCode: 409);
+                return Results.Json(new { message = RoomGuestOrdersOfflineMessage, code = "room_guest_order_rejected" }, statusCode: StatusCodes.Status409Conflict);
             }
         }
         if (orderId is not { } placedOrderId)
