@@ -33,15 +33,15 @@ public static partial class AccommodationEndpoints
             db.ReservationGuests.RemoveRange(removed);
             foreach (var (row, index) in movers)
             {
-                // MaxRoomRange plus the index is unique per mover and lies outside
-                // 0..guests.Count-1; for example, index 2 goes to MaxRoomRange + 2 until the loop
-                // below sets it back to 2.
-                row!.SortOrder = MaxRoomRange + index;
+                // GuestIdentity.MaxGuests plus the index is unique per mover and lies outside
+                // 0..guests.Count-1; for example, index 2 goes to GuestIdentity.MaxGuests + 2 until
+                // the loop below sets it back to 2.
+                row!.SortOrder = GuestIdentity.MaxGuests + index;
             }
 
             // This save runs before the moved rows get their final positions, so deletes and the
-            // MaxRoomRange offsets are written before any kept row takes an index that a deleted
-            // or moved row still held.
+            // GuestIdentity.MaxGuests offsets are written before any kept row takes an index that a
+            // deleted or moved row still held.
             await db.SaveChangesAsync(cancellationToken);
             // The deletes were already saved, so clearing the list keeps the RemoveRange below
             // from removing them a second time.

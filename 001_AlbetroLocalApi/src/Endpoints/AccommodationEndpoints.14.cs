@@ -292,9 +292,9 @@ public static partial class AccommodationEndpoints
                 ? (found, null)
                 : (null, Results.Conflict(new { error = "Oda tipi bulunamadı ya da pasif." }));
         }
-        // The name is trimmed with LateChargeWindowDays as its length limit, and runs of
+        // The name is trimmed with MaxRoomTypeNameLength as its length limit, and runs of
         // whitespace are collapsed. A blank name means no type.
-        var name = CafeEndpoints.CollapseWhitespace(CafeEndpoints.NormalizeOptional(roomTypeName, LateChargeWindowDays));
+        var name = CafeEndpoints.CollapseWhitespace(CafeEndpoints.NormalizeOptional(roomTypeName, MaxRoomTypeNameLength));
         if (name is null)
         {
             return (null, null);
@@ -319,7 +319,7 @@ public static partial class AccommodationEndpoints
 
     private static Dictionary<string, string[]> ValidateRoomType(Guid commandId, string name, long? price)
     {
-        var errors = ValidateName(commandId, name, LateChargeWindowDays);
+        var errors = ValidateName(commandId, name, MaxRoomTypeNameLength);
         if (price is < 0 or > 100_000_000L)
         {
             errors["nightlyPriceKurus"] = ["Gecelik fiyat 0-1.000.000 ₺ arasında olmalıdır."];

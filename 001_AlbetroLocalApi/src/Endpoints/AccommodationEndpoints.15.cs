@@ -28,7 +28,7 @@ public static partial class AccommodationEndpoints
         IReadOnlyList<RatePeriodPriceRequest>? prices)
     {
         // Date and price errors are added to the same dictionary that name validation returns.
-        var errors = ValidateName(commandId, name, LateChargeWindowDays);
+        var errors = ValidateName(commandId, name, MaxPeriodNameLength);
         if (end < start)
             errors["endDate"] = ["Bitiş günü başlangıçtan önce olamaz."];
         else if (end.DayNumber - start.DayNumber + 1 > MaxPeriodDays)
@@ -257,7 +257,7 @@ public static partial class AccommodationEndpoints
     internal static string? RoomGuestDocumentKey(string? value)
     {
         // Overlong input is refused before any string work.
-        if (value is null || value.Length > KbsUserNameLength)
+        if (value is null || value.Length > MaxDocumentInputLength)
             return null;
         // Removes all whitespace and upper-cases, so "ab 12" becomes "AB12". This matches the form
         // stored in DocumentNumber.

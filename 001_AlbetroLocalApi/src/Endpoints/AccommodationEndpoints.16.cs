@@ -392,7 +392,7 @@ public static partial class AccommodationEndpoints
             // ones.
             var chars = RandomNumberGenerator.GetItems(
                 RoomQrCodeAlphabet.AsSpan(),
-                KbsJandarmaFacilityCodeLength);
+                RoomQrCodeLength);
             code = new string(chars);
         }
         while (!taken.Add(code));

@@ -21,10 +21,10 @@ public static partial class AccommodationEndpoints
     {
         var channel = message.ChannelName?.Trim() ?? string.Empty;
         var bookingId = message.BookingId?.Trim() ?? string.Empty;
-        // Channel name is capped by KbsUserNameLength and booking id by MaxRoomRange, and revision
-        // must not be negative; blank values fail too, because null is trimmed to an empty string
-        // first.
-        if (channel.Length is 0 or > KbsUserNameLength || bookingId.Length is 0 or > MaxRoomRange
+        // Channel name is capped by MaxChannelNameLength and booking id by MaxChannelCodeLength,
+        // and revision must not be negative; blank values fail too, because null is trimmed to an
+        // empty string first.
+        if (channel.Length is 0 or > MaxChannelNameLength || bookingId.Length is 0 or > MaxChannelCodeLength
             || message.Revision < 0)
             throw new ArgumentException("Kanal adı (en çok 64), rezervasyon numarası (en çok 100) ve revizyon zorunludur.");
 
@@ -232,7 +232,7 @@ public static partial class AccommodationEndpoints
         // A blank name keeps the stored one, and the other optional fields keep theirs when the
         // message leaves them out; adults, children, revision and prepaid are always overwritten.
         if (!string.IsNullOrWhiteSpace(message.GuestName))
-            reservation.GuestName = TrimTo(CafeEndpoints.CollapseWhitespace(message.GuestName.Trim())!, MaxMaintenanceReason);
+            reservation.GuestName = TrimTo(CafeEndpoints.CollapseWhitespace(message.GuestName.Trim())!, MaxGuestNameLength);
         reservation.GuestPhone = CafeEndpoints.NormalizeOptional(message.GuestPhone, 32) ?? reservation.GuestPhone;
         reservation.GuestEmail = CafeEndpoints.NormalizeOptional(message.GuestEmail, 200) ?? reservation.GuestEmail;
         reservation.Adults = message.Adults;
@@ -289,7 +289,7 @@ public static partial class AccommodationEndpoints
         // The stored guest name is used when the message has none, and "(adsız)" when neither
         // exists, so the issue always shows a name.
         var guestName = !string.IsNullOrWhiteSpace(message.GuestName)
-            ? TrimTo(CafeEndpoints.CollapseWhitespace(message.GuestName.Trim())!, MaxMaintenanceReason)
+            ? TrimTo(CafeEndpoints.CollapseWhitespace(message.GuestName.Trim())!, MaxGuestNameLength)
             : reservation?.GuestName ?? "(adsız)";
         var issue = new ChannelBookingIssue
         {
@@ -302,7 +302,7 @@ public static partial class AccommodationEndpoints
             GuestName = guestName,
             ArrivalDate = message.ArrivalDate ?? reservation?.ArrivalDate,
             DepartureDate = message.DepartureDate ?? reservation?.DepartureDate,
-            ChannelRoomTypeCode = message.ChannelRoomTypeCode?.Trim() is { Length: > 0 } code && code.Length <= MaxRoomRange ? code : null,
+            ChannelRoomTypeCode = message.ChannelRoomTypeCode?.Trim() is { Length: > 0 } code && code.Length <= MaxChannelCodeLength ? code : null,
             RoomTypeId = context.RoomTypeId,
             ReservationId = reservation?.Id,
             PayloadJson = System.Text.Json.JsonSerializer.Serialize(message),

@@ -138,7 +138,7 @@ public static partial class AccommodationEndpoints
         var (denied, _) = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Management);
         if (denied is not null) return denied;
 
-        var invalid = ValidateName(request.CommandId, request.Name, MaxRoomRange);
+        var invalid = ValidateName(request.CommandId, request.Name, MaxNameLength);
         if (invalid.Count > 0) return Results.ValidationProblem(invalid);
 
         // A repeated CommandId returns the entity saved the first time, before any name check
@@ -183,7 +183,7 @@ public static partial class AccommodationEndpoints
         var (denied, _) = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Management);
         if (denied is not null) return denied;
 
-        var invalid = ValidateName(request.CommandId, request.Name, MaxRoomRange);
+        var invalid = ValidateName(request.CommandId, request.Name, MaxNameLength);
         if (request.ExpectedVersion < 1) invalid["expectedVersion"] = ["Kayıt sürümü geçersizdir."];
         if (invalid.Count > 0) return Results.ValidationProblem(invalid);
 
@@ -216,9 +216,9 @@ public static partial class AccommodationEndpoints
             {
                 // Numbers are sorted by length first and then ordinally, so numeric strings come
                 // out in numeric order, e.g. 9, 10, 101. Only the first
-                // KbsJandarmaFacilityCodeLength of them are named in the message.
-                var shown = string.Join(", ", roomNumbers.OrderBy(x => x.Length).ThenBy(x => x, StringComparer.Ordinal).Take(KbsJandarmaFacilityCodeLength));
-                var extra = roomNumbers.Count > KbsJandarmaFacilityCodeLength ? $" ve {roomNumbers.Count - KbsJandarmaFacilityCodeLength} oda daha" : "";
+                // MaxListedNumbers of them are named in the message.
+                var shown = string.Join(", ", roomNumbers.OrderBy(x => x.Length).ThenBy(x => x, StringComparer.Ordinal).Take(MaxListedNumbers));
+                var extra = roomNumbers.Count > MaxListedNumbers ? $" ve {roomNumbers.Count - MaxListedNumbers} oda daha" : "";
                 return Results.Conflict(new { error = $"Blokta etkin oda var: {shown}{extra}. Önce odaları pasifleştirin ya da başka bloğa taşıyın." });
             }
         }
@@ -277,7 +277,7 @@ public static partial class AccommodationEndpoints
             BusinessId = businessId,
             BlockId = request.BlockId,
             Number = number,
-            Name = CafeEndpoints.NormalizeOptional(request.Name, MaxRoomRange),
+            Name = CafeEndpoints.NormalizeOptional(request.Name, MaxNameLength),
             RoomType = type.Item?.Name,
             RoomTypeId = type.Item?.Id,
             Capacity = request.Capacity,
@@ -354,11 +354,11 @@ public static partial class AccommodationEndpoints
         var clashes = numbers.Where(x => existing.Contains(NameUniqueness.Key(x))).ToList();
         if (clashes.Count > 0)
         {
-            // Only the first KbsJandarmaFacilityCodeLength clashes are listed, and the rest are
+            // Only the first MaxListedNumbers clashes are listed, and the rest are
             // given as a count. With a limit of 5 and 8 clashes, five are shown followed by "ve 3
             // numara daha".
-            var shown = string.Join(", ", clashes.Take(KbsJandarmaFacilityCodeLength));
-            var extra = clashes.Count > KbsJandarmaFacilityCodeLength ? $" ve {clashes.Count - KbsJandarmaFacilityCodeLength} numara daha" : "";
+            var shown = string.Join(", ", clashes.Take(MaxListedNumbers));
+            var extra = clashes.Count > MaxListedNumbers ? $" ve {clashes.Count - MaxListedNumbers} numara daha" : "";
             var noun = clashes.Count == 1 ? "Bu numara" : "Bu numaralar";
             return Results.Conflict(new { error = $"{noun} zaten var: {shown}{extra}. Hiçbir oda eklenmedi." });
         }

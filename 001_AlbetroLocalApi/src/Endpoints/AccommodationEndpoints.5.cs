@@ -78,7 +78,7 @@ public static partial class AccommodationEndpoints
 
         existing.BlockId = request.BlockId;
         existing.Number = number;
-        existing.Name = CafeEndpoints.NormalizeOptional(request.Name, MaxRoomRange);
+        existing.Name = CafeEndpoints.NormalizeOptional(request.Name, MaxNameLength);
         existing.RoomType = type.Item?.Name;
         existing.RoomTypeId = type.Item?.Id;
         existing.Capacity = request.Capacity;

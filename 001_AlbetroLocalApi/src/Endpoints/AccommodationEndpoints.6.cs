@@ -290,11 +290,11 @@ public static partial class AccommodationEndpoints
         if (trimmedNumber.Length is < 1 or > 16
             || !trimmedNumber.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '-'))
             errors["number"] = ["Oda numarası 1-16 karakter olmalı; harf, rakam, boşluk ve '-'."];
-        if (name?.Trim().Length > MaxRoomRange)
+        if (name?.Trim().Length > MaxNameLength)
             errors["name"] = ["Oda adı en fazla 100 karakter olabilir."];
-        if (roomType?.Trim().Length > LateChargeWindowDays)
+        if (roomType?.Trim().Length > MaxRoomTypeNameLength)
             errors["roomType"] = ["Oda tipi en fazla 60 karakter olabilir."];
-        if (capacity is < 1 or > KbsJandarmaPasswordLength)
+        if (capacity is < 1 or > MaxPersons)
             errors["capacity"] = ["Kişi sayısı 1-50 olmalıdır."];
         return errors;
     }
@@ -305,13 +305,13 @@ public static partial class AccommodationEndpoints
     {
         var errors = new Dictionary<string, string[]>();
         if (commandId == Guid.Empty) errors["commandId"] = ["commandId zorunludur."];
-        if (string.IsNullOrWhiteSpace(guestName) || guestName.Trim().Length > MaxMaintenanceReason)
+        if (string.IsNullOrWhiteSpace(guestName) || guestName.Trim().Length > MaxGuestNameLength)
             errors["guestName"] = ["Konuk adı 1-120 karakter olmalıdır."];
         if (guestPhone?.Trim().Length > 32)
             errors["guestPhone"] = ["Telefon en fazla 32 karakter olabilir."];
-        if (adults is < 1 or > KbsJandarmaPasswordLength)
+        if (adults is < 1 or > MaxPersons)
             errors["adults"] = ["Yetişkin sayısı 1-50 olmalıdır."];
-        if (children is < 0 or > KbsJandarmaPasswordLength)
+        if (children is < 0 or > MaxPersons)
             errors["children"] = ["Çocuk sayısı 0-50 olmalıdır."];
         // The else branch keeps to a single departureDate error. Example: arrival on the 1st and
         // departure on the 4th gives 3 nights, which is checked against MaxNights.

@@ -68,7 +68,7 @@ public static partial class AccommodationEndpoints
             request.Status,
             EDocumentEndpoints.BuyerDisplayName(request),
             request.BuyerMaskedTaxId,
-            request.BuyerMaskedTaxId.Length == KbsJandarmaFacilityCodeLength,
+            request.BuyerMaskedTaxId.Length == CompanyTaxIdLength,
             request.BuyerIsEInvoiceUser,
             request.Kind,
             request.Number,
@@ -286,7 +286,7 @@ public static partial class AccommodationEndpoints
         }
         // Saving also persists a newly created settings row even when the value did not change.
         await db.SaveChangesAsync(cancellationToken);
-        return Microsoft.AspNetCore.Http.Results.Ok(new GuestIdentitySettingsResponse(settings.GuestIdentityRequired, MaxNights));
+        return Microsoft.AspNetCore.Http.Results.Ok(new GuestIdentitySettingsResponse(settings.GuestIdentityRequired, GuestIdentity.RetentionDays));
     }
 
     /// <summary>

@@ -31,6 +31,30 @@ public static partial class AccommodationEndpoints
     internal const string KbsUnavailableError = "kbs_unavailable";
     internal const string KbsConnectionFailedError = "kbs_connection_failed";
     internal const string GuestIdentityOffError = "guest_identity_off";
+    // Length of a company tax number (VKN); a person's TCKN has 11 digits.
+    private const int CompanyTaxIdLength = 10;
+    // Longest block or room name.
+    private const int MaxNameLength = 100;
+    // Longest channel room-type code or channel booking id.
+    private const int MaxChannelCodeLength = 100;
+    // Longest channel name.
+    private const int MaxChannelNameLength = 64;
+    // Longest guest name on a reservation or channel issue.
+    private const int MaxGuestNameLength = 120;
+    // Longest document number a room guest may type before it is refused.
+    private const int MaxDocumentInputLength = 64;
+    // Longest room type name.
+    private const int MaxRoomTypeNameLength = 60;
+    // Longest rate period name.
+    private const int MaxPeriodNameLength = 60;
+    // Most persons (room capacity, adults or children) one room or reservation may hold.
+    private const int MaxPersons = 50;
+    // Most room numbers named in a conflict message; the rest are given as a count.
+    private const int MaxListedNumbers = 10;
+    // Number of characters in a room guest QR code.
+    private const int RoomQrCodeLength = 10;
+    // Most channel booking issues returned in one list.
+    private const int ChannelIssueListLimit = 200;
 
     private const int KbsFacilityCodeLength = 20;
     private const int KbsUserNameLength = 64;
@@ -201,9 +225,9 @@ public static partial class AccommodationEndpoints
         {
             errors["commandId"] = ["commandId zorunludur."];
         }
-        if (items.Any(x => x.Code.Length > MaxRoomRange))
+        if (items.Any(x => x.Code.Length > MaxChannelCodeLength))
         {
-            errors["items"] = [$"Kanal oda tipi kodu en çok {MaxRoomRange} karakter olabilir."];
+            errors["items"] = [$"Kanal oda tipi kodu en çok {MaxChannelCodeLength} karakter olabilir."];
         }
         else if (items.Select(x => x.RoomTypeId).Distinct().Count() != items.Count)
         {
@@ -370,7 +394,7 @@ public static partial class AccommodationEndpoints
         var rows = await db.ChannelBookingIssues.AsNoTracking()
             .Where(x => x.BusinessId == businessId && (x.Status == ChannelIssueStatus.Open || (all == true && x.CreatedAt >= since)))
             .OrderBy(x => x.Status).ThenByDescending(x => x.CreatedAt)
-            .Take(EndedListLimit)
+            .Take(ChannelIssueListLimit)
             .ToListAsync(cancellationToken);
         return Results.Ok(await ChannelIssueResponsesAsync(rows, db, cancellationToken));
     }
