@@ -15,7 +15,7 @@ public static partial class AccommodationEndpoints
     /// fresh rows and kept rows are overwritten in place. Returns the inserted rows and the kept
     /// rows whose identity changed.
     /// </summary>
-    private static async Task<(List<ReservationGuest> Inserted, List<ReservationGuest> Retained)> ReplaceGuestsAsync(
+    private static async Task<(List<ReservationGuest> Inserted, List<ReservationGuest> Changed)> ReplaceGuestsAsync(
         AlbetroDbContext db, Reservation reservation, IReadOnlyCollection<ReservationGuest> existing,
         IReadOnlyList<ReservationGuest?> rows, IReadOnlyList<ReservationGuest> guests, CancellationToken cancellationToken)
     {
@@ -51,7 +51,7 @@ public static partial class AccommodationEndpoints
         db.ReservationGuests.RemoveRange(removed);
         var inserted = new List<ReservationGuest>();
         // Kept rows whose identity changed.
-        var retained = new List<ReservationGuest>();
+        var changed = new List<ReservationGuest>();
         // rows and guests are read by the same index, so rows must be at least as long as guests,
         // and a null entry at position i means guest i gets a new row.
         for (var i = 0; i < guests.Count; i++)
@@ -66,7 +66,7 @@ public static partial class AccommodationEndpoints
             }
             else if (!SameIdentity(row, guest))
             {
-                retained.Add(row);
+                changed.Add(row);
             }
 
             row.SortOrder = i;
@@ -86,7 +86,7 @@ public static partial class AccommodationEndpoints
             row.UpdatedAt = now;
         }
 
-        return (inserted, retained);
+        return (inserted, changed);
     }
 
     /// <summary>True when a kept row is not purged and its identity fields are unchanged.</summary>

@@ -210,12 +210,12 @@ public static partial class AccommodationEndpoints
             }
 
             var room = await db.Rooms.SingleAsync(x => x.Id == roomId, cancellationToken);
-            var startedToday = maintenance.StartDate <= today;
+            var alreadyStarted = maintenance.StartDate <= today;
             var now = DateTimeOffset.UtcNow;
             // A stay that has already begun is cut short at today. One that has not begun gets
             // EndDate equal to StartDate, so it covers no nights. Example: StartDate 10th, today
             // 5th, EndDate becomes the 10th.
-            maintenance.EndDate = startedToday ? today : maintenance.StartDate;
+            maintenance.EndDate = alreadyStarted ? today : maintenance.StartDate;
             maintenance.EndedAt = now;
             maintenance.EndedByUserId = principal is null || principal.IsWebUser
                 ? null
@@ -223,7 +223,7 @@ public static partial class AccommodationEndpoints
             // Only a maintenance that was already in effect leaves the room dirty. Cancelling a
             // future one leaves the status alone and bumps only the version, so clients holding
             // the old version reload.
-            if (startedToday)
+            if (alreadyStarted)
             {
                 MarkDirty(room, principal, now);
             }
@@ -239,7 +239,7 @@ public static partial class AccommodationEndpoints
                     maintenance.Reason,
                     maintenance.StartDate,
                     maintenance.EndDate,
-                    futurePlanned = !startedToday,
+                    futurePlanned = !alreadyStarted,
                 });
             await db.SaveChangesAsync(cancellationToken);
             return TypedResults.Ok(

@@ -290,10 +290,10 @@ public static partial class AccommodationEndpoints
         };
         db.RoomTypes.Add(type);
         CafeEndpoints.AddAudit(db, businessId, request.CommandId, "room_type.created", "RoomType", type.Id, new {type.Name, type.NightlyPriceKurus});
-        Guid? requestIdInternal;
+        Guid? committedId;
         try
         {
-            requestIdInternal = await CafeEndpoints.SaveSetupCommandAsync(db, request.CommandId, "room_type.created", cancellationToken);
+            committedId = await CafeEndpoints.SaveSetupCommandAsync(db, request.CommandId, "room_type.created", cancellationToken);
         }
         catch (DbUpdateException exception) when (CafeEndpoints.IsUniqueViolationOn(exception, RoomTypeNameIndex))
         {
@@ -303,7 +303,7 @@ public static partial class AccommodationEndpoints
         // SaveSetupCommandAsync may return the id recorded for this command by an earlier save;
         // when it does, that id wins over the new type's id, so a repeated command answers with
         // the first-created room type.
-        Guid typeId = requestIdInternal is Guid id ? id : type.Id;
+        Guid typeId = committedId is Guid id ? id : type.Id;
         string location = $"/api/v1/businesses/{businessId}/accommodation/room-types/{typeId}";
         return Results.Created(location, await TypeResponseAsync(typeId, db, cancellationToken));
     }
@@ -433,11 +433,11 @@ public static partial class AccommodationEndpoints
         db.RatePeriods.Add(period);
         AddPeriodPrices(db, period, request.Prices);
         CafeEndpoints.AddAudit(db, businessId, request.CommandId, "rate_period.created", "RatePeriod", period.Id, new {period.Name, period.StartDate, period.EndDate, request.Prices});
-        Guid? requestIdInternal = await CafeEndpoints.SaveSetupCommandAsync(db, request.CommandId, "rate_period.created", cancellationToken);
+        Guid? committedId = await CafeEndpoints.SaveSetupCommandAsync(db, request.CommandId, "rate_period.created", cancellationToken);
         // When the command was already saved under this id, the id returned by
         // SaveSetupCommandAsync is used instead of the new period's, so the response and Location
         // point at the record made first.
-        Guid periodId = requestIdInternal is Guid id ? id : period.Id;
+        Guid periodId = committedId is Guid id ? id : period.Id;
         string location = $"/api/v1/businesses/{businessId}/accommodation/rate-periods/{periodId}";
         return Results.Created(location, await PeriodResponseAsync(periodId, db, cancellationToken));
     }

@@ -64,22 +64,22 @@ public static partial class AccommodationEndpoints
                 StatusCodes.Status409Conflict);
         const int batch = 1000;
         var probe = start;
-        var active = true;
+        var allNightsSold = true;
         // Checks dates in batches of 1000 so each query's IN list stays bounded. The loop stops at
-        // the first batch that has a day with no reservation night, leaving active false. If every
-        // batch is fully covered, probe moves past end, the next batch is empty, and the loop
-        // breaks with active still true. So active ends true only when every day from start to end
-        // has a reservation night.
-        while (active)
+        // the first batch that has a day with no reservation night, leaving allNightsSold false. If
+        // every batch is fully covered, probe moves past end, the next batch is empty, and the loop
+        // breaks with allNightsSold still true. So allNightsSold ends true only when every day from
+        // start to end has a reservation night.
+        while (allNightsSold)
         {
             var dates = Enumerable.Range(0, batch)
                 .Select(index => probe.AddDays(index))
                 .TakeWhile(date => date <= end)
                 .ToArray();
             // Only happens once probe has passed end. If start were after end, this would break on
-            // the first pass with active true.
+            // the first pass with allNightsSold true.
             if (dates.Length == 0) break;
-            active = (await db.ReservationNights.AsNoTracking()
+            allNightsSold = (await db.ReservationNights.AsNoTracking()
                 .Where(x => x.BusinessId == businessId && dates.Contains(x.NightDate))
                 .Select(x => x.NightDate)
                 .Distinct()
@@ -95,7 +95,7 @@ public static partial class AccommodationEndpoints
         // Both ends are inclusive. A period ending on the 5th overlaps one that starts on the 5th.
         var overlaps = periods.Any(x => start <= x.EndDate && x.StartDate <= end);
         // Overlap is reported ahead of the sold-dates rule when both apply.
-        if (!overlaps && !active)
+        if (!overlaps && !allNightsSold)
             return null;
         if (overlaps)
             return Problem("PeriodOverlap", $"{Days(start, end)} için işlenmiş fiyat dönemi var.",

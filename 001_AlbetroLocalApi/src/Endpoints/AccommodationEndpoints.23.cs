@@ -21,11 +21,11 @@ public static partial class AccommodationEndpoints
         CancellationToken cancellationToken)
     {
         var guard = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Reception);
-        // A non-null first item is the guard's rejection result, and it is returned unchanged so
+        // A non-null Error is the guard's rejection result, and it is returned unchanged so
         // that nothing is queried for a caller who fails the check.
-        if (guard.Item1 is not null)
+        if (guard.Error is not null)
         {
-            return guard.Item1;
+            return guard.Error;
         }
 
         var charges = await LateChargesAsync(db, businessId, cancellationToken);

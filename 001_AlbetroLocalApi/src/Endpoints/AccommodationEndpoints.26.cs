@@ -43,7 +43,7 @@ public static partial class AccommodationEndpoints
     /// document number non-empty, and either a TurkishId document or both birth date and gender.
     /// Reservations with no such guest are absent from the result, not zero.
     /// </summary>
-    private static async Task<Dictionary<Guid, int>> ResolveExpectedGuestsAsync(
+    private static async Task<Dictionary<Guid, int>> CompleteIdentityCountsAsync(
         AlbetroDbContext db,
         IReadOnlyCollection<Guid> reservationIds,
         CancellationToken cancellationToken)

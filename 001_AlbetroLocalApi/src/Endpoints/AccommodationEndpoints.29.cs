@@ -76,14 +76,14 @@ public static partial class AccommodationEndpoints
         var images = await snapshots.PublishedImageHashesAsync(productIds, cancellationToken);
         // This set holds the category IDs that have at least one listed product. Categories left
         // with no listed product are dropped from the response.
-        var productsWithAnyGroup = products.Select(x => x.CategoryId).ToHashSet();
+        var listedCategoryIds = products.Select(x => x.CategoryId).ToHashSet();
 
         // A product is sold out when it is marked unavailable, or when it blocks when out of stock
         // and its recipe leaves no portion; a tracked product without a recipe entry is not
         // limited. A lookup with no entry for a key yields an empty sequence, so a product without
         // groups gets an empty list. A product without a published image gets null.
         var response = new RoomGuestMenuResponse(
-            categories.Where(x => productsWithAnyGroup.Contains(x.Id))
+            categories.Where(x => listedCategoryIds.Contains(x.Id))
                 .Select(x => new RoomGuestMenuCategory(x.Id, x.Name))
                 .ToList(),
             products.Select(x => new RoomGuestMenuProduct(

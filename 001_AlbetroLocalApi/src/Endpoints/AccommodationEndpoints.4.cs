@@ -171,9 +171,9 @@ public static partial class AccommodationEndpoints
 
         // SaveSetupCommandAsync can return the id already committed under this CommandId. In that
         // case the response points at that entity and not at the unsaved local one.
-        var replayBlockId = committedId ?? block.Id;
-        var location = $"/api/v1/businesses/{businessId}/accommodation/blocks/{replayBlockId}";
-        return Results.Created(location, await BlockResponseAsync(replayBlockId, db, cancellationToken));
+        var blockId = committedId ?? block.Id;
+        var location = $"/api/v1/businesses/{businessId}/accommodation/blocks/{blockId}";
+        return Results.Created(location, await BlockResponseAsync(blockId, db, cancellationToken));
     }
 
     private static async Task<IResult> UpdateBlockAsync(
@@ -286,19 +286,19 @@ public static partial class AccommodationEndpoints
         db.Rooms.Add(room);
         CafeEndpoints.AddAudit(db, businessId, request.CommandId, "room.created", "Room", room.Id,
             new { room.Number, room.BlockId, room.Capacity, room.RoomType });
-        Guid? roomSaveId;
+        Guid? committedId;
         try
         {
-            roomSaveId = await CafeEndpoints.SaveSetupCommandAsync(db, request.CommandId, "room.created", cancellationToken);
+            committedId = await CafeEndpoints.SaveSetupCommandAsync(db, request.CommandId, "room.created", cancellationToken);
         }
         catch (DbUpdateException exception) when (CafeEndpoints.IsUniqueViolationOn(exception, RoomNumberIndex))
         {
             return RoomNumberTaken();
         }
 
-        var replayRoomId = roomSaveId ?? room.Id;
-        var location = $"/api/v1/businesses/{businessId}/accommodation/rooms/{replayRoomId}";
-        return Results.Created(location, await RoomResponseAsync(businessId, replayRoomId, db, cancellationToken));
+        var roomId = committedId ?? room.Id;
+        var location = $"/api/v1/businesses/{businessId}/accommodation/rooms/{roomId}";
+        return Results.Created(location, await RoomResponseAsync(businessId, roomId, db, cancellationToken));
     }
 
     /// <summary>
@@ -336,8 +336,8 @@ public static partial class AccommodationEndpoints
             // A replay answers with the block of the first saved room, the one whose audit row
             // holds the CommandId, rather than rebuilding the range. SingleAsync throws if that
             // room row no longer exists.
-            var existingRoomId = await db.Rooms.AsNoTracking().Where(x => x.Id == saved).Select(x => x.BlockId).SingleAsync(cancellationToken);
-            var replayResponse = await BlockResponseAsync(existingRoomId, db, cancellationToken);
+            var blockId = await db.Rooms.AsNoTracking().Where(x => x.Id == saved).Select(x => x.BlockId).SingleAsync(cancellationToken);
+            var replayResponse = await BlockResponseAsync(blockId, db, cancellationToken);
             return Results.Ok(replayResponse);
         }
 

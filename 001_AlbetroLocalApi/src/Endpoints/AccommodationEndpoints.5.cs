@@ -672,9 +672,9 @@ public static partial class AccommodationEndpoints
             {
                 var stayNights = await db.ReservationNights.Where(x => x.ReservationId == reservation.Id)
                     .ToListAsync(cancellationToken);
-                var (_, departureHour) = await NightCharges.LocalNowAsync(db, businessId, DateTimeOffset.UtcNow, cancellationToken);
+                var (_, localHour) = await NightCharges.LocalNowAsync(db, businessId, DateTimeOffset.UtcNow, cancellationToken);
                 var posted = await NightCharges.PostAsync(db, reservation, stayRoom, settings,
-                    NightCharges.Due(stayNights, today, departureHour >= settings.CheckOutHour),
+                    NightCharges.Due(stayNights, today, localHour >= settings.CheckOutHour),
                     DateTimeOffset.UtcNow, cancellationToken);
                 if (posted > 0)
                 {

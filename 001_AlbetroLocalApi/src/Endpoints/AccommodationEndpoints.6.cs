@@ -393,7 +393,7 @@ public static partial class AccommodationEndpoints
                 .Where(x => ids.Contains(x.ReservationId))
                 .ToListAsync(cancellationToken))
             .ToLookup(x => x.ReservationId);
-        var identities = await ResolveExpectedGuestsAsync(db, ids, cancellationToken);
+        var identities = await CompleteIdentityCountsAsync(db, ids, cancellationToken);
         var kbs = await KbsNotifications.CountsAsync(db, ids, cancellationToken);
         var deposits = await RoomDeposits.TotalsAsync(ids, db, cancellationToken);
         var invoices = (await db.EDocumentRequests.AsNoTracking()

@@ -18,7 +18,7 @@ public static partial class AccommodationEndpoints
         CheckResponse? account,
         IReadOnlyList<ReservationNight> nights,
         int identityCount,
-        (int In, int Out, int Stay) kbs,
+        (int Pending, int Failed, int Done) kbs,
         RoomDeposits.Totals deposit,
         CheckEDocumentResponse? invoice)
     {
@@ -63,9 +63,9 @@ public static partial class AccommodationEndpoints
                 : null,
             nightResponses.Count(night => night.Posted),
             identityCount,
-            kbs.In,
-            kbs.Out,
-            kbs.Stay,
+            kbs.Pending,
+            kbs.Failed,
+            kbs.Done,
             deposit.ReceivedKurus,
             deposit.RemainingKurus,
             reservation.ChannelName,

@@ -336,12 +336,12 @@ public static partial class AccommodationEndpoints
         // Any status other than Reserved, CheckedIn or CheckedOut is billable only for deposit
         // kept by the business. Its time is the ClosedAt of closed checks with a positive grand
         // total.
-        var standing = await db.Checks.AsNoTracking()
+        var keptCloseTimes = await db.Checks.AsNoTracking()
             .Where(x => x.ReservationId == reservation.Id && x.Status == CheckStatus.Closed && x.GrandTotalKurus > 0)
             .Select(x => x.ClosedAt).ToListAsync(cancellationToken);
         // With no such check, billing is allowed only while some deposit remains. Zero or a
         // negative remainder means nothing is left to bill.
-        if (standing.Count == 0)
+        if (keptCloseTimes.Count == 0)
         {
             var totals = await RoomDeposits.TotalsAsync(reservation.Id, db, cancellationToken);
             return totals.RemainingKurus > 0
@@ -350,7 +350,7 @@ public static partial class AccommodationEndpoints
         }
         // The latest close starts the window, so a later kept deposit reopens it. If every
         // ClosedAt is null, the maximum is null and no window applies.
-        var lastKept = standing.Max();
+        var lastKept = keptCloseTimes.Max();
         return lastKept is { } keptAt && now - keptAt > StayIssueWindow
             ? "Kapora işletmede kaldıktan sonra 7 günden fazla geçti; fatura kesilemez."
             : null;

@@ -187,11 +187,11 @@ public static partial class AccommodationEndpoints
                                   "kişi sayısını değiştirmeden kimliği düzeltebilirsiniz.",
                     });
             }
-            var (added, stillHere) = await ReplaceGuestsAsync(db, reservation, existing, rows, guests, cancellationToken);
+            var (added, changed) = await ReplaceGuestsAsync(db, reservation, existing, rows, guests, cancellationToken);
             // The authority is told only about a stay in progress, after rows are replaced so the
-            // added and remaining ids are final.
+            // added and changed ids are final.
             if (staying)
-                await KbsNotifications.GuestsChangedAsync(db, reservation, added, stillHere, DateTimeOffset.UtcNow, cancellationToken);
+                await KbsNotifications.GuestsChangedAsync(db, reservation, added, changed, DateTimeOffset.UtcNow, cancellationToken);
 
             // The version bump and the audit entry are saved in one call with the guest rows, so
             // the replay lookup and version check stay consistent.
