@@ -77,8 +77,7 @@ public static partial class AccommodationEndpoints
             if (await CafeEndpoints.FindAuditEntityAsync(
                 db, request.CommandId, MaintenanceStarted, cancellationToken) is not null)
             {
-                var response = await RoomResponseAsync(businessId, roomId, db, cancellationToken);
-                return TypedResults.Ok(response);
+                return TypedResults.Ok(await RoomResponseAsync(businessId, roomId, db, cancellationToken));
             }
 
             var room = await db.Rooms.SingleAsync(x => x.Id == roomId, cancellationToken);

@@ -161,8 +161,7 @@ public static partial class AccommodationEndpoints
             return denied;
         }
 
-        AccommodationRatesResponse rates = await BuildRatesAsync(businessId, db, cancellationToken);
-        return Results.Ok(rates);
+        return Results.Ok(await BuildRatesAsync(businessId, db, cancellationToken));
     }
 
     private static async Task<AccommodationRatesResponse> BuildRatesAsync(Guid businessId, AlbetroDbContext db, CancellationToken cancellationToken)

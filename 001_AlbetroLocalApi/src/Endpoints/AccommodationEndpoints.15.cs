@@ -274,7 +274,6 @@ public static partial class AccommodationEndpoints
             businessId, context, db, requireStay: true, cancellationToken);
         if (error is not null) return error;
         // Reached only with a stay present, because requireStay is true.
-        var state = await GuestStateAsync(businessId, scope!, db, cancellationToken);
-        return Results.Ok(state);
+        return Results.Ok(await GuestStateAsync(businessId, scope!, db, cancellationToken));
     }
 }

@@ -33,7 +33,7 @@ public static partial class AccommodationEndpoints
         var overdue = await db.Reservations
             .AsNoTracking()
             .Where(x => x.BusinessId == context.BusinessId
-                && (int)x.Status == (int)ReservationStatus.CheckedIn
+                && x.Status == ReservationStatus.CheckedIn
                 && x.DepartureDate < today)
             .Select(x => x.RoomId)
             .ToListAsync(cancellationToken);

@@ -475,7 +475,7 @@ public static partial class AccommodationEndpoints
 
                 if (existing is not null)
                 {
-                    var replayResponse = new
+                    return Results.Ok(new
                     {
                         id = existing.Id,
                         total = Math.Round(existing.Total, 2),
@@ -484,8 +484,7 @@ public static partial class AccommodationEndpoints
                         orderedAt = existing.SubmittedAt ?? existing.CreatedAt,
                         workflow.FloorNumber,
                         workflow.RoomNumber
-                    };
-                    return Results.Ok(replayResponse);
+                    });
                 }
             }
 
@@ -595,7 +594,7 @@ public static partial class AccommodationEndpoints
             db.Set<ServiceOrderWorkflow>().Add(workflow.WithIssuedOrder(order.Id, salesInvoice.Id));
             await db.SaveChangesAsync(cancellationToken);
 
-            var response = new
+            return Results.Ok(new
             {
                 id = order.Id,
                 total = Math.Round(order.Total, 2),
@@ -604,9 +603,7 @@ public static partial class AccommodationEndpoints
                 orderedAt = order.SubmittedAt ?? order.CreatedAt,
                 workflow.FloorNumber,
                 workflow.RoomNumber
-            };
-
-            return Results.Ok(response);
+            });
         });
 
         room.MapGet("/feedback", async (

@@ -53,8 +53,7 @@ public static partial class AccommodationEndpoints
             Permission.Reception, Permission.Payments, Permission.Management);
         if (denied is not null) return denied;
 
-        var overview = await BuildOverviewAsync(businessId, db, cancellationToken);
-        return Results.Ok(overview);
+        return Results.Ok(await BuildOverviewAsync(businessId, db, cancellationToken));
     }
 
     /// <summary>
@@ -337,8 +336,7 @@ public static partial class AccommodationEndpoints
             // holds the CommandId, rather than rebuilding the range. SingleAsync throws if that
             // room row no longer exists.
             var blockId = await db.Rooms.AsNoTracking().Where(x => x.Id == saved).Select(x => x.BlockId).SingleAsync(cancellationToken);
-            var replayResponse = await BlockResponseAsync(blockId, db, cancellationToken);
-            return Results.Ok(replayResponse);
+            return Results.Ok(await BlockResponseAsync(blockId, db, cancellationToken));
         }
 
         if (!await db.RoomBlocks.AnyAsync(x => x.Id == request.BlockId && x.BusinessId == businessId && x.IsActive, cancellationToken))

@@ -763,8 +763,7 @@ public static partial class AccommodationEndpoints
                 new { reservation.GuestName, stayRoom.Number, account?.Id, AccountCancelled = accountCancelled,
                     reservation.DepartureDate, PlannedDeparture = plannedDeparture, TodayLocal = today });
             await db.SaveChangesAsync(cancellationToken);
-            var response = await ToResponseAsync(reservation.Id, db, cancellationToken);
-            return Results.Ok(response);
+            return Results.Ok(await ToResponseAsync(reservation.Id, db, cancellationToken));
         });
     }
 }

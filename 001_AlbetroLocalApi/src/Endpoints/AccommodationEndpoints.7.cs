@@ -126,8 +126,7 @@ public static partial class AccommodationEndpoints
             .SingleOrDefaultAsync(x => x.Id == reservationId && x.BusinessId == businessId, cancellationToken);
         if (reservation is null) return Results.NotFound();
 
-        var response = await DepositsResponseAsync(reservation, principal, db, cancellationToken);
-        return Results.Ok(response);
+        return Results.Ok(await DepositsResponseAsync(reservation, principal, db, cancellationToken));
     }
 
     private static async Task<IResult> ReceiveDepositAsync(
@@ -238,8 +237,7 @@ public static partial class AccommodationEndpoints
         CafeEndpoints.AddAudit(db, businessId, request.CommandId, "reservation.deposit_received", "Reservation", reservation.Id,
             new { reservation.GuestName, RoomNumber = room.Number, request.AmountKurus, Method = request.Method.ToString(), CashRegisterName = shift?.RegisterName });
 
-        var outcome = await SaveDepositAsync(reservation, principal, db, cancellationToken);
-        return outcome;
+        return await SaveDepositAsync(reservation, principal, db, cancellationToken);
     }
 
     private static async Task<IResult> GetOpenDepositsAsync(
@@ -252,8 +250,7 @@ public static partial class AccommodationEndpoints
         var (guard, _) = await GuardAsync(businessId, context, db, auth, cancellationToken, Permission.Reception);
         if (guard is not null) return guard;
 
-        var deposits = await OpenDepositsAsync(businessId, db, cancellationToken);
-        return Results.Ok(deposits);
+        return Results.Ok(await OpenDepositsAsync(businessId, db, cancellationToken));
     }
 
     /// <summary>

@@ -325,11 +325,10 @@ public static partial class AccommodationEndpoints
             case ReservationStatus.CheckedIn:
                 return null;
             case ReservationStatus.CheckedOut:
-                var checkedOutAt = reservation.CheckedOutAt;
                 // Only CheckedOut falls under the window here; other statuses go on to the
                 // check-based test below. A checked-out stay with no CheckedOutAt is never blocked
                 // by the window.
-                return checkedOutAt is { } leftAt && now - leftAt > StayIssueWindow
+                return reservation.CheckedOutAt is { } leftAt && now - leftAt > StayIssueWindow
                     ? "Konaklama bittikten sonra 7 günden fazla geçti; fatura kesilemez."
                     : null;
         }

@@ -21,7 +21,7 @@ public static partial class AccommodationEndpoints
         var (scopeProblem, scope) = await RoomGuestScopeAsync(
             businessId, context, db, requireStay: true, cancellationToken);
         if (scopeProblem is not null) return scopeProblem;
-        if (DeploymentMode.IsCloud(configuration!))
+        if (DeploymentMode.IsCloud(configuration))
             return Results.Json(
                 new { message = RoomGuestOrdersOfflineMessage, code = "room_guest_orders_offline" }, statusCode: StatusCodes.Status503ServiceUnavailable);
         if (!scope!.OrdersEnabled) return RoomGuestOrdersClosed();
