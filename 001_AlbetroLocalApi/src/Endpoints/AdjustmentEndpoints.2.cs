@@ -36,11 +36,11 @@ public static partial class AdjustmentEndpoints
         if ((request.Note?.Trim().Length ?? 0) > 500) errors["Note"] = new[] { "Not en fazla 500 karakter olabilir." };
         if (errors.Count > 0) return Results.ValidationProblem(errors);
 
-        var context2 = await LoadItemContextAsync(businessId, checkId, itemId, db, cancellationToken);
-        if (context2 is null)
+        var loaded = await LoadItemContextAsync(businessId, checkId, itemId, db, cancellationToken);
+        if (loaded is null)
             return await ItemNotFoundAsync(businessId, checkId, "Not",
                 "notu o adisyonda yazın", db, cancellationToken);
-        var (check, item) = context2.Value;
+        var (check, item) = loaded.Value;
 
         // Notes may still be edited while a payment is pending, unlike discounts, which
         // AdjustableStatusMessage blocks in PaymentPending.

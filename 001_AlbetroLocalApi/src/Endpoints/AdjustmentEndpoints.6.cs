@@ -49,20 +49,20 @@ public static partial class AdjustmentEndpoints
 
         if (refund is null) return Results.NotFound();
 
-        var adisyon = await db.PrinterRoleAssignments
+        var checkPrinter = await db.PrinterRoleAssignments
             .AsNoTracking()
             .SingleOrDefaultAsync(x => x.BusinessId == businessId && x.Role == PrinterRole.Check, cancellationToken);
-        if (adisyon is null)
+        if (checkPrinter is null)
         {
             return Results.Conflict(new { message = "Adisyon yazıcısı seçilmemiş; Yazıcılar ekranından Adisyon yazıcısını seçin." });
         }
 
         // SingleAsync throws if the check row is missing, rather than returning 404.
         var check = await db.Checks.AsNoTracking().SingleAsync(x => x.Id == checkId, cancellationToken);
-        var pointName = await db.Businesses.Where(x => x.Id == businessId).Select(x => x.Name).SingleAsync(cancellationToken);
+        var businessName = await db.Businesses.Where(x => x.Id == businessId).Select(x => x.Name).SingleAsync(cancellationToken);
 
         // İade kaydının audit verisindeki iade edilen ürünler
-        var prevAudit = await db.AuditEvents.AsNoTracking()
+        var refundAudit = await db.AuditEvents.AsNoTracking()
             .Where(x => x.BusinessId == businessId
                 && x.EventType == "payment.refunded"
                 && x.EntityId == refund.Id)
@@ -70,11 +70,11 @@ public static partial class AdjustmentEndpoints
             .FirstOrDefaultAsync(cancellationToken);
         // With no refund audit event, the slip has no item lines and no reason footer.
         var refundedItems = new List<ReceiptItem>();
-        if (prevAudit != null)
+        if (refundAudit != null)
         {
             // Malformed DataJson makes Parse throw and fails the whole request before anything is
             // queued.
-            using var doc = JsonDocument.Parse(prevAudit.DataJson);
+            using var doc = JsonDocument.Parse(refundAudit.DataJson);
             if (doc.RootElement.TryGetProperty("refundedItems", out var itemsEl) && itemsEl.ValueKind == JsonValueKind.Array)
             {
                 foreach (var it in itemsEl.EnumerateArray())
@@ -93,26 +93,26 @@ public static partial class AdjustmentEndpoints
             }
         }
 
-        var expected = await CheckClosingReceipt.ResolvePointNameAsync(check, db, cancellationToken);
+        var pointName = await CheckClosingReceipt.ResolvePointNameAsync(check, db, cancellationToken);
         // The operation date uses CompletedAt and falls back to UpdatedAt when CompletedAt is
         // null.
         var payload = new ReceiptPayload(
             PrintJobType.RefundReceipt,
-            BusinessName: pointName!,
-            ServicePointName: expected,
+            BusinessName: businessName!,
+            ServicePointName: pointName,
             CheckNumber: check.Number,
             OrderSequenceNumber: null,
             CreatedAt: refund.CompletedAt ?? refund.UpdatedAt,
             Items: refundedItems,
             GrandTotalKurus: refund.AmountKurus,
             Payments: [new ReceiptPaymentLine(refund.Method.ToString(), refund.AmountKurus, 0)],
-            Footer: string.IsNullOrWhiteSpace(prevAudit?.Reason) ? null : $"Neden: {prevAudit!.Reason!.Trim()}",
+            Footer: string.IsNullOrWhiteSpace(refundAudit?.Reason) ? null : $"Neden: {refundAudit!.Reason!.Trim()}",
             IsRefund: true);
 
         var job = new PrintJob
         {
             BusinessId = businessId,
-            PrinterId = adisyon.PrinterId,
+            PrinterId = checkPrinter.PrinterId,
             Type = PrintJobType.TestPage,
             Status = PrintJobStatus.Queued,
             IdempotencyKey = request.CommandId,

@@ -125,9 +125,9 @@ public static partial class AdjustmentEndpoints
         // null.
         if (target.Method == PaymentMethod.Cash)
         {
-            var shift = await cashShiftService.ResolveForCashOperationAsync(context, businessId, db, cancellationToken);
-            refundShift = shift.Shift;
-            if (!shift.IsAllowed) return Results.Json(new { error = shift.ErrorMessage }, statusCode: shift.ErrorStatus);
+            var shiftResult = await cashShiftService.ResolveForCashOperationAsync(context, businessId, db, cancellationToken);
+            refundShift = shiftResult.Shift;
+            if (!shiftResult.IsAllowed) return Results.Json(new { error = shiftResult.ErrorMessage }, statusCode: shiftResult.ErrorStatus);
             if (refundShift is not null)
             {
                 var shiftTotals = await CashShiftService.CalculateTotalsAsync(refundShift, db, cancellationToken);

@@ -378,13 +378,13 @@ public static partial class CafeEndpoints
 
         // Names only the ordered products that consume a short item, sorted so the message is
         // stable between calls.
-        var products2 = lines
+        var shortProductNames = lines
             .Where(x => shortIds.Contains(x.StockItemId) && quantities.ContainsKey(x.ProductId))
             .Select(x => blocked[x.ProductId].Name)
             .Distinct().Order(StringComparer.CurrentCulture);
-        var stocks = shortIds.Select(x => stock[x].Name).Order(StringComparer.CurrentCulture);
-        return $"Sipariş gönderilmedi: {string.Join(", ", products2)} için stok yetmiyor " +
-               $"({string.Join(", ", stocks)}). Bu ürünler stok bitince satılmıyor; sepetten " +
+        var shortStockNames = shortIds.Select(x => stock[x].Name).Order(StringComparer.CurrentCulture);
+        return $"Sipariş gönderilmedi: {string.Join(", ", shortProductNames)} için stok yetmiyor " +
+               $"({string.Join(", ", shortStockNames)}). Bu ürünler stok bitince satılmıyor; sepetten " +
                "çıkarıp ya da azaltıp yeniden gönderin.";
     }
 }

@@ -198,10 +198,10 @@ public static partial class CafeEndpoints
          {
             // Room number is read through a join on the check's RoomId; a check without a room
             // yields null and the slip shows the generic table label.
-            var room = await db.Checks.AsNoTracking().Where(x => x.Id == checkId).Select(x => x.RoomId)
+            var roomNumber = await db.Checks.AsNoTracking().Where(x => x.Id == checkId).Select(x => x.RoomId)
                .Join(db.Rooms, roomId => roomId, room => room.Id, (_, room) => room.Number)
                .SingleOrDefaultAsync(cancellationToken);
-            var place = room is null ? "Masa" : $"Oda {room}";
+            var place = roomNumber is null ? "Masa" : $"Oda {roomNumber}";
             var payload = new ReceiptPayload(PrintJobType.BillRequest, "Hesap talebi", place, check.Number, null, DateTimeOffset.UtcNow, [], check.GrandTotalKurus);
             db.PrintJobs.Add(NewPrintJob(businessId, printer.PrinterId, PrintJobType.BillRequest, request.CommandId, payload));
          }

@@ -52,10 +52,10 @@ public static partial class PaymentEndpoints
         {
             // A merge target, when found, is named in the message and tagged with CheckMergedError
             // so the client can move to that bill.
-            var notice = await CafeEndpoints.MergeTargetAsync(check, db, cancellationToken);
-            return notice is null
+            var mergeTarget = await CafeEndpoints.MergeTargetAsync(check, db, cancellationToken);
+            return mergeTarget is null
                 ? Results.Conflict(new { error = NotPayableMessage(check.Status, PaymentMethod.Cash), status = check.Status, version = check.Version })
-                : Results.Conflict(new { error = NotPayableMessage(check.Status, PaymentMethod.Cash, mergeTarget: notice), code = CheckMergedError, status = check.Status, version = check.Version });
+                : Results.Conflict(new { error = NotPayableMessage(check.Status, PaymentMethod.Cash, mergeTarget: mergeTarget), code = CheckMergedError, status = check.Status, version = check.Version });
         }
 
         // The version is checked only after the status. A closed or merged bill gets the state

@@ -39,9 +39,9 @@ public static partial class PaymentEndpoints
         // Replay check: a CommandId already stored on a reversal row returns that earlier result
         // instead of a second reversal, so a retried request is answered without approval or
         // version checks.
-        var receivedCommand = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
-        if (receivedCommand?.ReversalOfPaymentId is not null)
-            return Results.Ok(await BuildReverseResponseAsync(receivedCommand, db, cancellationToken));
+        var replay = await db.Payments.AsNoTracking().SingleOrDefaultAsync(x => x.CommandId == request.CommandId && x.BusinessId == businessId, cancellationToken);
+        if (replay?.ReversalOfPaymentId is not null)
+            return Results.Ok(await BuildReverseResponseAsync(replay, db, cancellationToken));
 
         var approval = await approvalService.AuthorizeSensitiveAsync(context, businessId, SensitiveOperation.Refunds, request.ApproverUserId, request.ApproverPin, db, cancellationToken);
         if (!approval.IsApproved) return Results.Json(new { message = approval.ErrorMessage }, statusCode: approval.ErrorStatus ?? 403);
@@ -87,12 +87,12 @@ public static partial class PaymentEndpoints
 
         // Only cash payments need an open cash shift; other methods keep the original payment's
         // shift id below.
-        var cashShift = original.Method == PaymentMethod.Cash
+        var shiftResult = original.Method == PaymentMethod.Cash
             ? await cashShiftService.ResolveForCashOperationAsync(context, businessId, db, cancellationToken)
             : null;
-        if (cashShift is not null && !cashShift.IsAllowed)
-            return Results.Json(new { message = cashShift.ErrorMessage }, statusCode: cashShift.ErrorStatus);
-        var shift = cashShift?.Shift;
+        if (shiftResult is not null && !shiftResult.IsAllowed)
+            return Results.Json(new { message = shiftResult.ErrorMessage }, statusCode: shiftResult.ErrorStatus);
+        var shift = shiftResult?.Shift;
         if (shift is not null)
         {
             var shiftTotals = await CashShiftService.CalculateTotalsAsync(shift, db, cancellationToken);
@@ -108,7 +108,7 @@ public static partial class PaymentEndpoints
         {
             BusinessId = businessId,
             CheckId = check.Id,
-            CashShiftId = original.Method == PaymentMethod.Cash ? cashShift?.Shift?.Id : original.CashShiftId,
+            CashShiftId = original.Method == PaymentMethod.Cash ? shiftResult?.Shift?.Id : original.CashShiftId,
             CommandId = request.CommandId,
             ReversalOfPaymentId = original.Id,
             Method = original.Method,

@@ -23,7 +23,7 @@ public static partial class StockEndpoints
             .Join(db.StockItems.AsNoTracking(), line => line.StockItemId, item => item.Id, (line, item) => new { line, item })
             .OrderBy(x => x.item.Name)
             .ToListAsync(cancellationToken);
-        var uretimMaliyeti = lines.Select(x => new RecipeLineResponse(x.item.Id, x.item.Name, x.item.Unit, x.line.Quantity, x.item.CostKurus)).ToList();
+        var lineResponses = lines.Select(x => new RecipeLineResponse(x.item.Id, x.item.Name, x.item.Unit, x.line.Quantity, x.item.CostKurus)).ToList();
         // Cost is summed at full decimal precision and rounded once, half away from zero, so 2.5
         // kurus becomes 3 and -2.5 becomes -3.
         var toplamMaliyet = (long)decimal.Round(lines.Sum(x => x.line.Quantity * x.item.CostKurus), MidpointRounding.AwayFromZero);
@@ -32,7 +32,7 @@ public static partial class StockEndpoints
             .Where(x => x.BusinessId == businessId)
             .Select(x => x.RecipeEnabled && x.InventoryEnabled)
             .SingleOrDefaultAsync(cancellationToken);
-        return new RecipeResponse(productId, uretimMaliyeti, toplamMaliyet, receteVeStokAcik);
+        return new RecipeResponse(productId, lineResponses, toplamMaliyet, receteVeStokAcik);
     }
 
     /// <summary>

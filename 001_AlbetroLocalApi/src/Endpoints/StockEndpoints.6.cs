@@ -54,7 +54,7 @@ public static partial class StockEndpoints
             .ToListAsync(cancellationToken);
 
         var ids = candidates.Select(x => x.Id).ToList();
-        var recipesByItem = new List<(Guid StockItemId, StockAlertProductResponse Product)>();
+        var productsByItem = new List<(Guid StockItemId, StockAlertProductResponse Product)>();
         // The recipe query is skipped when recipes are off or nothing is low. The empty ids list
         // never reaches the database.
         if (settings.RecipeEnabled && ids.Count > 0)
@@ -80,13 +80,13 @@ public static partial class StockEndpoints
                     x.product.BlockWhenOutOfStock
                 })
                 .ToListAsync(cancellationToken);
-            recipesByItem.AddRange(rows.Select(x =>
+            productsByItem.AddRange(rows.Select(x =>
                 (x.StockItemId, new StockAlertProductResponse(x.Id, x.Name, x.BlockWhenOutOfStock))));
         }
 
         // ToLookup keeps source order, so each item's products stay sorted by product name from
         // the query.
-        var byItem = recipesByItem.ToLookup(x => x.StockItemId, x => x.Product);
+        var byItem = productsByItem.ToLookup(x => x.StockItemId, x => x.Product);
         // Items with no matching recipe line, or with recipes off, get an empty product array
         // rather than null.
         var items = candidates

@@ -89,10 +89,10 @@ public static partial class StockEndpoints
         var assignment = await db.PrinterRoleAssignments.AsNoTracking().SingleOrDefaultAsync(
             x => x.BusinessId == businessId && x.Role == PrinterRole.Check, cancellationToken);
         if (assignment == null) return TypedResults.Conflict(new { message = "Adisyon yazıcısı seçilmemiş; Yazıcılar ekranından Adisyon yazıcısını seçin." });
-        var business = await db.Businesses.Where(x => x.Id == businessId).Select(x => x.Name).SingleAsync(cancellationToken);
+        var businessName = await db.Businesses.Where(x => x.Id == businessId).Select(x => x.Name).SingleAsync(cancellationToken);
         // The purchase list rides on a TestPage job and is sent to the printer assigned the Check
         // role; lines keep the order of the request.
-        var payload = new ReceiptPayload(PrintJobType.TestPage, business, "", 0, null, DateTimeOffset.UtcNow, [], 0, false, null, null, null, 0, 0, 0, 0, 0, null, null, false,
+        var payload = new ReceiptPayload(PrintJobType.TestPage, businessName, "", 0, null, DateTimeOffset.UtcNow, [], 0, false, null, null, null, 0, 0, 0, 0, 0, null, null, false,
             "ALINACAKLAR", requested.Select(x => PurchaseLine(items[x.StockItemId], x.Quantity)).ToList(), false, 0, 0);
         var job = new PrintJob
         {
@@ -221,10 +221,10 @@ public static partial class StockEndpoints
         var commandId = request.CommandId == Guid.Empty ? Guid.CreateVersion7() : request.CommandId;
         // The replay check runs before the name check. A retried create whose first attempt
         // succeeded then returns the stored item rather than a 422 for its own name.
-        var idConflict = await CreatedItemAsync(db, businessId, commandId, cancellationToken);
-        if (idConflict is not null)
+        var replayed = await CreatedItemAsync(db, businessId, commandId, cancellationToken);
+        if (replayed is not null)
         {
-            return idConflict;
+            return replayed;
         }
         // On create, both the exact name-and-unit check and the case-insensitive check run. The
         // null exceptId keeps every active row in the comparison.
@@ -378,7 +378,7 @@ public static partial class StockEndpoints
         {
             return overLimit;
         }
-        if (request.Reason is { } trimmed && trimmed.Trim().Length > MaxReasonLength)
+        if (request.Reason is { } reason && reason.Trim().Length > MaxReasonLength)
         {
             return Results.ValidationProblem(new Dictionary<string, string[]>
             {
@@ -636,8 +636,8 @@ public static partial class StockEndpoints
 
         // Deleted items are left out, so their movements never reach the report or its totals.
         var items = await db.StockItems.AsNoTracking().Where(x => x.BusinessId == businessId && !x.IsDeleted).OrderBy(x => x.Name).ToListAsync(cancellationToken);
-        long stockValue = 0;
-        long wasteNet = 0;
+        long totalConsumedCostKurus = 0;
+        long totalWastedCostKurus = 0;
         var lowStockCount = 0;
         var response = new List<StockReportItemResponse>(items.Count);
 
@@ -653,24 +653,24 @@ public static partial class StockEndpoints
             var purchase = m is null ? decimal.Zero : m.Purchase;
             // Net sold quantity is valued at unit cost in kuruş, with halves rounded away from
             // zero. For example, 2.5 × 1999 = 4997.5 becomes 4998.
-            var itemValue = (long)decimal.Round(saleNet * item.CostKurus, 0, MidpointRounding.AwayFromZero);
-            var itemWasteValue = (long)decimal.Round(waste * item.CostKurus, 0, MidpointRounding.AwayFromZero);
+            var consumedCostKurus = (long)decimal.Round(saleNet * item.CostKurus, 0, MidpointRounding.AwayFromZero);
+            var wastedCostKurus = (long)decimal.Round(waste * item.CostKurus, 0, MidpointRounding.AwayFromZero);
             // Only low items add to the low-stock total, and every item's values add to the
             // period totals.
             var low = IsLow(item);
             if (low) lowStockCount += 1;
-            stockValue += itemValue;
-            wasteNet += itemWasteValue;
+            totalConsumedCostKurus += consumedCostKurus;
+            totalWastedCostKurus += wastedCostKurus;
             // Opening stock undoes every delta since the start. For example, a quantity of 10
             // with −4 since then gives 14 at the start.
             var atOpen = item.Quantity - sinceFrom.GetValueOrDefault(item.Id);
             // Closing stock undoes only the deltas after the end, so movements inside the
             // period stay counted.
             var atClose = item.Quantity - afterTo.GetValueOrDefault(item.Id);
-            response.Add(new StockReportItemResponse(item.Id, item.Name, item.Unit, item.Quantity, item.MinQuantity, low, saleNet, waste, purchase, itemValue, itemWasteValue, m?.Adjusted ?? decimal.Zero,
+            response.Add(new StockReportItemResponse(item.Id, item.Name, item.Unit, item.Quantity, item.MinQuantity, low, saleNet, waste, purchase, consumedCostKurus, wastedCostKurus, m?.Adjusted ?? decimal.Zero,
                 atOpen, atClose, item.IsActive));
         }
 
-        return Results.Ok(new StockReportResponse(fromValue, toValue, response, stockValue, wasteNet, lowStockCount));
+        return Results.Ok(new StockReportResponse(fromValue, toValue, response, totalConsumedCostKurus, totalWastedCostKurus, lowStockCount));
     }
 }
