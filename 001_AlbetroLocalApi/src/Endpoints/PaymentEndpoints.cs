@@ -390,8 +390,7 @@ public static partial class PaymentEndpoints
             // Abandoning the save on client disconnect would leave a charged card with a pending
             // payment.
             await db.SaveChangesAsync(CancellationToken.None);
-            var location = $"/api/v1/businesses/{businessId}/checks/{checkId}";
-            return TypedResults.Created(location, await BuildGeneralResponseAsync(pendingPayment, db, CancellationToken.None));
+            return TypedResults.Created($"/api/v1/businesses/{businessId}/checks/{checkId}", await BuildGeneralResponseAsync(pendingPayment, db, CancellationToken.None));
         }
         catch (Albetro.LocalApi.Services.Fiscal.FiscalPosException exception)
         {

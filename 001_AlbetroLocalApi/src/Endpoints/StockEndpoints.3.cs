@@ -40,7 +40,7 @@ public static partial class StockEndpoints
     /// Cost is quantity times the unit cost in kuruş, e.g. 2.5 × 400 = 1000.
     /// </summary>
     private static decimal RecipeLineCost(RecipeLine line, StockItem item)
-        => line.Quantity * (decimal)item.CostKurus;
+        => line.Quantity * item.CostKurus;
 
     private static object DescribeRecipeLine(Dictionary<Guid, (string Name, string Unit)> lineItems, Guid stockItemId, decimal quantity)
         => new

@@ -596,7 +596,7 @@ public static partial class StockEndpoints
         SessionAuthService auth,
         CancellationToken cancellationToken)
     {
-        var (currentSession, authError) = await AuthorizeAsync(context, businessId, db, auth, cancellationToken);
+        var (_, authError) = await AuthorizeAsync(context, businessId, db, auth, cancellationToken);
         if (authError is not null) return authError;
 
         // A missing end defaults to now and a missing start to 30 days before the end, so a
