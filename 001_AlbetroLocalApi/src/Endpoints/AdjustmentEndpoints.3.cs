@@ -20,7 +20,7 @@ public static partial class AdjustmentEndpoints
     // Maps a non-OK ApprovalOutcome back to its error result: the outcome's
     // own status when it names one, 403 otherwise.
     private static IResult ApprovalError(ApprovalOutcome outcome) =>
-        Results.Json(new { error = outcome.ErrorMessage }, statusCode: outcome.ErrorStatus ?? 403);
+        Results.Json(new { error = outcome.ErrorMessage }, statusCode: outcome.ErrorStatus ?? StatusCodes.Status403Forbidden);
 
     // Returns the adjusted check; `kitchenPrintJobId`/`preparationNotified`
     // are echoed for callers that fan out kitchen prints.

@@ -380,7 +380,7 @@ public static partial class CafeEndpoints
         var principal = await auth.GetPrincipalAsync(context, businessId, db, cancellationToken);
         return await PermissionGate.AllowsAsync(db, businessId, principal, Permission.Management, cancellationToken)
             ? null
-            : Results.Json(new ErrorResponse("Bu işlem için yönetim yetkiniz yok."), statusCode: 403);
+            : Results.Json(new ErrorResponse("Bu işlem için yönetim yetkiniz yok."), statusCode: StatusCodes.Status403Forbidden);
     }
 
     internal static IResult MissingCommandId() => Results.ValidationProblem(new Dictionary<string, string[]> { ["commandId"] = new[] { "commandId zorunludur." } });

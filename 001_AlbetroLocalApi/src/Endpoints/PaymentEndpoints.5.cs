@@ -44,7 +44,7 @@ public static partial class PaymentEndpoints
             return Results.Ok(await BuildReverseResponseAsync(replay, db, cancellationToken));
 
         var approval = await approvalService.AuthorizeSensitiveAsync(context, businessId, SensitiveOperation.Refunds, request.ApproverUserId, request.ApproverPin, db, cancellationToken);
-        if (!approval.IsApproved) return Results.Json(new { message = approval.ErrorMessage }, statusCode: approval.ErrorStatus ?? 403);
+        if (!approval.IsApproved) return Results.Json(new { message = approval.ErrorMessage }, statusCode: approval.ErrorStatus ?? StatusCodes.Status403Forbidden);
         var actor = approval.Actor!;
 
         var original = await db.Payments.SingleOrDefaultAsync(x => x.Id == paymentId && x.BusinessId == businessId, cancellationToken);

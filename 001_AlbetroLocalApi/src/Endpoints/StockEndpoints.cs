@@ -130,7 +130,7 @@ public static partial class StockEndpoints
         // Checks run in a fixed order: missing session gives 401, a disabled module gives 409, and
         // missing Management permission gives 403.
         var principal = await auth.GetPrincipalAsync(context, businessId, db, cancellationToken);
-        if (principal is null) return (null, TypedResults.Json(new { message = "Oturum gerekli." }, statusCode: 401));
+        if (principal is null) return (null, TypedResults.Json(new { message = "Oturum gerekli." }, statusCode: StatusCodes.Status401Unauthorized));
 
         var inventoryEnabled = await db.BusinessSettings.AsNoTracking()
             .Where(x => x.BusinessId == businessId)
@@ -138,9 +138,9 @@ public static partial class StockEndpoints
             .SingleOrDefaultAsync(cancellationToken);
         // A business with no settings row reads as false here, so the module counts as disabled
         // and the request is refused with 409.
-        if (!inventoryEnabled) return (null, TypedResults.Json(new { code = "inventory_disabled", message = "Stok modülü kapalı." }, statusCode: 409));
+        if (!inventoryEnabled) return (null, TypedResults.Json(new { code = "inventory_disabled", message = "Stok modülü kapalı." }, statusCode: StatusCodes.Status409Conflict));
         if (!await PermissionGate.AllowsAsync(db, businessId, principal, Permission.Management, cancellationToken))
-            return (null, TypedResults.Json(new { message = "Stok yönetimi için yönetim yetkisi gerekir." }, statusCode: 403));
+            return (null, TypedResults.Json(new { message = "Stok yönetimi için yönetim yetkisi gerekir." }, statusCode: StatusCodes.Status403Forbidden));
         return (principal, null);
     }
 
