@@ -204,7 +204,7 @@ public static partial class AdjustmentEndpoints
             {
                 message = $"{operation} kaydedilmedi: adisyon bu arada başka bir kasada " +
                           $"{target.Name} adisyonuyla (#{target.Number}) birleştirildi; {instruction}.",
-                errorCode = "check_merged"
+                errorCode = PaymentEndpoints.CheckMergedError
             });
     }
 

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
+using Albetro.LocalApi.Services;
 
 namespace Albetro.LocalApi.Endpoints;
 
@@ -21,7 +22,7 @@ public static partial class AdjustmentEndpoints
             .Where(x =>
                 x.CheckId == checkId &&
                 x.Status == PaymentStatus.Reversed &&
-                x.ErrorCode == "PAYMENT_REVERSAL" &&
+                x.ErrorCode == ReversalPairing.ReversalErrorCode &&
                 x.ReversalOfPaymentId != null)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToListAsync(cancellationToken);

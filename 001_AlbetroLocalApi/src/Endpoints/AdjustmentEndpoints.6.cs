@@ -44,7 +44,7 @@ public static partial class AdjustmentEndpoints
                 && x.BusinessId == businessId
                 && x.Status == PaymentStatus.Reversed
                 && x.ReversalOfPaymentId != null
-                && x.ErrorCode != "PAYMENT_REVERSAL",
+                && x.ErrorCode != ReversalPairing.ReversalErrorCode,
                 cancellationToken);
 
         if (refund is null) return Results.NotFound();

@@ -81,7 +81,7 @@ public static partial class AdjustmentEndpoints
         // Payments named by an existing reversal are left out as targets, so each refund row
         // points to a payment that has no other PAYMENT_REVERSAL.
         var alreadyReversedPaymentIds = await db.Payments.AsNoTracking()
-            .Where(x => x.CheckId == checkId && x.Status == PaymentStatus.Reversed && x.ErrorCode == "PAYMENT_REVERSAL" && x.ReversalOfPaymentId != null)
+            .Where(x => x.CheckId == checkId && x.Status == PaymentStatus.Reversed && x.ErrorCode == ReversalPairing.ReversalErrorCode && x.ReversalOfPaymentId != null)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToListAsync(cancellationToken);
 

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;
 using Albetro.LocalApi.Domain;
+using Albetro.LocalApi.Services;
 
 namespace Albetro.LocalApi.Endpoints;
 
@@ -21,7 +22,7 @@ public static partial class AdjustmentEndpoints
             where payment.CheckId == checkId
                 && payment.Status == PaymentStatus.Reversed
                 && payment.ReversalOfPaymentId != null
-                && payment.ErrorCode != "PAYMENT_REVERSAL"
+                && payment.ErrorCode != ReversalPairing.ReversalErrorCode
             group allocation by allocation.OrderItemId into byItem
             select new { byItem.Key, Quantity = byItem.Sum(x => x.Quantity) })
             .ToDictionaryAsync(x => x.Key, x => x.Quantity, cancellationToken);

@@ -40,7 +40,7 @@ public static partial class CafeEndpoints
         if (check is null) return Results.NotFound();
         // The body carries the current version, so a client can refresh and send again.
         if (check.Version != request.ExpectedCheckVersion || check.Status is not (CheckStatus.Open or CheckStatus.PartiallyPaid))
-            return Results.Conflict(new { error = CheckConflictMessage.For(check), code = "check_changed", currentVersion = check.Version });
+            return Results.Conflict(new { error = CheckConflictMessage.For(check), code = AdjustmentEndpoints.CheckChangedError, currentVersion = check.Version });
 
         var productIds = request.Items.Select(x => x.ProductId).Distinct().ToList();
         var products = await db.Products.AsNoTracking()
@@ -157,7 +157,7 @@ public static partial class CafeEndpoints
         {
             db.ChangeTracker.Clear();
             var current = await db.Checks.AsNoTracking().SingleAsync(x => x.Id == checkId, cancellationToken);
-            return Results.Conflict(new { error = CheckConflictMessage.For(current), code = "check_changed", currentVersion = current.Version });
+            return Results.Conflict(new { error = CheckConflictMessage.For(current), code = AdjustmentEndpoints.CheckChangedError, currentVersion = current.Version });
         }
 
         // Each product without a preparation route is named once, not on every order.

@@ -338,7 +338,7 @@ public static partial class CafeEndpoints
     /// </summary>
     private static HashSet<Guid> ReversedPaymentIds(IEnumerable<Payment> payments) =>
         payments
-            .Where(x => x.Status == PaymentStatus.Reversed && x.ErrorCode == "PAYMENT_REVERSAL" && x.ReversalOfPaymentId is not null)
+            .Where(x => x.Status == PaymentStatus.Reversed && x.ErrorCode == ReversalPairing.ReversalErrorCode && x.ReversalOfPaymentId is not null)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToHashSet();
 

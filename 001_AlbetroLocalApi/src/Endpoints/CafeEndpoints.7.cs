@@ -86,7 +86,7 @@ public static partial class CafeEndpoints
         // Refunds are summed here; reversal rows (PAYMENT_REVERSAL) are left out so that a
         // reversal and its original payment aren't counted twice.
         var reversedKurus = paymentEntities
-            .Where(x => x.Status == PaymentStatus.Reversed && x.ErrorCode != "PAYMENT_REVERSAL")
+            .Where(x => x.Status == PaymentStatus.Reversed && x.ErrorCode != ReversalPairing.ReversalErrorCode)
             .Sum(x => x.AmountKurus);
         return new CheckResponse(
             check.Id,
@@ -147,7 +147,7 @@ public static partial class CafeEndpoints
     internal static string PaymentKind(Payment payment)
     {
         if (payment.Status != PaymentStatus.Reversed || payment.ReversalOfPaymentId is null) return "Payment";
-        return payment.ErrorCode == "PAYMENT_REVERSAL" ? "Reversal" : "Refund";
+        return payment.ErrorCode == ReversalPairing.ReversalErrorCode ? "Reversal" : "Refund";
     }
 
     /// <summary>Ürün yanıtı; seçenek grupları, hazırlık grupları ve kalan porsiyon da verilebilir.</summary>

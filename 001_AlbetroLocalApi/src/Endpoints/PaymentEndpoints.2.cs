@@ -84,7 +84,7 @@ public static partial class PaymentEndpoints
         // undo. Those originals are left out of the paid sum below, while the reversal rows
         // themselves add nothing because of their status.
         var reversedPaymentIds = allPayments
-            .Where(x => x.Status == PaymentStatus.Reversed && x.ErrorCode == "PAYMENT_REVERSAL" && x.ReversalOfPaymentId is not null)
+            .Where(x => x.Status == PaymentStatus.Reversed && x.ErrorCode == ReversalPairing.ReversalErrorCode && x.ReversalOfPaymentId is not null)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToHashSet();
         // ReversalPending still counts as paid until its reversal row exists. For example,
@@ -576,7 +576,7 @@ public static partial class PaymentEndpoints
             .ToListAsync(cancellationToken);
         var reversedIds = payments
             .Where(x => x.Status == PaymentStatus.Reversed &&
-                        x.ErrorCode == "PAYMENT_REVERSAL" &&
+                        x.ErrorCode == ReversalPairing.ReversalErrorCode &&
                         x.ReversalOfPaymentId != null)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToHashSet();

@@ -110,7 +110,7 @@ public static partial class PaymentEndpoints
         // points back to it through ReversalOfPaymentId.
         var reversedIds = checkPayments
             .Where(x => x.Status == PaymentStatus.Reversed
-                && x.ErrorCode == "PAYMENT_REVERSAL"
+                && x.ErrorCode == ReversalPairing.ReversalErrorCode
                 && x.ReversalOfPaymentId.HasValue)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToHashSet();

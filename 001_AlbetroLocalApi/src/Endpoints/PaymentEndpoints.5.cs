@@ -65,7 +65,7 @@ public static partial class PaymentEndpoints
             .Where(x => x.ReversalOfPaymentId == original.Id && x.Status == PaymentStatus.Reversed)
             .Select(x => new { x.ErrorCode, x.AmountKurus })
             .ToListAsync(cancellationToken);
-        if (reversalRows.Any(x => x.ErrorCode == "PAYMENT_REVERSAL")) return Results.Conflict(new { message = "Bu ödeme daha önce geri alınmış." });
+        if (reversalRows.Any(x => x.ErrorCode == ReversalPairing.ReversalErrorCode)) return Results.Conflict(new { message = "Bu ödeme daha önce geri alınmış." });
         if (reversalRows.Count > 0)
             return Results.Conflict(new { message = RefundedReversalMessage(reversalRows.Sum(x => x.AmountKurus)) });
 
@@ -119,7 +119,7 @@ public static partial class PaymentEndpoints
             StartedAt = now,
             CompletedAt = now,
             ExternalReference = $"TERS-{original.Id:N}",
-            ErrorCode = "PAYMENT_REVERSAL"
+            ErrorCode = ReversalPairing.ReversalErrorCode
         };
         db.Payments.Add(reversal);
 
@@ -128,7 +128,7 @@ public static partial class PaymentEndpoints
         // besides this one, with the 2000 reversed earlier, leaves 3000.
         var paid = await db.Payments.AsNoTracking().Where(x => x.CheckId == check.Id && x.Status == PaymentStatus.Succeeded && x.Id != original.Id).SumAsync(x => (long?)x.AmountKurus, cancellationToken) ?? 0;
         var earlierReversedIds = await db.Payments.AsNoTracking()
-            .Where(x => x.CheckId == check.Id && x.Status == PaymentStatus.Reversed && x.ErrorCode == "PAYMENT_REVERSAL" && x.ReversalOfPaymentId != null)
+            .Where(x => x.CheckId == check.Id && x.Status == PaymentStatus.Reversed && x.ErrorCode == ReversalPairing.ReversalErrorCode && x.ReversalOfPaymentId != null)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToListAsync(cancellationToken);
         var earlierReversedAmount = await db.Payments.AsNoTracking()
