@@ -471,7 +471,7 @@ public static partial class StockEndpoints
         var movements = await db.StockMovements.AsNoTracking()
             .Where(x => x.BusinessId == businessId)
             .OrderByDescending(x => x.OccurredAt)
-            .Take(MaxStockAlertItems)
+            .Take(MaxListedMovements)
             .ToListAsync(cancellationToken);
         var userIds = movements
             .Where(x => x.ActorUserId is not null)
@@ -545,7 +545,7 @@ public static partial class StockEndpoints
             }).Where(x => x.HasMovement)
                 .OrderByDescending(x => x.Waste)
                 .ThenBy(x => x.Name)
-                .Take(MaxStockAlertItems)
+                .Take(MaxListedMovements)
                 .ToList(),
             aggregate.Items.Sum(x => x.Adjustments),
             aggregate.Items.Sum(x => x.SaleVoids + x.SaleReturns + x.MovementWasteCount),

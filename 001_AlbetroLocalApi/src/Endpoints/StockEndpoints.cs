@@ -19,6 +19,8 @@ public static partial class StockEndpoints
 
     internal const int MaxStockAlertItems = 100;
 
+    private const int MaxListedMovements = 100;
+
     internal const int MaxPurchaseListLines = 60;
 
     private const string ItemCreatedEvent = "stock.item_created";
@@ -435,13 +437,13 @@ public static partial class StockEndpoints
             return authError;
         }
 
-        // The list is capped at MaxStockAlertItems, newest first, so older movements do not
+        // The list is capped at MaxListedMovements, newest first, so older movements do not
         // appear.
         var movements = await db.StockMovements
             .AsNoTracking()
             .Where(x => x.BusinessId == businessId && x.StockItemId == itemId)
             .OrderByDescending(x => x.OccurredAt)
-            .Take(MaxStockAlertItems)
+            .Take(MaxListedMovements)
             .ToListAsync(cancellationToken);
         var userIds = movements
             .Where(x => x.ActorUserId is not null)
