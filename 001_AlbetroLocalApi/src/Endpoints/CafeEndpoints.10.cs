@@ -169,16 +169,16 @@ public static partial class CafeEndpoints
          })
          .ToDictionaryAsync(x => x.CheckId, cancellationToken);
 
-      var sales = checks
+      var settledCheckIds = checks
          .Where(x => x.Status is CheckStatus.Closed or CheckStatus.Refunded)
          .Select(x => x.Id)
          .ToList();
       // For closed or refunded checks the latest sale payment by PaidAt supplies the shown payment
       // method.
-      var sale = sales.Count == 0
+      var latestSalePayments = settledCheckIds.Count == 0
          ? null
          : (await db.Payments.AsNoTracking()
-               .Where(x => x.PaymentType == PaymentType.Sale && sales.Contains(x.CheckId))
+               .Where(x => x.PaymentType == PaymentType.Sale && settledCheckIds.Contains(x.CheckId))
                .ToListAsync(cancellationToken))
             .GroupBy(x => x.CheckId)
             .ToDictionary(g => g.Key, g => g.MaxBy(x => x.PaidAt));
@@ -245,7 +245,7 @@ public static partial class CafeEndpoints
             check.GrandTotalKurus - check.PaidTotalKurus,
             item?.LastPreparedAt,
             check.ClosedAt,
-            sale is not null && sale.TryGetValue(check.Id, out var salePayment) ? salePayment?.PaymentMethod : null,
+            latestSalePayments is not null && latestSalePayments.TryGetValue(check.Id, out var salePayment) ? salePayment?.PaymentMethod : null,
             check.CreatedAt,
             check.MergedIntoCheckId,
             check.MergedIntoCheckId is { } targetId

@@ -85,10 +85,10 @@ public static partial class CafeEndpoints
             .Where(x => x.OrderId == order.Id && x.ProductId != null)
             .OrderByDescending(x => x.CreatedAt)
             .ThenByDescending(x => x.Id)
-            .Select(x => new { item = x.ProductId!.Value, price = x.UnitPriceKurus })
+            .Select(x => new { productId = x.ProductId!.Value, price = x.UnitPriceKurus })
             .ToListAsync(cancellationToken);
         var units = orderedUnitPrices
-            .GroupBy(x => x.item)
+            .GroupBy(x => x.productId)
             .ToDictionary(x => x.Key, x => x.First().price);
         return new SubmitOrderResponse(
             order.Id,
@@ -170,12 +170,12 @@ public static partial class CafeEndpoints
         // names compare with the current culture, while area names compare ordinally.
         if (active.Contains(name.Trim(), StringComparer.CurrentCultureIgnoreCase)) return NameTaken("kategori", true);
 
-        var purged = await db.ProductCategories.AsNoTracking()
+        var inactive = await db.ProductCategories.AsNoTracking()
             .Where(x => x.BusinessId == businessId && !x.IsActive
                 && EF.Functions.ILike(x.Name, $"%{EscapeLike(name)}%", @"\") && (exceptId == null || x.Id != exceptId))
             .Select(x => x.Name)
             .ToListAsync(cancellationToken);
-        return purged.Contains(name.Trim(), StringComparer.CurrentCultureIgnoreCase) ? NameTaken("kategori", false) : null;
+        return inactive.Contains(name.Trim(), StringComparer.CurrentCultureIgnoreCase) ? NameTaken("kategori", false) : null;
     }
 
     private static async Task<IResult?> AreaNameTakenAsync(AlbetroDbContext db, Guid businessId, string name, Guid? exceptId, CancellationToken cancellationToken)
@@ -187,11 +187,11 @@ public static partial class CafeEndpoints
             .ToListAsync(cancellationToken);
         if (active.Contains(name.Trim(), StringComparer.OrdinalIgnoreCase)) return NameTaken("salon", true);
 
-        var purged = await db.Areas.AsNoTracking()
+        var inactive = await db.Areas.AsNoTracking()
             .Where(x => x.BusinessId == businessId && !x.IsActive
                 && EF.Functions.ILike(x.Name, $"%{EscapeLike(name)}%", @"\") && (exceptId == null || x.Id != exceptId))
             .Select(x => x.Name)
             .ToListAsync(cancellationToken);
-        return purged.Contains(name.Trim(), StringComparer.OrdinalIgnoreCase) ? NameTaken("salon", false) : null;
+        return inactive.Contains(name.Trim(), StringComparer.OrdinalIgnoreCase) ? NameTaken("salon", false) : null;
     }
 }

@@ -102,7 +102,7 @@ public static partial class PaymentEndpoints
 
         // Live sales are succeeded payments not yet reversed; their sum drives both the remaining
         // balance and the payment lines sent to the fiscal device.
-        var robobekoSales = succeeded
+        var liveSales = succeeded
             .Where(x => !reversedIds.Contains(x.Id))
             .ToList();
 
@@ -128,7 +128,7 @@ public static partial class PaymentEndpoints
                 return approval.Error;
         }
 
-        var paidBefore = robobekoSales.Sum(x => x.AmountKurus);
+        var paidBefore = liveSales.Sum(x => x.AmountKurus);
 
         var remaining = check.GrandTotalKurus - paidBefore;
 
@@ -179,7 +179,7 @@ public static partial class PaymentEndpoints
         if (settings.FiscalMode == FiscalMode.BekoX30 && request.Method is PaymentMethod.Cash or PaymentMethod.Card)
             try
             {
-                var transactionPayments = robobekoSales.ToArray();
+                var transactionPayments = liveSales.ToArray();
                 var bekoPayments = transactionPayments
                     .Select(x => new BekoX30PaymentLine(x.Method, x.AmountKurus))
                     .Concat([new BekoX30PaymentLine(request.Method, effectiveAmount)])

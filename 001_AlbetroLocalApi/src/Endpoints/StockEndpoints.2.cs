@@ -138,12 +138,12 @@ public static partial class StockEndpoints
             {
                 return CommandIdTaken();
             }
-            var duplicate = await db.StockItems.AsNoTracking().FirstOrDefaultAsync(
+            var replayedItem = await db.StockItems.AsNoTracking().FirstOrDefaultAsync(
                 x => x.BusinessId == businessId && x.Id == itemId,
                 cancellationToken);
             // A replay returns the item's current state, which may include movements recorded
             // after the replayed one.
-            return duplicate is null ? Results.NotFound() : Results.Ok(ToResponse(duplicate));
+            return replayedItem is null ? Results.NotFound() : Results.Ok(ToResponse(replayedItem));
         }
         var item = await db.StockItems.FirstOrDefaultAsync(
             x => x.BusinessId == businessId && x.Id == itemId,
