@@ -179,8 +179,7 @@ public static partial class PaymentEndpoints
         if (settings.FiscalMode == FiscalMode.BekoX30 && request.Method is PaymentMethod.Cash or PaymentMethod.Card)
             try
             {
-                var transactionPayments = liveSales.ToArray();
-                var bekoPayments = transactionPayments
+                var bekoPayments = liveSales
                     .Select(x => new BekoX30PaymentLine(x.Method, x.AmountKurus))
                     .Concat([new BekoX30PaymentLine(request.Method, effectiveAmount)])
                     .ToArray();
