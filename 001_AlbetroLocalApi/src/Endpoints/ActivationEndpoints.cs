@@ -11,7 +11,7 @@ namespace Albetro.LocalApi.Endpoints;
 
 public static class ActivationEndpoints
 {
-    private const string CreatedEvent = "business.activated";
+    private const string ActivatedEvent = "business.activated";
 
     public static IEndpointRouteBuilder MapActivationEndpoints(this IEndpointRouteBuilder routes)
     {
@@ -178,7 +178,7 @@ public static class ActivationEndpoints
         {
             BusinessId = business.Id,
             CommandId = installationId,
-            EventType = CreatedEvent,
+            EventType = ActivatedEvent,
             EntityType = "Business",
             EntityId = business.Id,
             DataJson = System.Text.Json.JsonSerializer.Serialize(new
@@ -194,7 +194,7 @@ public static class ActivationEndpoints
             BusinessId = business.Id,
             AggregateType = "Business",
             AggregateId = business.Id,
-            EventType = CreatedEvent,
+            EventType = ActivatedEvent,
             PayloadJson = JsonSerializer.Serialize(new
             {
                 businessId = business.Id,

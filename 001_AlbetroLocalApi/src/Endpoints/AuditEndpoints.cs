@@ -247,14 +247,14 @@ public static class AuditEndpoints
             // An event whose payload already names a check keeps that check; the item's order is
             // only a fallback when no direct check context was found.
             if (refs.ContainsKey(auditId)) continue;
-            if (itemOrders.TryGetValue(item, out var let))
+            if (itemOrders.TryGetValue(item, out var snapshot))
             {
-                viaOrder[auditId] = let.OrderId;
+                viaOrder[auditId] = snapshot.OrderId;
             }
         }
 
         var paymentIds = viaPayment.Values.Distinct().ToList();
-        var paymentOrders = paymentIds.Count == 0
+        var paymentChecks = paymentIds.Count == 0
             ? new Dictionary<Guid, Guid>()
             : await db.Payments.AsNoTracking()
                 .Where(x => x.BusinessId == businessId && paymentIds.Contains(x.Id))
@@ -263,14 +263,14 @@ public static class AuditEndpoints
         // pass cannot replace them.
         foreach (var (auditId, payment) in viaPayment)
         {
-            if (paymentOrders.TryGetValue(payment, out var check))
+            if (paymentChecks.TryGetValue(payment, out var check))
             {
                 refs[auditId] = check;
             }
         }
 
         var orderIds = viaOrder.Values.Distinct().ToList();
-        var ownOrders = orderIds.Count == 0
+        var orderChecks = orderIds.Count == 0
             ? new Dictionary<Guid, Guid>()
             : await db.Orders.AsNoTracking()
                 .Where(x => x.BusinessId == businessId && orderIds.Contains(x.Id))
@@ -279,7 +279,7 @@ public static class AuditEndpoints
         {
             // Doğrudan çözülmüş hesap bağlamı ezilmez.
             if (refs.ContainsKey(auditId)) continue;
-            if (ownOrders.TryGetValue(order, out var check))
+            if (orderChecks.TryGetValue(order, out var check))
             {
                 refs[auditId] = check;
             }

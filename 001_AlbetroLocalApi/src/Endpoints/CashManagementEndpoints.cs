@@ -428,7 +428,7 @@ public static partial class CashManagementEndpoints
     /// <summary>
     /// Emanet (depozito) dökümü; dönem [start, end) aralığıdır.
     /// </summary>
-    private static async Task<(List<DepositMethodReportResponse> ByMethod, long ReceivedKurus, long OpenKurus)>
+    private static async Task<(List<DepositMethodReportResponse> ByMethod, long KeptKurus, long OpenKurus)>
         DepositReportAsync(AlbetroDbContext db, Guid businessId, DateTimeOffset start, DateTimeOffset end, CancellationToken cancellationToken)
     {
         var entries = await db.ReservationDeposits.AsNoTracking()
@@ -445,12 +445,12 @@ public static partial class CashManagementEndpoints
             .Where(x => x.ReceivedKurus > 0 || x.RefundedKurus > 0)
             .ToList();
         // This total sums the Kept entries in the range, not the Received ones.
-        var receivedKurus = entries.Where(x => x.Type == DepositEntryType.Kept).Sum(x => x.AmountKurus);
+        var keptKurus = entries.Where(x => x.Type == DepositEntryType.Kept).Sum(x => x.AmountKurus);
 
         // O anki açık emanet bakiyesi.
         var depositOpenKurus = (await AccommodationEndpoints.OpenDepositsAsync(businessId, db, cancellationToken))
             .Sum(x => x.RemainingKurus);
-        return (byMethod, receivedKurus, depositOpenKurus);
+        return (byMethod, keptKurus, depositOpenKurus);
     }
 
     /// <summary>

@@ -126,12 +126,12 @@ public static class CloudEndpoints
             // Unpublished events lose their terminal sequence and attempt count because
             // LastAssignedSequence was reset to zero above; leaving old numbers would clash with
             // the sequences the new pairing hands out.
-            var oldSequences = await db.OutboxEvents
+            var unpublishedEvents = await db.OutboxEvents
                 .Where(x => x.BusinessId == businessId && x.PublishedAt == null)
                 .ToListAsync(cancellationToken);
             // Keep undelivered operational history and assign fresh sequences
             // from the newly paired terminal's zero baseline.
-            foreach (var item in oldSequences)
+            foreach (var item in unpublishedEvents)
             {
                 item.TerminalSequence = null;
                 item.AttemptCount = 0;

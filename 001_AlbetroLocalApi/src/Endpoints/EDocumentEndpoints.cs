@@ -224,8 +224,8 @@ public static class EDocumentEndpoints
         // request itself is not stored either. The unknown-person id is never put on the list.
         if (request.SaveBuyer && buyer.TaxId != "11111111111")
         {
-            var saved = await SaveToListAsync(businessId, buyer, now, db, cancellationToken);
-            if (saved is not null) return saved;
+            var listFull = await SaveToListAsync(businessId, buyer, now, db, cancellationToken);
+            if (listFull is not null) return listFull;
         }
 
         AuditTrail.Add(db, businessId, principal!.UserId,
@@ -323,8 +323,8 @@ public static class EDocumentEndpoints
         if (buyer.TaxId == "11111111111")
             return Invalid("taxId", "T.C. kimlik numarasını vermeyen kişi listeye yazılmaz.");
         var now = DateTimeOffset.UtcNow;
-        var ack = await SaveToListAsync(businessId, buyer, now, db, cancellationToken);
-        if (ack is not null) return ack;
+        var listFull = await SaveToListAsync(businessId, buyer, now, db, cancellationToken);
+        if (listFull is not null) return listFull;
         // Alıcının adı ve numarası denetim kaydına yazılmaz; yalnız türü.
         AuditTrail.Add(db, businessId, principal!.UserId, "e_document.buyer_saved", "EDocumentBuyer", null,
             new { Kind = buyer.IsCompany ? "Şirket" : "Kişi" });

@@ -36,10 +36,10 @@ public static class KitchenEndpoints
 
     public static IEndpointRouteBuilder MapKitchenEndpoints(this IEndpointRouteBuilder routes)
     {
-        var req = routes.MapGroup("/api/v1/businesses/{businessId:guid}");
-        req.MapGet("/kitchen/tickets", GetTicketsAsync);
-        req.MapPost("/kitchen/tickets/{ticketId:guid}/status", ChangeStatusAsync);
-        req.MapGet("/order-alerts", GetOrderAlertsAsync);
+        var group = routes.MapGroup("/api/v1/businesses/{businessId:guid}");
+        group.MapGet("/kitchen/tickets", GetTicketsAsync);
+        group.MapPost("/kitchen/tickets/{ticketId:guid}/status", ChangeStatusAsync);
+        group.MapGet("/order-alerts", GetOrderAlertsAsync);
         return routes;
     }
 

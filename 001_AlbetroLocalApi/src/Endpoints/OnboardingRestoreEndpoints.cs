@@ -197,9 +197,9 @@ public static class OnboardingRestoreEndpoints
         // file or checksum.
         var stagedName = PostgresBackupService.BackupFileName("Albetro_LocalRestore", TimeProvider.System);
         var stagedPath = Path.Combine(backups.BackupDirectory, stagedName);
-        DeleteQuietly(stagedPath);
-        DeleteQuietly(stagedPath + ".partial");
-        DeleteQuietly(stagedPath + ".sha256");
+        DeleteIfExists(stagedPath);
+        DeleteIfExists(stagedPath + ".partial");
+        DeleteIfExists(stagedPath + ".sha256");
 
         var extension = Path.GetExtension(request.FilePath).ToLowerInvariant();
         try
@@ -429,7 +429,7 @@ public static class OnboardingRestoreEndpoints
     /// <summary>
     /// Only deletes a file that exists. Delete errors, such as a locked file, are not caught here.
     /// </summary>
-    private static void DeleteQuietly(string path)
+    private static void DeleteIfExists(string path)
     {
         if (System.IO.File.Exists(path))
         {

@@ -41,10 +41,10 @@ public sealed class RoomGuestAttempts
 
     private void Prune(Queue<DateTimeOffset> failures)
     {
-        DateTimeOffset dateTimeOffset = Now() - Window;
+        DateTimeOffset cutoff = Now() - Window;
         // Entries are pruned in queue order, so they must be enqueued in nondecreasing time. A
         // failure exactly one hour old counts as expired.
-        while (failures.Count > 0 && failures.Peek() <= dateTimeOffset)
+        while (failures.Count > 0 && failures.Peek() <= cutoff)
         {
             failures.Dequeue();
         }

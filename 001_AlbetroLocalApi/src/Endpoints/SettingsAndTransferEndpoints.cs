@@ -15,16 +15,16 @@ public static partial class SettingsAndTransferEndpoints
 
     public static IEndpointRouteBuilder MapSettingsAndTransferEndpoints(this IEndpointRouteBuilder routes)
     {
-        var b = routes.MapGroup("/api/v1/businesses/{businessId:guid}");
-        b.MapGet("/settings", GetSettingsAsync);
-        b.MapPut("/settings", UpdateSettingsAsync);
-        b.MapPost("/checks/{checkId:guid}/bank-transfer", StartBankTransferAsync);
-        b.MapPost("/payments/{paymentId:guid}/bank-transfer/confirm", ConfirmBankTransferAsync);
-        b.MapPost("/payments/{paymentId:guid}/bank-transfer/cancel", CancelBankTransferAsync);
-        b.MapGet("/customer-display/state", GetDisplayState);
-        b.MapPut("/customer-display/state", UpdateDisplayStateAsync);
+        var group = routes.MapGroup("/api/v1/businesses/{businessId:guid}");
+        group.MapGet("/settings", GetSettingsAsync);
+        group.MapPut("/settings", UpdateSettingsAsync);
+        group.MapPost("/checks/{checkId:guid}/bank-transfer", StartBankTransferAsync);
+        group.MapPost("/payments/{paymentId:guid}/bank-transfer/confirm", ConfirmBankTransferAsync);
+        group.MapPost("/payments/{paymentId:guid}/bank-transfer/cancel", CancelBankTransferAsync);
+        group.MapGet("/customer-display/state", GetDisplayState);
+        group.MapPut("/customer-display/state", UpdateDisplayStateAsync);
         // Product image for the customer display.
-        b.MapGet("/customer-display/product-image/{productId:guid}", GetDisplayProductImageAsync);
+        group.MapGet("/customer-display/product-image/{productId:guid}", GetDisplayProductImageAsync);
         return routes;
     }
 
@@ -317,9 +317,9 @@ public static partial class SettingsAndTransferEndpoints
             return Results.Conflict(new { error = "Bu adisyon için havale başlatılamaz." });
         if (check.Version != request.ExpectedCheckVersion)
             return Results.Conflict(new { error = "İşlem kaydedilmedi: adisyon bu arada başka bir kasada değişti. Adisyonu yenileyip kontrol edin, sonra yeniden deneyin.", currentVersion = check.Version });
-        var prepaidReversal = await RoomDeposits.ApplyBeforePaymentAsync(
+        var depositBlocked = await RoomDeposits.ApplyBeforePaymentAsync(
             check, PaymentMethod.BankTransfer, db, cancellationToken);
-        if (prepaidReversal is not null) return prepaidReversal;
+        if (depositBlocked is not null) return depositBlocked;
 
         if (await db.Payments.AnyAsync(x => x.CheckId == checkId && x.Status == PaymentStatus.Pending, cancellationToken))
             return Results.Conflict(new { error = "Bu adisyonda bekleyen bir ödeme zaten var." });

@@ -43,22 +43,22 @@ public static class WebPushEndpoints
         }
 
         var endpoint = request.Endpoint.Trim();
-        var others = await db.WebPushSubscriptions
+        var subscriptions = await db.WebPushSubscriptions
             .Where(x => x.BusinessId == businessId)
             .ToListAsync(cancellationToken);
         // Matching is exact on the trimmed endpoint and scoped to this business, so the same
         // browser address registered under another business is a separate row.
-        var existing = others.FirstOrDefault(x => x.Endpoint == endpoint);
+        var existing = subscriptions.FirstOrDefault(x => x.Endpoint == endpoint);
         if (existing is null)
         {
             // Tarayıcı profili önceki cihaz kimliğini sakladığında aynı
             // tarayıcı örneği gönderim listesini sınırsız şişiremez. Eski
             // cihaz kayıtları da kendiliğinden temizlenir ve yeni adresi alır.
-            foreach (var stale in others.Where(x => x.TerminalId == principal.TerminalId))
+            foreach (var stale in subscriptions.Where(x => x.TerminalId == principal.TerminalId))
             {
                 db.WebPushSubscriptions.Remove(stale);
             }
-            var remaining = others.Where(x => x.TerminalId != principal.TerminalId).ToList();
+            var remaining = subscriptions.Where(x => x.TerminalId != principal.TerminalId).ToList();
             // One slot is held back for the row added below, so after saving the business has at
             // most MaxSubscriptionsPerBusiness rows.
             var slots = Math.Max(0, MaxSubscriptionsPerBusiness - 1);
