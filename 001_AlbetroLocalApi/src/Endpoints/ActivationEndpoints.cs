@@ -144,8 +144,7 @@ public static class ActivationEndpoints
                 new ErrorResponse("Bu sürüm yalnız Restaurant & Cafe işletmeleri için kurulabilir."),
                 statusCode: StatusCodes.Status409Conflict);
 
-        var profileGroup = activated.BusinessProfile;
-        if (!Enum.TryParse<BusinessProfile>(profileGroup, ignoreCase: true, out var profile))
+        if (!Enum.TryParse<BusinessProfile>(centralProfile, ignoreCase: true, out var profile))
             return Results.Json(
                 new ErrorResponse("Lisans sunucusundaki işletme türü bu sürümle uyumlu değil."),
                 statusCode: StatusCodes.Status409Conflict);

@@ -301,11 +301,10 @@ public static class CloudEndpoints
             var applied = await changes.ApplyAsync(businessId, cancellationToken);
             await snapshots.PublishAsync(businessId, force: true, cancellationToken);
             menuState.WakeWorker();
-            int appliedCount = applied.Applied, rejected = applied.Rejected;
             // The catalog revision is read after applying changes, so the response carries the
             // revision that results from them.
             var revision = await CatalogRevision.GetAsync(db, businessId, cancellationToken);
-            return Results.Ok(new MenuSyncResponse(appliedCount, rejected, revision));
+            return Results.Ok(new MenuSyncResponse(applied.Applied, applied.Rejected, revision));
         }
         catch (CentralApiException exception)
         {

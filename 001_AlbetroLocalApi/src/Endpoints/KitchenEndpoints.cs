@@ -528,10 +528,10 @@ public static class KitchenEndpoints
                     .ToList();
                 var assignedServicePointLabel = check.ServicePointId.HasValue
                     && servicePoints.TryGetValue(check.ServicePointId.Value, out var servicePointName)
-                        ? $"{servicePointName}"
+                        ? servicePointName
                         : null;
                 var roomLabel = check.RoomId.HasValue && rooms.TryGetValue(check.RoomId.Value, out var roomName)
-                    ? $"{roomName}"
+                    ? roomName
                     : null;
                 // A service point name takes precedence over a room label. If both are missing,
                 // BuildResponse falls back to a label derived from the channel and customer name.

@@ -61,12 +61,10 @@ public static class ReplicationEndpoints
         var backup = monitored ? CloudBackupInfo.Newest(backupDirectory!, out readError) : null;
         // A read error is reported but does not fail the response; sync state is still returned.
         if (readError is not null) backupUnreadable?.Invoke(readError);
-        var phase = state.Phase;
-        var lastExchangeAt = state.LastExchangeAt;
         var pending = await ReplicationStore.PendingAsync(connection, cancellationToken);
         var oldestPendingAt = await ReplicationStore.OldestPendingAtAsync(connection, cancellationToken);
         var conflicts = await ReplicationStore.ConflictCountAsync(connection, cancellationToken);
-        return new ReplicationMonitorResponse(phase, lastExchangeAt, pending, oldestPendingAt, conflicts, monitored,
+        return new ReplicationMonitorResponse(state.Phase, state.LastExchangeAt, pending, oldestPendingAt, conflicts, monitored,
             backup?.LastAt, backup?.Bytes, state.Enabled);
     }
 
