@@ -596,7 +596,7 @@ public static class AuthEndpoints
                 conflicts
             ));
         }
-        catch (Npgsql.PostgresException exception) when (exception.SqlState == "42P01")
+        catch (Npgsql.PostgresException exception) when (exception.SqlState == Npgsql.PostgresErrorCodes.UndefinedTable)
         {
             // The replication state table does not exist yet: treat it as "not configured."
             return Results.Ok(new ReplicationHealthResponse(false, "None", null, false, 0, 0));

@@ -213,7 +213,7 @@ public static partial class CashManagementEndpoints
         // than a server error.
         try { await db.SaveChangesAsync(cancellationToken); }
         catch (DbUpdateException exception)
-            when (exception.InnerException is PostgresException { SqlState: "23505" })
+            when (exception.InnerException is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation })
         {
             return Results.Conflict(new ErrorResponse("Kasa vardiyası başka bir işlem tarafından açıldı."));
         }

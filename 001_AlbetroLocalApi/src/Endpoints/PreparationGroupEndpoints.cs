@@ -293,7 +293,7 @@ public static class PreparationGroupEndpoints
         {
             await db.SaveChangesAsync(cancellationToken);
         }
-        catch (DbUpdateException ex) when (ex.InnerException is PostgresException { SqlState: "23505" })
+        catch (DbUpdateException ex) when (ex.InnerException is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation })
         {
             // The failed insert leaves every pending entity tracked. Clearing them first means the
             // replay lookup below reads fresh rows, and nothing from this attempt is re-sent on a

@@ -212,7 +212,7 @@ public static partial class PrinterEndpoints
         // SQLSTATE 23505 is a unique violation, raised here when a concurrent request with the
         // same CommandId saved first.
         try { await db.SaveChangesAsync(cancellationToken); }
-        catch (DbUpdateException ex) when (ex.InnerException is Npgsql.PostgresException { SqlState: "23505" })
+        catch (DbUpdateException ex) when (ex.InnerException is Npgsql.PostgresException { SqlState: Npgsql.PostgresErrorCodes.UniqueViolation })
         {
             // Pending entities from this failed save are discarded, so the lookup below is not
             // mixed with them.
