@@ -173,7 +173,7 @@ public static class PreparationGroupEndpoints
                 ex is PrinterSpoolException spoolException
                     ? $"Windows hata kodu: {spoolException.NativeErrorCode}"
                     : "Windows yazdırma hizmetini kontrol edin.",
-                statusCode: 503,
+                statusCode: StatusCodes.Status503ServiceUnavailable,
                 title: "Windows yazıcıları denetlenemedi.");
         }
         // "Not installed" is the caller's input problem (400). It is kept apart from "could not

@@ -128,7 +128,7 @@ public static class SupportEndpoints
             cancellationToken);
         if (!outcome.IsApproved)
         {
-            return Results.Json(new { error = outcome.ErrorMessage }, statusCode: outcome.ErrorStatus ?? 403);
+            return Results.Json(new { error = outcome.ErrorMessage }, statusCode: outcome.ErrorStatus ?? StatusCodes.Status403Forbidden);
         }
 
         SupportRepairResult result;

@@ -88,7 +88,7 @@ public static class TerminalPrintEndpoints
                 exception.GetType().Name);
             await db.SaveChangesAsync(cancellationToken);
             return Results.Problem(
-                statusCode: 500,
+                statusCode: StatusCodes.Status500InternalServerError,
                 title: "Terminal baskı içeriği hazırlanamadı.");
         }
     }
