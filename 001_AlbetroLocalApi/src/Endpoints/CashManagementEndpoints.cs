@@ -883,10 +883,10 @@ public static partial class CashManagementEndpoints
     /// reversed payment is classed by IsOtherReversal.
     /// </summary>
     internal static bool IsPaymentReversal(PaymentStatus status, string? errorCode) =>
-        status == PaymentStatus.Reversed && errorCode == "PAYMENT_REVERSAL";
+        status == PaymentStatus.Reversed && errorCode == ReversalPairing.ReversalErrorCode;
 
     internal static bool IsOtherReversal(PaymentStatus status, string? errorCode) =>
-        status == PaymentStatus.Reversed && errorCode != "PAYMENT_REVERSAL";
+        status == PaymentStatus.Reversed && errorCode != ReversalPairing.ReversalErrorCode;
 
     /// <summary>
     /// Only succeeded payments count as positive. Every other status is counted as negative.

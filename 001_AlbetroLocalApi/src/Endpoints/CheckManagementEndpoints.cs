@@ -1491,7 +1491,7 @@ public static partial class CheckManagementEndpoints
     {
         var reversedIds = payments
             .Where(x => x.Status == PaymentStatus.Reversed &&
-                        x.ErrorCode == "PAYMENT_REVERSAL" &&
+                        x.ErrorCode == ReversalPairing.ReversalErrorCode &&
                         x.ReversalOfPaymentId is not null)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToHashSet();

@@ -93,7 +93,7 @@ public static class EDocumentEndpoints
         var taxId = request.TaxId?.Trim() ?? string.Empty;
         if (!EDocumentTaxIds.IsValid(taxId)) return Invalid("taxId", "VKN 10, TCKN 11 haneli ve geçerli olmalı; T.C. kimlik numarasını vermeyen kişi için 11111111111 yazılır.");
         // Bilinmeyen kişi için merkez sorulmaz.
-        if (taxId == "11111111111") return Results.Ok(new EDocumentTaxpayerResponse(taxId, false, null));
+        if (taxId == EDocumentTaxIds.UnknownPerson) return Results.Ok(new EDocumentTaxpayerResponse(taxId, false, null));
         // Hızlı sorgu ödemeyle aynı akışta olduğundan süresi ayrı bir anahtarla sınırlanır.
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         try
@@ -152,7 +152,7 @@ public static class EDocumentEndpoints
         var refunded = await db.Payments.AsNoTracking()
             .Where(x => checkIds.Contains(x.CheckId)
                 // Kasa degisimindeki duzeltme kaydi gercek bir iade degildir.
-                && x.Status == PaymentStatus.Reversed && x.ErrorCode != "PAYMENT_REVERSAL")
+                && x.Status == PaymentStatus.Reversed && x.ErrorCode != ReversalPairing.ReversalErrorCode)
             .GroupBy(x => x.CheckId)
             .Select(group => new { group.Key, Total = group.Sum(x => x.AmountKurus) })
             .ToDictionaryAsync(x => x.Key, x => x.Total, cancellationToken);
@@ -222,7 +222,7 @@ public static class EDocumentEndpoints
 
         // If the buyer list is full, the whole call returns before SaveChanges, so the e-document
         // request itself is not stored either. The unknown-person id is never put on the list.
-        if (request.SaveBuyer && buyer.TaxId != "11111111111")
+        if (request.SaveBuyer && buyer.TaxId != EDocumentTaxIds.UnknownPerson)
         {
             var listFull = await SaveToListAsync(businessId, buyer, now, db, cancellationToken);
             if (listFull is not null) return listFull;
@@ -320,7 +320,7 @@ public static class EDocumentEndpoints
         if (request.CommandId == Guid.Empty) return Invalid("commandId", "commandId zorunludur.");
         var (buyer, field, message) = EDocumentBuyerRules.Read(request.Buyer);
         if (buyer is null) return Invalid(field!, message!);
-        if (buyer.TaxId == "11111111111")
+        if (buyer.TaxId == EDocumentTaxIds.UnknownPerson)
             return Invalid("taxId", "T.C. kimlik numarasını vermeyen kişi listeye yazılmaz.");
         var now = DateTimeOffset.UtcNow;
         var listFull = await SaveToListAsync(businessId, buyer, now, db, cancellationToken);
@@ -378,7 +378,7 @@ public static class EDocumentEndpoints
     static Task<long> RefundedTotalAsync(Guid checkId, AlbetroDbContext db, CancellationToken cancellationToken) =>
         db.Payments.AsNoTracking()
             // Kasa degisimindeki duzeltme kaydi gercek bir iade degildir.
-            .Where(x => x.CheckId == checkId && x.Status == PaymentStatus.Reversed && x.ErrorCode != "PAYMENT_REVERSAL")
+            .Where(x => x.CheckId == checkId && x.Status == PaymentStatus.Reversed && x.ErrorCode != ReversalPairing.ReversalErrorCode)
             .SumAsync(x => x.AmountKurus, cancellationToken);
 
     /// <summary>
@@ -402,7 +402,7 @@ public static class EDocumentEndpoints
         entity.BuyerMaskedTaxId = EDocumentTaxIds.Mask(buyer.TaxId);
         // The unknown-person id is never an e-invoice user, whatever the client sent. For other
         // ids, null keeps the type undecided until the invoice is issued.
-        entity.BuyerIsEInvoiceUser = buyer.TaxId == "11111111111" ? false : isEInvoiceUser;
+        entity.BuyerIsEInvoiceUser = buyer.TaxId == EDocumentTaxIds.UnknownPerson ? false : isEInvoiceUser;
         entity.CentralDocumentId = null;
         entity.Kind = null;
         entity.Number = null;

@@ -292,7 +292,7 @@ public static partial class PrinterEndpoints
             errors["role"] = ["Örnek fiş yalnız Adisyon yazıcısına basılır."];
         var footer = request.Footer is null ? null : SettingsAndTransferEndpoints.NormalizeReceiptFooter(request.Footer);
         // The limits apply to the normalized footer: at most 4 lines and 200 characters.
-        if (footer is not null && (footer.Split('\n').Length > 4 || footer.Length > 200))
+        if (footer is not null && (footer.Split('\n').Length > SettingsAndTransferEndpoints.ReceiptFooterMaxLines || footer.Length > SettingsAndTransferEndpoints.ReceiptFooterMaxLength))
             errors["Footer"] = ["Fiş alt yazısı en çok 4 satır ve 200 karakter olabilir."];
         if (errors.Count > 0) return Results.ValidationProblem(errors);
 

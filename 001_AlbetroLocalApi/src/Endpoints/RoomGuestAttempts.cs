@@ -24,7 +24,7 @@ public sealed class RoomGuestAttempts
         {
             Prune(failures);
             // Locked once twenty failures fall inside the last hour.
-            return failures.Count >= 20;
+            return failures.Count >= Limit;
         }
     }
 

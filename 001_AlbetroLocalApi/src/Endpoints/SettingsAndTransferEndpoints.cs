@@ -68,7 +68,7 @@ public static partial class SettingsAndTransferEndpoints
         if (request.UiTheme is not ("Light" or "Dark" or "Outdoor")) errors["UiTheme"] = ["Tema Light, Dark veya Outdoor olmalıdır."];
         // Discount upper bound (integer 1..100).
         if (request.MaxDiscountPercent is { } maxPct && (maxPct < 1 || maxPct > 100)) errors["MaxDiscountPercent"] = ["İndirim üst sınırı %1 ile %100 arasında olmalıdır."];
-        if (request.OrderDelayMinutes is { } delay && delay is < 5 or > 120) errors["OrderDelayMinutes"] = ["Gecikme süresi 5 ile 120 dakika arasında olmalıdır."];
+        if (request.OrderDelayMinutes is { } delay && delay is < KitchenEndpoints.MinOrderDelayMinutes or > KitchenEndpoints.MaxOrderDelayMinutes) errors["OrderDelayMinutes"] = ["Gecikme süresi 5 ile 120 dakika arasında olmalıdır."];
         // Receipt footer: up to 4 lines / 200 chars; normalized (trimmed
         // lines, empty → null) BEFORE the limit check and storage.
         var receiptFooter = request.ReceiptFooter is null
@@ -218,7 +218,7 @@ public static partial class SettingsAndTransferEndpoints
     internal sealed record SettingsSnapshot(
         string? Iban, string UiTheme, CashRegisterMode CashRegisterMode, bool CustomerDisplay, bool KitchenDisplay,
         bool WaiterDisplay, bool Inventory, bool Recipe, bool BekoX30,
-        bool OrderAlerts = false, bool StockAlerts = false, int OrderDelayMinutes = 15,
+        bool OrderAlerts = false, bool StockAlerts = false, int OrderDelayMinutes = KitchenEndpoints.DefaultOrderDelayMinutes,
         bool Accommodation = false, bool BlindCount = false)
     {
         public static SettingsSnapshot Of(BusinessSettings settings) => new(
@@ -510,7 +510,7 @@ public static partial class SettingsAndTransferEndpoints
         settings?.FiscalPosMerchantId,
         settings?.FiscalPosTerminalId,
         settings?.OrderAlertsEnabled ?? false,
-        settings?.OrderDelayMinutes ?? 15,
+        settings?.OrderDelayMinutes ?? KitchenEndpoints.DefaultOrderDelayMinutes,
         settings?.StockAlertsEnabled ?? false,
         settings?.AccommodationEnabled ?? false,
         settings?.ReceiptFooter,
@@ -558,7 +558,7 @@ public static partial class SettingsAndTransferEndpoints
             .Where(x => x.CheckId == checkId).ToListAsync(cancellationToken);
         var reversedIds = all
             .Where(x => x.Status == PaymentStatus.Reversed
-                        && x.ErrorCode == "PAYMENT_REVERSAL"
+                        && x.ErrorCode == ReversalPairing.ReversalErrorCode
                         && x.ReversalOfPaymentId.HasValue)
             .Select(x => x.ReversalOfPaymentId!.Value).ToHashSet();
         return all
