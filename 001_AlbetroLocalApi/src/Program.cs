@@ -149,11 +149,7 @@ public class Program
             throw new InvalidOperationException("ALBETRO_DB_CONNECTION ortam değişkeni veya ConnectionStrings:Albetro ayarı zorunludur.");
         if (cloudMode)
         {
-            var standby = CloudServerDatabase.WithoutGssEncryption(connectionString);
-            // The reference check keeps the original string unless the helper returned a different
-            // instance.
-            if (!ReferenceEquals(standby, connectionString))
-                connectionString = standby;
+            connectionString = CloudServerDatabase.WithoutGssEncryption(connectionString);
         }
 
         builder.Services.ConfigureHttpJsonOptions(options =>
@@ -381,8 +377,8 @@ public class Program
         }
         if (afterRestore)
         {
-            using var bootstrapScope = app.Services.CreateScope();
-            var restored = bootstrapScope.ServiceProvider.GetRequiredService<AlbetroDbContext>();
+            using var restoreScope = app.Services.CreateScope();
+            var restored = restoreScope.ServiceProvider.GetRequiredService<AlbetroDbContext>();
             // The connection is opened explicitly so the raw Npgsql connection handed on below is
             // already open. It is then shared with the context for the whole scope.
             await restored.Database.OpenConnectionAsync();

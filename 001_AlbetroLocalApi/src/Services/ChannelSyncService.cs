@@ -250,8 +250,8 @@ public sealed partial class ChannelSyncService(
         // The first pass, with no recorded full push, always sends every row.
         bool full = business.LastFullPush is not { } last || now - last >= FullPushInterval;
         var send = desired
-            .Where(x => full || !business.Pushed.TryGetValue(x.Key, out var last2) ||
-                        last2.Item1 != x.Value.Item1 || last2.Item2 != x.Value.Item2)
+            .Where(x => full || !business.Pushed.TryGetValue(x.Key, out var previous) ||
+                        previous.Item1 != x.Value.Item1 || previous.Item2 != x.Value.Item2)
             .OrderBy(x => x.Key.Item1, StringComparer.Ordinal)
             .ThenBy(x => x.Key.Item2)
             .Select(x => new CentralChannelAvailabilityRow(x.Key.Item1, x.Key.Item2, x.Value.Item1, x.Value.Item2))

@@ -12,9 +12,9 @@ public sealed class ChannelSyncState
     internal sealed class Business
     {
         /// <summary>
-        /// Keyed by listing and date, holding the last pushed status and its optional bump time.
+        /// Keyed by channel room type code and night, holding the last pushed availability and price.
         /// </summary>
-        public Dictionary<(string ListingId, DateOnly Date), (int Status, long? BumpedAt)> Pushed { get; set; } = new();
+        public Dictionary<(string ChannelRoomTypeCode, DateOnly Date), (int Available, long? PriceKurus)> Pushed { get; set; } = new();
         public DateTimeOffset? LastPushAt { get; set; }
         public int LastPushRows { get; set; }
         public DateTimeOffset? LastFullPush { get; set; }

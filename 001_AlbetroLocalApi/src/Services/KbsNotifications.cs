@@ -221,7 +221,7 @@ WHERE "ReservationId" = {reservationId} ORDER BY "Id" FOR NO KEY UPDATE
             var credentials = new KbsCredentials(connection.System, connection.FacilityCode, connection.UserName, password);
 
             var guestIds = due.Select(x => x.ReservationGuestId).Distinct().ToList();
-            var ordered = await db.KbsNotifications.AsNoTracking()
+            var unfinished = await db.KbsNotifications.AsNoTracking()
                 .Where(x => guestIds.Contains(x.ReservationGuestId)
                     && x.Status != KbsNotificationStatus.Sent && x.Status != KbsNotificationStatus.Resolved)
                 .Select(x => new { x.Id, x.ReservationGuestId, x.CreatedAt })
@@ -229,7 +229,7 @@ WHERE "ReservationId" = {reservationId} ORDER BY "Id" FOR NO KEY UPDATE
             // Each guest's unfinished reports, oldest first (CreatedAt, then Id), form a lane; a
             // report is sent only when it heads its lane, so a correction never overtakes the
             // check-in it follows.
-            var lanes = ordered.GroupBy(x => x.ReservationGuestId)
+            var lanes = unfinished.GroupBy(x => x.ReservationGuestId)
                 .ToDictionary(x => x.Key, x => new Queue<Guid>(x.OrderBy(y => y.CreatedAt).ThenBy(y => y.Id).Select(y => y.Id)));
 
             for (var index = 0; index < due.Count; index++)
@@ -297,14 +297,14 @@ WHERE "ReservationId" = {reservationId} ORDER BY "Id" FOR NO KEY UPDATE
         // keeps the first arrival time.
         var arrival = own.Where(x => x.Kind == KbsNotificationKind.CheckIn).Min(x => (DateTimeOffset?)x.CreatedAt)
             ?? notification.CreatedAt;
-        var effective = notification.Kind switch
+        var exitedAt = notification.Kind switch
         {
             KbsNotificationKind.CheckOut => guest.DepartedAt ?? reservation.CheckedOutAt ?? notification.CreatedAt,
             KbsNotificationKind.Cancel => notification.CreatedAt,
             _ => (DateTimeOffset?)null
         };
         var notice = new KbsGuestNotice(notification.Id, notification.Kind, guest, roomNumber, arrival,
-            effective, recordKey);
+            exitedAt, recordKey);
         try
         {
             var result = await transport.SendAsync(credentials, notice, cancellationToken);
@@ -457,7 +457,7 @@ SELECT "Id" FROM albetro.reservation_guests WHERE "Id" = {sent.ReservationGuestI
         IReadOnlyCollection<ReservationGuest> guests,
         CancellationToken cancellationToken)
     {
-        var names = guests.ToDictionary(x => x.Id);
+        var guestsById = guests.ToDictionary(x => x.Id);
         var notifications = await db.KbsNotifications.AsNoTracking()
             .Where(x => x.ReservationId == reservationId)
             .ToListAsync(cancellationToken);
@@ -472,7 +472,7 @@ SELECT "Id" FROM albetro.reservation_guests WHERE "Id" = {sent.ReservationGuestI
             // The registered name is hidden when it matches the guest's current name, e.g. after
             // the guest was corrected to match it.
             if (linkedName is not null
-                && (!names.TryGetValue(x.Key, out var guest) || SameName(linkedName, guest.FirstName, guest.LastName)))
+                && (!guestsById.TryGetValue(x.Key, out var guest) || SameName(linkedName, guest.FirstName, guest.LastName)))
                 linkedName = null;
             return new KbsGuestStatusResponse(current.Id, current.Kind.ToString(), current.Status.ToString(),
                 Done(current.Status) ? null : current.LastError, current.SentAt, linkedName);

@@ -74,7 +74,7 @@ public sealed class MenuSnapshotService
             // force is set. Returning false means nothing was sent.
             if (!force
                 && state.Sent.TryGetValue(businessId, out var sent)
-                && sent.RevisionSignature == publishKey
+                && sent.PublishKey == publishKey
                 && now - sent.SentAt < RefreshInterval)
             {
                 return false;

@@ -18,7 +18,7 @@ public sealed class MenuSnapshotState
     /// Per branch, the publish key of the snapshot last handed on for publishing
     /// and the time it was sent.
     /// </summary>
-    internal ConcurrentDictionary<Guid, (string RevisionSignature, DateTimeOffset SentAt)> Sent { get; } = new();
+    internal ConcurrentDictionary<Guid, (string PublishKey, DateTimeOffset SentAt)> Sent { get; } = new();
 
     /// <summary>
     /// Per-product image key cache, keyed by product id and tagged with the

@@ -106,9 +106,9 @@ public sealed class RelayConnectionWorker : BackgroundService
 
             while (!stoppingToken.IsCancellationRequested)
             {
-                var referencedBusinesses = await ConnectedBusinessesAsync(stoppingToken);
+                var connectedBusinesses = await ConnectedBusinessesAsync(stoppingToken);
                 // If the database is temporarily unavailable, keep the running sessions.
-                var businessIds = referencedBusinesses ?? [.. sessions.Keys];
+                var businessIds = connectedBusinesses ?? [.. sessions.Keys];
                 foreach (var businessId in businessIds.Where(id => !sessions.ContainsKey(id)))
                 {
                     var cancellation = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);

@@ -327,12 +327,12 @@ WHERE r.""Id"" = c.""ReservationId""
         // lines travel as separate changes and may arrive in another page than the order.
         if (await command.ExecuteScalarAsync(cancellationToken) is true)
         {
-            await using var report = new NpgsqlCommand(
+            await using var enqueue = new NpgsqlCommand(
                 "INSERT INTO albetro.sync_kitchen_queue (\"OrderId\") VALUES (@order) ON CONFLICT DO NOTHING",
                 connection,
                 transaction);
-            report.Parameters.AddWithValue("order", change.Id);
-            await report.ExecuteNonQueryAsync(cancellationToken);
+            enqueue.Parameters.AddWithValue("order", change.Id);
+            await enqueue.ExecuteNonQueryAsync(cancellationToken);
         }
     }
 

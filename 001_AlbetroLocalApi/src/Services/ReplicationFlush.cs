@@ -43,10 +43,10 @@ public sealed class ReplicationFlush
 
     // Tur bitince işaretleri kaydeder, bekleyenlere sonucu bildirir ve sonraki tur için kapıyı yeniler.
     public void RoundCompleted(
-        bool caughtUp, bool unreachable = false, bool centralUnreachable = false)
+        bool caughtUp, bool cloudUnreachable = false, bool centralUnreachable = false)
     {
         // The flags are overwritten on every round, so they reflect only the most recent round.
-        _cloudUnreachable = unreachable;
+        _cloudUnreachable = cloudUnreachable;
         _centralUnreachable = centralUnreachable;
         TaskCompletionSource<bool> round;
         lock (_gate)

@@ -504,14 +504,13 @@ WHERE staged."TableName" = @table
 			command.CommandTimeout = 0;
 			await command.ExecuteNonQueryAsync(cancellationToken);
 		}
-		var observed = new ReplicationTotals(
+		var scopedExpected = new ReplicationTotals(
 			expected.Rows.Where(x => ReplicationScope.AllTables.Contains(x.Key, StringComparer.Ordinal))
 				.ToDictionary(x => x.Key, x => x.Value, StringComparer.Ordinal),
 			expected.Sums.Where(x => ReplicationScope.ComparedSums.Any(y => y.Table + "." + y.Column == x.Key))
 				.ToDictionary(x => x.Key, x => x.Value, StringComparer.Ordinal));
-		var totals = observed;
 		var actual = await ReadTotalsAsync(connection, cancellationToken);
-		var difference = FirstDifference(totals, actual);
+		var difference = FirstDifference(scopedExpected, actual);
 		// On any count or sum mismatch, the whole install, including the truncates, is rolled
 		// back, and the first difference is returned as the message.
 		if (difference is not null)

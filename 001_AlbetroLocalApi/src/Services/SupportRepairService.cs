@@ -1124,7 +1124,7 @@ public sealed class SupportRepairService(
             await Task.Delay(250, cancellationToken);
         }
 
-        // Only jobs still in Queued, RetryWait or Failed are cancelled. InFlight, Spooled and
+        // Only jobs still in Queued, RetryWait or Failed are cancelled. Processing, Spooled and
         // OutcomeUnknown jobs may already have reached the printer, so they are left alone and are
         // never reprinted automatically.
         var cancelled = await db.PrintJobs

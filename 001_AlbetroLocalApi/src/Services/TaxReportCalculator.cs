@@ -33,11 +33,11 @@ public static class TaxReportCalculator
         }
 
         var taxTotals = new Dictionary<int, (long BaseKurus, long VatKurus)>();
-        var accommodationTotals = new Dictionary<int, (long BaseKurus, long VatKurus)>();
-        long grossKurus = 0;
+        var accommodationTotals = new Dictionary<int, (long BaseKurus, long TaxKurus)>();
+        long baseKurus = 0;
         long vatKurus = 0;
         long accommodationKurus = 0;
-        long totalKurus = 0;
+        long grossKurus = 0;
 
         foreach (var (key, value) in grossByTaxKey)
         {
@@ -55,11 +55,11 @@ public static class TaxReportCalculator
             var signedVat = parts.VatKurus * sign;
             var signedAccommodation = parts.AccommodationTaxKurus * sign;
 
-            grossKurus += signedBase;
+            baseKurus += signedBase;
             vatKurus += signedVat;
             accommodationKurus += signedAccommodation;
             // The total takes the rounded gross, so it always equals net plus VAT plus lodging.
-            totalKurus += value;
+            grossKurus += value;
 
             var row = taxTotals.GetValueOrDefault(key.VatRateBasisPoints);
             taxTotals[key.VatRateBasisPoints] = (row.BaseKurus + signedBase, row.VatKurus + signedVat);
@@ -67,24 +67,22 @@ public static class TaxReportCalculator
             if (key.AccommodationTaxRateBasisPoints > 0)
             {
                 var accommodationRow = accommodationTotals.GetValueOrDefault(key.AccommodationTaxRateBasisPoints);
-                // The second field of the lodging rows holds the lodging tax, even though it is
-                // named VatKurus.
                 accommodationTotals[key.AccommodationTaxRateBasisPoints] = (
                     accommodationRow.BaseKurus + signedBase,
-                    accommodationRow.VatKurus + signedAccommodation);
+                    accommodationRow.TaxKurus + signedAccommodation);
             }
         }
 
         return new TaxReportBreakdown(
-            grossKurus,
+            baseKurus,
             vatKurus,
             accommodationKurus,
-            totalKurus,
+            grossKurus,
             taxTotals.OrderBy(x => x.Key)
                 .Select(x => new TaxRateBreakdown(x.Key, x.Value.BaseKurus, x.Value.VatKurus))
                 .ToArray(),
             accommodationTotals.OrderBy(x => x.Key)
-                .Select(x => new TaxRateBreakdown(x.Key, x.Value.BaseKurus, x.Value.VatKurus))
+                .Select(x => new TaxRateBreakdown(x.Key, x.Value.BaseKurus, x.Value.TaxKurus))
                 .ToArray());
     }
 

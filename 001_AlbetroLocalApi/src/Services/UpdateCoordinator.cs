@@ -184,15 +184,15 @@ public sealed class UpdateCoordinator
                 try { current = await ReadStateAsync(cancellationToken); } catch (JsonException) { } catch (IOException) { }
                 // LastCheckedAt keeps the last successful check time, and the failed attempt goes
                 // into LastAttemptAt.
-                previousState = new StoredUpdateState("Error", SafeMessage(exception), current?.LastCheckedAt, null, null)
+                var errorState = new StoredUpdateState("Error", SafeMessage(exception), current?.LastCheckedAt, null, null)
                 {
                     LastAttemptAt = checkedAt,
                     OtherChannel = current?.OtherChannel,
                     OtherChannelState = current?.OtherChannelState,
                 };
                 Directory.CreateDirectory(_dataDirectory);
-                await WriteAtomicJsonAsync(_statePath, previousState, cancellationToken);
-                return ToResponse(preferences, previousState);
+                await WriteAtomicJsonAsync(_statePath, errorState, cancellationToken);
+                return ToResponse(preferences, errorState);
             }
         }
         finally

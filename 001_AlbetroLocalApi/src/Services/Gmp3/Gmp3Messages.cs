@@ -116,10 +116,10 @@ public static class Gmp3Messages
     public static (int sequenceNo, long amount, int currencyCode) ParsePaymentRequest(Gmp3Frame frame, Gmp3SecurityContext security)
     {
         var tlv = ReadFinancialTlv(frame, security);
-        var tx = Gmp3TlvReader.Find(tlv, Gmp3Protocol.Tag.CurrencyCode);
+        var currencyField = Gmp3TlvReader.Find(tlv, Gmp3Protocol.Tag.CurrencyCode);
         // A currency field that is missing or not exactly two bytes falls back to 949 instead of
         // failing.
-        var currency = tx is { Value.Length: 2 } ? BinaryPrimitives.ReadUInt16BigEndian(tx.Value) : (ushort)949;
+        var currency = currencyField is { Value.Length: 2 } ? BinaryPrimitives.ReadUInt16BigEndian(currencyField.Value) : (ushort)949;
         return (FindSeq(tlv), FindAmount(tlv), currency);
     }
 
