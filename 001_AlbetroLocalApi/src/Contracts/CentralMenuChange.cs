@@ -28,7 +28,7 @@ public sealed record OnboardingCloudBackupItem(
 /// <summary>Terminal → Hub: „dieses Cloud-Backup einspielen" (Onboarding).</summary>
 public sealed record CloudRestoreRequest(Guid BackupId);
 
-/// <summary>Terminal → Hub: lokal-Modus, validierte .vckbak aus einem lokal-nativen Ordner einspielen.</summary>
+/// <summary>Terminal → Hub: lokal-Modus, validierte .vrybak aus einem lokal-nativen Ordner einspielen.</summary>
 public sealed record LocalRestoreRequest(string FilePath);
 
 /// <summary>

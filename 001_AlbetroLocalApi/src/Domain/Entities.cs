@@ -25,7 +25,7 @@ public sealed class BusinessSettings : Entity
     public int OrderDelayMinutes { get; set; } = 15;
 
     /// <summary>
-    /// Garson rolünün yetki matrisi, RolePermissions.ToJson metin biçiminde
+    /// Garson rolünün yetki matrisi, RolePermissionPolicy.ToJson metin biçiminde
     /// (Owner yetkileri hiçbir zaman buna dahil edilmez).
     /// </summary>
     public string? RolePermissionsJson { get; set; }

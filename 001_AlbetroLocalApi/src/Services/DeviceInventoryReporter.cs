@@ -1,5 +1,3 @@
-#pragma warning disable ASYNC0001
-
 using Microsoft.EntityFrameworkCore;
 using Albetro.LocalApi.Contracts;
 using Albetro.LocalApi.Data;

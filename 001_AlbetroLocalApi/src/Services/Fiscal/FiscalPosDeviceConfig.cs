@@ -1,10 +1,10 @@
 namespace Albetro.LocalApi.Services.Fiscal;
 
 /// <summary>
-/// Resolved, immutable integration settings handed to an <see cref="IFiscalPosAdapter"/>
+/// Resolved, immutable integration settings handed to an <see cref="IFiscalPosService"/>
 /// per call. Snapshot rather than live-tracked so a settings save during a transaction
 /// in flight can't tear the request halfway through. The <see cref="DeviceId"/> is the
-/// <see cref="PosTerminal.Id"/> the adapter is bound to (stringified).
+/// <see cref="FiscalPosCatalogEntry.Id"/> of the chosen model.
 /// </summary>
 public sealed record FiscalPosDeviceConfig(
 	bool Enabled,
