@@ -465,7 +465,7 @@ public sealed class EscPosReceiptRenderer
     /// Negative amounts keep the sign from N2.
     /// </summary>
     private static string Money(long amountKurus) =>
-        ((decimal)amountKurus / 100m).ToString("N2", CultureInfo.GetCultureInfo("tr-TR")) + " TL";
+        (amountKurus / 100m).ToString("N2", CultureInfo.GetCultureInfo("tr-TR")) + " TL";
 
     /// <summary>
     /// Whole quantities print without decimals ("2"). Fractions keep up to three places with a dot,

@@ -75,7 +75,7 @@ public sealed class PrintQueueWorker(
         var claim = await PrintJobClaimService.ClaimNextAsync(db, DateTimeOffset.UtcNow, cancellationToken);
         if (claim is null) return false;
 
-        var (job, attempt) = (claim.Job, claim.Attempt);
+        var (job, attempt) = claim;
         var printerName = await db.Printers
             .Where(printer => printer.Id == job.PrinterId)
             .Select(printer => printer.WindowsName)

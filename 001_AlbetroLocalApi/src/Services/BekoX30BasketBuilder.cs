@@ -63,7 +63,7 @@ public static class BekoX30BasketBuilder
             // next check rejects any quantity with more than three decimals or one that rounds to
             // zero, so 0.0004 gives 0 and 1.2345 gives 1234, which no longer equals 1.2345.
             var quantityThousandths = (int)(line.Quantity * 1000m);
-            if (quantityThousandths <= 0 || (decimal)quantityThousandths / 1000m != line.Quantity)
+            if (quantityThousandths <= 0 || quantityThousandths / 1000m != line.Quantity)
                 throw new BekoX30Exception(line.Name + " miktarı Beko X30 TR'nin desteklediği hassasiyete uygun değil.", outcomeUnknown: false);
             return new BasketItem(
                 Barcode: string.Empty,

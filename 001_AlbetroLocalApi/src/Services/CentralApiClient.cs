@@ -728,14 +728,13 @@ public sealed class CentralApiClient : ICentralApiClient
         string credential,
         CancellationToken cancellationToken)
     {
-        var response = await SendEDocumentAsync<CentralCancelledEDocumentResponse[]>(
+        return await SendEDocumentAsync<CentralCancelledEDocumentResponse[]>(
             HttpMethod.Get,
             "/api/v1/e-documents/cancelled",
             null,
             credential,
             _requestTimeout,
             cancellationToken);
-        return response;
     }
 
     private async Task<TResponse> SendEDocumentAsync<TResponse>(

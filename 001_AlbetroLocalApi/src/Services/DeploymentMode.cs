@@ -126,10 +126,9 @@ public sealed record CloudServerOptions(
         {
             // An unknown profile fails at once with its own message, while missing keys are
             // gathered and reported together below.
-            var parsed = ParseProfile(profileText)
+            profile = ParseProfile(profileText)
                 ?? throw new InvalidOperationException(
                     "Bulut Server ayarı geçersiz: Cloud:BusinessProfile '" + profileText + "' (Restaurant, Cafe ya da Camp).");
-            profile = parsed;
         }
         // A Central image cannot leave the profile to defaults.
         else if (origin == "Central")

@@ -337,8 +337,7 @@ public sealed partial class EDocumentRequestService(
         // Each query takes its own batch, so up to twice the batch size is merged here and trimmed
         // back to the earliest due across both kinds; a request with both ids could appear in both
         // lists.
-        var all = dueChecks.Concat(dueStays).ToList();
-        var candidates = all.OrderBy(row => row.NextAttemptAt)
+        var candidates = dueChecks.Concat(dueStays).OrderBy(row => row.NextAttemptAt)
             .Take(BatchSize)
             .Select(row => row.Id)
             .ToList();
@@ -573,14 +572,13 @@ public sealed partial class EDocumentRequestService(
                 request.BuyerDistrict ?? string.Empty, request.BuyerCity ?? string.Empty,
                 request.BuyerEmail);
 
-            var requestedBy = request.RequestedBy;
             var reservationSnapshot = request.ReservationId is { } stayId
                 ? await StayJsonAsync(stayId, db, cancellationToken)
                 : (JsonElement?)null;
 
             document = await central.IssueEDocumentAsync(
                 secret,
-                new CentralEDocumentIssueRequest(request.SubmissionId, checkSnapshot, buyer, requestedBy, reservationSnapshot),
+                new CentralEDocumentIssueRequest(request.SubmissionId, checkSnapshot, buyer, request.RequestedBy, reservationSnapshot),
                 cancellationToken);
         }
         catch (CentralApiException exception)

@@ -970,11 +970,10 @@ public sealed class SupportRepairService(
         Guid? testJobId = existing?.Id;
         if (testJobId is null)
         {
-            var roleTitle = role == PrinterRole.Kitchen ? "Mutfak" : "Adisyon";
             var portText = string.IsNullOrWhiteSpace(match.PortName) ? "port yok" : match.PortName;
             // business cannot be null here, because the query above throws when it is.
             var payload = new ReceiptPayload(
-                PrintJobType.TestPage, business!.Name, $"Albetro Asistan • {roleTitle} yazıcısı atandı: {match.Name} ({portText})", 0, null, DateTimeOffset.UtcNow, [], 0, false,
+                PrintJobType.TestPage, business!.Name, $"Albetro Asistan • {roleLabel} yazıcısı atandı: {match.Name} ({portText})", 0, null, DateTimeOffset.UtcNow, [], 0, false,
                 Footer: "Kâğıt geldiyse yazıcı çalışıyor; gelmediyse yazıcıyı denetleyin.");
             var job = new PrintJob
             {
