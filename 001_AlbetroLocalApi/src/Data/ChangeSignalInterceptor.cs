@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Albetro.LocalApi.Domain;
 using Albetro.LocalApi.Services;
+using Albetro.Relay;
 
 namespace Albetro.LocalApi.Data;
 
@@ -92,17 +93,17 @@ public sealed class ChangeSignalInterceptor(ChangeSignals signals) : SaveChanges
     {
         // E-document requests tied to a reservation belong to the accommodation topic; all
         // others belong to checks.
-        EDocumentRequest { ReservationId: not null } => "accommodation",
+        EDocumentRequest { ReservationId: not null } => RelayTopic.Accommodation,
         EDocumentRequest or SalesCheck or SalesOrder or OrderItem or Payment or PaymentItemAllocation
-            or CashShift or CashMovement => "checks",
-        PreparationTicket or PreparationTicketItem => "kitchen",
-        StockItem or StockMovement or RecipeLine => "stock",
+            or CashShift or CashMovement => RelayTopic.Checks,
+        PreparationTicket or PreparationTicketItem => RelayTopic.Kitchen,
+        StockItem or StockMovement or RecipeLine => RelayTopic.Stock,
         Product or ProductCategory or ProductOptionGroup or ProductOptionValue or ProductPreparationGroup
-            or ServiceArea or ServicePoint => "catalog",
-        BusinessSettings => "settings",
+            or ServiceArea or ServicePoint => RelayTopic.Catalog,
+        BusinessSettings => RelayTopic.Settings,
         RoomBlock or Room or Reservation or RoomType or RatePeriod or RatePeriodPrice
             or ReservationNight or ReservationGuest or KbsConnection or KbsNotification
-            or RoomMaintenance or RoomGuestRequest => "accommodation",
+            or RoomMaintenance or RoomGuestRequest => RelayTopic.Accommodation,
         _ => null
     };
 

@@ -356,7 +356,7 @@ public sealed class EscPosReceiptRenderer
         foreach (var line in payload.ListLines ?? Array.Empty<string>())
         {
             // List lines allow 240 characters, twice the normal limit.
-            lines.Add(new ReceiptRasterLine($"- {TrimTo(line, 240)}", ReceiptTextAlignment.Left, VisualPrefix: "- "));
+            lines.Add(new ReceiptRasterLine($"- {TrimTo(line, MaxTextLength * 2)}", ReceiptTextAlignment.Left, VisualPrefix: "- "));
         }
 
         AddSeparator(lines);
@@ -481,7 +481,7 @@ public sealed class EscPosReceiptRenderer
     private static string TrimNote(string value)
     {
         var text = TrimTo(value, int.MaxValue);
-        return text.Length > MaxNoteLength ? $"{text[..499]}…" : text;
+        return text.Length > MaxNoteLength ? $"{text[..(MaxNoteLength - 1)]}…" : text;
     }
 
     /// <summary>

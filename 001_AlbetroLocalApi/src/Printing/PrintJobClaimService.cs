@@ -15,7 +15,7 @@ public static class PrintJobClaimService
     /// Claims at most one job for the given agent and records a new attempt for it; returns null
     /// when nothing is due. The agent id is normalized, so callers may pass it raw.
     /// </summary>
-    public static async Task<ClaimedPrintJob?> ClaimNextAsync(AlbetroDbContext db, DateTimeOffset now, CancellationToken cancellationToken, string printAgentId = "server")
+    public static async Task<ClaimedPrintJob?> ClaimNextAsync(AlbetroDbContext db, DateTimeOffset now, CancellationToken cancellationToken, string printAgentId = PrintAgentIds.Server)
     {
         var strategy = db.Database.CreateExecutionStrategy();
         // The whole claim runs inside the execution strategy, so a retried transaction starts

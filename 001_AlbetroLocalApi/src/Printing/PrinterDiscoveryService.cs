@@ -18,7 +18,7 @@ public sealed class PrinterDiscoveryService(IWindowsPrinterSpooler spooler, Term
                 printer.PortName,
                 printer.Status,
                 printer.IsOffline,
-                "server",
+                PrintAgentIds.Server,
                 "Albetro Server",
                 "Server"));
 

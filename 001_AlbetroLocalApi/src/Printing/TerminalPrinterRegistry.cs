@@ -19,7 +19,7 @@ public sealed class TerminalPrinterRegistry
     public void Report(Guid businessId, string agentId, string terminalName, IReadOnlyList<HeartbeatPrinterInventory>? printers, DateTimeOffset? observedAt = null)
     {
         var normalizedAgentId = PrintAgentIds.Normalize(agentId);
-        if (normalizedAgentId == "server") return;
+        if (normalizedAgentId == PrintAgentIds.Server) return;
 
         // If no name is given, a default is built from at most the first 8 characters of the
         // normalized agent id.

@@ -61,13 +61,13 @@ public sealed class ActionApprovalService(SessionAuthService sessionAuth)
         var actor = await sessionAuth.GetPrincipalAsync(context, businessId, db, cancellationToken);
         if (actor is null)
         {
-            return Error(401, "Bu işlem için açık kullanıcı oturumu gerekir.");
+            return Error(StatusCodes.Status401Unauthorized, "Bu işlem için açık kullanıcı oturumu gerekir.");
         }
 
         var policy = await PermissionGate.GetPolicyAsync(db, businessId, cancellationToken);
         if (!anyOf.Any(permission => policy.Allows(actor.Role, permission)))
         {
-            return Error(403, deniedMessage);
+            return Error(StatusCodes.Status403Forbidden, deniedMessage);
         }
 
         // Unlike the shared path, SingleAsync throws here if the session's user row is missing,
@@ -105,7 +105,7 @@ public sealed class ActionApprovalService(SessionAuthService sessionAuth)
         var actor = await sessionAuth.GetPrincipalAsync(context, businessId, db, cancellationToken);
         if (actor is null)
         {
-            return Error(401, "Bu işlem için açık kullanıcı oturumu gerekir.");
+            return Error(StatusCodes.Status401Unauthorized, "Bu işlem için açık kullanıcı oturumu gerekir.");
         }
 
         var policy = loadPolicy ? await PermissionGate.GetPolicyAsync(db, businessId, cancellationToken) : null;
@@ -116,7 +116,7 @@ public sealed class ActionApprovalService(SessionAuthService sessionAuth)
         var actorUser = await db.Users.SingleOrDefaultAsync(x => x.Id == actor.UserId, cancellationToken);
         if (actorUser is null)
         {
-            return Error(401, "Bu işlem için açık kullanıcı oturumu gerekir.");
+            return Error(StatusCodes.Status401Unauthorized, "Bu işlem için açık kullanıcı oturumu gerekir.");
         }
 
         // Checked before any approver input is read, so an approver ID or PIN sent by a user who
@@ -130,12 +130,12 @@ public sealed class ActionApprovalService(SessionAuthService sessionAuth)
         {
             // Roles that may not even ask for approval get DeniedMessage. When that is null, they
             // get the missing-approver text.
-            return Error(403, rule.DeniedMessage ?? rule.MissingApproverMessage);
+            return Error(StatusCodes.Status403Forbidden, rule.DeniedMessage ?? rule.MissingApproverMessage);
         }
 
         if (approverUserId is null || string.IsNullOrWhiteSpace(approverPin))
         {
-            return Error(403, rule.MissingApproverMessage);
+            return Error(StatusCodes.Status403Forbidden, rule.MissingApproverMessage);
         }
 
         var approverId = approverUserId.Value;
@@ -144,13 +144,13 @@ public sealed class ActionApprovalService(SessionAuthService sessionAuth)
         var approver = await db.Users.SingleOrDefaultAsync(x => x.Id == approverId && x.BusinessId == businessId && x.IsActive && x.WebEmail == null, cancellationToken);
         if (approver is null || !rule.Approves(approver))
         {
-            return Error(403, rule.WrongApproverMessage);
+            return Error(StatusCodes.Status403Forbidden, rule.WrongApproverMessage);
         }
 
         // Stops self-approval even when the actor's role could approve.
         if (approver.Id == actor.UserId)
         {
-            return Error(403, "Onayı işlemi yapandan başka bir yetkili vermeli.");
+            return Error(StatusCodes.Status403Forbidden, "Onayı işlemi yapandan başka bir yetkili vermeli.");
         }
 
         var now = DateTimeOffset.UtcNow;
@@ -158,7 +158,7 @@ public sealed class ActionApprovalService(SessionAuthService sessionAuth)
         // verified nor counted.
         if (SessionAuthService.IsLocked(approver, now))
         {
-            return Error(423, SessionAuthService.LockedMessage(approver, now, "PIN"));
+            return Error(StatusCodes.Status423Locked, SessionAuthService.LockedMessage(approver, now, "PIN"));
         }
 
         // A badly formatted PIN counts as a failed attempt, just like a wrong one.
@@ -169,8 +169,8 @@ public sealed class ActionApprovalService(SessionAuthService sessionAuth)
             // request.
             await db.SaveChangesAsync(cancellationToken);
             return locked
-                ? Error(423, SessionAuthService.LockedMessage(approver, now, "PIN"))
-                : Error(403, SessionAuthService.WrongSecretMessage(approver, "Yetkili PIN kodu hatalı."));
+                ? Error(StatusCodes.Status423Locked, SessionAuthService.LockedMessage(approver, now, "PIN"))
+                : Error(StatusCodes.Status403Forbidden, SessionAuthService.WrongSecretMessage(approver, "Yetkili PIN kodu hatalı."));
         }
 
         // A correct PIN resets the approver's failure count. This also needs saving.

@@ -115,7 +115,7 @@ public sealed class SessionAuthService(
             await db.SaveChangesAsync(cancellationToken);
         }
         catch (DbUpdateException ex) when (
-            ex.InnerException is Npgsql.PostgresException { SqlState: "23505" })
+            ex.InnerException is Npgsql.PostgresException { SqlState: Npgsql.PostgresErrorCodes.UniqueViolation })
         {
             // The one live session per user is enforced by a partial unique
             // index, so a concurrent login surfaces as a constraint violation.

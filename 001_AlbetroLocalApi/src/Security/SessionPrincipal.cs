@@ -17,5 +17,5 @@ public sealed record SessionPrincipal(
     string TerminalName)
 {
     /// <summary>Yerel ağdan JWT'siz açılan web kullanıcısı: kullanıcı kimliği boş, terminal "web".</summary>
-    public bool IsWebUser => UserId == Guid.Empty && TerminalId == "web";
+    public bool IsWebUser => UserId == Guid.Empty && TerminalId == SessionAuthService.WebTerminalId;
 }

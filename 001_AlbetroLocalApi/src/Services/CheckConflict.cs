@@ -121,7 +121,7 @@ internal static class CheckPaymentTotals
         // before the original payment is excluded.
         var reversedIds = all
             .Where(x => x.Status == PaymentStatus.Reversed &&
-                        x.ErrorCode == "PAYMENT_REVERSAL" &&
+                        x.ErrorCode == ReversalPairing.ReversalErrorCode &&
                         x.ReversalOfPaymentId.HasValue)
             .Select(x => x.ReversalOfPaymentId!.Value)
             .ToHashSet();

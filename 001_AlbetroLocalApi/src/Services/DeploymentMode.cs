@@ -83,10 +83,9 @@ public sealed class CloudJobGate
 
         // Both conditions are needed: without owner records (users other than system admins)
         // nothing runs, and with them the jobs still stay off when the phase is "None" and the
-        // last error is exactly this message. The text is compared verbatim, so rewording it here
-        // or where it is stored changes the result.
-        return hasData && (state.Phase != "None"
-            || state.LastError != "Bu işletmenin kayıtları Bulut'ta. Boş kurulum eşitlenmez; bu bilgisayarı Bulut'taki kayıtlarla ya da yedekten kurun.");
+        // last error is the fresh-server refusal message.
+        return hasData && (state.Phase != ReplicationStore.PhaseNone
+            || state.LastError != ReplicationClient.FreshServerRefused);
     }
 }
 

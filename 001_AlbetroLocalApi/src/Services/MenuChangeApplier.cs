@@ -509,7 +509,7 @@ public sealed class MenuChangeApplier
         {
         }
 
-        return status == 404
+        return status == StatusCodes.Status404NotFound
             ? "Kayıt Server'da bulunamadı."
             : $"Server değişikliği uygulamadı ({status}).";
     }

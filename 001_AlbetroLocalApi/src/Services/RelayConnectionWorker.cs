@@ -474,7 +474,7 @@ public sealed class RelayConnectionWorker : BackgroundService
             // The LAN relay caps each message; only a cloud installation takes unbounded frames,
             // matching the replication capabilities it advertises.
             var maxMessageBytes = DeploymentMode.IsCloud(_configuration)
-                ? int.MaxValue : 1114116;
+                ? RelayFrame.Unbounded : RelayFrame.MaxRequestMessageBytes;
 
             while (true)
             {
@@ -506,7 +506,7 @@ public sealed class RelayConnectionWorker : BackgroundService
                     {
                         await RelaySocket.SendAsync(
                             socket, sendLock,
-                            RelayFrame.ErrorResponse(id, 503, "relay_busy", "Server şu an çok yoğun; biraz sonra yeniden deneyin."),
+                            RelayFrame.ErrorResponse(id, StatusCodes.Status503ServiceUnavailable, "relay_busy", "Server şu an çok yoğun; biraz sonra yeniden deneyin."),
                             sessionCancellation.Token);
                         continue;
                     }

@@ -25,19 +25,19 @@ public sealed class RelayForwarder(IHttpClientFactory httpClientFactory)
         // Checked first so a closed endpoint answers 503 even for requests the policy would also
         // reject.
         if (!RelayEndpoint.IsListening)
-            return RelayFrame.ErrorResponse(request.Id, 503, "relay_unavailable",
+            return RelayFrame.ErrorResponse(request.Id, StatusCodes.Status503ServiceUnavailable, "relay_unavailable",
                 "Server iletimi şu an kapalı.");
 
         // Genel Web sınırı: yalnız Web'e açık REST uçları, paylaşılan Server portunun tamamı değil.
         if (!RelayPolicy.IsAllowedMethod(request.Method) || !RelayPolicy.IsAllowedPath(request.Path)
             || !RelayPolicy.IsAllowedQuery(request.Query))
-            return RelayFrame.ErrorResponse(request.Id, 400, "relay_request_rejected",
+            return RelayFrame.ErrorResponse(request.Id, StatusCodes.Status400BadRequest, "relay_request_rejected",
                 "Bu istek Server'a iletilemez.");
 
         // Replication packets skip the 1 MiB (1,048,576 byte) request cap; every other body above
         // it is refused before any local call.
-        if (request.Replication != true && body.Length > 1024 * 1024)
-            return RelayFrame.ErrorResponse(request.Id, 413, "relay_request_too_large",
+        if (request.Replication != true && body.Length > RelayFrame.MaxRequestBodyBytes)
+            return RelayFrame.ErrorResponse(request.Id, StatusCodes.Status413PayloadTooLarge, "relay_request_too_large",
                 "İstek çok büyük.");
 
         // Oda konuk yüzeyi yalnız oda karekoduyla ve onu zaten taşıyan GUID yoluyla yapılır;
@@ -47,7 +47,7 @@ public sealed class RelayForwarder(IHttpClientFactory httpClientFactory)
              || businessId is not { } roomBusinessId
              || !RelayPolicy.IsRoomCode(request.RoomGuest.RoomCode)
              || !RelayPolicy.IsRoomGuestPath(RelayPolicy.BusinessPath(request.Path, roomBusinessId))))
-            return RelayFrame.ErrorResponse(request.Id, 403, "relay_room_guest_rejected",
+            return RelayFrame.ErrorResponse(request.Id, StatusCodes.Status403Forbidden, "relay_room_guest_rejected",
                 "Bu istek oda karekodundan yapılamaz.");
 
         // Web kullanıcı yüzeyi yalnız özel businessId yoluyla ve yalnız bilerek genişletilmiş REST uçlarıyla.
@@ -58,7 +58,7 @@ public sealed class RelayForwarder(IHttpClientFactory httpClientFactory)
                  && !HttpMethods.IsGet(request.Method)
                  && !RelayPolicy.IsWebWriteAllowed(
                      request.Method, RelayPolicy.BusinessPath(request.Path, webBusinessId)))))
-            return RelayFrame.ErrorResponse(request.Id, 403, "relay_web_user_rejected",
+            return RelayFrame.ErrorResponse(request.Id, StatusCodes.Status403Forbidden, "relay_web_user_rejected",
                 "Bu istek web'den yapılamaz.");
 
         using var message = new HttpRequestMessage(
@@ -124,9 +124,9 @@ public sealed class RelayForwarder(IHttpClientFactory httpClientFactory)
             // Replication responses may be up to int.MaxValue bytes; others stop at 8 MiB
             // (8,388,608 bytes).
             var responseBody = await ReadLimitedAsync(response.Content,
-                request.Replication == true ? int.MaxValue : 8 * 1024 * 1024, timeoutCancellation.Token);
+                request.Replication == true ? RelayFrame.Unbounded : RelayFrame.MaxResponseBodyBytes, timeoutCancellation.Token);
             if (responseBody is null)
-                return RelayFrame.ErrorResponse(request.Id, 502, "relay_response_too_large",
+                return RelayFrame.ErrorResponse(request.Id, StatusCodes.Status502BadGateway, "relay_response_too_large",
                     "Server'ın yanıtı iletilemeyecek kadar büyük.");
 
             var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -142,12 +142,12 @@ public sealed class RelayForwarder(IHttpClientFactory httpClientFactory)
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return RelayFrame.ErrorResponse(request.Id, 504, "relay_timeout",
+            return RelayFrame.ErrorResponse(request.Id, StatusCodes.Status504GatewayTimeout, "relay_timeout",
                 "Server isteği zamanında yanıtlayamadı.");
         }
         catch (HttpRequestException)
         {
-            return RelayFrame.ErrorResponse(request.Id, 502, "relay_local_unreachable",
+            return RelayFrame.ErrorResponse(request.Id, StatusCodes.Status502BadGateway, "relay_local_unreachable",
                 "Server isteği işleyemedi.");
         }
     }

@@ -264,7 +264,7 @@ WHERE r.""Id"" = c.""ReservationId""
         {
             // Parked rows replay through here too. Raising PostgresException keeps an out-of-scope
             // row counted and parked rather than aborting the batch.
-            throw new PostgresException("Eşitleme kapsamında olmayan tablo.", "ERROR", "ERROR", "42P01");
+            throw new PostgresException("Eşitleme kapsamında olmayan tablo.", "ERROR", "ERROR", PostgresErrorCodes.UndefinedTable);
         }
         // A delete leaves a tombstone, so an older upsert of the same row arriving later is
         // filtered out by TombstonedRows. ON CONFLICT makes repeated deletes harmless.
@@ -288,7 +288,7 @@ WHERE r.""Id"" = c.""ReservationId""
         {
             // The table is in scope but has no columns in this database's schema, so the row is
             // parked until it can be applied.
-            throw new PostgresException("Tablo bu sürümde yok.", "ERROR", "ERROR", "42P01");
+            throw new PostgresException("Tablo bu sürümde yok.", "ERROR", "ERROR", PostgresErrorCodes.UndefinedTable);
         }
         var columns = data.EnumerateObject()
             .Select(property => property.Name)

@@ -40,7 +40,7 @@ public sealed class ReplicationClient(
         // Only an installation still in phase "None" whose last recorded error is the
         // empty-installation refusal counts as not serving the business; any other phase or error
         // keeps it serving.
-        return state.Phase != "None" || state.LastError != FreshServerRefused;
+        return state.Phase != ReplicationStore.PhaseNone || state.LastError != FreshServerRefused;
     }
 
     public async Task<TimeSpan> RunOnceAsync(TimeSpan idle, CancellationToken cancellationToken)
@@ -74,7 +74,7 @@ public sealed class ReplicationClient(
                 return TimeSpan.FromMinutes(5);
             }
 
-            if (state.Phase != "Ready" && !await LoadSnapshotAsync(
+            if (state.Phase != ReplicationStore.PhaseReady && !await LoadSnapshotAsync(
                     connection, credential, state.Phase, cancellationToken)) return TimeSpan.FromMinutes(5);
 
             return await ExchangeAsync(connection, credential, idle, cancellationToken);
@@ -100,11 +100,11 @@ public sealed class ReplicationClient(
         logger.LogInformation("Bulut Server'a ilk yükleme başlıyor.");
         var start = await SendAsync(credential, "SnapshotBegin", [],
             Array.Empty<ReplicationChange>(), null, cancellationToken);
-        if (start.Response.Error == "already_loaded")
+        if (start.Response.Error == ReplicationExchange.AlreadyLoaded)
         {
             // "None" means this terminal has never started a load, so its data is treated as an
             // empty installation.
-            if (phaseBefore == "None")
+            if (phaseBefore == ReplicationStore.PhaseNone)
             {
                 // Cloud already holds this business; an empty installation is
                 // not merged into it.
@@ -126,7 +126,7 @@ public sealed class ReplicationClient(
         // Phase becomes "Loading" before any rows are sent. If the load breaks off, the next cycle
         // starts from "Loading", and an "already_loaded" answer then leads to a merge rather than
         // a refusal.
-        await ReplicationStore.SetStateAsync(connection, true, "Loading", cancellationToken);
+        await ReplicationStore.SetStateAsync(connection, true, ReplicationStore.PhaseLoading, cancellationToken);
         // Runs before the snapshot transaction opens, so the snapshot is taken only after this
         // wait.
         await ReplicationStore.WaitForOlderTransactionsAsync(connection, cancellationToken);
@@ -147,8 +147,8 @@ public sealed class ReplicationClient(
                     // A batch is flushed at 500 rows or when the next row would push it past 700
                     // 000 bytes. Because a non-empty batch is required, a single oversized row
                     // still goes out alone.
-                    if (batch.Count >= 500
-                        || (batch.Count > 0 && bytes + size > 700000))
+                    if (batch.Count >= ReplicationStore.MaxBatchRows
+                        || (batch.Count > 0 && bytes + size > ReplicationStore.MaxBatchBytes))
                     {
                         await SendAsync(credential, "SnapshotRows", [], batch, null, cancellationToken);
                         batch = new();
@@ -174,7 +174,7 @@ public sealed class ReplicationClient(
         }
         // Ready is set only after Cloud accepts SnapshotEnd. Any error before that leaves the
         // phase at "Loading" for the next cycle.
-        await ReplicationStore.SetStateAsync(connection, true, "Ready", cancellationToken);
+        await ReplicationStore.SetStateAsync(connection, true, ReplicationStore.PhaseReady, cancellationToken);
         logger.LogInformation("Bulut Server'a ilk yükleme bitti.");
         return true;
     }
@@ -186,7 +186,7 @@ public sealed class ReplicationClient(
         NpgsqlConnection connection, string credential, CancellationToken cancellationToken)
     {
         logger.LogInformation("Bulut Server'la birleştirme başlıyor.");
-        await ReplicationStore.SetStateAsync(connection, true, "Merging", cancellationToken);
+        await ReplicationStore.SetStateAsync(connection, true, ReplicationStore.PhaseMerging, cancellationToken);
         var order = await ReplicationStore.ReadTableOrderAsync(connection, cancellationToken);
         // Only tables replicated both ways take part in the merge, and they keep the order the
         // store returns.
@@ -201,7 +201,7 @@ public sealed class ReplicationClient(
             do
             {
                 var read = await central.ExchangeReplicationAsync(credential, new(
-                    1, "MergeRead", [], [], null, table, after),
+                    ReplicationExchange.Protocol, "MergeRead", [], [], null, table, after),
                     cancellationToken);
                 if (read.Response.Error is { } readError) throw new CentralApiException(readError);
                 var result = await applier.ApplyMergeAsync(connection, read.Response.Changes, cancellationToken);
@@ -232,7 +232,7 @@ public sealed class ReplicationClient(
         // Runs before the phase becomes Ready, so incremental exchange never runs ahead of the
         // adjusted check numbers.
         await ReplicationStore.AdvanceCheckNumberAsync(connection, false, cancellationToken);
-        await ReplicationStore.SetStateAsync(connection, true, "Ready", cancellationToken);
+        await ReplicationStore.SetStateAsync(connection, true, ReplicationStore.PhaseReady, cancellationToken);
         await ReplicationStore.RecordExchangeAsync(connection, null, null, cancellationToken);
         Publish(applied);
         logger.LogInformation("Bulut Server'la birleştirme bitti.");
@@ -249,13 +249,13 @@ public sealed class ReplicationClient(
         for (var round = 0; round < MaxRounds; round++)
         {
             var (outgoing, more) = await ReplicationStore.ReadBatchAsync(
-                connection, cancellationToken, 700000);
+                connection, cancellationToken, ReplicationStore.MaxBatchBytes);
             var result = await SendAsync(credential, "Incremental", ack, outgoing, null, cancellationToken);
-            if (result.Response.Error == "not_ready")
+            if (result.Response.Error == ReplicationExchange.NotReady)
             {
                 // Cloud no longer holds a loaded snapshot. Resetting to "None" makes the next
                 // cycle, five seconds later, run the initial load again.
-                await ReplicationStore.SetStateAsync(connection, true, "None", cancellationToken);
+                await ReplicationStore.SetStateAsync(connection, true, ReplicationStore.PhaseNone, cancellationToken);
                 return TimeSpan.FromSeconds(5);
             }
             if (result.Response.Error is { } retryableError)
@@ -298,5 +298,5 @@ public sealed class ReplicationClient(
         string credential, string phase, IReadOnlyList<long> ack, IReadOnlyList<ReplicationChange> changes,
         ReplicationTotals? totals, CancellationToken cancellationToken)
         => central.ExchangeReplicationAsync(credential, new(
-            1, phase, ack, changes, totals), cancellationToken);
+            ReplicationExchange.Protocol, phase, ack, changes, totals), cancellationToken);
 }

@@ -51,7 +51,7 @@ public static class ReplicationExchange
                 var state = await ReplicationStore.ReadStateAsync(connection, cancellationToken);
                 // Yeniden deneme: önceki yanıt kayboldu ama her şey tamamlanmış; ikinci sıfırlama
                 // yapmadan tamam deriz.
-                if (state.Phase == "Ready")
+                if (state.Phase == ReplicationStore.PhaseReady)
                     return (new ReplicationExchangeResponse(0, 0, None, false, AlreadyLoaded), NoTables);
 
                 await ReplicationStore.ResetForSnapshotAsync(connection, cancellationToken);
@@ -82,7 +82,7 @@ public static class ReplicationExchange
                 // The check number is advanced before the phase becomes Ready. A caller that sees
                 // Ready therefore never sees the old check number.
                 await ReplicationStore.AdvanceCheckNumberAsync(connection, true, cancellationToken);
-                await ReplicationStore.SetStateAsync(connection, true, "Ready", cancellationToken);
+                await ReplicationStore.SetStateAsync(connection, true, ReplicationStore.PhaseReady, cancellationToken);
                 return (new ReplicationExchangeResponse(0, 0, None, false), NoTables);
             }
 
@@ -117,7 +117,7 @@ public static class ReplicationExchange
             case "Incremental":
             {
                 var state = await ReplicationStore.ReadStateAsync(connection, cancellationToken);
-                if (state.Phase != "Ready")
+                if (state.Phase != ReplicationStore.PhaseReady)
                     return (new ReplicationExchangeResponse(0, 0, None, false, NotReady), NoTables);
 
                 // İsteğin ilettiği ack, kendi giden kayıtlarımın onayıdır; aldıklarımı uygulamadan
@@ -128,7 +128,7 @@ public static class ReplicationExchange
 
                 // The outgoing batch is read after the incoming rows are applied, so the same call
                 // can return rows written by that apply.
-                var (changes, more) = await ReplicationStore.ReadBatchAsync(connection, cancellationToken, 700000);
+                var (changes, more) = await ReplicationStore.ReadBatchAsync(connection, cancellationToken, ReplicationStore.MaxBatchBytes);
 
                 // The exchange is recorded only after the batch has been read. An exception
                 // earlier in this phase leaves no record.
@@ -145,19 +145,19 @@ public static class ReplicationExchange
                 var state = await ReplicationStore.ReadStateAsync(connection, cancellationToken);
                 // The probe only reports readiness. It has no side effects and can be repeated
                 // freely.
-                return (new ReplicationExchangeResponse(0, 0, None, false, state.Phase == "Ready" ? null : NotReady), NoTables);
+                return (new ReplicationExchangeResponse(0, 0, None, false, state.Phase == ReplicationStore.PhaseReady ? null : NotReady), NoTables);
             }
 
             case "InstallBegin":
             {
                 var state = await ReplicationStore.ReadStateAsync(connection, cancellationToken);
-                if (state.Phase != "Ready")
+                if (state.Phase != ReplicationStore.PhaseReady)
                     return (new ReplicationExchangeResponse(0, 0, None, false, NotReady), NoTables);
 
                 // Eşzamanlama kapalıysa açılır ve daha eski işlemlerin bitmesi beklenir.
                 if (!state.Enabled)
                 {
-                    await ReplicationStore.SetStateAsync(connection, true, "Ready", cancellationToken);
+                    await ReplicationStore.SetStateAsync(connection, true, ReplicationStore.PhaseReady, cancellationToken);
                     // The wait must finish before BeginAsync. The install snapshot must not start
                     // while transactions begun with sync off are still open.
                     await ReplicationStore.WaitForOlderTransactionsAsync(connection, cancellationToken);
@@ -177,7 +177,7 @@ public static class ReplicationExchange
                 var table = request.Table;
                 // Install reads accept "businesses" in addition to the replicated tables. Any
                 // other name is refused as protocol_mismatch.
-                if (table is null || (table != "businesses" && !ReplicationScope.AllTables.Contains(table, StringComparer.Ordinal)))
+                if (table is null || (table != ReplicationScope.BusinessTable && !ReplicationScope.AllTables.Contains(table, StringComparer.Ordinal)))
                     return (new ReplicationExchangeResponse(0, 0, None, false, ProtocolMismatch), NoTables);
 
                 var page = await installSnapshot.ReadAsync(connection, async () =>

@@ -118,7 +118,7 @@ public sealed class ReplicationInstallSnapshot : IAsyncDisposable
             {
                 await command.ExecuteNonQueryAsync(cancellationToken);
             }
-            catch (PostgresException ex) when (ex.SqlState == "22023")
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.InvalidParameterValue)
             {
                 return null;
             }

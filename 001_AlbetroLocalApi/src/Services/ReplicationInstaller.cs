@@ -81,7 +81,7 @@ public sealed class ReplicationInstaller(
         // Missing totals are treated like a lost snapshot, because without them the row counts
         // cannot be checked before applying.
         var expected = begin.Response.Totals
-            ?? throw new ReplicationInstallException(Describe("snapshot_lost"));
+            ?? throw new ReplicationInstallException(Describe(ReplicationExchange.SnapshotLost));
 
         // Staging rows from an earlier attempt are cleared before any new page is staged, so a
         // retry never mixes rows from two snapshots.
@@ -93,7 +93,7 @@ public sealed class ReplicationInstaller(
 
         // The business row is staged first but left out of the progress count, because the total
         // only sums the tables in order.
-        foreach (var table in order.Prepend("businesses"))
+        foreach (var table in order.Prepend(ReplicationScope.BusinessTable))
         {
             var after = Guid.Empty;
             bool more;
@@ -113,7 +113,7 @@ public sealed class ReplicationInstaller(
                     // this page, so an empty page keeps the previous cursor and relies on More
                     // being false.
                     after = page.Response.Changes[^1].Id;
-                    if (table != "businesses")
+                    if (table != ReplicationScope.BusinessTable)
                     {
                         loaded += page.Response.Changes.Count;
                         progress(loaded, total);
@@ -195,9 +195,9 @@ public sealed class ReplicationInstaller(
     /// </summary>
     private static string Describe(string error) => error switch
     {
-        "not_ready" => "Bulut'ta bu işletmenin yüklü kaydı yok.",
-        "protocol_mismatch" => "Bulut Server bu sürümü desteklemiyor; merkez güncellenmeli.",
-        "snapshot_lost" => "Bulut bağlantısı yarıda kaldı. Yeniden deneyin.",
+        ReplicationExchange.NotReady => "Bulut'ta bu işletmenin yüklü kaydı yok.",
+        ReplicationExchange.ProtocolMismatch => "Bulut Server bu sürümü desteklemiyor; merkez güncellenmeli.",
+        ReplicationExchange.SnapshotLost => "Bulut bağlantısı yarıda kaldı. Yeniden deneyin.",
         _ => "Bulut'tan kayıtlar alınamadı. Yeniden deneyin.",
     };
 
@@ -211,7 +211,7 @@ public sealed class ReplicationInstaller(
         try
         {
             return await central.ExchangeReplicationAsync(credential, new ReplicationExchangeRequest(
-                1,
+                ReplicationExchange.Protocol,
                 phase,
                 Array.Empty<long>(),
                 Array.Empty<ReplicationChange>(),

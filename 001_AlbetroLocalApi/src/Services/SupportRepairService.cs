@@ -31,20 +31,20 @@ public sealed class SupportRepairService(
     private const string FailedEvent = "support.repair.failed";
     private static readonly HashSet<string> AllowedActions = new(StringComparer.Ordinal)
     {
-        "PrintTest",
-        "RetryFailedPrintJob",
-        "RefreshHealth",
-        "OpenCustomerDisplay",
-        "CloseCustomerDisplay",
-        "TriggerCloudBackup",
-        "AssignReceiptPrinter",
-        "AssignKitchenPrinter",
-        "EnableModule",
-        "DisableModule",
-        "RunCloudSync",
-        "SetTheme",
-        "ReconnectPrinter",
-        "SetFiscalPosDevice"
+        SupportActionCodes.PrintTest,
+        SupportActionCodes.RetryFailedPrintJob,
+        SupportActionCodes.RefreshHealth,
+        SupportActionCodes.OpenCustomerDisplay,
+        SupportActionCodes.CloseCustomerDisplay,
+        SupportActionCodes.TriggerCloudBackup,
+        SupportActionCodes.AssignReceiptPrinter,
+        SupportActionCodes.AssignKitchenPrinter,
+        SupportActionCodes.EnableModule,
+        SupportActionCodes.DisableModule,
+        SupportActionCodes.RunCloudSync,
+        SupportActionCodes.SetTheme,
+        SupportActionCodes.ReconnectPrinter,
+        SupportActionCodes.SetFiscalPosDevice
     };
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 

@@ -38,7 +38,7 @@ public sealed class Gmp3Transport
         ushort length = BinaryPrimitives.ReadUInt16BigEndian(header);
         // The length must be between 16 and 8190, which keeps the whole packet at or under 8192
         // bytes.
-        if (length < 16 || length + 2 > 8192) // asgari çerçeve boyutu 16 bayt; çok büyük değerler bozuk bağlantı demektir
+        if (length < 16 || length + 2 > Gmp3Protocol.MaxPacketSize) // asgari çerçeve boyutu 16 bayt; çok büyük değerler bozuk bağlantı demektir
             throw new System.IO.InvalidDataException($"GMP-3 taşıma: geçersiz paket uzunluğu {length}.");
 
         byte[] rest = await ReadExactAsync(length, ct).ConfigureAwait(false);
@@ -72,9 +72,9 @@ public static class Gmp3SerialFraming
     public static byte[] Wrap(byte[] packet)
     {
         var framed = new byte[packet.Length + 2];
-        framed[0] = 0x02;
+        framed[0] = Gmp3Protocol.Stx;
         Buffer.BlockCopy(packet, 0, framed, 1, packet.Length);
-        framed[^1] = 0x03;
+        framed[^1] = Gmp3Protocol.Etx;
         return framed;
     }
 
@@ -82,7 +82,7 @@ public static class Gmp3SerialFraming
     {
         // This only checks the first and last bytes. 0x02 or 0x03 inside the payload is not
         // escaped or rejected.
-        if (wrapped.Length < 2 || wrapped[0] != 0x02 || wrapped[^1] != 0x03)
+        if (wrapped.Length < 2 || wrapped[0] != Gmp3Protocol.Stx || wrapped[^1] != Gmp3Protocol.Etx)
             throw new System.IO.InvalidDataException("GMP-3 seri çerçeve STX/ETX beklentisini karşılamıyor.");
         return wrapped[1..^1].ToArray();
     }
