@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace Albetro.LocalApi.Services;
 
 /// <summary>
-/// Yapı sağlamlaştırması V3 F3.2: internetsiz POS Kasa (pos-terminal) paketlerini yerel API
+/// İnternetsiz POS Kasa (pos-terminal) paketlerini yerel API
 /// üzerinden yayınlar. Kasa terminal paketini doğrudan alamadığı için yerel API kasa
 /// manifestini servis eder ve doğrulanmış paketi yerel önbellekten sunar.
 /// Paket sunulmadan önce sunucu manifestindeki sürüm+profil+paket eşleşmesi ve imza
