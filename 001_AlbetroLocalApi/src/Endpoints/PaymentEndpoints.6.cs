@@ -1,5 +1,0 @@
-namespace Albetro.LocalApi.Endpoints;
-
-public static partial class PaymentEndpoints
-{
-}
