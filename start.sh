@@ -42,7 +42,7 @@ sh "$root/stubs/winspool/build.sh"
 sh "$root/stubs/bekox30/build.sh"
 dotnet build "$root/stubs/central" -v q -clp:NoSummary >/dev/null
 dotnet build "$root/stubs/kbs" -v q -clp:NoSummary >/dev/null
-dotnet build "$root/001_AlbetroLocalApi" -v q -clp:NoSummary >/dev/null
+dotnet build "$root/Albetro.LocalApi" -v q -clp:NoSummary >/dev/null
 dotnet "$root/stubs/central/bin/Debug/net10.0/Albetro.CentralStandIn.dll" --urls "http://127.0.0.1:$central_port" \
   --Central:DataDirectory="$data/central" --Central:PairingCodes="${ALBETRO_PAIRING_CODES:-ALBETRO01=ABCDEFGHIJKLMNOP}" \
   >"$data/logs/central.log" 2>&1 &
@@ -63,7 +63,7 @@ export ALBETRO_SPOOL_DIRECTORY="$data/spool" LD_LIBRARY_PATH="$root/stubs/winspo
 export ALBETRO_DPAPI_DIRECTORY="$data/dpapi"
 export Licensing__RequireActivationForNewBusiness=false
 export Security__SupportAdminPassword="${ALBETRO_SUPPORT_ADMIN_PASSWORD:-YerelDestek-2026}"
-dotnet "$root/001_AlbetroLocalApi/bin/Debug/net10.0/Albetro.LocalApi.dll" >"$data/logs/server.log" 2>&1 &
+dotnet "$root/Albetro.LocalApi/bin/Debug/net10.0/Albetro.LocalApi.dll" >"$data/logs/server.log" 2>&1 &
 pids+=($!)
 
 for _ in $(seq 1 120); do
