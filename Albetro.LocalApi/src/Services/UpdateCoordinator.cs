@@ -178,9 +178,9 @@ public sealed class UpdateCoordinator
             {
                 _logger.LogWarning(exception, "Albetro güncelleme denetimi başarısız oldu.");
                 StoredUpdateState? current = null;
-                // The existing state is read only to keep its LastCheckedAt and the parked channel. A corrupt or
-                // unreadable file must not hide the original exception, so those errors are
-                // swallowed here.
+                // The existing state is read only to keep its LastCheckedAt and the parked channel.
+                // A corrupt or unreadable file must not hide the original exception, so those
+                // errors are swallowed here.
                 try { current = await ReadStateAsync(cancellationToken); } catch (JsonException) { } catch (IOException) { }
                 // LastCheckedAt keeps the last successful check time, and the failed attempt goes
                 // into LastAttemptAt.
