@@ -78,6 +78,19 @@ public sealed class HotelJobTests
         var overview = await api.GetAsync<JsonElement>(a);
         Assert.Equal(["A Blok Deniz", "B Blok"], overview.GetProperty("blocks").EnumerateArray().Select(x => x.GetProperty("name").GetString()));
         Assert.Equal(6, overview.GetProperty("blocks").EnumerateArray().Sum(x => x.GetProperty("rooms").GetArrayLength()));
+
+        // A period may not take in a sold night, even where the rest of its range is unsold.
+        var today = DateOnly.Parse(overview.GetProperty("today").GetString()!);
+        await api.PostAsync<JsonElement>(a + "/reservations", new
+        {
+            commandId = Guid.NewGuid(), roomId = Id(room), guestName = "Mehmet Yılmaz", guestPhone = "05321234567", adults = 1, children = 0, arrivalDate = today, departureDate = today.AddDays(1),
+        });
+        (status, text) = await api.SendAsync(HttpMethod.Post, a + "/rate-periods", new
+        {
+            commandId = Guid.NewGuid(), name = "Kış", startDate = today, endDate = today.AddDays(3),
+            prices = new[] { new { roomTypeId = suite, nightlyPriceKurus = 400000L } },
+        });
+        Assert.Equal((HttpStatusCode.Conflict, true), (status, text.Contains("PricePeriodDateClosed")));
     }
 
     [Fact]

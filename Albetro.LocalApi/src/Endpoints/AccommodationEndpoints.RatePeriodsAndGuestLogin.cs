@@ -64,26 +64,26 @@ public static partial class AccommodationEndpoints
                 StatusCodes.Status409Conflict);
         const int batch = 1000;
         var probe = start;
-        var allNightsSold = true;
+        var anyNightSold = false;
         // Checks dates in batches of 1000 so each query's IN list stays bounded. The loop stops at
-        // the first batch that has a day with no reservation night, leaving allNightsSold false. If
-        // every batch is fully covered, probe moves past end, the next batch is empty, and the loop
-        // breaks with allNightsSold still true. So allNightsSold ends true only when every day from
-        // start to end has a reservation night.
-        while (allNightsSold)
+        // the first batch that has a day with a reservation night, leaving anyNightSold true. If
+        // no batch has one, probe moves past end, the next batch is empty, and the loop breaks
+        // with anyNightSold still false. So anyNightSold ends true when any day from start to end
+        // has a reservation night.
+        while (!anyNightSold)
         {
             var dates = Enumerable.Range(0, batch)
                 .Select(index => probe.AddDays(index))
                 .TakeWhile(date => date <= end)
                 .ToArray();
             // Only happens once probe has passed end. If start were after end, this would break on
-            // the first pass with allNightsSold true.
+            // the first pass with anyNightSold false.
             if (dates.Length == 0) break;
-            allNightsSold = (await db.ReservationNights.AsNoTracking()
+            anyNightSold = (await db.ReservationNights.AsNoTracking()
                 .Where(x => x.BusinessId == businessId && dates.Contains(x.NightDate))
                 .Select(x => x.NightDate)
                 .Distinct()
-                .ToListAsync(cancellationToken)).Count >= dates.Length;
+                .ToListAsync(cancellationToken)).Count > 0;
             probe = dates[^1].AddDays(1);
         }
         // exceptId leaves out the period being edited, so it does not count as overlapping itself.
@@ -95,7 +95,7 @@ public static partial class AccommodationEndpoints
         // Both ends are inclusive. A period ending on the 5th overlaps one that starts on the 5th.
         var overlaps = periods.Any(x => start <= x.EndDate && x.StartDate <= end);
         // Overlap is reported ahead of the sold-dates rule when both apply.
-        if (!overlaps && !allNightsSold)
+        if (!overlaps && !anyNightSold)
             return null;
         if (overlaps)
             return Problem("PeriodOverlap", $"{Days(start, end)} için işlenmiş fiyat dönemi var.",
