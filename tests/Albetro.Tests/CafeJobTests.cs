@@ -269,7 +269,7 @@ public sealed class CafeJobTests
         var tea = (await menu.CheckAsync(check)).GetProperty("items").EnumerateArray().First(x => Text(x, "name") == "Çay");
         var refund = await api.PostAsync<JsonElement>(api.B($"/checks/{check}/refund"), new { commandId = Guid.NewGuid(), amountKurus = 1500L, reason = "Soğuk geldi", approverUserId = managerId, approverPin = "5678", items = new[] { new { orderItemId = Id(tea), quantity = 1m } } });
         var receipt = await api.PostAsync<JsonElement>(api.B($"/checks/{check}/refunds/{refund.GetProperty("refundPaymentId").GetGuid()}/receipt"), new { commandId = Guid.NewGuid() });
-        Assert.Equal("Queued", Text(receipt, "status"));
+        Assert.Equal(("Queued", "RefundReceipt"), (Text(receipt, "status"), Text(receipt, "type")));
         Assert.Equal(1500, (await menu.CheckAsync(check)).GetProperty("refundedTotalKurus").GetInt64());
 
         var transfer = await menu.OpenAsync(1);

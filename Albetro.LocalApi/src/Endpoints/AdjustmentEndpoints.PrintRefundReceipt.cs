@@ -113,7 +113,7 @@ public static partial class AdjustmentEndpoints
         {
             BusinessId = businessId,
             PrinterId = checkPrinter.PrinterId,
-            Type = PrintJobType.TestPage,
+            Type = PrintJobType.RefundReceipt,
             Status = PrintJobStatus.Queued,
             IdempotencyKey = request.CommandId,
             PayloadJson = JsonSerializer.Serialize(payload, ReceiptSerialization.Options),
