@@ -400,6 +400,9 @@ public sealed class CafeJobTests
         var report = await api.GetAsync<JsonElement>(api.B("/stock-report"));
         var milkRow = report.GetProperty("items").EnumerateArray().First(x => Text(x, "name") == "Süt");
         Assert.Equal((1m, 1m, 5m, 1), (milkRow.GetProperty("consumedQuantity").GetDecimal(), milkRow.GetProperty("wastedQuantity").GetDecimal(), milkRow.GetProperty("purchasedQuantity").GetDecimal(), report.GetProperty("lowStockCount").GetInt32()));
+        // An opening balance entered after a report's end stands at both of its ends.
+        milkRow = (await api.GetAsync<JsonElement>(api.B("/stock-report?to=2020-01-31T00:00:00Z"))).GetProperty("items").EnumerateArray().First(x => Text(x, "name") == "Süt");
+        Assert.Equal((10m, 10m), (milkRow.GetProperty("openingQuantity").GetDecimal(), milkRow.GetProperty("closingQuantity").GetDecimal()));
 
         await api.ConfirmReceiptPrinterAsync();
         var print = await api.PostAsync<JsonElement>(api.B("/stock-items/purchase-list/print"), new { commandId = Guid.NewGuid(), lines = new object[] { new { stockItemId = powder, quantity = 2m }, new { stockItemId = milk } } });

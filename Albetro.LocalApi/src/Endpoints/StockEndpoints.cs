@@ -630,8 +630,9 @@ public static partial class StockEndpoints
             .ToDictionaryAsync(x => x.StockItemId, x => x.Delta, cancellationToken);
 
         // Dönem sonu stok = mevcut stok − (dönem sonu, şimdi] deltaları
+        // (açılış bakiyesi sayımları hariç)
         var afterTo = await db.StockMovements.AsNoTracking()
-            .Where(x => x.BusinessId == businessId && x.OccurredAt > toValue)
+            .Where(x => x.BusinessId == businessId && x.OccurredAt > toValue && !(x.MovementType == "count" && x.Reason == OpeningBalanceReason))
             .GroupBy(x => x.StockItemId)
             .Select(x => new { StockItemId = x.Key, Delta = x.Sum(m => m.QuantityDelta) })
             .ToDictionaryAsync(x => x.StockItemId, x => x.Delta, cancellationToken);
