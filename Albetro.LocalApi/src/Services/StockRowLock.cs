@@ -85,10 +85,13 @@ public static class StockRowLock
 
         var strategy = db.Database.CreateExecutionStrategy();
         // The retrying strategy may run this block again, so changes are accepted only after
-        // commit. A retry then rebases from the original values again instead of values a failed
-        // attempt already saved.
+        // commit and each attempt starts from the caller's own new quantities. A retry then
+        // rebases from the original values again instead of values a failed attempt already
+        // saved or rebased.
+        var requested = changed.Select(x => x.Entity.Quantity).ToArray();
         await strategy.ExecuteAsync(async () =>
         {
+            for (var index = 0; index < changed.Count; index++) changed[index].Entity.Quantity = requested[index];
             await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
             await LockAndRebaseAsync(db, changed, cancellationToken);
             await db.SaveChangesAsync(acceptAllChangesOnSuccess: false, cancellationToken);
