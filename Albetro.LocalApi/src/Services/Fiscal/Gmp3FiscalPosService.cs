@@ -108,6 +108,9 @@ public sealed class Gmp3FiscalPosService(ILogger<Gmp3FiscalPosService> logger)
         // Only one device conversation at a time: a payment and a connection test share this gate,
         // so a test cannot open a second session while a payment is in flight.
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        // Set once the payment request may have reached the device; a failure after that leaves
+        // the charge unknown.
+        var paymentSent = false;
         try
         {
             // The timeout covers connect, secure channel and payment together; linking keeps
@@ -118,6 +121,7 @@ public sealed class Gmp3FiscalPosService(ILogger<Gmp3FiscalPosService> logger)
 
             await using var client = await ConnectAsync(TimeSpan.FromSeconds(8), trace: null, ct).ConfigureAwait(false);
             await client.OpenSecureChannelAsync(ct).ConfigureAwait(false);
+            paymentSent = true;
             var result = await client.SendPaymentAsync(amountKurus, _config.MerchantId, _config.TerminalId, ct).ConfigureAwait(false);
             // Set after any completed exchange, approved or declined, since a decline still proves
             // the link works.
@@ -151,7 +155,7 @@ public sealed class Gmp3FiscalPosService(ILogger<Gmp3FiscalPosService> logger)
         catch (Exception exception)
         {
             _status = BuildStatus(reachable: false, secure: false, error: exception.Message);
-            throw new FiscalPosException("Yazarkasa POS ödemesi gönderilemedi: " + exception.Message);
+            throw new FiscalPosException("Yazarkasa POS ödemesi gönderilemedi: " + exception.Message, outcomeUnknown: paymentSent);
         }
         finally
         {
