@@ -79,11 +79,8 @@ public static partial class AccommodationEndpoints
             // Only happens once probe has passed end. If start were after end, this would break on
             // the first pass with anyNightSold false.
             if (dates.Length == 0) break;
-            anyNightSold = (await db.ReservationNights.AsNoTracking()
-                .Where(x => x.BusinessId == businessId && dates.Contains(x.NightDate))
-                .Select(x => x.NightDate)
-                .Distinct()
-                .ToListAsync(cancellationToken)).Count > 0;
+            anyNightSold = await db.ReservationNights.AsNoTracking()
+                .AnyAsync(x => x.BusinessId == businessId && dates.Contains(x.NightDate), cancellationToken);
             probe = dates[^1].AddDays(1);
         }
         // exceptId leaves out the period being edited, so it does not count as overlapping itself.
